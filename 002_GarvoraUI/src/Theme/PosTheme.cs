@@ -226,11 +226,11 @@ public static class PosTheme
             Spread = 2 + theme.BorderWidth + 1,
             Color = Color.FromUInt32(theme.FocusRing),
         };
-        return new BoxShadows(ring, new BoxShadow
+        return new BoxShadows(ring, [new BoxShadow
         {
             Spread = 2,
             Color = Color.FromUInt32(theme.FocusRingGap),
-        });
+        }]);
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ public sealed class LinuxResourceSampler : IDisposable
         // its gap from here. This is also why Samples starts at 1.
         _lastMono = _monotonicMs();
         _lastBoot = SafeBoot();
-        _last = _probe.Sample(_lastMono, _render, Lifecycle(), captured: null);
+        _last = _probe.Sample(_lastMono, _render, Lifecycle(), now: null);
         _samples = 1;
         _profile = new ResourceProfile(_last.Snapshot);
     }
@@ -168,7 +168,7 @@ public sealed class LinuxResourceSampler : IDisposable
                 life = Lifecycle();
             }
 
-            sample = _probe.Sample(mono, render, life, captured: null);
+            sample = _probe.Sample(mono, render, life, now: null);
             // Written under _lock because Last reads it under _lock.
             lock (_lock) _last = sample;
             published = _profile.Publish(sample.Snapshot);
