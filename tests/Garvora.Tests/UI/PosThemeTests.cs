@@ -45,7 +45,7 @@ public sealed class PosThemeTests
     }
 
     /// <summary>Every dynamic resource a POS style setter names is a palette resource, in both palettes.</summary>
-    [Theory]
+    [AvaloniaTheory]
     [InlineData(false)]
     [InlineData(true)]
     public void Every_style_token_is_in_the_palette(bool dark)
