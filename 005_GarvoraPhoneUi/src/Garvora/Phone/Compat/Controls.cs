@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -26,10 +27,11 @@ public static class Tpl
         where T : TemplatedControl => new(build);
 
     /// <summary>Content slot bound one-way to the control's Content (WPF's ContentPresenter with
-    /// Content="{Binding Content, RelativeSource={RelativeSource TemplatedParent}}").</summary>
+    /// Content="{Binding Content, RelativeSource={RelativeSource TemplatedParent}}"). With wrap, text
+    /// content wraps at the presenter's width.</summary>
     public static ContentPresenter Presenter(ContentControl parent, INameScope scope,
         bool padding = true, HorizontalAlignment h = HorizontalAlignment.Center,
-        VerticalAlignment v = VerticalAlignment.Center, Thickness? margin = null)
+        VerticalAlignment v = VerticalAlignment.Center, Thickness? margin = null, bool wrap = false)
     {
         // Registered under this name in the template scope below, so the content control can
         // locate its presenter by name.
@@ -42,6 +44,7 @@ public static class Tpl
         // When padding is false the control's Padding never reaches the presenter.
         if (padding) p.Bind(ContentPresenter.PaddingProperty, parent.GetObservable(TemplatedControl.PaddingProperty));
         if (margin is { } m) p.Margin = m;
+        if (wrap) p.TextWrapping = TextWrapping.Wrap;
         scope.Register(p.Name, p);
         return p;
     }

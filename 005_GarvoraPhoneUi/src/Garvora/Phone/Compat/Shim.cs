@@ -122,52 +122,73 @@ internal sealed class StyleMarker
         AvaloniaProperty.RegisterAttached<StyleMarker, StyledElement, string?>("WpfStyleKey");
 }
 
+/// <summary>WPF's Style property read off any element type (Button.StyleProperty,
+/// Control.StyleProperty): the same marker as WpfCompat.StyleProperty.</summary>
+public static class WpfElementStyle
+{
+    extension(StyledElement)
+    {
+        public static AvaloniaProperty StyleProperty => StyleMarker.Property;
+    }
+}
+
 public static class WpfCompat
 {
-    /// <summary>WPF's Style property: the marker that SetResourceReference turns into a style class.</summary>
-    public static AvaloniaProperty get_StyleProperty() => StyleMarker.Property;
-
-    // ── Visibility → IsVisible/Opacity/IsHitTestVisible ───────────────
-    // WPF's Visibility.Hidden keeps the element in layout but suppresses
-    // input; Collapsed removes the layout.
-    public static Visibility get_Visibility(Control c) =>
-        !c.IsVisible ? Visibility.Collapsed
-        : c.Opacity == 0 && !c.IsHitTestVisible ? Visibility.Hidden
-        : Visibility.Visible;
-
-    /// <summary>
-    /// Hidden is encoded as visible, Opacity 0 and not hit-testable; get_Visibility reads exactly
-    /// that combination back as Hidden.
-    /// </summary>
-    public static void set_Visibility(Control c, Visibility value)
+    extension(WpfCompat)
     {
-        if (value == Visibility.Hidden)
-        {
-            c.IsVisible = true;
-            c.Opacity = 0;
-            c.IsHitTestVisible = false;
-        }
-        else
-        {
-            // Restore the suppressed properties.
-            if (c.Opacity == 0 && !c.IsHitTestVisible) { c.Opacity = 1; c.IsHitTestVisible = true; }
-            // Leaving Hidden always resets Opacity to 1, not to any earlier value, before
-            // Collapsed or Visible is applied.
-            c.IsVisible = value == Visibility.Visible;
-        }
+        /// <summary>WPF's Style property: the marker that SetResourceReference turns into a style class.</summary>
+        public static AvaloniaProperty StyleProperty => StyleMarker.Property;
     }
 
-    // ── ActualWidth/ActualHeight → the rendered Bounds ────────────────
-    public static double get_ActualWidth(Control c) => c.Bounds.Width;
-    /// <summary>
-    /// Bounds comes from layout, so both sizes read zero until the control has been arranged.
-    /// </summary>
-    public static double get_ActualHeight(Control c) => c.Bounds.Height;
+    extension(Control c)
+    {
+        // ── Visibility → IsVisible/Opacity/IsHitTestVisible ───────────────
+        // WPF's Visibility.Hidden keeps the element in layout but suppresses
+        // input; Collapsed removes the layout.
+        /// <summary>
+        /// Hidden is encoded as visible, Opacity 0 and not hit-testable; get_Visibility reads exactly
+        /// that combination back as Hidden.
+        /// </summary>
+        public Visibility Visibility
+        {
+            get =>
+                !c.IsVisible ? Visibility.Collapsed
+                : c.Opacity == 0 && !c.IsHitTestVisible ? Visibility.Hidden
+                : Visibility.Visible;
+            set
+            {
+                if (value == Visibility.Hidden)
+                {
+                    c.IsVisible = true;
+                    c.Opacity = 0;
+                    c.IsHitTestVisible = false;
+                }
+                else
+                {
+                    // Restore the suppressed properties.
+                    if (c.Opacity == 0 && !c.IsHitTestVisible) { c.Opacity = 1; c.IsHitTestVisible = true; }
+                    // Leaving Hidden always resets Opacity to 1, not to any earlier value, before
+                    // Collapsed or Visible is applied.
+                    c.IsVisible = value == Visibility.Visible;
+                }
+            }
+        }
 
-    // ── ToolTip → ToolTip.Tip attached; IsKeyboardFocusWithin passthrough ──
-    public static object? get_ToolTip(Control c) => ToolTip.GetTip(c);
-    public static void set_ToolTip(Control c, object? value) => ToolTip.SetTip(c, value);
-    public static bool get_IsKeyboardFocusWithin(Control c) => c.IsKeyboardFocusWithin;
+        // ── ActualWidth/ActualHeight → the rendered Bounds ────────────────
+        public double ActualWidth => c.Bounds.Width;
+        /// <summary>
+        /// Bounds comes from layout, so both sizes read zero until the control has been arranged.
+        /// </summary>
+        public double ActualHeight => c.Bounds.Height;
+
+        // ── ToolTip → ToolTip.Tip attached; IsKeyboardFocusWithin passthrough ──
+        public object? ToolTip
+        {
+            get => ToolTip.GetTip(c);
+            set => ToolTip.SetTip(c, value);
+        }
+        public bool IsKeyboardFocusWithin => c.IsKeyboardFocusWithin;
+    }
 
     // ── Resource lookups / DynamicResource bindings ───────────────────
     /// <summary>
@@ -247,34 +268,48 @@ public static class WpfCompat
     public static void ScrollToHorizontalOffset(this ScrollViewer s, double x) =>
         s.Offset = new Vector(x, s.Offset.Y);
 
-    public static double get_ViewportHeight(ScrollViewer s) => s.Viewport.Height;
-    public static double get_ExtentHeight(ScrollViewer s) => s.Extent.Height;
-    /// <summary>
-    /// Clamped at zero when the content fits: an extent of 300 in a viewport of 500 gives 0, not
-    /// -200.
-    /// </summary>
-    public static double get_ScrollableHeight(ScrollViewer s) => Math.Max(0, s.Extent.Height - s.Viewport.Height);
-    public static double get_ScrollableWidth(ScrollViewer s) => Math.Max(0, s.Extent.Width - s.Viewport.Width);
-    public static double get_VerticalOffset(ScrollViewer s) => s.Offset.Y;
-    public static double get_HorizontalOffset(ScrollViewer s) => s.Offset.X;
+    extension(ScrollViewer s)
+    {
+        public double ViewportHeight => s.Viewport.Height;
+        public double ExtentHeight => s.Extent.Height;
+        /// <summary>
+        /// Clamped at zero when the content fits: an extent of 300 in a viewport of 500 gives 0, not
+        /// -200.
+        /// </summary>
+        public double ScrollableHeight => Math.Max(0, s.Extent.Height - s.Viewport.Height);
+        public double ScrollableWidth => Math.Max(0, s.Extent.Width - s.Viewport.Width);
+        public double VerticalOffset => s.Offset.Y;
+        public double HorizontalOffset => s.Offset.X;
+    }
 
     // ── Window (WPF ResizeMode/Left/Top/Owner over Avalonia's CanResize/Position/Owner)
-    public static ResizeMode get_ResizeMode(Window w) =>
-        w.CanResize ? ResizeMode.CanResize : ResizeMode.NoResize;
-    /// <summary>
-    /// CanResizeWithGrip also maps to resizable, so it reads back as CanResize.
-    /// </summary>
-    public static void set_ResizeMode(Window w, ResizeMode value) => w.CanResize = value is ResizeMode.CanResize or ResizeMode.CanResizeWithGrip;
+    extension(Window w)
+    {
+        /// <summary>
+        /// CanResizeWithGrip also maps to resizable, so it reads back as CanResize.
+        /// </summary>
+        public ResizeMode ResizeMode
+        {
+            get => w.CanResize ? ResizeMode.CanResize : ResizeMode.NoResize;
+            set => w.CanResize = value is ResizeMode.CanResize or ResizeMode.CanResizeWithGrip;
+        }
 
-    // Avalonia window position is physical pixels WPF coords are
-    // logical. WPF coordinates stay stable; divide back out on read.
-    public static double get_Left(Window w) => w.Position.X / w.RenderScaling;
-    /// <summary>
-    /// The product is truncated: Left 100.5 at scaling 1.5 becomes pixel 150 and reads back as 100.
-    /// </summary>
-    public static void set_Left(Window w, double value) => w.Position = new PixelPoint((int)(value * w.RenderScaling), w.Position.Y);
-    public static double get_Top(Window w) => w.Position.Y / w.RenderScaling;
-    public static void set_Top(Window w, double value) => w.Position = new PixelPoint(w.Position.X, (int)(value * w.RenderScaling));
+        // Avalonia window position is physical pixels WPF coords are
+        // logical. WPF coordinates stay stable; divide back out on read.
+        /// <summary>
+        /// The product is truncated: Left 100.5 at scaling 1.5 becomes pixel 150 and reads back as 100.
+        /// </summary>
+        public double Left
+        {
+            get => w.Position.X / w.RenderScaling;
+            set => w.Position = new PixelPoint((int)(value * w.RenderScaling), w.Position.Y);
+        }
+        public double Top
+        {
+            get => w.Position.Y / w.RenderScaling;
+            set => w.Position = new PixelPoint(w.Position.X, (int)(value * w.RenderScaling));
+        }
+    }
 
     /// <summary>
     /// Keyed weakly, so an entry does not keep its owned window alive.
@@ -283,21 +318,30 @@ public static class WpfCompat
     /// <summary>
     /// Null when the visual is detached or its top level is not a Window.
     /// </summary>
-    public static Window? GetWindow(AVisual? v) => v is null ? null : TopLevel.GetTopLevel(v) as Window;
+    public static Window? GetWindow(this AVisual? v) => v is null ? null : TopLevel.GetTopLevel(v) as Window;
 
-    public static Window? get_Owner(Window w) => w.Owner as Window;
-    /// <summary>
-    /// A null owner leaves any recorded entry unchanged.
-    /// </summary>
-    public static void set_Owner(Window w, Window? value) { if (value is not null) OwnerOf.AddOrUpdate(w, value); }
-    /// <summary>
-    /// Empty when the application does not run under the classic desktop lifetime; in that case
-    /// MainWindow yields null and Shutdown does nothing.
-    /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<Window> get_Windows(Application app) =>
-        (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows ?? Array.Empty<Window>();
-    public static Window? get_MainWindow(Application app) =>
-        (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+    extension(Window w)
+    {
+        /// <summary>
+        /// A null owner leaves any recorded entry unchanged.
+        /// </summary>
+        public Window? Owner
+        {
+            get => w.Owner as Window;
+            set { if (value is not null) OwnerOf.AddOrUpdate(w, value); }
+        }
+    }
+    extension(Application app)
+    {
+        /// <summary>
+        /// Empty when the application does not run under the classic desktop lifetime; in that case
+        /// MainWindow yields null and Shutdown does nothing.
+        /// </summary>
+        public System.Collections.Generic.IReadOnlyList<Window> Windows =>
+            (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows ?? Array.Empty<Window>();
+        public Window? MainWindow =>
+            (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+    }
     public static void Shutdown(this Application app) =>
         (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
 
