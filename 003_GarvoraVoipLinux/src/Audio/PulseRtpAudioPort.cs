@@ -61,8 +61,9 @@ public sealed class PulseRtpAudioPort : IRtpAudioPort
             if (_running) return;
             if (!Available) { OnError?.Invoke("device"); return; }
             // Must run before either thread opens a stream, so that both streams carry the
-            // properties.
-            ApplyProps(Environment.GetEnvironmentVariable, Environment.SetEnvironmentVariable);
+            // properties. libpulse reads the native environment, which
+            // Environment.SetEnvironmentVariable leaves alone on Linux, so it is set there too.
+            ApplyProps(Environment.GetEnvironmentVariable, (n, v) => { Environment.SetEnvironmentVariable(n, v); Native.setenv(n, v, 1); });
             // Set before the threads start, because a loop that saw false would exit immediately.
             _running = true;
             _cap = new Thread(() => CaptureLoop(capture)) { IsBackground = true, Name = "rtp-pulse-capture", Priority = ThreadPriority.Highest };
@@ -150,6 +151,7 @@ public sealed class PulseRtpAudioPort : IRtpAudioPort
         [DllImport(Lib)] public static extern int pa_simple_write(IntPtr s, byte[] data, nuint bytes, out int error);
         [DllImport(Lib)] public static extern int pa_simple_read(IntPtr s, byte[] data, nuint bytes, out int error);
         [DllImport(Lib)] public static extern void pa_simple_free(IntPtr s);
+        [DllImport("libc.so.6")] public static extern int setenv(string name, string value, int overwrite);
 
         /// <summary>Under snap utan <c>PULSE_SERVER</c> pekas servern ut som Pulse-socketen
         /// bredvid <c>XDG_RUNTIME_DIR</c>; annars <c>null</c> (standardservern).</summary>

@@ -127,13 +127,17 @@ internal sealed class SecretServiceClient : IDisposable
     await PromptAsync(prompt, ct).ConfigureAwait(false);
   }
 
+  /// <summary>Путь коллекции с псевдонимом default, без отпирания; «/» — такой коллекции нет.</summary>
+  public Task<string> DefaultAliasAsync(CancellationToken ct) =>
+    Call(Method(ServicePath, IService, "ReadAlias", "s", (ref MessageWriter w) => w.WriteString("default")), static (Message m, object? _) => m.GetBodyReader().ReadObjectPathAsString(), ct);
+
   /// <summary>
   /// Путь коллекции по умолчанию. Если коллекции нет — ошибка; запертую коллекцию
   /// пробует отпереть.
   /// </summary>
   private async Task<string> DefaultCollectionAsync(CancellationToken ct)
   {
-    string path = await Call(Method(ServicePath, IService, "ReadAlias", "s", (ref MessageWriter w) => w.WriteString("default")), static (Message m, object? _) => m.GetBodyReader().ReadObjectPathAsString(), ct).ConfigureAwait(false);
+    string path = await DefaultAliasAsync(ct).ConfigureAwait(false);
     // ReadAlias answers "/" when no collection carries the "default" alias.
     if (path == NoObject)
       throw new SecretServiceUnavailableException("у Secret Service нет коллекции по умолчанию (связка ключей не создана)");

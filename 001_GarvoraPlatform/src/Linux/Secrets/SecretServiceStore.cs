@@ -38,9 +38,9 @@ public sealed class SecretServiceStore : ISecretStore
   {
     try
     {
-      // Only connects and opens a session. No collection is read and nothing is unlocked.
-      Run(static (_, _) => Task.FromResult(true));
-      return true;
+      // Connects, opens a session and reads the default alias; nothing is unlocked. A keyring
+      // without a default collection has nowhere to write, so it counts as unavailable.
+      return Run(static async (c, ct) => await c.DefaultAliasAsync(ct).ConfigureAwait(false) != SecretServiceClient.NoObject);
     }
     catch (SecretServiceUnavailableException)
     {
