@@ -18,25 +18,21 @@ public class PowerHostTests
     static string Inhibitors() => Host.Run("gdbus", "call", "--address", Host.System, "--dest", Login,
         "--object-path", LoginPath, "--method", "org.freedesktop.login1.Manager.ListInhibitors");
 
-    /// <remarks>KeepAwake.Default is this inhibitor on Tmds' DBusAddress.Session and .System. Those
-    /// addresses are read once per process, and Auth tests point the session bus elsewhere, so the
-    /// test passes the same addresses itself.</remarks>
     [Fact] // Q12
     public async Task Hold_inhibits_the_screensaver_until_the_last_hold_ends()
     {
         Host.Mock(Host.Session, "org.freedesktop.ScreenSaver", "/org/freedesktop/ScreenSaver", "ClearCalls");
-        var inhibitor = new IdleInhibitor(KeepAwake.AppName, Host.Session, Host.System);
 
-        var wall = inhibitor.Hold("call wall is open");
-        await inhibitor.Settled;
-        var kiosk = inhibitor.Hold("kiosk");
+        var wall = KeepAwake.Hold("call wall is open");
+        await KeepAwake.Default.Settled;
+        var kiosk = KeepAwake.Hold("kiosk");
         wall.Dispose();
-        await inhibitor.Settled;
-        Assert.Equal((true, InhibitPath.ScreenSaver), (inhibitor.Active, inhibitor.Path));
+        await KeepAwake.Default.Settled;
+        Assert.Equal((true, InhibitPath.ScreenSaver), (KeepAwake.Active, KeepAwake.Default.Path));
         kiosk.Dispose();
-        await inhibitor.Settled;
+        await KeepAwake.Default.Settled;
 
-        Assert.Equal((false, InhibitPath.None), (inhibitor.Active, inhibitor.Path));
+        Assert.Equal((false, InhibitPath.None), (KeepAwake.Active, KeepAwake.Default.Path));
         // The cookie Inhibit answered (42) goes back with UnInhibit; the second hold sent nothing.
         const string calls = "([('Inhibit', [<'Garvora'>, <'call wall is open'>]), ('UnInhibit', [<uint32 42>])],)\n";
         Assert.True(await Host.Until(() => ScreenSaverCalls() == calls), ScreenSaverCalls());
