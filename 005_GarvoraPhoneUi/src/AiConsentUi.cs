@@ -1,3 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Garvora.Phone.Strings;
+using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
+
 namespace Garvora.Phone.Ui;
 
 /// <summary>

@@ -6,7 +6,6 @@ using Garvora.Phone.Calls;
 using Garvora.Phone.LocalSip;
 using Garvora.Phone.Api;
 using Garvora.Phone.Strings;
-using Garvora.Phone.Host;
 using Garvora.Voip.Local;
 using Garvora.Phone.UiModel;
 using Garvora.Auth.UI;

@@ -78,7 +78,7 @@ public sealed class BlfView : UserControl
     /// Render rebuilds controls, so it is queued on the dispatcher rather than run on whatever
     /// thread raised the change event.
     /// </summary>
-    private void OnChanged() => BeginInvoke(Dispatcher, Render);
+    private void OnChanged() => Dispatcher.BeginInvoke(Render);
 
     public void Render()
     {
@@ -249,7 +249,7 @@ public sealed class BlfView : UserControl
         // A server row from the GarvoraRow option replaces the built-in layout and keeps only the
         // gesture wrapper.
         if (r.Source == LampSource.Garvora && _opt.GarvoraRow?.Invoke(r, commands) is { } custom)
-            return SipMode.RowActions.Wrap(custom, gestureId, r.Name, rowDefault!, follow, w, wrapperTap: true);
+            return SipMode.RowActions.Wrap(custom, gestureId, r.Name, rowDefault!, follow, w, ownChrome: true);
         var p2p = r.Source == LampSource.Peer;
         string state;
         if (!p2p)
@@ -302,7 +302,7 @@ public sealed class BlfView : UserControl
         // only menu.
         if (r.Source == LampSource.Garvora && _opt.GarvoraMenu?.Invoke(r, commands) is { } menu)
         {
-            var wrapped = SipMode.RowActions.Wrap(card, "blf_tile-" + r.Key, r.Name, commands.FirstOrDefault()!, null, _host.Prefs.Gestures, wrapperTap: true);
+            var wrapped = SipMode.RowActions.Wrap(card, "blf_tile-" + r.Key, r.Name, commands.FirstOrDefault()!, null, _host.Prefs.Gestures, ownChrome: true);
             wrapped.ContextMenu = menu;
             return wrapped;
         }

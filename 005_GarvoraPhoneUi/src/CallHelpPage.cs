@@ -149,12 +149,12 @@ public sealed class CallHelpPage : PhonePage
         _body.Children.Add(Kit.Group(null,
         [
             Kit.Disclosure(PhoneStrings.TechDetails, PhoneUiElements.Id(PhoneUiElement.HelpTechDetails),
-                open: () => new StackPanel
+                content: () => new StackPanel
                 {
                     Margin = new Avalonia.Thickness(16d, 0d, 16d, 0d),
                     Children = { TechLines.Panel(host).TestId("help_tech") },
                 },
-                expanded: _techOpen, onToggle: open => _techOpen = open),
+                open: _techOpen, toggled: open => _techOpen = open),
             Kit.NavRow(PhoneStrings.SettingsDiagnostics, null, "help_diagnostics",
                 () => Shell.Pages.Push(new DiagnosticsPage(Shell))),
         ], 12d));

@@ -7,7 +7,6 @@ using Garvora.Phone.Intercom;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
-using Garvora.UI.Styles;
 
 namespace Garvora.Phone.Ui;
 

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Garvora.Phone.Calls;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Strings;
-using Garvora.Phone.Ui.Contacts;
 using Garvora.Phone.Ui.Ring;
 using Garvora.Phone.Ui.Tasks;
 using Garvora.Phone.UiModel;

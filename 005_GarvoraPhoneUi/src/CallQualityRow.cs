@@ -4,7 +4,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Garvora.Phone.Calls;
 using Garvora.Phone.Compat;
+using Garvora.Phone.Strings;
+using Garvora.Phone.UiModel;
 using static Garvora.Phone.Ui.Kit;
 
 namespace Garvora.Phone.Ui;
@@ -71,4 +74,26 @@ internal sealed class CallQualityRow
     }
 
     public Button Root => _button;
+
+    /// <summary>
+    /// Lights the bars by the call's quality tier and names it (the score too, unless the badge
+    /// is set to its essentials), with a warning while the audio is choppy; null: still measuring.
+    /// </summary>
+    public void Update(CallQuality? quality, PhoneUiMode? mode)
+    {
+        var lit = quality?.Level switch
+        {
+            null => 0,
+            VoiceQuality.Level.Excellent or VoiceQuality.Level.Good => 3,
+            VoiceQuality.Level.Fair => 2,
+            _ => 1,
+        };
+        var on = lit == 3 ? Green : lit == 2 ? Amber : Red;
+        for (var i = 0; i < _bars.Length; i++) _bars[i].Fill = i < lit ? on : Gray;
+        _text.Text = quality is null ? PhoneStrings.CqMeasuring
+            : PhoneStrings.Table.Get("LaLevel" + quality.Level)
+              + (mode == PhoneUiMode.Essentials ? "" : " · " + quality.Figures.Score.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture) + "/5");
+        _unstable.Text = quality?.Unstable == true ? PhoneStrings.Table.Get("CqUnstable") : "";
+        _unstable.IsVisible = _unstable.Text.Length > 0;
+    }
 }

@@ -98,17 +98,17 @@ internal static class CallTranslateFlow
         }
 
         var card = Kit.Card(body).TestId(AnchorOffer);
-        return card.Of(PhoneUiElements.Id(PhoneUiElement.TranslateOfferCard), question);
+        return UiaGroup.Of(card, PhoneUiElements.Id(PhoneUiElement.TranslateOfferCard), question);
     }
 
     private static Control Chip(TranslateOffer o, Func<string, string> langName, Action openSheet)
     {
         var label = PhoneStrings.CtrOfferChip(CallTranslateChip.Code(o.Lang));
         var name = PhoneStrings.CtrOfferChipA11y(langName(o.Lang));
-        var chip = PhoneChips.Toggle(label, selected: false, anchor: AnchorOfferChip,
-            a11y: name, onToggle: openSheet);
+        var chip = PhoneChips.Toggle(label, on: false, testId: AnchorOfferChip,
+            a11y: name, onClick: openSheet);
         chip.HorizontalAlignment = HorizontalAlignment.Center;
-        return chip.Of(PhoneUiElements.Id(PhoneUiElement.TranslateOfferChip), name);
+        return UiaGroup.Of(chip, PhoneUiElements.Id(PhoneUiElement.TranslateOfferChip), name);
     }
 
     private static Control Warn(CallTranslateSession s)
@@ -130,7 +130,7 @@ internal static class CallTranslateFlow
         // width.
         dock.Children.Add(lbl);
         var card = Kit.Card(dock).TestId(AnchorDurationWarn);
-        return card.Of(PhoneUiElements.Id(PhoneUiElement.TranslateDurationWarnCard), text);
+        return UiaGroup.Of(card, PhoneUiElements.Id(PhoneUiElement.TranslateDurationWarnCard), text);
     }
 
     private static Control Stop(CallTranslateSession s, TranslateStopUi r,
@@ -177,6 +177,6 @@ internal static class CallTranslateFlow
 
         dock.Children.Add(body);
         var card = Kit.Card(dock).TestId(AnchorStopReason);
-        return card.Of(PhoneUiElements.Id(PhoneUiElement.TranslateStopReasonCard), text);
+        return UiaGroup.Of(card, PhoneUiElements.Id(PhoneUiElement.TranslateStopReasonCard), text);
     }
 }

@@ -325,7 +325,7 @@ internal sealed class CallTranslateHub
         // по id звонка экрана: плашка закреплена на одном звонке
         var call0 = _lineFor;
         CallTranslateSession? s = call0 is null ? null : For(call0);
-        var view = s is null ? null : CallTranslateFlow.Block(s, LangName, compact: false, _openLine);
+        var view = s is null ? null : CallTranslateFlow.Block(s, LangName, inSheet: false, _openLine);
         _flow.Content = view;
         _flow.Visibility = view is null ? Visibility.Collapsed : Visibility.Visible;
     }

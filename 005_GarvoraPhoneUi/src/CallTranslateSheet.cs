@@ -139,7 +139,7 @@ internal sealed class CallTranslateSheet : UserControl
             _body.Children.Add(Kit.Caption(PhoneStrings.CtrPrice(price), 4));
         var session = Session;
         if (session is not null &&
-            CallTranslateFlow.Block(session, _hub.LangName) is { } block)
+            CallTranslateFlow.Block(session, _hub.LangName, true, null) is { } block)
         {
             _body.Children.Add(block);
         }
@@ -184,7 +184,7 @@ internal sealed class CallTranslateSheet : UserControl
         var button = Kit.Button(text,
                 primary: PhoneTranslateButtons.Style(model.Kind) ==
                     PhoneTranslateButtonStyle.Primary,
-                id: "translate-button",
+                testId: "translate-button",
                 onClick: () => Session?.SetOnAsync(turnOn));
         button.Content = content;
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -229,7 +229,7 @@ internal sealed class CallTranslateSheet : UserControl
 
     private Button DoneButton()
     {
-        var b = Kit.Button(PhoneStrings.CtrDone, id: "translate-done",
+        var b = Kit.Button(PhoneStrings.CtrDone, testId: "translate-done",
             onClick: _close);
         b.HorizontalAlignment = HorizontalAlignment.Right;
         b.Margin = new Thickness(0, 12, 0, 0);

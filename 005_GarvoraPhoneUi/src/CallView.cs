@@ -14,6 +14,7 @@ using Garvora.Phone.Ui.Ring;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
 using Garvora.UI.Theme;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Collections;
 using Avalonia.Controls;
@@ -389,7 +390,7 @@ public sealed class CallView : UserControl
         actions.Children.Add(CallButtons.Action(call.Muted ? "micOff" : "mic", PhoneStrings.Mic, call.Muted, connected || chosen, "call_mic",
             () => Engine.Mute(call.Id, !call.Muted),
             call.Muted ? PhoneStrings.MicOff : PhoneStrings.MicOn, null,
-            tooltip: call.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
+            actionLabel: call.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
         actions.Children.Add(CallButtons.Action("audio", PhoneStrings.Audio, false, true, "call_audio", () => AudioMenuAsync()));
         // Keypad only while connected: sending digits to a ringing dial has no peer yet (§P12).
         actions.Children.Add(CallButtons.Action("dialpad", PhoneStrings.Keypad, false, !peer && (connected || call.State == VoipCallState.Outbound), "call_keypad",
@@ -631,7 +632,7 @@ public sealed class CallView : UserControl
                 Render();
             },
             CloseSheet,
-            noteSend: NoteSender(c)));
+            sendNote: NoteSender(c)));
     }
 
     /// <summary>The note channel, alive only where it can work (§P16-7, ADR-0064): a cloud
@@ -666,7 +667,7 @@ public sealed class CallView : UserControl
                 if (Engine.Deflect(c.Id, number)) GarvoraToasts.Show(this, PhoneStrings.Transferring(name ?? number));
                 Render();
             },
-            CloseSheet, blindOnly: true, canBlindOther: Engine.CanDeflectAny(c.Id)));
+            CloseSheet, deflect: true, deflectAny: Engine.CanDeflectAny(c.Id)));
     }
 
     /// <summary>Add someone into this call (§AL8.6): the picked number is started as a second line
@@ -684,7 +685,7 @@ public sealed class CallView : UserControl
                 }
                 GarvoraToasts.Show(this, PhoneStrings.OtherCallFirst);
             }, (_, _) => CloseSheet(), CloseSheet, PhoneStrings.WhomToAdd,
-            blindOnly: false, canBlindOther: false));
+            deflect: false, deflectAny: false));
     }
 
     /// <summary>Shows a consult call the dialer just started as the panel's second line (§O6).</summary>
@@ -722,7 +723,7 @@ public sealed class CallView : UserControl
     /// stays visible behind it (≥860px, 400px column); narrower it covers the frame.</summary>
     private void LayoutSheet()
     {
-        var side = ActualWidth >= SideSheetFrom;
+        var side = this.ActualWidth >= SideSheetFrom;
         _mainFrame.Visibility = _sheet != null && !side ? Visibility.Collapsed : Visibility.Visible;
         Grid.SetColumn(_sheetHost, side ? 1 : 0);
         Grid.SetColumnSpan(_sheetHost, side ? 1 : 2);

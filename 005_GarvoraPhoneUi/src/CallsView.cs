@@ -323,7 +323,7 @@ public sealed class CallsView : UserControl, IScreenHeader
             foreach (var row in shown)
             {
                 if (cloudCut != null && row.Latest is LogItem.Server { Entry.CallId: var cf } && cf == cloudCut)
-                    _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierFromCloud, sBot: 8).TestId("calls-history-cloud-divider"));
+                    _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierFromCloud, top: 8).TestId("calls-history-cloud-divider"));
                 _list.Children.Add(Row(row, v));
             }
 
@@ -356,7 +356,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         // The date is converted to local time and shown in the current culture's short date
         // format.
         var from = DateTimeOffset.FromUnixTimeMilliseconds(since).ToLocalTime().ToString("d", System.Globalization.CultureInfo.CurrentCulture);
-        _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierOffline(from), sBot: 8).TestId(PhoneUiElements.Id(PhoneUiElement.PhoneLocalHistoryNote)));
+        _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierOffline(from), top: 8).TestId(PhoneUiElements.Id(PhoneUiElement.PhoneLocalHistoryNote)));
     }
 
     // CallBack filter: the open callbacks, each on its log row where there is
@@ -444,7 +444,7 @@ public sealed class CallsView : UserControl, IScreenHeader
     // or comment, and the edit/cancel/mark buttons.
     private void CallbackStrip(StackPanel box, PhoneCallback cb)
     {
-        box.Children.Add(Kit.Caption(PhoneStrings.WorkCallbackOpen(cb.Attempts), sBot: 2));
+        box.Children.Add(Kit.Caption(PhoneStrings.WorkCallbackOpen(cb.Attempts), top: 2));
 
         var hub = TaskHub.Of(_shell);
         // Tasks and assigned callbacks show the task line; any other callback shows its comment,
@@ -461,11 +461,11 @@ public sealed class CallsView : UserControl, IScreenHeader
                 badge is { } ? texts.Badge(badge) : null,
                 CallbackTaskRules.IsTask(cb) ? texts.Details(cb) : null,
             }.Where(s => !string.IsNullOrEmpty(s));
-            box.Children.Add(Kit.Caption(string.Join(" · ", details), sBot: 0).TestId("task_badge_" + cb.Id));
+            box.Children.Add(Kit.Caption(string.Join(" · ", details), top: 0).TestId("task_badge_" + cb.Id));
         }
         else if (cb.Comment is { Length: > 0 } comment)
         {
-            box.Children.Add(Kit.Caption(comment, sBot: 0));
+            box.Children.Add(Kit.Caption(comment, top: 0));
         }
 
         var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
@@ -535,7 +535,7 @@ public sealed class CallsView : UserControl, IScreenHeader
                 },
             };
             // Empty parts are dropped so no stray " · " separators remain.
-            var attemptRow = Kit.Caption(string.Join(" · ", parts.Where(t => t.Length > 0)), sBot: 0);
+            var attemptRow = Kit.Caption(string.Join(" · ", parts.Where(t => t.Length > 0)), top: 0);
             attemptRow.Margin = new Thickness(36, 6, 0, 6);
             box.Children.Add(Clickable(attemptRow, "calllog_attempt_" + a.Key, attemptRow.Text ?? "",
                 () => OpenDetail(a)));

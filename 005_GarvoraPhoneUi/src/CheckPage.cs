@@ -73,13 +73,13 @@ public sealed class CheckPage(PhoneShell shell, bool autoStart = false) : PhoneP
         // start, the summary shows pending; before any start, it shows nothing.
         if (!_running && _results is not null)
         {
-            var bad = _results.Count(r => r.Status == CheckStatus.Fail);
+            var bad = _results.Count(r => r.Status == CheckStatus.Error);
             // Failures take precedence over warnings: 1 fail and 3 warns show the failure summary
             // with a count of 1.
             if (bad > 0) { text = PhoneStrings.DiagCheckSummaryFail(bad); tint = Kit.Red; }
             else
             {
-                var warn = _results.Count(r => r.Status == CheckStatus.Warn);
+                var warn = _results.Count(r => r.Status == CheckStatus.Warning);
                 text = warn > 0 ? PhoneStrings.DiagCheckSummaryWarn(warn) : PhoneStrings.DiagCheckSummaryOk;
                 tint = warn > 0 ? Kit.Amber : Kit.Green;
             }
@@ -162,7 +162,7 @@ public sealed class CheckPage(PhoneShell shell, bool autoStart = false) : PhoneP
         host.Log.Info("check", string.Join(" ", results.Select(r => $"{PhoneCheckSteps.Id(r.Step)}={r.Status}")) +
             (distinct.Count > 0 ? " · " + string.Join(",", distinct) : ""));
         // Подробности строк — в журнал.
-        var failed = results.Where(r => r.Status is not CheckStatus.Ok and not CheckStatus.Skip && r.Detail.Length > 0).ToList();
+        var failed = results.Where(r => r.Status is not CheckStatus.Ok and not CheckStatus.Skipped && r.Detail.Length > 0).ToList();
         if (failed.Count > 0)
             host.Log.Info("check", "подробности: " + string.Join("; ", failed.Select(r => PhoneCheckSteps.Id(r.Step) + ": " + r.Detail)));
 
@@ -176,8 +176,8 @@ public sealed class CheckPage(PhoneShell shell, bool autoStart = false) : PhoneP
         var (mark, tint) = r.Status switch
         {
             CheckStatus.Ok => ("✓", Kit.Green),
-            CheckStatus.Warn => ("⚠", Kit.Amber),
-            CheckStatus.Fail => ("✕", Kit.Red),
+            CheckStatus.Warning => ("⚠", Kit.Amber),
+            CheckStatus.Error => ("✕", Kit.Red),
             _ => ("–", (IBrush)Kit.Gray),
         };
         var icon = new TextBlock

@@ -74,7 +74,7 @@ internal sealed class CoachPanel
         if (s is null || call is null || _hub.Assist.CallId != call.Id)
         {
             _root.Child = null;
-            _root.Visibility = WpfVisibility.Collapsed;
+            _root.Visibility = Visibility.Collapsed;
             return;
         }
         var col = new StackPanel();
@@ -92,7 +92,7 @@ internal sealed class CoachPanel
         }
         _root.Child = col;
         // With no children the card is collapsed, so its top margin leaves no gap.
-        _root.Visibility = col.Children.Count > 0 ? WpfVisibility.Visible : WpfVisibility.Collapsed;
+        _root.Visibility = col.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Whether the CRM card already shows this caller, so the aid card leaves its guest card out.</summary>
@@ -138,7 +138,7 @@ internal sealed class CoachPanel
             var go = Kit.Button("🔍", false, "coach_search", Search);
             go.IsEnabled = !s.Search.Busy;
             AutomationProperties.SetName(go, Strings.PhoneStrings.FindTip);
-            DockPanel.SetDock(go, WpfDock.Right);
+            DockPanel.SetDock(go, Dock.Right);
             row.Children.Add(go);
             row.Children.Add(_query);
             col.Children.Add(Kit.Caption(Strings.PhoneStrings.TipQuery, 4));

@@ -148,7 +148,7 @@ internal static class ColleagueRow
             if (shell.Host.Talk?.CanTalkTo(e.Extension) is true)
             {
                 var talk = new MenuItem { Header = PhoneStrings.CtrTkCall }.TestId("talk-action");
-                talk.Click += (_, _) => TalkUi.Start(shell, e.Extension);
+                talk.Click += (_, _) => TalkUi.Start(shell, e.Extension, null);
                 menu.Items.Add(talk);
             }
         }

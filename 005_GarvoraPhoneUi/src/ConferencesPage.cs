@@ -26,7 +26,7 @@ internal sealed class ConferencesPage : StackPage
         Title = PhoneStrings.SettingsConferencesTitle;
         this.TestId("conferences");
         var refresh = new Button { Content = new GarvoraIcon { Concept = "refresh" }, ToolTip = UiStrings.Refresh };
-        refresh.SetResourceReference(StyleProperty, "Garvora.Style.IconButton");
+        refresh.SetResourceReference(WpfCompat.StyleProperty, "Garvora.Style.IconButton");
         refresh.TestId("conferences_refresh").A11yName(UiStrings.Refresh);
         refresh.Click += (_, _) => LoadAsync();
         Actions = refresh;

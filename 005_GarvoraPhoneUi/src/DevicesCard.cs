@@ -107,7 +107,7 @@ internal sealed class DevicesCard : HomeBlock
         if (now.Stale && now.DataAtMs is { } dataAt)
             col.Children.Add(Kit.Colored(Kit.Caption(S.DevicesDataAt(
                                 DeviceUi.Moment(DateTimeOffset.FromUnixTimeMilliseconds(dataAt), view.Timezone)), 4),
-                            $"{Tokens.BrandKey}.Warning.Brush"));
+                            "Garvora.Brand.Warning.Brush"));
         if (rows.Count == 0)
         {
             col.Children.Add(Kit.Caption(S.DevicesEmpty, 6));
@@ -127,7 +127,7 @@ internal sealed class DevicesCard : HomeBlock
         var hidden = MyDevices.HiddenBlockers(rows, DeviceManagementRules.CompactCap);
         if (_always && !_expanded && hidden > 0)
             col.Children.Add(Kit.Colored(Kit.Caption(S.DevicesHiddenProblems(hidden), 4),
-                     $"{Tokens.BrandKey}.Danger.Brush"));
+                     "Garvora.Brand.Danger.Brush"));
         // The toggle flips the state and redraws at once, and the label carries the full row
         // count. The state resets when the location changes.
         if (_always && rows.Count > DeviceManagementRules.CompactCap)

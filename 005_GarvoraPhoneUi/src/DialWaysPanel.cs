@@ -51,6 +51,15 @@ namespace Garvora.Phone.Ui
 
         private CallFeaturesHub Hub => PhoneShellFeatures.Features(_shell);
 
+        /// <summary>The panel of <paramref name="shell"/>'s dial screen; it follows the changes while <paramref name="owner"/> is loaded.</summary>
+        public DialWaysPanel(PhoneShell shell, Control owner)
+        {
+            _shell = shell;
+            _owner = owner;
+            owner.Loaded += OnOwnerLoaded;
+            owner.Unloaded += OnOwnerUnloaded;
+        }
+
         /// <summary>Новая строка набора — панель перестраивается.</summary>
         public void Update(string typed)
         {
@@ -114,7 +123,7 @@ namespace Garvora.Phone.Ui
                 if (ConnectFlow.Offered(connect, number))
                 {
                     var act = Kit.Button(CallFeaturesHub.T(ConnectFlow.OfferLabel(connect)).TrimEnd(),
-                        strong: true, testId: PhoneUiElements.Id(PhoneUiElement.ConnectToDevice),
+                        primary: true, testId: PhoneUiElements.Id(PhoneUiElement.ConnectToDevice),
                         () => Hub.StartConnectAsync(number));
                     act.HorizontalAlignment = HorizontalAlignment.Stretch;
                     act.MinHeight = 44; act.Margin = new Thickness(0, 4, 0, 4);

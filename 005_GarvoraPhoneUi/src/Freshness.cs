@@ -12,7 +12,6 @@ using Garvora.Phone.Cache;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Offline;
 using Garvora.Phone.Strings;
-using Garvora.Phone.Ui.Screens;
 using Garvora.Phone.Ui.Tasks;
 using Garvora.UI.Controls;
 using Garvora.UI.Theme;
@@ -129,7 +128,8 @@ namespace Garvora.Phone.Ui
             var open = Kit.TextButton(PhoneStrings.ObxOpen, "pending_open_outbox",
                 () => shell.Pages.Push(new OutboxPage(shell)));
             open.HorizontalAlignment = HorizontalAlignment.Left; rows.Children.Add(open);
-            var banner = Kit.Card(rows, padding: 8);
+            var banner = Kit.Card(rows);
+            banner.Padding = new Thickness(8);
             banner.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.SurfaceAlt.Brush");
             // This is the collapsed summary. With conflicts it lists their texts and leaves out
             // the waiting count.

@@ -54,7 +54,7 @@ public static class HomeShortcuts
         switch (kind)
         {
             case QuickKind.Dial: shell.OpenTab(PhoneTab.Dial); break;
-            case QuickKind.Pa: shell.OpenTab(PhoneTab.Work); break;
+            case QuickKind.Pa: shell.OpenTab(PhoneTab.Contacts); break;
             case QuickKind.Availability: shell.OpenTab(PhoneTab.Home); break;
             case QuickKind.DndOn:
             // SetDnd is not awaited. Run returns once the Home tab is open, and the toast follows

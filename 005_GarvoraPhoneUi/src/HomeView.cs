@@ -9,8 +9,6 @@ using Garvora.Phone.Calls;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
-using Garvora.UI.Avalonia.Adapters;
-using Garvora.UI.Avalonia.Settings;
 using Garvora.UI.Controls;
 using static Garvora.Phone.Ui.Kit;
 

@@ -166,6 +166,6 @@ internal sealed class PlanEntryCard(PhoneShell shell) : HomeBlock(shell)
         if (!MyPlanFlow.Show(c)) { Content = null; return; }
         var row = Kit.NavRow(S.PlanEntry, c.ApplyPending ? S.PlanApplying : S.PlanEntryHint,
                              PhoneUiElement.PlanEntry.Id(), () => _ = MyPlanFlow.OpenAsync(Shell));
-        Content = Kit.Group(null, row);
+        Content = Kit.Group(null, [row]);
     }
 }

@@ -1207,7 +1207,7 @@ public sealed class IntercomKioskWindow : Window {
         // With allowClose set, OnClosing lets this close through even if the stand is locked.
         Close();
         // Back to the phone's own window.
-        shell.OpenTab(PhoneTab.Keypad);
+        shell.OpenTab(PhoneTab.Dial);
     }
 
     // The PIN separates the administration (lock, leave, the PIN itself) from the guest.

@@ -86,7 +86,7 @@ public sealed class IntercomSoloPage : StackPage
     {
         if (_queued) return;
         _queued = true;
-        _ = WpfCompat.BeginInvoke(Dispatcher, () => { _queued = false; Render(); });
+        WpfCompat.BeginInvoke(Dispatcher, () => { _queued = false; Render(); });
     }
 
     private void Render()
@@ -225,7 +225,7 @@ public sealed class IntercomSoloPage : StackPage
             if (guest) _hub.SetPeerLang(code);
             else if (code is not null) _hub.SetMyLang(code);
             dialog?.RequestClose(true);
-        }, guest, testIdPrefix: guest ? "icom-solo-guest-lang-list" : "icom-solo-my-lang-list");
+        }, guest, testId: guest ? "icom-solo-guest-lang-list" : "icom-solo-my-lang-list");
         dialog = new GarvoraDialog
         {
             Title = guest ? PhoneStrings.CtrGuestLang : PhoneStrings.CtrMyLang,
@@ -377,7 +377,7 @@ public sealed class IntercomSoloPage : StackPage
             stack.Children.Add(Kit.Caption(PhoneStrings.WinSpeaker, 0));
             stack.Children.Add(Picker("output", prefs.SoloGuestOutput, "icom-solo-dev-guest-out", id => prefs.SoloGuestOutput = id));
             return stack;
-        }, open: _devOpen || (!caps.Headset && _hub.Ui.Caps is not null), setOpen: o => _devOpen = o);
+        }, open: _devOpen || (!caps.Headset && _hub.Ui.Caps is not null), toggled: o => _devOpen = o);
     }
 
     /// <summary>

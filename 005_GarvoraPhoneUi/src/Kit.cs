@@ -47,7 +47,7 @@ internal static class Kit
         => Text(text, "Garvora.Text.Section", top);
 
     // Tint a TextBlock with a resource brush key.
-    public static TextBlock Colored(TextBlock t, string brushKey)
+    public static TextBlock Colored(this TextBlock t, string brushKey)
     {
         t.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
         return t;
@@ -63,6 +63,9 @@ internal static class Kit
         btn.Click += (_, _) => onClick();
         return btn;
     }
+
+    // A plain (not primary) button.
+    public static Button Button(string text, string testId, Action onClick) => Button(text, false, testId, onClick);
 
     public static Button TextButton(string text, string testId, Action onClick)
     {
@@ -338,6 +341,9 @@ internal static class Kit
         Background = Brushes.Transparent,
         BorderThickness = new Thickness(0),
     };
+
+    // Left and right padding of a content column.
+    public const double ColumnPadH = 16;
 
     // Page container: centered, max width, vertical scroll.
     public static ScrollViewer Centered(Control content, double maxWidth = 460)

@@ -22,6 +22,16 @@ public sealed class LampEditPage : PhonePage
 
     private readonly TextBlock _error;
 
+    /// <summary>Edits <paramref name="row"/>, or adds a new local lamp when it is null.</summary>
+    public LampEditPage(PhoneHost host, LocalSip.LampRow? row) : base(host, PhoneScreen.Blf, "blf_edit")
+    {
+        _row = row;
+        _target = new Compat.WpfTextBox { Text = row?.Target ?? "", MaxLength = 64 };
+        _name = new Compat.WpfTextBox { Text = row?.Name ?? "", MaxLength = 64 };
+        _line = new Avalonia.Controls.ComboBox { MinWidth = 240 };
+        _error = Kit.Colored(Kit.Caption(""), "Garvora.Brand.Danger.Brush");
+    }
+
     protected override string PageTitle => _row == null ? PhoneStrings.SaLampAdd : PhoneStrings.SaActEdit;
 
     protected override void Render()

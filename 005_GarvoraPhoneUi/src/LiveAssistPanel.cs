@@ -16,6 +16,7 @@ using Garvora.Phone.Compat;
 using Garvora.Phone.Coach;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui;
 

@@ -1,7 +1,6 @@
 using Garvora.Phone.Api;
 using Garvora.Phone.Compat;
 using Garvora.Phone.MyPlan;
-using Garvora.Phone.Presenter;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;

@@ -118,7 +118,7 @@ public sealed class NumberCardView : PhonePage
 
     /// <summary>Запись истории — на экран сведений об этом звонке (тот же, что в журнале); назад — сюда.</summary>
     private void OpenCall(LogItem item) => Open(new CallDetailView(_shell, item,
-        fromCard: false));
+        focusRecording: false));
     private void Close()
     {
         // _closed is set before the model is closed, so callbacks already queued on the dispatcher

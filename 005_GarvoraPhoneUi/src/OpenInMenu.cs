@@ -6,7 +6,6 @@ using Garvora.Phone.Contacts.Presentation;
 using Garvora.Phone.Platform;
 using Garvora.Phone.Settings;
 using Garvora.Phone.Strings;
-using Garvora.UI.Avalonia;
 using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui;
 

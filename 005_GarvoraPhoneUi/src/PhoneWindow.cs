@@ -39,13 +39,11 @@ using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.Ui.Settings;
 using Garvora.Phone.Ui.SipMode;
 using Garvora.Phone.Ui.Tasks;
-using Garvora.UI.Avalonia;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
 using Garvora.Voip;
 using Garvora.Voip.Local;
 using Garvora.Voip.Rtc;
-using Kit = Garvora.UI.Avalonia.Ui;
 
 namespace Garvora.Phone.Ui;
 
@@ -163,8 +161,10 @@ public sealed class PhoneWindow : Window
         // addressOnly tells them apart.
         NetworkChange.NetworkAddressChanged += (_, _) =>
             WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("адрес", addressOnly: true));
-        _sleep = SleepWatch.Start(() =>
-            WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("пробуждение", addressOnly: false)), log);
+        _sleep = Garvora.Platform.Linux.Resources.LogindSleepWatcher.Start(sleeping =>
+        {
+            if (!sleeping) WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("пробуждение", addressOnly: false));
+        }, log, Tmds.DBus.Protocol.DBusAddress.System);
         Closed += (_, _) => Shutdown();
     }
 
@@ -1078,7 +1078,7 @@ public sealed class PhoneWindow : Window
             var ev2 = AaAbsentEvent.OfPush(ev);
             if (ev2 is not null)
                 shell.Data.OnAaAbsent(ev2);
-            shell.OpenTab(PhoneTab.Log);
+            shell.OpenTab(PhoneTab.Calls);
             return;
         }
         shell.OpenCallsFresh();

@@ -7,6 +7,7 @@ using Garvora.Phone.Compat;
 using Garvora.Phone.Home;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui;
 

@@ -9,7 +9,7 @@ using Garvora.Phone.Compat;
 using Garvora.Phone.Contacts;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
-using static Garvora.Phone.Ui.WpfHelpers;
+using Garvora.Core.Support;
 
 namespace Garvora.Phone.Ui;
 

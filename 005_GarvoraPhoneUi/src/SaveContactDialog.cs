@@ -9,7 +9,6 @@ using Garvora.Phone.Contacts;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
-using Garvora.UI.Theming.Tokens;
 
 namespace Garvora.Phone.Ui;
 

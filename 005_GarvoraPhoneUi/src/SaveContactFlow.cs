@@ -7,7 +7,6 @@ using Garvora.Phone.Contacts;
 using Garvora.Phone.Offline;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
-using static Garvora.Phone.Ui.WpfHelpers;
 
 namespace Garvora.Phone.Ui;
 
@@ -159,7 +158,7 @@ internal static class SaveContactFlow
                 state = invalid;
                 continue;
             }
-            if (state.EffectivePlace == SavePlace.Own)
+            if (state.EffectivePlace == SavePlace.Mine)
             {
                 if (SaveMine(shell, hub, state) is { } done)
                 {

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Garvora.Phone.Core;
-using Garvora.Phone.Space;
 using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
 

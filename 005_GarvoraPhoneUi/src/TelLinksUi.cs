@@ -84,7 +84,7 @@ public static class TelLinksUi
         stack.Children.Add(Kit.Text(PhoneStrings.TelHintTitle, "Garvora.Text.Section").TestId(HintId));
         stack.Children.Add(Kit.Caption(PhoneStrings.TelHintText, 4));
         var buttons = new WrapPanel { Margin = new(0, 8, 0, 0) };
-        buttons.Children.Add(Kit.Button(PhoneStrings.TelLinksOpenSystem, primary: true, test: "tel-links-hint-open", () =>
+        buttons.Children.Add(Kit.Button(PhoneStrings.TelLinksOpenSystem, primary: true, testId: "tel-links-hint-open", () =>
         {
             TelLinkAssociation.OpenSettings(shell.Host.Log);
             // Opening system settings also dismisses the hint for good.

@@ -45,7 +45,10 @@ internal sealed class XferHub
     {
         get
         {
-            var app = ColleagueOrderUi.Scope(Host);
+            // The favorites are kept per API root, place and owner.
+            var app = ColleagueOrderUi.Scope(Host) is { } s
+                ? (Url: Host.Api.ApiRoot, Ns: s.LocationId, Owner: s.OwnerId)
+                : ((string Url, string Ns, string Owner)?)null;
             
             // The same scope returns the same repo. When both scopes are null this returns null.
             if (app == _scope)

@@ -100,6 +100,13 @@ public static partial class LinuxAppPaths
         env("SNAP_NAME") is { Length: > 0 } && XdgDirectories.Absolute(env("SNAP_USER_DATA")) is not null;
 
     /// <summary>
+    /// Пакетное удостоверение: на Linux им служит snap — семейство пакета = <c>SNAP_INSTANCE_NAME</c>
+    /// (или <c>SNAP_NAME</c>); вне snap пакета нет.
+    /// </summary>
+    public static PackageIdentity Package(Func<string, string?> env) =>
+        IsSnap(env) ? new PackageIdentity(true, env("SNAP_INSTANCE_NAME") ?? env("SNAP_NAME")) : new PackageIdentity(false, null);
+
+    /// <summary>
     /// Runtime-каталог: внутри <c>XDG_RUNTIME_DIR</c>, если он задан и существует он сам или его родитель; иначе —
     /// каталог во временной папке с uid пользователя в имени.
     /// </summary>

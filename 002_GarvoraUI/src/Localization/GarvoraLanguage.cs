@@ -1,4 +1,5 @@
 using System.Globalization;
+using Garvora.UI.Strings;
 
 namespace Garvora.UI.Localization;
 
@@ -29,6 +30,24 @@ public static class GarvoraLanguage
             try { return CultureInfo.GetCultureInfo(Current); }
             catch (CultureNotFoundException) { return CultureInfo.InvariantCulture; }
         }
+    }
+
+    /// <summary>
+    /// The shipped language for a code, by exact code or else by its family ("ru-RU" gives "ru");
+    /// null for a null code or one the interface has no language for.
+    /// </summary>
+    public static GarvoraLanguageInfo? Of(string? code) => code is null ? null :
+        GarvoraLanguages.All.FirstOrDefault(l => string.Equals(l.Code, code, StringComparison.OrdinalIgnoreCase))
+        ?? GarvoraLanguages.All.FirstOrDefault(l => string.Equals(l.Code, code.Split('-', '_')[0], StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Codes of the shipped languages (<see cref="GarvoraLanguages.All"/>).</summary>
+    public static IReadOnlyList<string> SupportedCodes { get; } = GarvoraLanguages.All.Select(l => l.Code).ToList();
+
+    /// <summary>True for a language written right to left; an unknown tag reads left to right.</summary>
+    public static bool IsRightToLeft(string code)
+    {
+        try { return CultureInfo.GetCultureInfo(code).TextInfo.IsRightToLeft; }
+        catch (CultureNotFoundException) { return false; }
     }
 
     /// <summary>Сменился <see cref="Current"/>.</summary>

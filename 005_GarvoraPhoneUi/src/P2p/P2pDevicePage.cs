@@ -24,7 +24,7 @@ public sealed class P2pDevicePage : PhonePage
     private bool _editing;
 
     public P2pDevicePage(PhoneHost host, string hex)
-        : base(host, ScreenTable.P2pDevices, "p2p-device")
+        : base(host, PhoneScreen.P2pDevices, "p2p-device")
     {
         _hex = hex;
     }

@@ -12,7 +12,7 @@ namespace Garvora.Phone.Ui.P2p;
 public sealed class P2pDevicesPage : PhonePage
 {
     public P2pDevicesPage(PhoneHost host)
-        : base(host, ScreenTable.P2pDevices, PhoneUiElements.Id(PhoneUiElement.PpScreen))
+        : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.PpScreen))
     {
     }
 

@@ -12,7 +12,7 @@ public sealed class P2pPrivacyPage : PhonePage
     /// Uses the same screen entry as the device pages.
     /// </summary>
     public P2pPrivacyPage(PhoneHost host)
-        : base(host, ScreenTable.P2pDevices, PhoneUiElements.Id(PhoneUiElement.PpPrivacyScreen))
+        : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.PpPrivacyScreen))
     {
     }
 

@@ -160,14 +160,14 @@ internal sealed class DeviceScreenPane
         // the label follows Enabled.
         var reset = PbxDeviceModel.ActionState("device.resetPassword", v.Busy, v.Ctx, v.Overview);
         buttons.Children.Add(PmKit.Action(SsText.T(device.Enabled ? "pmNewPassword" : "pmEnableBack"), reset,
-            PhoneUiElement.PmDeviceReset.Id(), active: false, run: _a.ResetPassword, why: _a.Why));
+            PhoneUiElement.PmDeviceReset.Id(), primary: false, act: _a.ResetPassword, why: _a.Why));
         // Disconnect is offered only for an enabled device. A disabled one only gets the re-enable
         // button.
         if (device.Enabled)
         {
             var revoke = PbxDeviceModel.ActionState("device.revoke", v.Busy, v.Ctx, v.Overview);
             var control = PmKit.Action(SsText.T("pmDevDisconnect"), revoke, PhoneUiElement.PmDeviceRevoke.Id(),
-                active: false, run: _a.Revoke, why: _a.Why);
+                primary: false, act: _a.Revoke, why: _a.Why);
             // The danger colour is applied only when Action returns a Button. Any other control is
             // added unchanged.
             if (control is Button b)

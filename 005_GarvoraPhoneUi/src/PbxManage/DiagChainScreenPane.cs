@@ -82,7 +82,7 @@ internal sealed class DiagChainScreenPane
                 steps.Children.Add(Kit.Caption(CS.T("pmWhyUnknown"), 6).TestId("pm_diag_chain_unknown"));
             else if (rows.FirstOrDefault(r => r.First) is { } first)
                 steps.Children.Add(Verdict(
-                    first.Level == PbxLevel.Error
+                    first.Level == PbxLevel.Red
                         ? CS.F("pmChainBroken", ("link", CS.T(first.LinkKey)))
                         : CS.F("pmChainWarnLink", ("link", CS.T(first.LinkKey))),
                     first.Level));
@@ -105,7 +105,7 @@ internal sealed class DiagChainScreenPane
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var link = Kit.Text(CS.T(r.LinkKey), "Garvora.Text.Body", 0);
         // The First row is set apart four ways: bold name, a 14 rather than 10 dot, 6 padding, and
-        // a border that is danger-coloured for Error and brand otherwise.
+        // a border that is danger-coloured for Red and brand otherwise.
         if (r.First) link.FontWeight = FontWeights.SemiBold;
         text.Children.Add(link);
         var result = r.Text(PmKit.T);
@@ -130,13 +130,13 @@ internal sealed class DiagChainScreenPane
         {
             b.BorderThickness = new Thickness(1);
             WpfCompat.SetResourceReference(b, Border.BorderBrushProperty,
-                r.Level == PbxLevel.Error ? "Garvora.Brand.Danger.Brush" : "Garvora.Brand.Brand.Brush");
+                r.Level == PbxLevel.Red ? "Garvora.Brand.Danger.Brush" : "Garvora.Brand.Brand.Brush");
         }
 
         // Empty or missing result and detail parts are dropped, so the name never has doubled
         // commas.
         AutomationProperties.SetName(b, string.Join(", ", new[] { CS.T(r.LinkKey), result, r.Detail }.Where(x => !string.IsNullOrEmpty(x))));
-        // Item status is the level's enum name lower-cased, so Error becomes "error".
+        // Item status is the level's enum name lower-cased, so Red becomes "red".
         AutomationProperties.SetItemStatus(b, r.Level.ToString().ToLowerInvariant());
         return b;
     }

@@ -55,7 +55,7 @@ internal sealed class DiagScreenPane
                 // The lambda captures the per-iteration row, not attn[i]. The loop variable i is
                 // shared across iterations, so reading attn[i] at click time would use its final
                 // value, which is past the end.
-                col.Children.Add(Nav(row.Text, null, row.Error ? PbxLevel.Bad : PbxLevel.Warn, $"pm_diag_attention_{i}", () => _a.Open.Invoke(row.Open)));
+                col.Children.Add(Nav(row.Text, null, row.Error ? PbxLevel.Red : PbxLevel.Amber, $"pm_diag_attention_{i}", () => _a.Open.Invoke(row.Open)));
             }
         }
         else col.Children.Add(Kit.Caption(SsText.T("pmWhyUnknown"), 4).TestId("pm_diag_lights_unknown"));
@@ -73,9 +73,9 @@ internal sealed class DiagScreenPane
                 break;
             case PbxHubLoad.Unavailable:
                 Root.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable).TestId("pm_diag_unavailable"));
-                Root.Children.Add(Kit.Button(SsText.T("pmRetry"), primary: true, id: "pm_diag_retry", onClick: _a.Retry));
+                Root.Children.Add(Kit.Button(SsText.T("pmRetry"), primary: true, testId: "pm_diag_retry", onClick: _a.Retry));
                 break;
-            case PbxHubLoad.Revoked:
+            case PbxHubLoad.AccessRevoked:
                 Root.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked")).TestId("pm_diag_revoked"));
                 break;
             default:
@@ -110,7 +110,7 @@ internal sealed class DiagScreenPane
                     var tid = t.Trunk.Id;
                     // A trunk that is off shows as not configured, whatever level its status
                     // carries.
-                    trunks.Children.Add(Nav(t.Trunk.Name, PbxTrunkModel.StatusText(t.Status, PmKit.T), t.Status.Off ? PbxLevel.NotConfigured : t.Status.Level,
+                    trunks.Children.Add(Nav(t.Trunk.Name, PbxTrunkModel.StatusText(t.Status, PmKit.T), t.Status.Off ? PbxLevel.Gray : t.Status.Level,
                         $"pm_diag_trunk_{tid}", () => _a.Open(new PbxOpen(PbxTarget.Trunk, tid))));
                 }
                 links.Children.Add(trunks);
@@ -180,7 +180,7 @@ internal sealed class DiagScreenPane
         }.TestId(testId);
         // The state travels as its own item status.
         AutomationProperties.SetName(b, subtitle is null ? title : $"{title}, {subtitle}");
-        // The level name is lowercased for the item status, so PbxLevel.Bad becomes "bad".
+        // The level name is lowercased for the item status, so PbxLevel.Red becomes "red".
         AutomationProperties.SetItemStatus(b, level.ToString().ToLowerInvariant());
         b.Click += (_, _) => onClick();
         return b;

@@ -79,7 +79,7 @@ internal sealed class DiagServerScreenPane
         if (v.Tier is "dedicated" or "shared")
             content.Children.Add(Kit.Caption(
                 PhoneSs.SsText.T(v.Tier == "dedicated" ? "pmPbxDedicated" : "pmPbxShared"),
-                spacingBefore: 2));
+                top: 2));
 
         if (v.LastSeenAt is { } ts)
             content.Children.Add(Kit.Text(
@@ -120,7 +120,7 @@ internal sealed class DiagServerScreenPane
         if (v.LastHangAt is { } lh)
             content.Children.Add(Kit.Caption(
                 PhoneSs.SsText.F("pmSrvLastHang", ("time", PbxDiag.Stamp(lh, s.Overview, s.Now))),
-                spacingBefore: 2));
+                top: 2));
 
         if (s.ServerFailed)
             content.Children.Add(Kit.Caption(PhoneSs.SsText.T("pmWhyUnknown"), 6)

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Garvora.Core.Support;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.SelfServe;
-using Garvora.UI.Avalonia;
 
 namespace Garvora.Phone.Ui.PbxManage;
 

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Garvora.Phone.Api;
+using Garvora.Phone.Compat;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.SelfServe;
 using Garvora.Phone.Ui.SelfServe;
@@ -16,8 +17,6 @@ using HorizontalAlignmentHorizontalAlignment = Avalonia.Layout.HorizontalAlignme
 using MessageBoxMessageBox = Garvora.Phone.Compat.MessageBox;
 using MessageBoxButtonMessageBoxButton = Garvora.Phone.Compat.MessageBoxButton;
 using MessageBoxImageMessageBoxImage = Garvora.Phone.Compat.MessageBoxImage;
-using DispatcherDispatcher = Garvora.Phone.Compat.Dispatcher;
-using DispatcherPriorityDispatcherPriority = Garvora.Phone.Compat.DispatcherPriority;
 
 namespace Garvora.Phone.Ui.PbxManage;
 
@@ -49,15 +48,15 @@ internal sealed class PmDiagSection
             null, null, null, false, null, null, false, null, _busy, DateTimeOffset.UtcNow);
         var a = new PmDiagActions(
             Show: Show,
-            RunSelftest: () => _ = RunAsync(),
+            RunChain: () => _ = RunAsync(),
             Fix: Fix,
-            To: host.Open,
-            () => host.Open(new PbxOpen(PbxTarget.Trunks, null, null)),
-            Rename: host.ThisPhone,
-            Admin: () => host.OpenAdmin("/telephony"),
-            Zoom: g => { _s = _s with { AuditGroup = g }; Render(); },
-            Refresh: () => _ = AuditAsync(_s.Audit is not null),
-            Server: () => _ = ServerAsync(),
+            Open: host.Open,
+            OpenRouteCheck: () => host.Open(new PbxOpen(PbxTarget.RouteCheck, null, null)),
+            ThisPhone: host.ThisPhone,
+            WebLogs: () => host.OpenAdmin("/telephony"),
+            AuditFilter: g => { _s = _s with { AuditGroup = g }; Render(); },
+            AuditMore: () => _ = AuditAsync(_s.Audit is not null),
+            ReloadServer: () => _ = ServerAsync(),
             Why: key => host.Why(key),
             Retry: () => _ = LoadAsync(),
             SupportLines: () => PbxDiag.SupportLines(_s.Run));
@@ -171,7 +170,7 @@ internal sealed class PmDiagSection
 
             _s = _s with
             {
-                Load = PbxHubLoad.Ready,
+                Load = PbxHubLoad.Loaded,
                 Trunks = PbxTrunkCanon.Parse(canon.Raw),
                 Ops = PbxStaffModel.Operators(canon.Raw),
                 Health = health,
@@ -189,7 +188,7 @@ internal sealed class PmDiagSection
             var failed = PbxHubModel.LoadOf(exception);
             _s = _s with { Load = failed, Trunks = null, Ops = [], Health = null };
             Render();
-            if (failed == PbxHubLoad.Unauthorized)
+            if (failed == PbxHubLoad.AccessRevoked)
             {
                 _host.Revoked();
             }
@@ -492,7 +491,7 @@ internal sealed class PmDiagSection
         Control? next = null;
         // A card is built only after a successful load. Otherwise `next` stays null and the host
         // is given no card.
-        if (_s.Load == PbxHubLoad.Ready)
+        if (_s.Load == PbxHubLoad.Loaded)
         {
             switch (_s.Card)
             {

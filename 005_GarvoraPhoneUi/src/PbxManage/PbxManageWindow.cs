@@ -143,7 +143,7 @@ internal sealed class PbxManageWindow : SsWindow
         PhoneSsContext? ctx = _hubPane.Ctx;
         PbxElementState billingState = PbxHubModel.State("more.billing", ctx, _hubPane.Overview);
         // Disabled billing shows its reason when there is one; otherwise the request does nothing.
-        if (open.Target == PbxTarget.Billing && !billingState.IsEnabled)
+        if (open.Target is PbxTarget.Billing or PbxTarget.Money && !billingState.IsEnabled)
         {
             if (billingState.Why is { } why)
             {
@@ -179,15 +179,18 @@ internal sealed class PbxManageWindow : SsWindow
     {
         return open.Target switch
         {
-            PbxTarget.Operators => Staff().Page(open.OperatorId ?? open.ObjectId, false, open.OperatorId is not null ? open.ObjectId : null),
-            PbxTarget.Guests => Staff().Page(null, true),
-            PbxTarget.Trunks => Trunks().Page(open.ObjectId, false),
+            PbxTarget.Operators or PbxTarget.Staff or PbxTarget.Phone => Staff().Page(open.OperatorId ?? open.ObjectId, false, open.OperatorId is not null ? open.ObjectId : null),
+            PbxTarget.Guests or PbxTarget.NewStaff => Staff().Page(null, true),
+            PbxTarget.Trunks or PbxTarget.Trunk => Trunks().Page(open.ObjectId, false),
             PbxTarget.NewTrunk => Trunks().Page(null, true),
-            PbxTarget.InboundRoutes => Routes().Page(open.ObjectId, false),
-            PbxTarget.RouteRules => Rules().Page(PbxRulesModel.CardOf(open.ObjectId)),
-            PbxTarget.QuickSetup => WizardPage(),
+            PbxTarget.InboundRoutes or PbxTarget.Routes => Routes().Page(open.ObjectId, false),
+            PbxTarget.RouteCheck => Routes().Page("check", false),
+            PbxTarget.RouteRules or PbxTarget.Rules => Rules().Page(PbxRulesModel.CardOf(open.ObjectId)),
+            PbxTarget.QuickSetup or PbxTarget.Wizard => WizardPage(),
             PbxTarget.NewRoute => Routes().Page(open.ObjectId, true),
-            PbxTarget.Diagnostics or PbxTarget.DeliveryCheck or PbxTarget.CallHelp => Diag().Page(open.Target),
+            PbxTarget.ForwardingChain => Diag().Page(PbxTarget.DiagSelftest),
+            PbxTarget.Diagnostics or PbxTarget.DeliveryCheck or PbxTarget.CallHelp or PbxTarget.DiagIndex
+                or PbxTarget.DiagSelftest or PbxTarget.DiagServer => Diag().Page(open.Target),
             _ => null,
         };
     }
@@ -214,14 +217,14 @@ internal sealed class PbxManageWindow : SsWindow
         () => _hubPane.Overview,
         new PmTrunkHost(
             Push: _panes.Push,
-            Close: GoBack,
+            Back: GoBack,
             ShowCard: _panes.ShowCard,
             Why: key => _ = ShowWhyAsync(key),
             Toast: Toast,
             OpenAdmin: OpenAdmin,
-            OpenExternal: PbxHub.OpenExternal,
+            OpenUrl: PbxHub.OpenExternal,
             Open: Open,
-            CloseWindow: () => this,
+            Window: () => this,
             Revoked: () => _ = _hubPane.ReloadAsync()));
     private PmRulesSection Rules() => _rules ??= new PmRulesSection(
         Hub,

@@ -52,9 +52,9 @@ internal sealed class PbxWizardScreenPane
     {
         _store = store;
         _host = host;
-        _hours = new PmHoursForm(store, create: true, host.Why, OpenWeb, Render,
+        _hours = new PmHoursForm(store, advance: true, host.Why, OpenWeb, Render,
             () => GoNext(PbxWizStep.Hours));
-        _voicemail = new PmVoicemailForm(store, create: true, host.Why, Render,
+        _voicemail = new PmVoicemailForm(store, advance: true, host.Why, Render,
             () => GoNext(PbxWizStep.Voicemail));
         _tcPoll.Tick += (_, _) => _ = PollAsync();
     }
@@ -97,7 +97,7 @@ internal sealed class PbxWizardScreenPane
                 CardPart.Content = null;
                 return;
 
-            case PbxHubLoad.Offline:
+            case PbxHubLoad.Unavailable:
                 ListPart.Children.Add(Kit.Text(SsText.T("pmErrOffline")));
                 var retry = Kit.Button(SsText.T("pmRetry"), primary: true, "pm_wiz_retry",
                     () => _ = _store.ReloadAsync());
@@ -106,7 +106,7 @@ internal sealed class PbxWizardScreenPane
                 CardPart.Content = null;
                 return;
 
-            case PbxHubLoad.Revoked:
+            case PbxHubLoad.AccessRevoked:
                 ListPart.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked")).TestId("pm_wiz_revoked"));
                 CardPart.Content = null;
                 return;
@@ -269,7 +269,7 @@ internal sealed class PbxWizardScreenPane
 
         // Adding a number opens the trunk screen.
         panel.Children.Add(PmKit.Action(SsText.T("pmTrunkAddTitle"), st, "pm_wiz_trunk_add", primary: false,
-            () => _host.Open(new PbxOpen(PbxTarget.Trunk)), _host.Why));
+            () => _host.Open(new PbxOpen(PbxTarget.NewTrunk)), _host.Why));
 
         var enabled = st.IsEnabled ? PatchState : st;
         if (chosen is { } firstId)
@@ -309,7 +309,7 @@ internal sealed class PbxWizardScreenPane
         if (stored)
         {
             if (_host.ConnectedHere())
-                panel.Children.Add(PmKit.DotLine(PbxLevel.Confirmed, SsText.T("ssCheckApplied")).TestId("pm_wiz_connect_state"));
+                panel.Children.Add(PmKit.DotLine(PbxLevel.Green, SsText.T("ssCheckApplied")).TestId("pm_wiz_connect_state"));
             else
                 panel.Children.Add(PmKit.Action(SsText.T("pmWizConnectThis"), st, "pm_wiz_connect", primary: false, _host.ConnectThis, _host.Why));
             panel.Children.Add(Footer(SsText.T("pmNext"), st.IsEnabled ? PatchState : st, "pm_wiz_owner_next",
@@ -340,7 +340,7 @@ internal sealed class PbxWizardScreenPane
             panel.Children.Add(PmKit.WhyLine("pmWhyUnknown", _host.Why, "pm_wiz_team_unknown"));
 
         var buttons = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        buttons.Children.Add(PmKit.Action(SsText.T("pmStaffAddTitle"), st, "pm_wiz_team_add", primary: false, () => _host.Open(new PbxOpen(PbxTarget.Staff)), _host.Why));
+        buttons.Children.Add(PmKit.Action(SsText.T("pmStaffAddTitle"), st, "pm_wiz_team_add", primary: false, () => _host.Open(new PbxOpen(PbxTarget.NewStaff)), _host.Why));
         buttons.Children.Add(PmKit.Action(SsText.T("pmHowInvite"), st.IsEnabled ? _store.StateOf("wizard.teamInvite") : st,
             PhoneUiElements.Id(PhoneUiElement.PbxWizStepTeamInvite), primary: false,
             () => _host.Open(new PbxOpen(PbxTarget.Staff))
@@ -534,7 +534,7 @@ internal sealed class PbxWizardScreenPane
                 .TestId($"pm_wiz_tc_number_{number.LineId}"));
 
         if (gotIt)
-            panel.Children.Add(PmKit.DotLine(PbxLevel.Confirmed, SsText.T("pmTcOk")).TestId("pm_wiz_tc_ok"));
+            panel.Children.Add(PmKit.DotLine(PbxLevel.Green, SsText.T("pmTcOk")).TestId("pm_wiz_tc_ok"));
         else if (_waitingUntil is not null)
             panel.Children.Add(Kit.Caption(SsText.T("pmTcWaiting"), 6).TestId("pm_wiz_tc_waiting"));
         else if (_polled)

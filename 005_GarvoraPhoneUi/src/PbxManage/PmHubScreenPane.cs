@@ -96,7 +96,7 @@ internal sealed class PmHubScreenPane
         var ctx = result.ContextOrNull;
         if (ctx is null || !ctx.Has(PhoneSsCapability.PbxAdmin))
         {
-            Render(_view with { Load = PbxHubLoad.Gone, Ctx = ctx });
+            Render(_view with { Load = PbxHubLoad.AccessRevoked, Ctx = ctx });
             ContextChanged?.Invoke();
             return;
         }
@@ -127,7 +127,7 @@ internal sealed class PmHubScreenPane
             var load = PbxHubModel.LoadOf(e);
             Render(_view with { Load = load });
             // Доступ отозван — голос перечитывает контекст.
-            if (load == PbxHubLoad.Gone)
+            if (load == PbxHubLoad.AccessRevoked)
                 _hub.RefreshAsync();
         }
     }
@@ -168,7 +168,7 @@ internal sealed class PmHubScreenPane
             toast(SsText.T(PbxHubModel.DaynightMessage(e)));
             if (e is PbxManageException { Action: PbxErrorAction.FetchStatement })
             {
-                Render(_view with { DaynightBusy = false, Load = PbxHubLoad.Gone });
+                Render(_view with { DaynightBusy = false, Load = PbxHubLoad.AccessRevoked });
                 _hub.RefreshAsync();
                 return;
             }
@@ -229,7 +229,7 @@ internal sealed class PmHubScreenPane
                     },
                 }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRetry)));
                 return;
-            case PbxHubLoad.Gone:
+            case PbxHubLoad.AccessRevoked:
                 list.Children.Add(
                     Kit.Text(SsText.T("ssManageRevoked"), "Garvora.Text.Body").TestId("manage-revoked"));
                 return;

@@ -33,7 +33,7 @@ internal static class PmKit
         return dot;
     }
 
-    public static void Grey(Control b, PbxElementState state)
+    public static void Grey(this Control b, PbxElementState state)
     {
         // An enabled state leaves the control untouched, so this never re-enables anything.
         if (state.IsEnabled)

@@ -82,13 +82,13 @@ internal sealed class RouteCheckScreenPane
         {
             // the walk: each skipped rule down the chain, then the matched
             // rule and the result; a close is the chain's named end
-            if (check.Closed is { } closed) pick.Children.Add(PmKit.DotLine(PbxLevel.Action, closed));
+            if (check.Closed is { } closed) pick.Children.Add(PmKit.DotLine(PbxLevel.Amber, closed));
             foreach (var skipped in check.Skipped)
                 pick.Children.Add(Kit.Caption("↳ " + skipped, 2));
             if (check.Matched is { } matched) pick.Children.Add(Kit.Text(matched, "Garvora.Text.Body", 4));
             pick.Children.Add(Kit.Text(check.Result, "Garvora.Text.Body", 4).TestId("pm_route_check_result"));
             // the caught-always proof
-            if (check.Nobody) pick.Children.Add(PmKit.DotLine(PbxLevel.Caught, SsText.T("pmRchNoAnswer")));
+            if (check.Nobody) pick.Children.Add(PmKit.DotLine(PbxLevel.Amber, SsText.T("pmRchNoAnswer")));
             if (check.DependsOnCaller) pick.Children.Add(Kit.Caption(SsText.T("pmRchDependsOnCaller"), 4));
             // re-check reruns the same check
             pick.Children.Add(Kit.TextButton(SsText.T("pmRetry"), "pm_route_check_refresh", () => Again(s)));

@@ -126,13 +126,15 @@ internal sealed class RouteInboundScreenPane
                 }), k =>
                 {
                     if (k == kind) return;
-                    var alt = d with { };
-                    alt.Who = k switch
+                    var alt = d with
                     {
-                        "staff" => new PbxRouteWho.Staff(PbxRoutes.StaffChoices(c).FirstOrDefault().Item1 ?? ""),
-                        "group" => new PbxRouteWho.Group(PbxRoutes.GroupChoices(c).FirstOrDefault().Item1 ?? ""),
-                        "all" => new PbxRouteWho.All(),
-                        _ => new PbxRouteWho.Voicemail()
+                        Who = k switch
+                        {
+                            "staff" => new PbxRouteWho.Staff(PbxRoutes.StaffChoices(c).FirstOrDefault().Item1 ?? ""),
+                            "group" => new PbxRouteWho.Group(PbxRoutes.GroupChoices(c).FirstOrDefault().Item1 ?? ""),
+                            "all" => new PbxRouteWho.All(),
+                            _ => new PbxRouteWho.Voicemail()
+                        }
                     };
                     Set(alt);
                 }, "pm_route_who", k => "pm_route_who_" + k)
@@ -247,13 +249,15 @@ internal sealed class RouteInboundScreenPane
             }), k =>
             {
                 if (k == kind) return;
-                var alt = d with { };
-                alt.AfterHours = k switch
+                var alt = d with
                 {
-                    "voicemail" => new PbxAfterHours.Voicemail(),
-                    "forward" => new PbxAfterHours.Forward(""),
-                    "hangup" => new PbxAfterHours.Hangup(),
-                    _ => new PbxAfterHours.Same()
+                    AfterHours = k switch
+                    {
+                        "voicemail" => new PbxAfterHours.Voicemail(),
+                        "forward" => new PbxAfterHours.Forward(""),
+                        "hangup" => new PbxAfterHours.Hangup(),
+                        _ => new PbxAfterHours.Same()
+                    }
                 };
                 Set(alt);
             }, "pm_route_after", k => "pm_route_after_" + k)

@@ -10,10 +10,8 @@ using Garvora.Phone.Ui.SelfServe;
 using Garvora.UI.Controls;
 using Avalonia;
 using static Garvora.Phone.Ui.SelfServe.SsText;
-using Garvora.UI.Theming.Properties;
 using Garvora.Phone.Compat;
 using Avalonia.Input;
-using GlyphHost = Garvora.UI.Avalonia.TextBlockHost;
 using Garvora.Phone.UiModel;
 
 namespace Garvora.Phone.Ui.PbxManage;

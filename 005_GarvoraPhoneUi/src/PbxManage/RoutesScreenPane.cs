@@ -25,7 +25,7 @@ internal sealed class RoutesScreenPane
     public RoutesScreenPane(PmRouteActions actions)
     {
         _a = actions;
-        Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(UiEls.Id(UiEls.PbxHubContent));
+        Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(UiEls.Id(PhoneUiElement.PbxHubContent));
     }
 
     public StackPanel Root { get; }
@@ -42,12 +42,12 @@ internal sealed class RoutesScreenPane
                 Root.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 8, 0, 0) }
                     .TestId("pm_routes_loading"));
                 return;
-            case PbxHubLoad.NotAdmin:
+            case PbxHubLoad.Unavailable:
                 Root.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable, "Garvora.Text.Body", 8)
                     .TestId("pm_routes_unavailable"));
                 Root.Children.Add(Kit.Button(SsText.T("pmRetry"), true, "pm_routes_retry", _a.Retry));
                 return;
-            case PbxHubLoad.Revoked:
+            case PbxHubLoad.AccessRevoked:
                 Root.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked"), "Garvora.Text.Body", 8).TestId("pm_routes_revoked"));
                 return;
         }
@@ -61,11 +61,11 @@ internal sealed class RoutesScreenPane
         var card = new StackPanel();
         var line = PbxRouteChecks.ClosedText(s.RoutingNow, PmKit.T);
         card.Children.Add(PmKit.DotLine(
-            closed is null ? PbxLevel.Unknown : closed == true ? PbxLevel.Off : PbxLevel.On,
+            closed is null ? PbxLevel.Unknown : closed == true ? PbxLevel.Gray : PbxLevel.Green,
             line ?? SsText.T(closed is null ? "pmWhyUnknown"
                 : closed == true ? "pmInboundClosedHoliday" : "pmInboundOpen")));
         card.Children.Add(PmKit.Action(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), day,
-            UiEls.Id(UiEls.PbxDayToggle), false, () => _a.SetClosed(closed != true), _a.Why));
+            UiEls.Id(PhoneUiElement.PbxDayToggle), false, () => _a.SetClosed(closed != true), _a.Why));
         Root.Children.Add(card);
         if (s.Error is { } err && s.Card == PmRouteCard.None)
         {
@@ -162,13 +162,13 @@ internal sealed class RoutesScreenPane
         if (toggle.IsEnabled && PbxRoutes.ToggleWhy(r) is { } why) toggle = PbxElementState.Off(why);
         var sw = Kit.Switch(r.Name ?? SsText.T(r.ComplexKind ?? "pmRtComplex"),
             PbxRoutes.Retell(r, c, PmKit.T), r.Enabled,
-            UiEls.Id(UiEls.PbxRouteRuleSwitch) + "_" + r.Id, on => a.Toggle(r.Id, on));
+            UiEls.Id(PhoneUiElement.PbxRouteRuleSwitch) + "_" + r.Id, on => a.Toggle(r.Id, on));
         PmKit.Grey(sw, toggle);
         box.Children.Add(sw);
         if (toggle.Why is { } off) box.Children.Add(PmKit.WhyLine(off, a.Why, "pm_route_rule_why_" + r.Id));
         if (!webLink) return box;
         // The web link docks right, the caption fills the rest.
-        var web = new IdDock { Margin = new Thickness(0, 2, 0, 0) }.TestId(UiEls.Id(UiEls.PbxRouteRuleWeb) + "_" + r.Id);
+        var web = new IdDock { Margin = new Thickness(0, 2, 0, 0) }.TestId(UiEls.Id(PhoneUiElement.PbxRouteRuleWeb) + "_" + r.Id);
         var link = Kit.TextButton(SsText.T("pmEditWeb"), "pm_route_rule_web_" + r.Id, a.EditWeb);
         DockPanel.SetDock(link, Dock.Right);
         web.Children.Add(link);
@@ -182,7 +182,7 @@ internal sealed class RoutesScreenPane
     {
         var st = s.S("blocklist.edit", "block");
         var box = new IdStack { Margin = new Thickness(0, 16, 0, 0) }
-            .TestId(UiEls.Id(UiEls.PbxBlocklistRows));
+            .TestId(UiEls.Id(PhoneUiElement.PbxBlocklistRows));
         box.Children.Add(Kit.Label(SsText.T("pmBlTitle"), 0));
         if (PbxBlocklist.Anonymous(c))
             box.Children.Add(Kit.Caption(SsText.T("pmBlAnonymous"), 2));

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.UiModel;
-using Garvora.UI.Avalonia.Theming;
 using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui.PbxManage;
 /// <summary>

@@ -34,7 +34,7 @@ internal sealed class RuleHoursScreenPane
     {
         // Requests a load on the first render and on every render while the store is not Ready. A
         // failed load is retried each time the screen is shown.
-        if (!_requested || _store.Load != PbxHubLoad.Ready)
+        if (!_requested || _store.Load != PbxHubLoad.Loaded)
         {
             _requested = true;
             // Not awaited. The result arrives through store.Changed.
@@ -61,7 +61,7 @@ internal sealed class RuleHoursScreenPane
             case PbxHubLoad.Loading:
                 Root.Children.Add(Kit.Caption(SsText.T("pmLoading"), 8));
                 return;
-            case PbxHubLoad.Failed:
+            case PbxHubLoad.Unavailable:
                 Root.Children.Add(Kit.Text(SsText.T("pmErrOffline"), "Garvora.Text.Body", 8));
                 Root.Children.Add(Kit.TextButton(SsText.T("pmRetry"), "pm_rule_hours_retry", () => _store.ReloadAsync()));
                 return;

@@ -10,7 +10,6 @@ using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.UiModel;
-using Garvora.UI.Avalonia.Theming;
 using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui.PbxManage;
 /// <summary>

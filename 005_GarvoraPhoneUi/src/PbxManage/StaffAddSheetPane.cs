@@ -164,7 +164,7 @@ internal sealed class StaffAddSheetPane
         howInvite.Children.Add(Kit.Caption(SsText.T("pmHowInviteHint"), 0));
         // Once an invite is sent, the e-mail field is not rebuilt.
         if (v.InviteSent)
-            howInvite.Children.Add(PmKit.DotLine(PbxLevel.Warn, SsText.T("pmInviteWaiting")).TestId("pm_staff_add_invite_waiting"));
+            howInvite.Children.Add(PmKit.DotLine(PbxLevel.Amber, SsText.T("pmInviteWaiting")).TestId("pm_staff_add_invite_waiting"));
         else
         {
             _email = PmKit.Field(email, "pm_staff_add_email", 254);

@@ -39,7 +39,7 @@ internal sealed class StaffCardScreenPane
         // redraw would reset the choice to the stored link.
         bool person_dirty = _editing && _person?.Tag is true;
         _view = v; Root.Children.Clear(); var r = v.Row; var op = r.Op;
-        static Garvora.Phone.Manage.Pbx.PbxElementState State(string id, Garvora.Phone.Manage.Pbx.PbxContext ctx, Garvora.Phone.Manage.Pbx.PbxOverview? ov)
+        static Garvora.Phone.Manage.Pbx.PbxElementState State(string id, Garvora.Phone.SelfServe.PhoneSsContext ctx, Garvora.Phone.Manage.Pbx.PbxOverview? ov)
             => Garvora.Phone.Manage.Pbx.PbxStaffModel.State(id, ctx, ov);
 
         // Head — state, person line, rename field or the edit actions.

@@ -1,6 +1,7 @@
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Avalonia;
     using Avalonia.Automation;
     using Avalonia.Controls;
     using Avalonia.Controls.Primitives;
@@ -8,6 +9,7 @@
     using Avalonia.Interactivity;
     using Avalonia.Layout;
     using Avalonia.Media;
+    using Garvora.Phone.Compat;
     using Garvora.Phone.Manage.Pbx;
     using Garvora.Phone.Strings;
     using Garvora.Phone.Ui.SelfServe;
@@ -247,7 +249,7 @@
             ((TemplatedControl)btn).Background = Brushes.Transparent;
             ((TemplatedControl)btn).BorderThickness = new Thickness(r.Op.Id == v.Selected ? 2 : 0);
             // The brush is bound by resource key rather than a fixed colour.
-            SetResourceReference(btn, TemplatedControl.BorderBrushProperty,
+            btn.SetResourceReference(TemplatedControl.BorderBrushProperty,
                 "Garvora.Brand.Brand.Brush");
             AutomationProperties.SetName(btn, r.Op.Extension + " " + r.Op.Display
                 + (sub.Length > 0 ? ", " + sub : ""));

@@ -8,9 +8,6 @@ using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
-using Garvora.UiPersonalization.Avalonia.Controls;
-using Garvora.UiPersonalization.Avalonia.Navigation;
-using Garvora.UiPersonalization.Visual;
 using static Garvora.Phone.Manage.Pbx.PbxHubModel;
 
 namespace Garvora.Phone.Ui.PbxManage;

@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.SelfServe;
-using Garvora.Phone.Ui.Login;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.UI.Controls;
 using Garvora.UiPersonalization;

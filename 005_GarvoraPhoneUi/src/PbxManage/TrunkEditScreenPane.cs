@@ -63,8 +63,8 @@ internal sealed class TrunkEditScreenPane
         _replacing = false;
         _fields = new PmTrunkFields(
             PbxTrunkForm.Of(trunk),
-            forAdd: false,
-            onChanged: () => Changed());
+            hostKnown: false,
+            changed: () => Changed());
         _password = new PmPasswordField("pm_trunk_edit_password",  () => Changed());
         _fieldsHost.Child = _fields.Root;
         if (Root.Children.Count > 0) return;

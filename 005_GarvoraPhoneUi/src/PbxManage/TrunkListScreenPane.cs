@@ -65,7 +65,7 @@ internal sealed class TrunkListScreenPane
             case PbxHubLoad.Loading:
                 _rows.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 8, 0, 0) }.TestId("pm_trunks_loading"));
                 break;
-            case PbxHubLoad.Failed:
+            case PbxHubLoad.Unavailable:
                 _rows.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable, "Garvora.Text.Body", 8).TestId("pm_trunks_unavailable"));
                 _rows.Children.Add(Kit.Button(SsText.T("pmRetry"), true, "pm_trunks_retry", _a.Retry));
                 break;

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.UiModel;
-using Garvora.UI.Avalonia;
 using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui.PbxManage;

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Ring;
 using Garvora.Phone.Strings;
-using Garvora.Phone.Ui.Alert;
 using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui.Ring;

@@ -114,13 +114,13 @@ internal static class BoardUi
     }.TestId("board-stale");
 
     /// <summary>One message in the middle of an otherwise empty screen.</summary>
-    public static StackPanel Message(string text, string testId, Action? retry)
+    public static StackPanel Message(string text, string testId, Action? retry = null)
     {
         StackPanel s = new StackPanel().TestId(testId);
         s.Children.Add(Kit.Text(text, "Garvora.Text.Body"));
         if (retry != null)
         {
-            Button again = Kit.Button(PhoneStrings.Retry, emphasized: true, "board-retry", retry);
+            Button again = Kit.Button(PhoneStrings.Retry, primary: true, "board-retry", retry);
             again.Margin = new(0, 12, 0, 0);
             s.Children.Add(again);
         }

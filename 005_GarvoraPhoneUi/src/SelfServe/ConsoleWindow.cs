@@ -219,7 +219,7 @@ internal sealed class ConsoleWindow : SsWindow
             {
                 var cmd = a.Command;
                 ctrl = Kit.Switch(Phone.Strings.PhoneStrings.Tips, null,
-                    a.Kind == ConsoleCallActionKind.TipsOn, "console.act." + cmd.Key,
+                    a.Kind == ConsoleCallActionKind.CoachOn, "console.act." + cmd.Key,
                     _ =>
                     {
                         var place = Place;
@@ -269,7 +269,7 @@ internal sealed class ConsoleWindow : SsWindow
         {
             var mode = opt.Mode;
             var b = Kit.Button(
-                SsText.T(MonitorModes.LabelKey(mode)), mode == PhoneSsMonitorMode.Off,
+                SsText.T(MonitorModes.LabelKey(mode)), mode == PhoneSsMonitorMode.Listen,
                 "console.monitor." + MonitorModes.Id(mode), () => StartMonitorAsync(callId, mode, offer.OwnCallBusy));
             b.IsEnabled = opt.Enabled && (offer.Enabled || offer.OwnCallBusy);
             b.Margin = new Thickness(0, 6, 8, 0);
@@ -297,7 +297,7 @@ internal sealed class ConsoleWindow : SsWindow
                 engine!.Hangup(c.Id);
         }
 
-        if (mode != PhoneSsMonitorMode.Off)
+        if (mode != PhoneSsMonitorMode.Listen)
         {
             if (!await ConfirmModeAsync(mode)) return;
         }

@@ -18,7 +18,6 @@ using Garvora.Phone.Manage;
 using Garvora.Phone.SelfServe;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
-using Garvora.UI.Avalonia.Controls;
 using Garvora.UI.Controls;
 using Garvora.Phone.Compat;
 

@@ -16,7 +16,7 @@ using Garvora.Phone.Order;
 using Garvora.Phone.SelfServe;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
-using Garvora.Phone.UI;
+using Garvora.Phone.Ui;
 using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui.SelfServe;

@@ -86,7 +86,7 @@ internal sealed class PbxHomeSection : UserControl
         {
             var setup = Kit.Button(SsText.T("ssSetupCta"), primary: true,
                 testId: PhoneUiElements.Id(PhoneUiElement.SvcPbxSetup),
-                click: () => _hub.OpenManageWeb(ManagePurpose.Setup, null));
+                onClick: () => _hub.OpenManageWeb(ManagePurpose.PbxSetup, null));
             setup.Margin = new Avalonia.Thickness(0, 8, 0, 0);
             _body.Children.Add(setup);
         }
@@ -94,7 +94,7 @@ internal sealed class PbxHomeSection : UserControl
 
     private static Button Chip(string label, string glyph, string testId, Action open)
     {
-        var button = Kit.Button(label, primary: false, testId: testId, click: open);
+        var button = Kit.Button(label, primary: false, testId: testId, onClick: open);
         var icon = new GarvoraIcon { Glyph = glyph, Margin = new Avalonia.Thickness(0, 0, 8, 0) };
         icon.SetResourceReference(Avalonia.Controls.TextBlock.ForegroundProperty, "Garvora.Brand.Brand.Brush");
         var inner = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };

@@ -261,7 +261,7 @@ internal sealed class PbxHub
             : new ManageHubWindow(this));
 
     // Назначения с нативным экраном открываются в окне «Управление», остальные — в вебвью.
-    public void OpenManageWeb(ManagePurpose purpose, string? section)
+    public void OpenManageWeb(ManagePurpose purpose, string? section = null)
     {
         // Native routes open or activate the manage window and navigate only if it is the native
         // window. Setup opens the wizard instead.

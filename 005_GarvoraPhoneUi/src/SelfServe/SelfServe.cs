@@ -219,5 +219,5 @@ internal abstract class SsWindow : Avalonia.Controls.Window
     /// tell its retries apart.
     /// </summary>
     protected static Avalonia.Controls.Button RetryButton(string testId, Action retry) =>
-        Kit.Button(Strings.PhoneStrings.Retry, primary: true, testId: testId, run: retry);
+        Kit.Button(Strings.PhoneStrings.Retry, primary: true, testId: testId, onClick: retry);
 }

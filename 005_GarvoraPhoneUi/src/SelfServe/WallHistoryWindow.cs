@@ -1,9 +1,10 @@
 using System.Net;
 using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
 using Garvora.Phone.Api;
 using Garvora.Phone.Board;
 using Garvora.Phone.Compat;
-using Garvora.Phone.Models;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
 

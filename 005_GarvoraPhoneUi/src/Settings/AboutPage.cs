@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
-using Garvora.UI.Layout;
 using Garvora.Phone.Ui;
 using Garvora.Phone.UiModel;
 

@@ -6,15 +6,12 @@ using Avalonia.Automation;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using Garvora.Auth.Strings;
-using Garvora.Core.Time;
 using Garvora.Peer.Events;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Device;
 using Garvora.Phone.Discovery;
 using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
-using Garvora.UI.Layout;
 using Garvora.Phone.Ui;
 using Garvora.Phone.UiModel;
 

@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
-using Garvora.UI.Layout;
 using Garvora.Phone.Ui;
 using Garvora.Phone.UiModel;
 

@@ -64,8 +64,8 @@ public sealed class GesturesPage : PhonePage
             left.Children.Add(Kit.Segmented<string>(
                 ["auto", "none"], value,
                 v => v == "none" ? PhoneStrings.SaSwipeLeftNone : PhoneStrings.SaSwipeLeftAuto,
-                v => Set(apply(v)), testId: id,
-                testName: v => id + "_" + v));
+                v => Set(apply(v)), group: id,
+                testId: v => id + "_" + v));
         }
     }
 

@@ -55,7 +55,7 @@ public sealed class MyGroupsPage : PhonePage
                     break;
                 case "home.groups":
                     if (HomeRules.ShowQueues(q))
-                        Body.Children.Add(new QueuesCard(Shell, showEmpty: true));
+                        Body.Children.Add(new QueuesCard(Shell, always: true));
                     break;
             }
         }

@@ -75,10 +75,10 @@ public sealed class MyNumberPage : PhonePage
     private Control? Block(PhoneScreenItem b) => b.TestId switch
     {
         "this_phone" => _thisPhone,
-        "home.hours" => new HoursCard(Shell, showEmpty: true),
+        "home.hours" => new HoursCard(Shell, always: true),
         "settings.myPlan" => new PlanEntryCard(Shell),
-        "home.devices" => new DevicesCard(Shell, showEmpty: true),
-        "home.groups" => new QueuesCard(Shell, showEmpty: true),
+        "home.devices" => new DevicesCard(Shell, always: true),
+        "home.groups" => new QueuesCard(Shell, always: true),
         _ => null,
     };
 
@@ -98,13 +98,13 @@ public sealed class MyNumberPage : PhonePage
         moveNumber.Margin = new Thickness(8, 0, 0, 0);
         actions.Children.Add(moveNumber);
         _thisPhone.Content = Kit.Section(PhoneStrings.ThisPhone, "this_phone",
-            Kit.Text(Shell.PresenceText()),
+            [Kit.Text(Shell.PresenceText()),
             Kit.Caption(string.Join(" · ",
                 new[] { number is null ? null : PhoneStrings.InternalNumber(number), account?.LocationName }
                     .Where(s => !string.IsNullOrEmpty(s)))),
             CloudLineUi.SettingsRow(Host.Engine?.CloudSnapshot,
                 Host.Cloud?.Config is null ? null : number),
-            actions);
+            actions]);
     }
 
     // Reload my extension and my queue memberships.

@@ -173,7 +173,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
                     _oneForAll = one;
                     Render();
                 },
-                groupName: "ring-mode").TestId("ring_mode"));
+                group: "ring-mode").TestId("ring_mode"));
         var rows = new StackPanel();
         if (oneForAll)
             rows.Children.Add(SignalRow(PhoneStrings.RsAllLabel, null,

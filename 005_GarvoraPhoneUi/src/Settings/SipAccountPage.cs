@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Garvora.Phone.Compat;
 using Garvora.Phone.LocalSip;
 using Garvora.Phone.Strings;
+using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
 using Garvora.Voip.Local;
 
@@ -44,6 +45,34 @@ public sealed class SipAccountPage : PhonePage
     private string _srtp, _dtmf;
     private readonly List<string> _codecs;
     private bool _advancedOpen;
+
+    /// <summary>
+    /// Edits <paramref name="line"/>, or a new line when it is null. With <paramref name="saved"/>
+    /// the page stays open after a save and hands it the stored line.
+    /// </summary>
+    public SipAccountPage(PhoneHost host, LocalLine? line = null, Action<LocalLine>? saved = null)
+        : base(host, PhoneScreen.SaLines, "sa_screen")
+    {
+        _isNew = line is null;
+        _line = line ?? new LocalLine();
+        _saved = saved;
+        _preset = new ComboBox { MinWidth = 240 };
+        _label = new(); _domain = new(); _user = new(); _authId = new(); _display = new(); _registrar = new(); _port = new();
+        _proxy = new(); _expires = new(); _stun = new(); _voicemail = new(); _echo = new(); _pickupPrefix = new();
+        _pickupGroup = new(); _ua = new();
+        _password = new PasswordBox();
+        _passwordShown = new WpfTextBox { Visibility = Visibility.Collapsed };
+        _error = Kit.Colored(Kit.Caption(""), "Garvora.Brand.Danger.Brush");
+        _status = Kit.Caption("", 8);
+        _transport = _line.Transport;
+        _register = _line.RegisterEnabled;
+        _keepAlive = _line.KeepAliveMode != "off";
+        _blfPresence = _line.BlfEvents == "dialogPresence";
+        _srtp = _line.Srtp;
+        _dtmf = _line.DtmfMode;
+        _codecs = [.. _line.Codecs];
+        Fill();
+    }
 
     protected override string PageTitle => _isNew ? PhoneStrings.SaEditTitleNew : PhoneStrings.SaEditTitle;
 

@@ -370,7 +370,7 @@ internal sealed class TransferFavoritesEditor : StackPanel
         content.Children.Add(Kit.Text(PhoneStrings.XfNumber));
         content.Children.Add(number);
         content.Children.Add(Kit.Caption(PhoneStrings.XfNumberHint, 2));
-        content.Children.Add(Kit.Text(PhoneStrings.XfLabel, margin: 8));
+        content.Children.Add(Kit.Text(PhoneStrings.XfLabel, top: 8));
         content.Children.Add(label);
         content.Children.Add(Kit.Caption(PhoneStrings.XfLabelHint, 2));
         // Add starts disabled until Recheck finds both the number and the label acceptable.

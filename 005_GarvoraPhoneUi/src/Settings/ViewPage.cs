@@ -6,10 +6,8 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Garvora.Auth;
-using Garvora.Auth.UI.Avalonia;
 using Garvora.Core.Support;
 using Garvora.Phone.Compat;
-using Garvora.Phone.Flow;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
 using Garvora.Platform.Linux;
@@ -250,5 +248,5 @@ public sealed class ViewPage : PhonePage
 
     /// <summary>Элементы пути, которых на этом устройстве нет, не предлагаются как переключатели.</summary>
     private static bool Supported(PhoneUiElement e) =>
-        PhoneUiModel.Exception(PhoneUiElements.Id(e), PhoneUiPlatform.MaemoPlus) is null;
+        PhoneUiModel.Exception(PhoneUiElements.Id(e), PhoneUiPlatform.Phone) is null;
 }

@@ -64,7 +64,7 @@ public sealed class SipShell : UserControl
                 PhoneTab.Calls => new NavItem(
                     PhoneTabs.Id(PhoneTab.Calls), PhoneStrings.TabCalls, "history"),
                 _ => new NavItem(
-                    PhoneTabs.Id(PhoneTab.Blf), PhoneStrings.SaBlfTitle, "contacts")
+                    PhoneTabs.Id(PhoneTab.Contacts), PhoneStrings.SaBlfTitle, "contacts")
             });
         }
         _nav.Mode = NavMode.Bottom;
@@ -261,8 +261,8 @@ public sealed class SipShell : UserControl
             _ => new BlfView(
                 _host,
                 () => [],
-                flat: true,
-                page: _stack.Push,
+                local: true,
+                push: _stack.Push,
                 dial: (n, line) => Call(n, line))
         };
     }

@@ -87,7 +87,7 @@ internal sealed class TaskStack : ContentControl
         var plain = PhoneStrings.FormAdd.TrimStart('＋', '+', ' ');
         // The label has leading full-width or ASCII pluses and spaces stripped, e.g. "＋ Add task"
         // becomes "Add task"; the icon stands in for the plus.
-        var button = Kit.Button(plain, ghost: false,
+        var button = Kit.Button(plain, primary: false,
             testId: "task_new", onClick: () => TaskForms.Open(shell, new TaskPrefill()));
         var label = new StackPanel { Orientation = Orientation.Horizontal };
         label.Children.Add(new GarvoraIcon { Glyph = "\uF10A", Margin = new Thickness(0, 0, 8, 0) });
@@ -139,7 +139,7 @@ internal sealed class TaskStack : ContentControl
             var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
             actions.Children.Add(Spaced(Kit.Button(PhoneStrings.TaskTake,
                 testId: "task_take", onClick: () => hub.ClaimAsync(c))));
-            actions.Children.Add(Spaced(Kit.Button("📞 " + PhoneStrings.TaskCall, ghost: true,
+            actions.Children.Add(Spaced(Kit.Button("📞 " + PhoneStrings.TaskCall, primary: false,
                 testId: "task_call", onClick: () => hub.DialAsync(c))));
             actions.Children.Add(Spaced(Kit.TextButton(PhoneStrings.TaskNotNow, "task_not_now",
                 () => hub.SnoozeAsync(c))));

@@ -1,3 +1,5 @@
+using Garvora.Core.Support;
+
 namespace Garvora.Phone;
 
 /// <summary>Приложение Avalonia: тема, главное окно, трей.</summary>
@@ -65,7 +67,7 @@ public sealed class PhoneApp : Avalonia.Application
         if (Program.ArgValue(args, "--smoke") is { } profile)
         {
             Garvora.Phone.Platform.PhoneSmoke.Attach(window, desktop, profile,
-                withCef: !args.Contains("--smoke-no-cef"));
+                cef: !args.Contains("--smoke-no-cef"));
             window.ShowFront([]);
         }
         else if (shell.ShowWindowAtStart

@@ -1,3 +1,6 @@
+using Avalonia;
+using Garvora.Core.Support;
+
 namespace Garvora.Phone;
 
 /// <summary>Точка входа Linux-телефона: shell, Avalonia, жизненный цикл.</summary>

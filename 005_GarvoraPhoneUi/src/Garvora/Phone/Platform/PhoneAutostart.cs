@@ -40,7 +40,7 @@ public static class PhoneAutostart
             : new AutostartState(
                 Enabled: a.IsEnabled,
                 CanChange: true,
-                Packaged: LinuxInstall.Current("phone") is not LinuxInstallKind.Checkout));
+                Packaged: LinuxInstall.Current("phone") is not LinuxInstallChannel.Unpacked));
     }
 
     /// <summary>Включает/выключает автозапуск и возвращает обновлённое состояние.</summary>

@@ -1,0 +1,243 @@
+// Stands in for the embedded Chromium (CEF) WebRTC runtime and the SIP server/PBX behind it: it plays the far end of every call.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text.Json;
+using Garvora.Voip;
+using Garvora.Voip.Rtc;
+
+namespace Garvora.Stubs.CallHost;
+
+/// <summary>
+/// The media/SIP host the engine drives when CEF is absent. Rules (see notes/callhost-W3.md):
+/// registration succeeds unless the password is "wrong" (401) or the host ends in ".invalid" (no
+/// answer on any path); a dialled number ending in 0 is busy (486), in 9 rings unanswered, any
+/// other is answered after <see cref="RingFor"/>; "*43" answers at once. Incoming calls arrive
+/// through <see cref="Ring"/>, the far end hangs up through <see cref="HangUpFarEnd"/>.
+/// </summary>
+public sealed class StandInCallHost : ISipMediaHost
+{
+    private readonly ConcurrentDictionary<string, string> _lineOfCall = new();
+    private readonly ConcurrentDictionary<string, SipAccount> _lines = new();
+    private readonly ConcurrentDictionary<string, DateTimeOffset> _answeredAt = new();
+    private readonly ConcurrentDictionary<string, string> _targetOf = new();
+    private readonly ConcurrentQueue<(string CallId, char Digit)> _dtmf = new();
+    private HttpListener? _control;
+
+    /// <summary>How long an outgoing call rings before the far end answers or says busy.</summary>
+    public TimeSpan RingFor { get; init; } = TimeSpan.FromMilliseconds(600);
+
+    /// <summary>How long the registrar takes to answer.</summary>
+    public TimeSpan Latency { get; init; } = TimeSpan.FromMilliseconds(50);
+
+    public event Action<SipUaEvent>? Event;
+
+    /// <summary>Digits the far ends received, in order.</summary>
+    public IReadOnlyList<(string CallId, char Digit)> Dtmf => [.. _dtmf];
+
+    /// <summary>Lines registered now.</summary>
+    public IReadOnlyCollection<string> Registered => [.. _lines.Keys];
+
+    public void Register(string lineKey, SipAccount account, SignalingPath path) => Later(Latency, () =>
+    {
+        if (account.Host.EndsWith(".invalid", StringComparison.OrdinalIgnoreCase))
+            Raise(new SipUaEvent.Registration(lineKey, SipUaRegistrationState.Failed, null, "timeout", path));
+        else if (account.Password == "wrong")
+            Raise(new SipUaEvent.Registration(lineKey, SipUaRegistrationState.Failed, 401, "Unauthorized", path));
+        else
+        {
+            _lines[lineKey] = account;
+            Raise(new SipUaEvent.Registration(lineKey, SipUaRegistrationState.Registered, 200, "OK", path));
+        }
+    });
+
+    public void Unregister(string lineKey)
+    {
+        _lines.TryRemove(lineKey, out _);
+        foreach (var (call, line) in _lineOfCall)
+            if (line == lineKey) Forget(call);
+    }
+
+    public void Invite(string lineKey, string callId, string target, IReadOnlyDictionary<string, string>? headers)
+    {
+        _lineOfCall[callId] = lineKey;
+        _targetOf[callId] = target;
+        if (target == "*43") { Later(Latency, () => Answer(callId, true)); return; }
+        Later(Latency, () => { if (_lineOfCall.ContainsKey(callId)) Raise(new SipUaEvent.Progress(callId, 180)); });
+        if (target.EndsWith('9')) return;
+        Later(RingFor, () =>
+        {
+            if (!_lineOfCall.ContainsKey(callId)) return;
+            if (target.EndsWith('0')) { Forget(callId); Raise(new SipUaEvent.Ended(callId, 486, "Busy Here")); }
+            else Answer(callId, true);
+        });
+    }
+
+    public void Answer(string callId) => Later(Latency, () => Answer(callId, false));
+
+    public void Reject(string callId, int code) => Forget(callId);
+
+    public void Hangup(string callId) => Forget(callId);
+
+    public void Hold(string callId, bool on) { }
+
+    public void Mute(string callId, bool on) { }
+
+    public void SendDtmf(string callId, char digit) => _dtmf.Enqueue((callId, digit));
+
+    /// <summary>The PBX takes a REFER to any number but one ending in 0; a ringing call is deflected without an answer.</summary>
+    public void Refer(string callId, string target, string? replacesCallId = null)
+    {
+        if (!_answeredAt.ContainsKey(callId)) { Forget(callId); return; }
+        Later(Latency, () =>
+        {
+            var ok = !target.EndsWith('0');
+            Raise(new SipUaEvent.Transferred(callId, ok, ok ? 202 : 603));
+            if (!ok) return;
+            Forget(callId);
+            if (replacesCallId is not null) { Forget(replacesCallId); Raise(new SipUaEvent.Ended(replacesCallId, null, "BYE")); }
+        });
+    }
+
+    /// <summary>A watched extension reports idle at once; <see cref="SetLamp"/> changes it.</summary>
+    public void Watch(string lineKey, string target, bool on)
+    {
+        if (on) Later(Latency, () => Raise(new SipUaEvent.Dialog(lineKey, target, "terminated", null)));
+    }
+
+    /// <summary>The watched extension's dialog state changes ("early" ringing, "confirmed" talking, "terminated" idle).</summary>
+    public void SetLamp(string lineKey, string target, string state, string? from = null) =>
+        Raise(new SipUaEvent.Dialog(lineKey, target, state, from));
+
+    public Task<MediaStats?> StatsAsync(string callId) =>
+        Task.FromResult(_answeredAt.TryGetValue(callId, out var at) ? Stats(at) : null);
+
+    /// <summary>
+    /// The echo service "*43" sends the probe back after one round trip (40 ms); any other answered
+    /// far end is heard but does not echo. Waits the probe's <paramref name="ms"/> (at most 2 s).
+    /// </summary>
+    public async Task<EchoProbe?> EchoProbeAsync(string callId, int ms, CancellationToken ct)
+    {
+        if (!_answeredAt.ContainsKey(callId)) return null;
+        await Task.Delay(Math.Clamp(ms, 0, 2000), ct).ConfigureAwait(false);
+        var echo = _targetOf.GetValueOrDefault(callId) == "*43";
+        return new EchoProbe(echo, true, echo ? 40 : null);
+    }
+
+    /// <summary>
+    /// An incoming call: the far end <paramref name="from"/> calls this phone on a registered line
+    /// (the first one when <paramref name="lineKey"/> is null). Returns its call id, or null when
+    /// no line is registered.
+    /// </summary>
+    public string? Ring(string from, string? name = null, string? lineKey = null, IReadOnlyDictionary<string, string>? headers = null)
+    {
+        lineKey ??= _lines.Keys.Order().FirstOrDefault();
+        if (lineKey is null || !_lines.ContainsKey(lineKey)) return null;
+        var callId = "in-" + Guid.NewGuid().ToString("N")[..12];
+        _lineOfCall[callId] = lineKey;
+        var h = new Dictionary<string, string>(headers ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+        h.TryAdd("X-Garvora-Call-Id", callId);
+        h.TryAdd("X-Garvora-Deflect", "any");
+        Raise(new SipUaEvent.Incoming(lineKey, callId, from, name, h));
+        return callId;
+    }
+
+    /// <summary>The caller gives up on a ringing call; <paramref name="answeredElsewhere"/> when another phone took it.</summary>
+    public void CancelIncoming(string callId, bool answeredElsewhere = false)
+    {
+        if (!Forget(callId)) return;
+        Raise(new SipUaEvent.Ended(callId, 487, answeredElsewhere ? "CANCEL answered elsewhere" : "CANCEL"));
+    }
+
+    /// <summary>The far end hangs up a call (BYE).</summary>
+    public void HangUpFarEnd(string callId)
+    {
+        if (Forget(callId)) Raise(new SipUaEvent.Ended(callId, null, "BYE"));
+    }
+
+    /// <summary>The far end puts the call on hold or takes it off.</summary>
+    public void HoldFarEnd(string callId, bool on) => Raise(new SipUaEvent.RemoteHold(callId, on));
+
+    /// <summary>The mailbox of a line reports its messages.</summary>
+    public void Mwi(string lineKey, int newCount, int oldCount) =>
+        Raise(new SipUaEvent.Mwi(lineKey, newCount > 0, newCount, oldCount));
+
+    /// <summary>
+    /// Lets another process (the cloud stand-in) ring, hang up and report mail over HTTP on
+    /// 127.0.0.1:<paramref name="port"/>: POST /ring {"from","name","line","headers"} → {"callId"},
+    /// POST /hangup {"callId"}, POST /cancel {"callId","elsewhere"}, POST /mwi {"line","new","old"}.
+    /// </summary>
+    public void ListenControl(int port)
+    {
+        _control = new HttpListener();
+        _control.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _control.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_control is { IsListening: true } l)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await l.GetContextAsync(); } catch (Exception) { return; }
+                try { Control(ctx); } catch (Exception e) { ctx.Response.StatusCode = 400; Write(ctx, new { error = e.Message }); }
+            }
+        });
+    }
+
+    public void Dispose()
+    {
+        _control?.Close();
+        _control = null;
+    }
+
+    private void Control(HttpListenerContext ctx)
+    {
+        var body = JsonDocument.Parse(ctx.Request.InputStream).RootElement;
+        string? S(string n) => body.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        switch (ctx.Request.Url?.AbsolutePath)
+        {
+            case "/ring":
+                var headers = body.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Object
+                    ? h.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ToString()) : null;
+                var id = Ring(S("from") ?? "", S("name"), S("line"), headers);
+                ctx.Response.StatusCode = id is null ? 409 : 200;
+                Write(ctx, new { callId = id });
+                return;
+            case "/hangup": HangUpFarEnd(S("callId") ?? ""); break;
+            case "/cancel": CancelIncoming(S("callId") ?? "", body.TryGetProperty("elsewhere", out var e) && e.ValueKind == JsonValueKind.True); break;
+            case "/mwi": Mwi(S("line") ?? "", body.GetProperty("new").GetInt32(), body.GetProperty("old").GetInt32()); break;
+            default: ctx.Response.StatusCode = 404; break;
+        }
+        Write(ctx, new { ok = ctx.Response.StatusCode == 200 });
+    }
+
+    private static void Write(HttpListenerContext ctx, object value)
+    {
+        ctx.Response.ContentType = "application/json";
+        JsonSerializer.Serialize(ctx.Response.OutputStream, value);
+        ctx.Response.Close();
+    }
+
+    private void Answer(string callId, bool outgoing)
+    {
+        if (!_lineOfCall.ContainsKey(callId)) return;
+        var at = DateTimeOffset.UtcNow;
+        _answeredAt[callId] = at;
+        Raise(new SipUaEvent.Answered(callId, MediaPath.Host));
+        Raise(new SipUaEvent.Stats(callId, Stats(at)));
+    }
+
+    /// <summary>A clean direct path: 40 ms round trip, 2 ms jitter, no loss, 50 packets a second.</summary>
+    private static MediaStats Stats(DateTimeOffset answeredAt) =>
+        new(MediaPath.Host, "opus", 40, 2, 0, (long)(DateTimeOffset.UtcNow - answeredAt).TotalSeconds * 50, "connected");
+
+    private bool Forget(string callId)
+    {
+        _answeredAt.TryRemove(callId, out _);
+        _targetOf.TryRemove(callId, out _);
+        return _lineOfCall.TryRemove(callId, out _);
+    }
+
+    private void Raise(SipUaEvent e) => Event?.Invoke(e);
+
+    private static void Later(TimeSpan delay, Action action) =>
+        _ = Task.Delay(delay).ContinueWith(_ => action(), TaskScheduler.Default);
+}
