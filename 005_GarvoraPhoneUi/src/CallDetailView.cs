@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
@@ -1357,5 +1358,28 @@ public sealed partial class CallDetailView : PhonePage
         // Forgetting runs only after confirmation and when a server model exists.
         if (await GarvoraDialogs.ShowAsync(_shell, dialog) && _model != null)
             Safe(_model.ForgetAsync);
+    }
+
+    /// <summary>
+    /// The PBX's own recording file: one button that plays, pauses and resumes it (<see cref="TogglePbx"/>),
+    /// a bar while the file loads, and the failure.
+    /// </summary>
+    void PbxPlayer(StackPanel inner, string file)
+    {
+        var state = _pbxPlay?.State ?? PaPlaybackState.Idle;
+        var playing = state == PaPlaybackState.Playing;
+        var play = Kit.Button((playing ? "⏸ " : "▶ ") + (playing ? PhoneStrings.Pause : PhoneStrings.Listen), false,
+            "recording_pbx_play", () => TogglePbx(file));
+        play.IsEnabled = state != PaPlaybackState.Loading;
+        play.Margin = new(0, 6, 0, 0);
+        inner.Children.Add(play);
+        if (state == PaPlaybackState.Loading)
+            inner.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new(0, 6, 0, 0) });
+        if (state == PaPlaybackState.Failed)
+        {
+            var failed = Kit.Text(PhoneStrings.RecordingLoadFailed);
+            failed.Foreground = Kit.Red;
+            inner.Children.Add(failed);
+        }
     }
 }

@@ -13,6 +13,7 @@ using Garvora.Phone.Contacts;
 using Garvora.Phone.Handoff;
 using Garvora.Phone.Platform;
 using Garvora.Phone.Ring;
+using Garvora.Phone.Strings;
 using Garvora.Phone.Ui.Ring;
 using Garvora.Phone.Ui.SelfServe;
 using Garvora.Phone.UiModel;

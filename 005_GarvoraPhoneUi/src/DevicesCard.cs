@@ -6,6 +6,8 @@ using Garvora.Phone.Device;
 using Garvora.Phone.Home;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
+using Garvora.Phone.Ui.Settings;
+using S = Garvora.Phone.Strings.PhoneStrings;
 
 namespace Garvora.Phone.Ui;
 

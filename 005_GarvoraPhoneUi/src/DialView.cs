@@ -18,6 +18,7 @@ using Garvora.Phone.Board;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui.Ring;
 using Garvora.Phone.Ui.SelfServe;
+using Garvora.Phone.Ui.Settings;
 
 namespace Garvora.Phone.Ui;
 

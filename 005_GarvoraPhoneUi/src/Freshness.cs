@@ -116,7 +116,7 @@ namespace Garvora.Phone.Ui
                 // The 8-pixel gap appears only when conflict rows sit above.
                 var wrow = new DockPanel { Margin = new Thickness(0, conflicts.Count > 0 ? 8 : 0, 0, 0) };
                 var now2 = Kit.TextButton(PhoneStrings.AttnSendNow, "pending_send_now",
-                    () => _ = shell.Data.FlushWaitingAsync(fromUser: true));
+                    () => _ = shell.Data.FlushWaitingAsync(force: true));
                 DockPanel.SetDock(now2, Dock.Right); wrow.Children.Add(now2);
                 var wtext = Kit.Text("🕓 " + PhoneStrings.WorkWaitingForNetwork(waiting),
                     "Garvora.Text.Body");

@@ -137,7 +137,7 @@ public sealed class HomeView : UserControl, IScreenHeader
         header.Children.Add(title);
         body.Children.Add(header);
         if (favorites.Count == 0) body.Children.Add(Text(PhoneStrings.AddColleaguesHint, "Garvora.Text.Body", 4));
-        foreach (var e in favorites) body.Children.Add(ColleagueRow.Build(_shell, e));
+        foreach (var e in favorites) body.Children.Add(ColleagueRow.Build(_shell, e, false));
         var group = Tasks.TaskGroup.Of(body, PhoneUiElements.Id(PhoneUiElement.HomeFavorites), PhoneStrings.Favorites);
         WpfCompat.SetResourceReference(group, WpfCompat.StyleProperty, "Garvora.Card");
         group.Padding = new Thickness(16, 8, 8, 12);

@@ -7,6 +7,7 @@ using Garvora.Phone.Device;
 using Garvora.Phone.Home;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
+using S = Garvora.Phone.Strings.PhoneStrings;
 
 namespace Garvora.Phone.Ui;
 

@@ -100,8 +100,8 @@ sealed class NumberCardHub
 
     public static void Attach()
     {
-        // The detail view's open passes its header as settled.
-        CallDetailView.OpenNumberCard = (s, n, nm, l) => s.OpenNumberCard(n, nm, l, headerIsSettled: true);
+        // The detail view opens the card stacked over itself, so Back returns to it.
+        CallDetailView.OpenNumberCard = (s, n, nm, l) => s.OpenNumberCard(n, nm, l, stacked: true);
         CallDetailView.OpenAllCalls = CallsPages.AllCalls;
     }
 
@@ -249,7 +249,7 @@ sealed class NumberCardHub
     {
         if (SaveContactLogic.ExternalNumber(number) is not { } phone) return;
         shell.OpenNumberCard(phone,
-            SaveContactLogic.LooksLikeNumber(name ?? "") ? null : name, line, headerIsSettled: false);
+            SaveContactLogic.LooksLikeNumber(name ?? "") ? null : name, line, stacked: false);
     }
 
     /// <summary>A single "open the number card" entry for a signal / caller row's right-click menu.</summary>

@@ -75,7 +75,7 @@ internal static class MyPlanFlow
                 break;
             case SendOutcome.Rejected { Code: "self_service_disabled" }:
                 // Самоуправление закрыто пока форма была открыта — сброс с автоматическим уходом.
-                page.Reset(data.Connections ?? page.Source, null, autoLeave: true);
+                page.Reset(data.Connections ?? page.Source, null, locked: true);
                 break;
             // Any other code shows a generic error and keeps the page open with its edits.
             case SendOutcome.Rejected rej:

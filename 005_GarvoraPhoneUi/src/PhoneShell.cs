@@ -398,7 +398,7 @@ public sealed class PhoneShell : UserControl
             return;
         }
         if (_tabs.GetValueOrDefault(PhoneTab.Dial) is DialView d)
-            d.Prefill(number, go: true);
+            d.Prefill(number, fromLink: true);
     }
 
     public async void ConfirmCall(CallRequest r)

@@ -62,7 +62,7 @@ internal sealed class PhoneWake : IDisposable
             _push = push;
             // Raw pushes and channel changes are handled on the UI dispatcher, the same thread the
             // wait timers tick on, so _waits and Flow are touched from there.
-            _push.Attach(raw => _ = WpfCompat.BeginInvoke(_ui, () => OnRaw(raw)));
+            _push.Attach(raw => WpfCompat.BeginInvoke(_ui, () => OnRaw(raw)));
             // A changed channel forces a resync so the new token gets registered.
             _push.ChannelChanged += _ => WpfCompat.BeginInvoke(_ui, () => SyncAsync(true));
         }

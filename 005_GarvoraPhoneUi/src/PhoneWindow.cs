@@ -868,7 +868,7 @@ public sealed class PhoneWindow : Window
         var showDossier = dossier || _host.View.Visible(PhoneUiElement.CallDossier, true, true);
         if (_incoming.TryGetValue(call.Id, out var open))
         {
-            if (showDossier) open.OpenDossier();
+            if (showDossier) open.OpenDossier(null);
             return;
         }
         var w = new IncomingWindow(call, _host.View, () => AnswerCall(call.Id),

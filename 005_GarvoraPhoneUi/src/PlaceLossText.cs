@@ -27,7 +27,7 @@ internal static class PlaceLossText
     /// <summary>The modal <see cref="GarvoraDialog"/> — Pick elsewhere /
     /// OK.</summary>
     public static GarvoraDialog Dialog(PlaceLoss loss)
-        => new()
+        => new GarvoraDialog
         {
             Title = PhoneStrings.BrdPlaceLostTitle(loss.LocationName),
             Content = Body(loss),

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Garvora.Phone.Core;
 using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
 
@@ -13,7 +12,7 @@ public sealed class SupportButton : StackPanel
     private readonly PhoneShell _shell;
     private readonly string _source;
     private readonly Func<IReadOnlyList<string>> _lines;
-    private readonly StackPanel _state = [];
+    private readonly StackPanel _state = new();
     private readonly Button _send;
     private bool _sending;
 

@@ -21,7 +21,7 @@ public sealed class TalkIncomingStrip : ContentControl
     public TalkIncomingStrip(PhoneShell shell)
     {
         _shell = shell;
-        Visibility = Visibility.Collapsed;
+        this.Visibility = Visibility.Collapsed;
         Margin = new Thickness(12, 4, 12, 4);
         Loaded += (_, _) =>
         {
@@ -52,7 +52,7 @@ public sealed class TalkIncomingStrip : ContentControl
         if (hub == null || inv == null)
         {
             Content = null;
-            Visibility = Visibility.Collapsed;
+            this.Visibility = Visibility.Collapsed;
             return;
         }
 
@@ -85,6 +85,6 @@ public sealed class TalkIncomingStrip : ContentControl
         Content = Kit.Card(stack, 0).TestId("talk-incoming");
         // Assertive, so screen readers announce the call right away.
         AutomationProperties.SetLiveSetting(this, AutomationLiveSetting.Assertive);
-        Visibility = Visibility.Visible;
+        this.Visibility = Visibility.Visible;
     }
 }

@@ -11,7 +11,7 @@ namespace Garvora.Phone.Ui;
 public sealed class TalkRosterPage : StackPage
 {
     private readonly PhoneShell _shell;
-    private readonly StackPanel _body = [];
+    private readonly StackPanel _body = new();
     /// <summary>
     /// Limits typed input to 16 characters. Dial still filters what was typed.
     /// </summary>

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Garvora.Phone.Core;
 using Garvora.Phone.Strings;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Localization;
@@ -85,7 +84,7 @@ internal sealed class UiPersonalizationAdapter : IDisposable
         Func<(string Id, string Name, string Who)>? who = null,
         IPreferencesTransport? transport = null)
     {
-        if (screen != PhoneScreen.Settings) return null;
+        if (screen != PhoneScreen.View) return null;
 
         var sync = PhoneViewSync.For(host, online, who, transport);
         return sync == null ? null : new UiPersonalizationAdapter(host, sync);

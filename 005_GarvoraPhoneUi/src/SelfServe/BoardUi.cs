@@ -106,7 +106,7 @@ internal static class BoardUi
         AutomationProperties.SetName(d, name);
 
     /// <summary>The banner that says the numbers are old, and how old they are when that is known.</summary>
-    public static StateBanner Stale(long? ageSec) => new()
+    public static StateBanner Stale(long? ageSec) => new StateBanner
     {
         Kind = Garvora.UI.Theme.StateBannerKind.Warning,
         Text = SsText.T("brdStale") + (ageSec is { } a ? " · " + WallModel.FormatDuration((int)Math.Min(a, int.MaxValue)) : ""),

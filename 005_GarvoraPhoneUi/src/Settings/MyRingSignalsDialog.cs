@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Phone.Api;
 using Garvora.Phone.Compat;
+using GroupBox = Garvora.Phone.Compat.GroupBox;
 using Garvora.Phone.Platform;
 using Garvora.Phone.Ring.Signals;
 using Garvora.Phone.Strings;
@@ -394,7 +395,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         {
             // Only one preview plays at a time; starting another ends the previous one.
             Stop();
-            var mp = LinuxAudioPlayback.Start(path, volume, component: "ring");
+            var mp = LinuxAudioPlayback.Start(path, volume, role: "ring");
             // A null player means playback did not start. The false result makes the dialog show
             // the preview error.
             if (mp == null) return false;

@@ -201,7 +201,7 @@ internal sealed class TaskGroup : Border
     {
         var g = Of(child, testId, name);
         g.Margin = new Avalonia.Thickness(0, top, 0, 0);
-        g.SetResourceReference(StyleProperty, "Garvora.Card");
+        g.SetResourceReference(WpfCompat.StyleProperty, "Garvora.Card");
         return g;
     }
 

@@ -55,8 +55,9 @@ public sealed record PhonePbxStep(string Kind, long? AtMs = null, PhonePbxParty?
 /// <summary>A call recording the PBX keeps itself, until <paramref name="UntilMs"/> (null: no end set).</summary>
 public sealed record PhoneRecLocal(long? UntilMs);
 
-/// <summary>One page of the call log, newest first; <see cref="NextBefore"/> asks for the next older page, null on the last.</summary>
-public sealed record PhonePbxLogPage(IReadOnlyList<PhonePbxLogEntry> Items, long? NextBefore);
+/// <summary>One page of the call log, newest first; <see cref="NextBefore"/> asks for the next older page, null on the last;
+/// <paramref name="NoExtension"/> when the user has no work number in the place.</summary>
+public sealed record PhonePbxLogPage(IReadOnlyList<PhonePbxLogEntry> Items, long? NextBefore, bool NoExtension = false);
 
 /// <summary>
 /// An open callback or callback task: the number to call back, when it was missed, its line, how

@@ -15,8 +15,8 @@ public sealed record PhoneDirectoryEntry(
     string? Since = null,
     string? Kind = null);
 
-/// <summary>The directory answer.</summary>
-public sealed record PhoneDirectory(IReadOnlyList<PhoneDirectoryEntry> Items);
+/// <summary>The directory answer; <paramref name="Live"/> is false while the presence it reports is not current.</summary>
+public sealed record PhoneDirectory(IReadOnlyList<PhoneDirectoryEntry> Items, bool Live = true);
 
 /// <summary>A conference room of the place.</summary>
 public sealed record PhoneConference(string Extension, string Title, bool Enabled = true, int MaxMembers = 0, string? Pin = null);

@@ -1,5 +1,6 @@
 using Garvora.Phone.Board;
 using Garvora.Phone.Calls;
+using Garvora.Phone.Ring;
 
 namespace Garvora.Phone.Calllog;
 
@@ -13,6 +14,13 @@ public static partial class MissedCallRules
     public static bool Candidate(PhoneCallView c, Func<string, string> t) =>
         !c.Outgoing && c.ConnectedAt is null && !c.AnsweredElsewhere && !c.Monitor && c.AutoAnswered is null
         && c.EndCode is not (486 or 603) && !MonitorText.IsMonitorName(c.Name, t);
+
+    /// <summary>
+    /// The call is missed for good: nothing is known of it (null), or the caller gave up or reached
+    /// voicemail — not when a colleague or the AI secretary took it.
+    /// </summary>
+    public static bool Confirmed(RingOutcome? outcome) =>
+        outcome?.Kind is null or RingOutcomeKind.CallerGone or RingOutcomeKind.Voicemail;
 
     /// <summary>The number to call back; null for a call without a dialable number.</summary>
     public static string? Number(PhoneCallView c) => LogPeer.IsPhoneLike(c.Number) ? c.Number : null;

@@ -101,6 +101,10 @@ public sealed class SoundCheck(ICheckLine line, Func<long> ticks, Func<long> uni
     private async Task<CallTestRun?> RunAsync(bool ask, CancellationToken ct)
     {
         Set(new SoundCheckRun(null, SoundCheckPhase.Dialing));
+        // A line that registered a moment ago may not route yet: the call waits until it settled.
+        var since = unixMs() - line.RegisteredAtMs;
+        if (line.RegisteredAtMs > 0 && since < IncomingCheck.SettleMs)
+            await delay(TimeSpan.FromMilliseconds(IncomingCheck.SettleMs - since), ct);
         var id = line.Dial(EchoCode);
         var noConnect = new CallTestRun(true, new CallTestStats(0, 0, 0), false, null);
         if (id is null)

@@ -229,6 +229,7 @@ public sealed class IntercomKiosk : IDisposable
     public async Task OpenAsync()
     {
         _state.Update(p => p with { Open = true });
+        _reason = null;
         await _hub.RefreshEntryAsync();
         _loaded = true;
         if (Session is null && (_attachNow || Prefs.Paired)) await AttachAsync();

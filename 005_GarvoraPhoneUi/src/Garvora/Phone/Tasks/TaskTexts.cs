@@ -25,7 +25,7 @@ public sealed class TaskTexts
     public string? To(PhoneCallback c, Func<string, string?> nameOf) =>
         (c.AssigneeName ?? (c.Assignee is { } who ? nameOf(who) : null)) is { } name ? PhoneStrings.AlreadyTaken(name) : null;
 
-    public string Badge(CallbackTaskBadge badge) => badge switch
+    public string Badge(CallbackTaskBadge? badge) => badge switch
     {
         CallbackTaskBadge.Mine => PhoneStrings.TakenOn,
         CallbackTaskBadge.Preparing => PhoneStrings.TaskEditAiStill,

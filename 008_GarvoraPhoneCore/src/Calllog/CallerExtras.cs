@@ -1,6 +1,5 @@
 using System.Globalization;
 using Garvora.Phone.Api;
-using Garvora.Phone.UiModel;
 
 namespace Garvora.Phone.Calllog;
 
@@ -9,63 +8,6 @@ public sealed record DossierRow(string Id, string Text, string? Second = null, s
 
 /// <summary>A money line of the dossier: its kind (<c>incMoneyDebt</c>, <c>incMoneyOverdue</c>, <c>incMoneyOther</c>), the sum, its currency, and whether it needs attention.</summary>
 public sealed record MoneyRow(string Key, decimal Amount, string? Currency, bool Accent);
-
-/// <summary>
-/// The caller dossier's content: whether the card is in, what is open now, recent calls, earlier
-/// contacts, money (null: no money section), and the business record to open.
-/// </summary>
-public sealed record CallerDossierModel(bool Loaded, IReadOnlyList<DossierRow> Now, bool ShowRecent, IReadOnlyList<DossierRow> Recent,
-    bool ShowHistory, IReadOnlyList<DossierRow> History, IReadOnlyList<MoneyRow>? Money, string? BusinessId);
-
-/// <summary>The caller dossier built from the caller card.</summary>
-public static class CallerDossier
-{
-    /// <summary>
-    /// The dossier of a card (null while it loads): open callbacks, the last visit and order now;
-    /// how often the caller rang lately; earlier visits and orders. Dates in the device's zone <paramref name="tz"/>.
-    /// </summary>
-    public static CallerDossierModel Build(PhoneCallerCard? card, PhoneTexts texts, string? guest, string tz, long nowMs)
-    {
-        if (card is null) return new(false, [], true, [], true, [], null, null);
-        var zone = Zone(tz);
-        string Date(long ms) => TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(ms), zone)
-            .ToString("d", CultureInfo.CurrentCulture);
-        DossierRow Visit(string id, PhoneClientVisit v) => new(id, texts.Text("IncDosVisit", "Visit {at}", ("at", v.At)), v.Status);
-        DossierRow Order(string id, PhoneClientOrder o) => new(id,
-            o.Number is { } n ? texts.Text("IncDosOrderNo", "Order №{number}", ("number", n)) : texts.Text("IncDosOrder", "Order"),
-            string.Join(" · ", new[] { o.AtMs is { } at ? Date(at) : null, o.Total is { } sum ? sum.ToString("0.##", CultureInfo.CurrentCulture) : null }
-                .OfType<string>()) is { Length: > 0 } s ? s : null);
-
-        var now = new List<DossierRow>();
-        if (card.OpenCallbacks is > 0 and var open)
-            now.Add(new("dossier_now_callbacks", texts.Text("IncDosCallbacks", "Open callbacks: {count}", ("count", open))));
-        if (card.VisitList.Count > 0) now.Add(Visit("dossier_now_visit", card.VisitList[0]));
-        if (card.OrderList.Count > 0) now.Add(Order("dossier_now_order", card.OrderList[0]));
-        IReadOnlyList<DossierRow> recent = card.LastCalls is > 0 and var calls
-            ? [new("dossier_recent_calls", texts.Text("IncDosRecentCalls", "The {guest} called {count} times lately", ("guest", guest ?? ""), ("count", calls)))]
-            : [];
-        IReadOnlyList<DossierRow> history = [.. card.VisitList.Skip(1).Select(v => Visit("dossier_history_visit", v)),
-            .. card.OrderList.Skip(1).Select(o => Order("dossier_history_order", o))];
-        return new(true, now, card.LastCalls is not null, recent, true, history, null, card.Counterparty?.Id);
-    }
-
-    /// <summary>The incoming window opens the dossier in place (instead of beside it) when its text is large.</summary>
-    public static bool LargeFont(PhoneUiPrefs view) => view.Size == PhoneUiSize.Larger || view.Scale >= PhoneUiScale.S115;
-
-    /// <summary>The dossier section a card chip leads to: callbacks are open now, visits and orders are history.</summary>
-    public static string ChipSection(string chip) => chip switch
-    {
-        "visits" or "orders" => "history",
-        "recent" => "recentCalls",
-        _ => "now",
-    };
-
-    private static TimeZoneInfo Zone(string tz)
-    {
-        try { return TimeZoneInfo.FindSystemTimeZoneById(tz); }
-        catch (Exception e) when (e is TimeZoneNotFoundException or InvalidTimeZoneException) { return TimeZoneInfo.Local; }
-    }
-}
 
 /// <summary>Where a caller's number is from, in one line, and its country.</summary>
 public sealed record CallerOrigin(string Text, string Iso);
@@ -122,15 +64,27 @@ public static class CallerExtras
         return new CallerOrigin(t.Text("IncOriginCountry", "From {country}", ("country", name)), iso);
     }
 
-    /// <summary>The country's name in <paramref name="language"/> (English or the system's UI language); null for an unknown code.</summary>
+    /// <summary>
+    /// The country's name in <paramref name="language"/> (as the system's ICU data spells it in a culture's
+    /// display name, "немецкий (Германия)" → "Германия"); English when the language is unknown; null for an unknown code.
+    /// </summary>
     public static string? CountryName(string iso, string? language)
     {
+        RegionInfo region;
+        try { region = new RegionInfo(iso); }
+        catch (ArgumentException) { return null; }
+        if (language is null || language.StartsWith("en", StringComparison.OrdinalIgnoreCase)) return region.EnglishName;
+        var ui = CultureInfo.CurrentUICulture;
         try
         {
-            var r = new RegionInfo(iso);
-            return language is { } l && l.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? r.EnglishName : r.DisplayName;
+            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo(language);
+            var shown = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+                .FirstOrDefault(c => c.Name.EndsWith("-" + region.TwoLetterISORegionName, StringComparison.OrdinalIgnoreCase))?.DisplayName;
+            var open = shown?.LastIndexOf('(') ?? -1;
+            return open >= 0 && shown!.EndsWith(')') ? shown[(open + 1)..^1].Split(", ")[^1] : region.EnglishName;
         }
-        catch (ArgumentException) { return null; }
+        catch (CultureNotFoundException) { return region.EnglishName; }
+        finally { CultureInfo.CurrentUICulture = ui; }
     }
 
     /// <summary>"Debt: 1 250,00 EUR".</summary>
