@@ -14,7 +14,7 @@ namespace Garvora.Phone.Device;
 public sealed class PhoneDeviceConnector
 {
     private const string LinesSecret = "phone.lines";
-    private const string DeviceSecret = "phone.deviceId";
+    private const string DeviceSecret = "phone.device-id";
     // TURN credentials this close to their expiry are renewed.
     private static readonly TimeSpan TransportRenewBefore = TimeSpan.FromMinutes(10);
 

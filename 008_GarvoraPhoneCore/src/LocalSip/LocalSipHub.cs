@@ -93,7 +93,7 @@ public sealed class LocalLineStore(string dir, LocalSecrets secrets)
         if (!check.Valid) throw new LocalLineFormatException(check.Errors[0]);
         if (password is not null)
         {
-            line = line with { SecretRef = "local-line:" + line.Id[LocalLine.IdPrefix.Length..] };
+            line = line with { SecretRef = "local-line." + line.Id[LocalLine.IdPrefix.Length..] };
             Secrets.Write(line.SecretRef, password);
         }
         Directory.CreateDirectory(dir);

@@ -178,7 +178,7 @@ public sealed partial class PhoneHost
     {
         private readonly HashSet<string> _written = [];
 
-        private string Name(string name) => $"brand:{brand}:{name}";
+        private string Name(string name) => $"brand.{brand.ToLowerInvariant()}.{name}";
         public string? Read(string name) => inner.Read(Name(name));
 
         public void Write(string name, string? value)
