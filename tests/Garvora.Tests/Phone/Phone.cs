@@ -1,0 +1,87 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Garvora.Core.Support;
+using Garvora.Phone;
+using Garvora.Phone.Compat;
+using Garvora.Phone.Ui;
+using Garvora.Platform.Linux;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone;
+
+/// <summary>
+/// The program as Program.Main and PhoneApp join it, on the headless platform: a PhoneHost over a
+/// fresh data folder and its PhoneWindow, against the cloud stand-in of <see cref="Cloud"/>.
+/// </summary>
+public sealed class Phone : IDisposable
+{
+    public string Data { get; } = Directory.CreateTempSubdirectory("garvora-phone-").FullName;
+    public PhoneHost Host { get; }
+    public PhoneWindow Window { get; }
+
+    /// <param name="data">A data folder to start from (a second start of the same install); null: a new one.</param>
+    public Phone(string? data = null)
+    {
+        if (data is not null) Data = data;
+        var env = new Dictionary<string, string?>
+        {
+            [LinuxAppPaths.DataRootVariable] = Data,
+            ["XDG_RUNTIME_DIR"] = Path.Combine(Data, "run"),
+        };
+        var layout = LinuxAppPaths.Resolve(Program.App, n => env.GetValueOrDefault(n) ?? Environment.GetEnvironmentVariable(n)).Ensure();
+        Host = new PhoneHost(layout, NullCoreLog.Instance);
+        Window = new PhoneWindow(Host, NullCoreLog.Instance);
+        Window.ShowFront([]);
+    }
+
+    /// <summary>The control with this test id in the window (or in an open dialog), or null.</summary>
+    public T? Find<T>(string testId) where T : Control =>
+        Ui.Find<T>(Window, testId);
+
+    /// <summary>Signs in through the sign-in screen and waits for the next screen.</summary>
+    public async Task SignInAsync(string email = "demo@garvora.test", string password = "garvora-demo")
+    {
+        await Ui.Until(() => Find<TextBox>("sign-in-email") is not null);
+        Find<TextBox>("sign-in-email")!.Text = email;
+        Find<PasswordBox>("sign-in-password")!.Password = password;
+        Dispatcher.UIThread.RunJobs();
+        Ui.Click(Find<Button>("sign-in-submit")!);
+        await Ui.Until(() => Find<Control>("sign-in") is null || Find<TextBlock>("sign-in-message")?.Text is { Length: > 0 });
+    }
+
+    public void Dispose()
+    {
+        Window.Close();
+        Host.Dispose();
+        try { Directory.Delete(Data, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>Finding, clicking and waiting in the program's controls.</summary>
+public static class Ui
+{
+    public static T? Find<T>(ILogical root, string testId) where T : Control =>
+        All<T>(root).FirstOrDefault(c => c.TestIdOf() == testId);
+
+    public static IEnumerable<T> All<T>(ILogical root) where T : Control =>
+        (root is T self ? [self] : Enumerable.Empty<T>()).Concat(root.GetLogicalDescendants().OfType<T>())
+            .Concat(root is Visual v && TopLevel.GetTopLevel(v) is { } top && !ReferenceEquals(top, root)
+                ? [] : Enumerable.Empty<T>());
+
+    /// <summary>Raises the button's click as a user's press does.</summary>
+    public static void Click(Button b) => b.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Runs the UI thread until the condition holds; fails after the timeout.</summary>
+    public static async Task Until(Func<bool> done, int timeoutMs = 15000)
+    {
+        var end = Environment.TickCount64 + timeoutMs;
+        while (!done())
+        {
+            if (Environment.TickCount64 > end) throw new TimeoutException("the program did not get there in time");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+    }
+}
