@@ -351,7 +351,7 @@ public sealed class CallView : UserControl
                 : null;
             var accept = IncomingActions.Row(
                 () => Engine.Reject(call.Id),
-                () => Engine.Answer(call.Id),
+                () => _shell.AnswerCall(call.Id),
                 !check && Engine.CanDeflect(call.Id) ? () => OpenDeflect(call) : null,
                 decline);
             // Decline-all (§D13), never on a sound check.

@@ -76,9 +76,9 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         // STATUS
         var status = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         var condition = Kit.Text(DeviceUi.StatusText(r.Status), "Garvora.Text.Body", 0);
-        if (r.Status == DeviceStatus.Connected) Kit.Colored(condition, "Garvora.Brand.Success.Brush");
+        if (r.Status == DeviceStatus.Online) Kit.Colored(condition, "Garvora.Brand.Success.Brush");
         status.Children.Add(condition);
-        if (r.Status != DeviceStatus.NeverSeen) status.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen));
+        if (r.Status == DeviceStatus.NeverSeen) status.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen));
         var last = DeviceUi.LastCallText(it, zone, true);
         if (last != null) status.Children.Add(Kit.Text(last, "Garvora.Text.Body", 0));
         if (now.Stale && now.DataAtMs is { } at) status.Children.Add(Kit.Colored(Kit.Caption(PhoneStrings.DevicesDataAt(DeviceUi.Moment(System.DateTimeOffset.FromUnixTimeMilliseconds(at), zone))), "Garvora.Brand.Warning.Brush"));

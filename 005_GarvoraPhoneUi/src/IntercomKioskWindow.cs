@@ -1307,11 +1307,11 @@ public sealed class IntercomKioskWindow : Window {
                     kiosk.Lock(null); // the PIN is already stored: only the lock
                     CloseOverlay();
                 } else if (pinFor == Pin.Exit) {
-                    // The action is taken and cleared before it runs. allowClose makes GuardExit
-                    // and OnClosing pass when the exit closes this window.
+                    // The action is taken and cleared before it runs. The stand closes first, so
+                    // its Closed no longer re-shows a phone window that the exit has closed.
                     var proceed = exitAction;
                     exitAction = null;
-                    allowClose = true; over = Overlay.None; RenderOverlay();
+                    allowClose = true; over = Overlay.None; Close();
                     proceed?.Invoke();
                 } else {
                     // Pin.Service and Pin.Change both end here on a correct entry and open the

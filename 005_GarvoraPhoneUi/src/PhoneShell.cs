@@ -322,6 +322,9 @@ public sealed class PhoneShell : UserControl
     public Task DisconnectThisAsync() =>
         SettingsPage.DisconnectThisAsync(this, _window.DisconnectViewAsync);
 
+    /// <summary>Answers a ringing call as the window does (the client card on answer, the call view).</summary>
+    public void AnswerCall(string id) => _window.AnswerCall(id);
+
     public void OpenNumberCard(string number, string name, string line,
         bool stacked = false)
     {

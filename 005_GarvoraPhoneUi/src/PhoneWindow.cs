@@ -161,10 +161,8 @@ public sealed class PhoneWindow : Window
         // addressOnly tells them apart.
         NetworkChange.NetworkAddressChanged += (_, _) =>
             WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("адрес", addressOnly: true));
-        _sleep = Garvora.Platform.Linux.Resources.LogindSleepWatcher.Start(sleeping =>
-        {
-            if (!sleeping) WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("пробуждение", addressOnly: false));
-        }, log, Tmds.DBus.Protocol.DBusAddress.System);
+        _sleep = Garvora.Phone.Platform.SleepWatch.Start(() =>
+            WpfCompat.BeginInvoke(Dispatcher, () => OnNetworkChanged("пробуждение", addressOnly: false)), log);
         Closed += (_, _) => Shutdown();
     }
 
@@ -1022,7 +1020,7 @@ public sealed class PhoneWindow : Window
         if (engine is not null) _tray.SetState(engine.Line, engine.Calls.Count, AutoAnswer().Badge);
     }
 
-    private void AnswerCall(string id, AutoAnswerDecision? auto = null)
+    internal void AnswerCall(string id, AutoAnswerDecision? auto = null)
     {
         // The ringing state is captured before Answer because afterwards the call no longer rings.
         // Only calls answered while ringing can open the client card.

@@ -12,8 +12,9 @@ namespace Garvora.Phone.Ui;
 /// <summary>A small turning arc that says "busy"; it takes the size it is given.</summary>
 public sealed class Spinner : Decorator
 {
-    /// <summary>The turn runs as a style animation, so it runs only while the spinner is shown.</summary>
-    private static readonly Style Turning = new(x => x.OfType<Spinner>())
+    /// <summary>The turn runs as a style animation, so it runs only while the spinner is shown; a new one for each
+    /// spinner, as a style has only one owner.</summary>
+    private static Style Turning => new(x => x.OfType<Spinner>())
     {
         Animations =
         {

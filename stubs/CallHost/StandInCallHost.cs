@@ -21,7 +21,6 @@ public sealed class StandInCallHost : ISipMediaHost
     private readonly ConcurrentDictionary<string, DateTimeOffset> _answeredAt = new();
     private readonly ConcurrentDictionary<string, string> _targetOf = new();
     private readonly ConcurrentQueue<(string CallId, char Digit)> _dtmf = new();
-    private HttpListener? _control;
 
     /// <summary>How long an outgoing call rings before the far end answers or says busy.</summary>
     public TimeSpan RingFor { get; init; } = TimeSpan.FromMilliseconds(600);
@@ -163,41 +162,69 @@ public sealed class StandInCallHost : ISipMediaHost
 
     /// <summary>
     /// Lets another process (the cloud stand-in) ring, hang up and report mail over HTTP on
-    /// 127.0.0.1:<paramref name="port"/>: POST /ring {"from","name","line","headers"} → {"callId"},
+    /// 127.0.0.1:<paramref name="port"/>: POST /ring {"from","name","line","user","headers"} → {"callId"},
     /// POST /hangup {"callId"}, POST /cancel {"callId","elsewhere"}, POST /mwi {"line","new","old"}.
+    /// Hosts of one process share the port: a ring goes to the host whose line logs in as "user"
+    /// (else the newest host with a line), a call's control to the host that has the call.
     /// </summary>
     public void ListenControl(int port)
     {
-        _control = new HttpListener();
-        _control.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _control.Start();
+        lock (Hosts)
+        {
+            Hosts.Add(this);
+            if (s_control is not null) return;
+            s_control = new HttpListener();
+            s_control.Prefixes.Add($"http://127.0.0.1:{port}/");
+            s_control.Start();
+        }
+        var listener = s_control;
         _ = Task.Run(async () =>
         {
-            while (_control is { IsListening: true } l)
+            while (listener is { IsListening: true } l)
             {
                 HttpListenerContext ctx;
                 try { ctx = await l.GetContextAsync(); } catch (Exception) { return; }
-                try { Control(ctx); } catch (Exception e) { ctx.Response.StatusCode = 400; Write(ctx, new { error = e.Message }); }
+                try { Route(ctx); } catch (Exception e) { ctx.Response.StatusCode = 400; Write(ctx, new { error = e.Message }); }
             }
         });
     }
 
     public void Dispose()
     {
-        _control?.Close();
-        _control = null;
+        lock (Hosts)
+        {
+            if (!Hosts.Remove(this) || Hosts.Count > 0) return;
+            s_control?.Close();
+            s_control = null;
+        }
     }
 
-    private void Control(HttpListenerContext ctx)
+    private static readonly List<StandInCallHost> Hosts = [];
+    private static HttpListener? s_control;
+
+    private static void Route(HttpListenerContext ctx)
     {
         var body = JsonDocument.Parse(ctx.Request.InputStream).RootElement;
+        string? S(string n) => body.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        StandInCallHost? host;
+        lock (Hosts)
+            host = S("callId") is { } call ? Hosts.LastOrDefault(h => h._lineOfCall.ContainsKey(call))
+                : S("user") is { } user ? Hosts.LastOrDefault(h => h._lines.Values.Any(a => a.Username == user))
+                : Hosts.LastOrDefault(h => !h._lines.IsEmpty);
+        if (host is null) { ctx.Response.StatusCode = 409; Write(ctx, new { callId = (string?)null }); return; }
+        host.Control(ctx, body);
+    }
+
+    private void Control(HttpListenerContext ctx, JsonElement body)
+    {
         string? S(string n) => body.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         switch (ctx.Request.Url?.AbsolutePath)
         {
             case "/ring":
                 var headers = body.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Object
                     ? h.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ToString()) : null;
-                var id = Ring(S("from") ?? "", S("name"), S("line"), headers);
+                var line = S("line") ?? _lines.FirstOrDefault(l => l.Value.Username == S("user")).Key;
+                var id = Ring(S("from") ?? "", S("name"), line, headers);
                 ctx.Response.StatusCode = id is null ? 409 : 200;
                 Write(ctx, new { callId = id });
                 return;

@@ -73,12 +73,12 @@ static class Auth
         {
             var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
             var ended = 0;
-            foreach (var s in Sessions.Values.Where(s => sub is null || s.S("sub") == sub).Where(s => !s.Bo("revoked")))
+            foreach (var s in Sessions.Values.Where(s => sub is null || s.S("sub") == sub).Where(s => !s.Bo("revoked") && (x.B("sid") is not { } sid || s.S("sid") == sid)))
             {
                 s["revoked"] = true;
                 ended++;
             }
-            foreach (var sock in Hub.All.Where(s => sub is null || s.Sub == sub)) sock.Close(4401);
+            if (x.B("sid") is null) foreach (var sock in Hub.All.Where(s => sub is null || s.Sub == sub)) sock.Close(4401);
             return new JsonObject { ["revoked"] = ended };
         }, anon: true);
     }

@@ -514,7 +514,7 @@ static class Calls
                 };
                 if (x.Body["headers"] is JsonObject extra) foreach (var (k, v) in extra) headers[k] = v.C();
                 foreach (var (k, v) in headers.ToList()) if (v is null) headers.Remove(k);
-                hostBody = new JsonObject { ["from"] = live.S("from"), ["name"] = live.S("fromName"), ["line"] = x.B("line"), ["headers"] = headers };
+                hostBody = new JsonObject { ["from"] = live.S("from"), ["name"] = live.S("fromName"), ["line"] = x.B("line"), ["user"] = device?.S("sipUser"), ["headers"] = headers };
                 Board.Changed(p);
             }
             try

@@ -579,6 +579,9 @@ static class Pbx
             case "staff.delete":
             {
                 var o = Op(p, x);
+                // The PBX keeps at least one administrator, forced or not.
+                if (o.Bo("admin") && !p.Ops.Objs().Any(a => a != o && a.Bo("admin")))
+                    throw new ApiError(409, "last_admin", "the last administrator cannot be deleted", new JsonObject { ["key"] = "pmErrOperatorInUse" });
                 var ext = o.S("extension");
                 var groups = p.Pbx.Arr("groups").Objs().Where(g => g["members"].Strs().Contains(ext)).ToList();
                 var rules = p.Pbx.Arr("rules").Objs().Where(r => Uses(r).Contains(ext)).ToList();

@@ -582,7 +582,7 @@ static class Places
             var p = Find(x.B("owner"), x.B("location")) ?? throw new ApiError(404, "not_found", "no such place");
             var reason = x.B("reason") ?? "deleted";
             var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
-            var devices = p.Place.Arr("devices").Objs().Where(d => sub is null || d.S("sub") == sub).ToList();
+            var devices = p.Place.Arr("devices").Objs().Where(d => (sub is null || d.S("sub") == sub) && (x.B("device") is not { } only || d.S("deviceId") == only)).ToList();
             switch (reason)
             {
                 case "deleted": p.Place["deleted"] = true; break;
@@ -616,7 +616,7 @@ static class Places
         var mine = p.Place.Obj("myLang").S(sub);
         var admin = op.S("translateLang");
         var fallback = p.Place.S("lang") ?? "en";
-        if (mine is null && admin is null && missingIs404) throw new ApiError(404, "not_set", "no translation language set");
+        if (mine is null && admin is null && p.Place.S("lang") is null && missingIs404) throw new ApiError(404, "not_set", "no translation language set");
         return new JsonObject
         {
             ["lang"] = mine, ["default"] = admin ?? fallback, ["effective"] = mine ?? admin ?? fallback,

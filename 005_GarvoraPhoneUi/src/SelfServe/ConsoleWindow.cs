@@ -389,7 +389,7 @@ internal sealed class ConsoleWindow : SsWindow
             {
                 case PhoneSsOperatorAction.PresenceReady: label = SsText.T("brdActReady"); break;
                 case PhoneSsOperatorAction.PauseOn: label = SsText.T("brdActPause"); break;
-                default: label = SsText.T("")
+                default: label = SsText.T("brdActDnd")
                     + (a.IsOn ? " ✓" : ""); break;
             }
             var b = Kit.Button(label, false, "console.act." + a.Id, () => PerformAsync(a, t, m));

@@ -94,7 +94,7 @@ internal static class SsText
         ["brdMonOtherSession"] = "SipListening", ["brdMonStop"] = "SipClose",
         ["brdMonEndMyCall"] = "Listen", ["brdMonEndMyCallHint"] = "PresenceInCall",
         ["brdMonConfirmWhisper"] = "Listen", ["brdMonConfirmBarge"] = "Listen", ["brdMonKeepOpen"] = "SipListening",
-        ["brdFullscreen"] = "Summary", ["brdKeepAwake"] = "Summary",
+        ["brdFullscreen"] = "CtrIcFullscreen", ["brdKeepAwake"] = "Summary",
         ["sseUnknown"] = "LoadFailed", ["sseScopeForbidden"] = "AppErrForbidden",
         ["sseTargetForbidden"] = "AppErrForbidden", ["sseOwnerOnly"] = "AppErrForbidden",
         ["sseRouteForbidden"] = "AppErrForbidden", ["ssePolicyForbidden"] = "AppErrForbidden",

@@ -29,7 +29,7 @@ internal sealed class WallWindow : SsWindow
     {
         Body.TestId(PhoneUiElements.Id(PhoneUiElement.PhoneWallScreen));
         WrapPanel bar = new() { Margin = new(0, 0, 0, 8) };
-        bar.Children.Add(Kit.Button(SsText.T("") + " (F11)", primary: false, "wall-fullscreen", ToggleFullscreen));
+        bar.Children.Add(Kit.Button(SsText.T("brdFullscreen") + " (F11)", primary: false, "wall-fullscreen", ToggleFullscreen));
         WpfCheckBox awake = Kit.Switch(SsText.T("brdKeepAwake"), null, false, "wall-keep-awake", on => KeepAwake(on));
         awake.Margin = new(12, 0, 0, 0);
         bar.Children.Add(awake);

@@ -75,7 +75,7 @@ public sealed class MyNumberPage : PhonePage
     private Control? Block(PhoneScreenItem b) => b.TestId switch
     {
         "this_phone" => _thisPhone,
-        "home.hours" => new HoursCard(Shell, always: true),
+        "home.hours" => new HoursCard(Shell, always: true, planEntry: false),
         "settings.myPlan" => new PlanEntryCard(Shell),
         "home.devices" => new DevicesCard(Shell, always: true),
         "home.groups" => new QueuesCard(Shell, always: true),

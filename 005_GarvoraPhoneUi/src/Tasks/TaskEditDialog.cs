@@ -161,6 +161,8 @@ internal sealed class TaskEditDialog : GarvoraDialog
             case CallbackCaseResult.Ok:
                 RequestClose(true);
                 GarvoraToasts.Show(_hub.Shell, PhoneStrings.TaskEditSaved);
+                // The callbacks list shows the task from the home data: read it again.
+                _ = Home.HomeData.For(_hub.Shell).RefreshAsync();
                 return;
             case CallbackCaseResult.RetryLater:
                 RequestClose(true);

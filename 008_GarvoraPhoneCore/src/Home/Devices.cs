@@ -7,7 +7,7 @@ namespace Garvora.Phone.Home;
 public enum DeviceKind { Unknown, Android, Ios, Desktop, Browser, Extension, Poly }
 
 /// <summary>A device's condition as the list shows it.</summary>
-public enum DeviceStatus { Unknown, Online, Offline, Background, Disabled, Connected, NeverSeen }
+public enum DeviceStatus { Unknown, Online, Offline, Background, Disabled, NeverSeen }
 
 /// <summary>An action icon of a row: absent, usable (<see cref="Edit"/>), shown but not usable now, or locked by a call on this device.</summary>
 public enum DeviceIcon { None, Edit, Unavailable, Locked }
@@ -155,11 +155,10 @@ public static class MyDevices
 
     private static DeviceStatus StatusOf(string? status) => status switch
     {
-        "online" => DeviceStatus.Online,
+        "online" or "connected" => DeviceStatus.Online,
         "offline" => DeviceStatus.Offline,
         "background" => DeviceStatus.Background,
         "disabled" => DeviceStatus.Disabled,
-        "connected" => DeviceStatus.Connected,
         "neverSeen" => DeviceStatus.NeverSeen,
         _ => DeviceStatus.Unknown,
     };

@@ -123,6 +123,9 @@ public sealed class OrderController(PhoneOrderPorts ports, IOrderAttemptStore st
         var e = await ports.CreateAsync(_location, q, attempt.AttemptId);
         Apply(e);
         store.Save(attempt with { OrderId = State.Order?.Id });
+        // The place is "ordered" now: its entries (top-up, provisioning) come with a fresh context.
+        if ((await ports.ContextAsync(_location)).ContextOrNull is { } c) Set(State with { Ctx = c });
+        Effect?.Invoke(new OrderEffect.ContextChanged());
     });
 
     public Task OpenCheckoutAsync() => RunAsync("checkout", async () =>

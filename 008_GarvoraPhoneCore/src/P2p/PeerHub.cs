@@ -288,6 +288,8 @@ public sealed class PeerHub : IDisposable
         node.Calls.EndpointOf = hex => ParseAddress(Device(hex)?.Endpoint) ?? node.Nearby.FirstOrDefault(n => n.Hex == hex).At;
         node.Calls.Audio = _audio;
         node.Event += OnNode;
+        // Set before Start: its first announcement goes out at once, so a hidden device must not send it.
+        node.Announce = _doc.Settings.Visibility != "off";
         try { node.Start(); }
         catch (System.Net.Sockets.SocketException e)
         {

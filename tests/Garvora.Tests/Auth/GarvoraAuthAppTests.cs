@@ -14,7 +14,7 @@ public sealed class GarvoraAuthAppTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public void Create_keeps_the_credential_in_the_keyring_and_opens_links_through_the_portal()
+    public async Task Create_keeps_the_credential_in_the_keyring_and_opens_links_through_the_portal()
     {
         var layout = LinuxAppPaths.Resolve("auth-test", n => n == LinuxAppPaths.DataRootVariable ? _root : null).Ensure();
         var social = new SocialAppConfig("garvora-test");
@@ -31,8 +31,9 @@ public sealed class GarvoraAuthAppTests : IDisposable
         // The default opener is the https-only system browser, handing on to the desktop portal.
         Assert.False(services.OpenBrowser("http://example.com/"));
         Assert.True(services.OpenBrowser("https://accounts.example.com/auth?state=1"));
-        Assert.Contains("https://accounts.example.com/auth?state=1",
-            Host.Mock(Host.Session, UrlLauncher.PortalName, UrlLauncher.PortalPath, "GetMethodCalls", "OpenURI"));
+        // The launch runs in the background: wait for the portal to record it.
+        Assert.True(await Host.Until(() => Host.Mock(Host.Session, UrlLauncher.PortalName, UrlLauncher.PortalPath,
+            "GetMethodCalls", "OpenURI").Contains("https://accounts.example.com/auth?state=1")));
     }
 
     [Theory]

@@ -18,21 +18,24 @@ public class PowerHostTests
     static string Inhibitors() => Host.Run("gdbus", "call", "--address", Host.System, "--dest", Login,
         "--object-path", LoginPath, "--method", "org.freedesktop.login1.Manager.ListInhibitors");
 
+    /// <remarks>KeepAwake.Default is this inhibitor on the same two buses; the program's own holds
+    /// (wall board, kiosk, guest code) share it, so the test takes one of its own.</remarks>
     [Fact] // Q12
     public async Task Hold_inhibits_the_screensaver_until_the_last_hold_ends()
     {
         Host.Mock(Host.Session, "org.freedesktop.ScreenSaver", "/org/freedesktop/ScreenSaver", "ClearCalls");
+        var inhibitor = new IdleInhibitor(KeepAwake.AppName, Host.Session, Host.System);
 
-        var wall = KeepAwake.Hold("call wall is open");
-        await KeepAwake.Default.Settled;
-        var kiosk = KeepAwake.Hold("kiosk");
+        var wall = inhibitor.Hold("call wall is open");
+        await inhibitor.Settled;
+        var kiosk = inhibitor.Hold("kiosk");
         wall.Dispose();
-        await KeepAwake.Default.Settled;
-        Assert.Equal((true, InhibitPath.ScreenSaver), (KeepAwake.Active, KeepAwake.Default.Path));
+        await inhibitor.Settled;
+        Assert.Equal((true, InhibitPath.ScreenSaver), (inhibitor.Active, inhibitor.Path));
         kiosk.Dispose();
-        await KeepAwake.Default.Settled;
+        await inhibitor.Settled;
 
-        Assert.Equal((false, InhibitPath.None), (KeepAwake.Active, KeepAwake.Default.Path));
+        Assert.Equal((false, InhibitPath.None), (inhibitor.Active, inhibitor.Path));
         // The cookie Inhibit answered (42) goes back with UnInhibit; the second hold sent nothing.
         const string calls = "([('Inhibit', [<'Garvora'>, <'call wall is open'>]), ('UnInhibit', [<uint32 42>])],)\n";
         Assert.True(await Host.Until(() => ScreenSaverCalls() == calls), ScreenSaverCalls());

@@ -7,6 +7,7 @@ using Garvora.Phone;
 using Garvora.Phone.Compat;
 using Garvora.Phone.Ui;
 using Garvora.Platform.Linux;
+using Garvora.Platform.Linux.Secrets;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone;
@@ -17,6 +18,8 @@ namespace Garvora.Tests.Phone;
 /// </summary>
 public sealed class Phone : IDisposable
 {
+    private const string SessionSecret = "auth.session";
+
     public string Data { get; } = Directory.CreateTempSubdirectory("garvora-phone-").FullName;
     public PhoneHost Host { get; }
     public PhoneWindow Window { get; }
@@ -31,6 +34,9 @@ public sealed class Phone : IDisposable
             ["XDG_RUNTIME_DIR"] = Path.Combine(Data, "run"),
         };
         var layout = LinuxAppPaths.Resolve(Program.App, n => env.GetValueOrDefault(n) ?? Environment.GetEnvironmentVariable(n)).Ensure();
+        // The run's one keyring holds every test phone's secrets: a new install starts signed out
+        // (this computer stays the same device with its lines, as the cloud counts devices per person).
+        if (data is null) LinuxSecrets.Open(layout, NullCoreLog.Instance).Store.Delete(SessionSecret);
         Host = new PhoneHost(layout, NullCoreLog.Instance);
         Window = new PhoneWindow(Host, NullCoreLog.Instance);
         Window.ShowFront([]);

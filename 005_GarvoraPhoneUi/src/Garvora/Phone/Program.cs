@@ -174,9 +174,9 @@ public static class Program
     public static string? ArgValue(IReadOnlyList<string> args, string name)
     {
         // The i + 1 bound requires a value after the name, and the first match wins. ["--lang",
-        // "en"] gives "en"; a trailing "--lang" with nothing after it gives null.
+        // "en"] gives "en"; a trailing "--lang", or one followed by another "--" flag, gives null.
         for (var i = 0; i + 1 < args.Count; i++)
-            if (args[i] == name) return args[i + 1];
+            if (args[i] == name) return args[i + 1].StartsWith("--", StringComparison.Ordinal) ? null : args[i + 1];
         return null;
     }
 

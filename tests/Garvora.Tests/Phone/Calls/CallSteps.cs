@@ -1,0 +1,70 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.VisualTree;
+using Garvora.Phone.Ui;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Calls;
+
+/// <summary>Reaching a call the way a user does: signed in, the place's line registered.</summary>
+internal static class CallSteps
+{
+    public static PhoneShell? Shell(this Phone phone) => Ui.All<PhoneShell>(phone.Window).FirstOrDefault();
+
+    /// <summary>Signs in (the demo owner, ext 101) and waits for the shell and the place's registered line.</summary>
+    public static async Task<PhoneShell> ReadyAsync(this Phone phone)
+    {
+        // The session of an earlier phone of this run may come back from the keyring.
+        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || phone.Shell() is not null);
+        if (phone.Shell() is null) await phone.SignInAsync();
+        // The run's phones share one device id: the cloud may offer the place instead of connecting it at once.
+        await Ui.Until(() => phone.Shell() is not null || phone.Find<Button>("connect-places-go") is not null, 30000);
+        if (phone.Shell() is null && phone.Find<CheckBox>("connect-place-loc-main") is { } place)
+        {
+            if (place.IsChecked != true) place.IsChecked = true;
+            await Ui.Until(() => phone.Find<Button>("connect-places-go")?.IsEnabled == true);
+            Ui.Click(phone.Find<Button>("connect-places-go")!);
+        }
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true && phone.Shell() is not null, 30000);
+        return phone.Shell()!;
+    }
+
+    /// <summary>Types the number on the dial screen and presses Call.</summary>
+    public static async Task DialAsync(this Phone phone, string number)
+    {
+        phone.Shell()!.OpenTab(Garvora.Phone.UiModel.PhoneTab.Dial);
+        await Ui.Until(() => phone.Find<TextBox>(Garvora.Phone.UiModel.PhoneUiElements.Id(Garvora.Phone.UiModel.PhoneUiElement.Input)) is not null);
+        phone.Find<TextBox>(Garvora.Phone.UiModel.PhoneUiElements.Id(Garvora.Phone.UiModel.PhoneUiElement.Input))!.Text = number;
+        await Ui.Until(() => phone.Find<Button>("dial_call")!.IsEnabled);
+        Ui.Click(phone.Find<Button>("dial_call")!);
+    }
+
+    /// <summary>The cloud stand-in's PBX rings this device; returns the PBX call id.</summary>
+    public static async Task<string> RingAsync(this Phone phone, string from = "+4915112345678", string? name = "Eva Gast")
+    {
+        var answer = await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from, name });
+        await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing));
+        return answer!["callId"]!.GetValue<string>();
+    }
+
+    /// <summary>The texts of the toasts shown now.</summary>
+    public static IEnumerable<string?> Toasts(this Phone phone) =>
+        phone.Seen<Control>().Where(c => c.TestIdOf() == "toast").Select(AutomationProperties.GetName);
+
+    /// <summary>The controls of the window and of its overlay (dialogs, toasts).</summary>
+    public static IEnumerable<T> Seen<T>(this Phone phone) where T : Control =>
+        Ui.All<T>(phone.Window).Concat(OverlayLayer.GetOverlayLayer(phone.Window) is { } o
+            ? Ui.All<T>(o).Concat(o.GetVisualDescendants().OfType<T>()).Distinct() : []);
+
+    /// <summary>The control with this test id in the window or its overlay.</summary>
+    public static T? Seen<T>(this Phone phone, string testId) where T : Control =>
+        phone.Seen<T>().FirstOrDefault(c => c.TestIdOf() == testId);
+
+    public static void Tap(this Phone phone, string testId) => Ui.Click(phone.Find<Button>(testId) ?? throw new InvalidOperationException("no " + testId));
+
+    /// <summary>The context menus open now.</summary>
+    public static IEnumerable<ContextMenu> Menus(this Phone phone) =>
+        phone.Seen<ContextMenu>().Concat(phone.Window.GetVisualDescendants().OfType<ContextMenu>())
+            .Concat(Avalonia.Application.Current!.ApplicationLifetime is null ? [] : []).Where(m => m.IsOpen);
+}

@@ -1,0 +1,40 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using Garvora.UI.Controls;
+using Garvora.Phone.Ui;
+
+namespace Garvora.Tests.Phone.Intercom;
+
+/// <summary>Reaching the intercom's screens as a signed-in user does.</summary>
+internal static class IcomUi
+{
+    public static async Task<PhoneShell> ShellAsync(Phone phone)
+    {
+        await phone.SignInAsync();
+        // A new install picks its places: the one the person has a line at is ticked for "Connect".
+        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any() || phone.Find<Button>("connect-places-go") is { IsEnabled: true }, 30000);
+        if (phone.Find<Button>("connect-places-go") is { IsEnabled: true } go) Ui.Click(go);
+        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any());
+        return Ui.All<PhoneShell>(phone.Window).First();
+    }
+
+    /// <summary>Home's intercom row opens the intercom hub page.</summary>
+    public static async Task<PhoneShell> HubAsync(Phone phone)
+    {
+        var shell = await ShellAsync(phone);
+        await Ui.Until(() => phone.Find<Button>("control-cic-home-row") is not null);
+        Ui.Click(phone.Find<Button>("control-cic-home-row")!);
+        // With a conversation of this person's still open, the row opens it on top of the hub: back to the hub.
+        await Ui.Until(() => shell.Pages.Pages.Any(p => p is IntercomHubPage));
+        while (shell.Pages.Top is not IntercomHubPage) shell.Pages.Pop(shell.Pages.Top!);
+        await Ui.Until(() => phone.Find<Control>("icom-hub") is not null);
+        return shell;
+    }
+
+    /// <summary>A control by test id anywhere on screen, the shell's header strips included (they sit in its template).</summary>
+    public static T? Seen<T>(Phone phone, string testId) where T : Control =>
+        phone.Window.GetVisualDescendants().OfType<T>().FirstOrDefault(c => c.TestIdOf() == testId && c.IsEffectivelyVisible);
+
+    public static bool Shows(Phone phone, string text) =>
+        phone.Window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(text, StringComparison.Ordinal) == true);
+}

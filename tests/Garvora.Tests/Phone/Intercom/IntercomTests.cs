@@ -1,0 +1,76 @@
+using System.Net;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.Phone.Ui;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Intercom;
+
+/// <summary>J1, J4, J5, J8, J9, J10: the intercom row, its hub, the guest code, a visitor's knock, Solo.</summary>
+public class IntercomTests
+{
+    [AvaloniaFact]
+    public async Task The_home_row_opens_the_hub_with_its_four_cards()
+    {
+        using var phone = new Phone();
+        await IcomUi.HubAsync(phone);
+        foreach (var card in new[] { "icom-hub-guest", "icom-hub-stand", "icom-hub-solo", "icom-hub-colleague" })
+            Assert.NotNull(phone.Find<Control>(card));
+    }
+
+    [AvaloniaFact]
+    public async Task A_visitor_knocking_with_the_guest_code_is_taken_from_the_strip()
+    {
+        using var phone = new Phone();
+        var shell = await IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-guest")!);
+        await Ui.Until(() => phone.Find<Control>("icom-guest-code-qr") is not null);
+        Assert.StartsWith("Code valid for", phone.Find<TextBlock>("icom-guest-code-ttl")!.Text);
+
+        var label = "Visitor " + Guid.NewGuid().ToString("N")[..6];
+        await Cloud.StubAsync("knock", new { location = "loc-main", label, lang = "fr" });
+        await Ui.Until(() => IcomUi.Seen<Control>(phone, "icom-knock") is not null && IcomUi.Shows(phone, label));
+        Ui.Click(IcomUi.Seen<Button>(phone, "icom-knock-accept")!);
+        await Ui.Until(() => shell.Pages.Top is IntercomStaffPage && phone.Find<TextBlock>("icom-staff-device")?.Text == label);
+        Assert.Null(IcomUi.Seen<Control>(phone, "icom-knock"));
+
+        // Back from the conversation: the "intercom mode is on" strip, and turning it off.
+        Ui.Click(phone.Find<Button>("page_back")!);
+        await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-active-bar-off") is not null);
+        Ui.Click(IcomUi.Seen<Button>(phone, "icom-active-bar-off")!);
+        await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-active-bar-off") is null);
+    }
+
+    [AvaloniaFact]
+    public async Task Not_ours_on_a_knock_deletes_the_guest_code_it_came_with()
+    {
+        using var phone = new Phone();
+        await IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-guest")!);
+        await Ui.Until(() => phone.Find<Control>("icom-guest-code-qr") is not null);
+        var label = "Stranger " + Guid.NewGuid().ToString("N")[..6];
+        var code = (await Cloud.StubAsync("knock", new { location = "loc-main", label }))!["code"]!.GetValue<string>();
+        await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-knock-not-ours") is not null && IcomUi.Shows(phone, label));
+        Ui.Click(IcomUi.Seen<Button>(phone, "icom-knock-not-ours")!);
+        await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-knock-revoke") is not null);
+        Ui.Click(IcomUi.Seen<Button>(phone, "icom-knock-revoke")!);
+        await Ui.Until(() => IcomUi.Seen<Control>(phone, "icom-knock") is null);
+        using var page = await Cloud.Http.GetAsync(Cloud.Root + "/g/" + code);
+        Assert.Equal(HttpStatusCode.NotFound, page.StatusCode);
+    }
+
+    [AvaloniaFact]
+    public async Task Solo_opens_from_the_hub_and_shows_what_the_guest_says()
+    {
+        using var phone = new Phone();
+        await IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-solo")!);
+        await Ui.Until(() => phone.Find<Button>("icom-solo-start") is not null);
+        Ui.Click(phone.Find<Button>("icom-solo-start")!);
+        // The guest speaks once Solo's line is up at the stand-in.
+        for (var i = 0; ; i++)
+            try { await Cloud.StubAsync("intercom/say", new { location = "loc-main", email = "demo@garvora.test", side = "guest", text = "Bonjour", lang = "fr", translated = "Hello there" }); break; }
+            catch (HttpRequestException) when (i < 40) { await Ui.Until(() => true); await Task.Delay(250); }
+        await Ui.Until(() => IcomUi.Shows(phone, "Hello there"));
+    }
+}

@@ -1,0 +1,47 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Intercom;
+
+/// <summary>J13, J14, J15: talking with a colleague; the colleague's side is played through the cloud stand-in.</summary>
+public class TalkTests
+{
+    [AvaloniaFact]
+    public async Task A_talk_started_from_the_roster_shows_what_the_colleague_says()
+    {
+        using var phone = new Phone();
+        await IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-colleague")!);
+        await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf() == "talk-roster-colleague" && b.IsEnabled));
+        Ui.Click(Ui.All<Button>(phone.Window).First(b => b.TestIdOf() == "talk-roster-colleague"
+            && Ui.All<TextBlock>(b).Any(t => t.Text == "Anna Berg")));
+        await Ui.Until(() => phone.Find<Control>("talk-screen") is not null && phone.Find<Control>("talk-ptt") is not null);
+
+        var room = phone.Host.Talk!.Session!.Room;
+        await Cloud.StubAsync("intercom/say", new { location = "loc-main", room, email = "anna@garvora.test", text = "Hallo", translated = "Hello from Anna" });
+        await Ui.Until(() => IcomUi.Shows(phone, "Hello from Anna"));
+        Ui.Click(phone.Find<Button>("talk-end")!);
+        await Ui.Until(() => phone.Find<Control>("talk-screen") is null);
+    }
+
+    [AvaloniaFact]
+    public async Task A_colleagues_invitation_shows_on_the_strip_and_can_be_declined()
+    {
+        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
+        var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+        using var talk = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/phone/places/o-demo/loc-main/intercom/talk") { Content = JsonContent.Create(new { to = "101" }) };
+        talk.Headers.Authorization = new("Bearer", token);
+        (await Cloud.Http.SendAsync(talk)).EnsureSuccessStatusCode();
+
+        // The phone starts with the invitation waiting.
+        using var phone = new Phone();
+        await IcomUi.ShellAsync(phone);
+        await Ui.Until(() => IcomUi.Seen<Control>(phone, "talk-incoming") is not null && IcomUi.Shows(phone, "Anna Berg wants to talk"));
+        Ui.Click(IcomUi.Seen<Button>(phone, "talk-incoming-decline")!);
+        await Ui.Until(() => IcomUi.Seen<Control>(phone, "talk-incoming") is null);
+        Assert.Null(IcomUi.Seen<Control>(phone, "talk-incoming"));
+    }
+}

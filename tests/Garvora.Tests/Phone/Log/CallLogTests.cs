@@ -1,0 +1,122 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.Phone.UiModel;
+using Garvora.Platform.Linux.Notifications;
+using Garvora.Platform.Notifications;
+using Garvora.Tests.Hosts;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Log;
+
+/// <summary>G1, G5, G6: the call log, its search and the call card.</summary>
+public class CallLogTests
+{
+    /// <summary>G1: the search narrows the log; a search that finds nothing says so.</summary>
+    [AvaloniaTheory]
+    [InlineData("Müller", true)]
+    [InlineData("Zzyzx-nobody", false)]
+    public async Task The_log_search_shows_matches_or_nothing(string query, bool found)
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is not null);
+        Ui.Find<Control>(phone.Window, "calllog_search_field")!.SetValue(SearchBox.TextProperty, query);
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_search_results") is not null
+            && (LogUi.Find<Control>(phone, "calllog_search_nothing") is not null || LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is null));
+        Assert.Equal(found, LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is not null);
+        Assert.Equal(!found, LogUi.Find<Control>(phone, "calllog_search_nothing") is not null);
+    }
+
+    /// <summary>G5 + G6: a recorded call's card shows its summary and transcript.</summary>
+    [AvaloniaFact]
+    public async Task A_row_opens_the_call_card_with_summary_and_transcript()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-1");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "call_detail") is not null && LogUi.Find<Control>(phone, "detail_summary") is not null);
+        await LogUi.Until(phone, () => LogUi.Shows(phone, "booked a table for six on Friday at 19:00"));
+        await LogUi.Until(phone, () => LogUi.Shows(phone, "I'd like to book a table for six"));
+        Assert.True(LogUi.Shows(phone, "Reservation for Friday"));
+    }
+
+    /// <summary>G7: the PBX's recording file plays through the sound output and pauses on the second press.</summary>
+    [AvaloniaFact]
+    public async Task The_pbx_recording_plays_and_pauses()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-1");
+        await LogUi.ClickWhenShown(phone, "recording_pbx_play");
+        await LogUi.Until(phone, () => (LogUi.Find<Button>(phone, "recording_pbx_play")?.Content as string)?.StartsWith("⏸") == true);
+        await LogUi.ClickWhenShown(phone, "recording_pbx_play");
+        await LogUi.Until(phone, () => (LogUi.Find<Button>(phone, "recording_pbx_play")?.Content as string)?.StartsWith("▶") == true);
+    }
+}
+
+/// <summary>G2, G3, G8: callbacks, the row menu and "don't remember this number".</summary>
+public class CallLogActionTests
+{
+    /// <summary>G2: the home row opens the callbacks; "reached" takes one off the list and Undo puts it back.</summary>
+    [AvaloniaFact]
+    public async Task A_callback_marked_reached_leaves_the_list_and_undo_brings_it_back()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Home);
+        await LogUi.ClickWhenShown(phone, "callbacks-action");
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "mark_reached") is not null);
+        int Open() => Ui.All<Button>(phone.Window).Count(b => b.TestIdOf() == "mark_reached");
+        var before = Open();
+        await LogUi.ClickWhenShown(phone, "mark_reached");
+        await LogUi.Until(phone, () => Open() == before - 1);
+        await LogUi.ClickText(phone, "Undo");
+        await LogUi.Until(phone, () => Open() == before);
+        Assert.True(before > 0);
+    }
+
+    /// <summary>G4: a call that rings this phone and is given up shows the missed-call notice on the desktop
+    /// (through the desktop shell's presenter, as Program.Main sets it).</summary>
+    [AvaloniaFact]
+    public async Task A_call_given_up_while_ringing_shows_the_missed_call_notice()
+    {
+        using var phone = new Garvora.Tests.Phone.Start.DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter;
+        try
+        {
+            await phone.SignedInAsync();
+            var from = "+4917" + Random.Shared.Next(10_000_000, 99_999_999);
+            var ring = await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from });
+            await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing));
+            await Cloud.StubAsync("cancel", new { callId = ring!["callId"]!.GetValue<string>() });
+            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
+                "GetMethodCalls", "Notify").Contains(from)));
+        }
+        finally { WindowsToastPresenter.Shared = null; }
+    }
+
+    /// <summary>G3: "all calls with this number" from a row's menu narrows the log to that number.</summary>
+    [AvaloniaFact]
+    public async Task The_row_menu_shows_all_calls_with_the_number()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is not null);
+        LogUi.MenuClick(phone, "pbx_pbx-seed-3", "row_all_calls");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_by_number") is not null && LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is null);
+        Assert.NotNull(LogUi.Find<Button>(phone, "pbx_pbx-seed-3"));
+    }
+
+    /// <summary>G8: forgetting the number is confirmed first, then the cloud's answer shows in its place.</summary>
+    [AvaloniaFact]
+    public async Task Forgetting_the_number_asks_first_and_shows_the_result()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-3");
+        await LogUi.ClickWhenShown(phone, "forget_number");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "forget_confirm") is not null);
+        await LogUi.ClickText(phone, "Apply");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "forget_done") is not null);
+        Assert.Null(LogUi.Find<Button>(phone, "forget_number"));
+    }
+}

@@ -1,0 +1,82 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Log;
+
+/// <summary>H1, H7, H8: the contacts tab, conference rooms and my own contacts.</summary>
+public class ContactsTests
+{
+    /// <summary>H1: the search narrows the colleagues; a search that finds nobody leaves none.</summary>
+    [AvaloniaTheory]
+    [InlineData("Anna", true)]
+    [InlineData("Zzyzx", false)]
+    public async Task The_contacts_search_narrows_the_colleagues(string query, bool anna)
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "colleague_103") is not null);
+        LogUi.Find<Control>(phone, "contacts_search")!.SetValue(SearchBox.TextProperty, query);
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "colleague_103") is null
+            && (!anna || LogUi.Find<Button>(phone, "colleague_102") is not null));
+        Assert.Equal(anna, LogUi.Shows(phone, "Anna Berg"));
+    }
+
+    /// <summary>H7: the conferences chip lists the place's rooms.</summary>
+    [AvaloniaFact]
+    public async Task The_conferences_chip_lists_the_rooms()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+        await LogUi.ClickWhenShown(phone, "compat-conferences");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "conference_800") is not null);
+        Assert.True(LogUi.Shows(phone, "Team room"));
+    }
+
+    /// <summary>H8: a personal contact is added, then deleted, and Undo restores it.</summary>
+    [AvaloniaFact]
+    public async Task A_personal_contact_is_added_deleted_and_restored()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+        await LogUi.Until(phone, () => LogUi.Find<RadioButton>(phone, "contacts_tab_1") is not null);
+        LogUi.Find<RadioButton>(phone, "contacts_tab_1")!.IsChecked = true;
+        await LogUi.ClickWhenShown(phone, "my_contacts_add");
+        await LogUi.Until(phone, () => LogUi.Find<TextBox>(phone, "my_contact_name") is not null);
+        LogUi.Find<TextBox>(phone, "my_contact_name")!.Text = "Grete Koch";
+        LogUi.Find<TextBox>(phone, "my_contact_number")!.Text = "+4930444555";
+        await LogUi.ClickText(phone, "Save");
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "my_contact_row") is not null && LogUi.Shows(phone, "Grete Koch"));
+        var row = Ui.All<Control>(phone.Window).First(c => c.TestIdOf() == "my_contact_row" && c.ContextMenu is not null);
+        var delete = row.ContextMenu!.Items.OfType<MenuItem>().Last();
+        delete.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await LogUi.Until(phone, () => !LogUi.Shows(phone, "Grete Koch"));
+        await LogUi.ClickText(phone, "Undo");
+        await LogUi.Until(phone, () => LogUi.Shows(phone, "Grete Koch"));
+    }
+
+    /// <summary>H9: the system phone book is read only after "Allow"; its cards are then searchable.</summary>
+    [AvaloniaFact]
+    public async Task The_system_phone_book_is_read_after_allow()
+    {
+        var name = "Zora " + Guid.NewGuid().ToString("N")[..6];
+        var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } x ? x
+            : Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".local/share");
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(home, "contacts")).FullName, name + ".vcf");
+        File.WriteAllText(file, $"BEGIN:VCARD\nVERSION:3.0\nFN:{name}\nTEL;TYPE=cell:+4930123999\nEND:VCARD\n");
+        try
+        {
+            using var phone = new Phone();
+            await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+            await LogUi.Until(phone, () => LogUi.Find<RadioButton>(phone, "contacts_tab_2") is not null);
+            LogUi.Find<RadioButton>(phone, "contacts_tab_2")!.IsChecked = true;
+            await LogUi.ClickWhenShown(phone, "phonebook_allow");
+            await LogUi.Until(phone, () => LogUi.Shows(phone, name));
+            LogUi.Find<Control>(phone, "contacts_search")!.SetValue(SearchBox.TextProperty, "Zzyzx");
+            await LogUi.Until(phone, () => !LogUi.Shows(phone, name));
+        }
+        finally { File.Delete(file); }
+    }
+}

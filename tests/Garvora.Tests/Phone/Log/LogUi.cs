@@ -1,0 +1,67 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Log;
+
+/// <summary>Reaching the phone's tabs and menus as a signed-in user does.</summary>
+internal static class LogUi
+{
+    public static async Task<PhoneShell> ShellAsync(Phone phone, PhoneTab? tab = null)
+    {
+        // A session the keyring still holds from an earlier start skips the sign-in screen.
+        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || Ui.All<PhoneShell>(phone.Window).Any());
+        if (phone.Find<TextBox>("sign-in-email") is not null) await phone.SignInAsync();
+        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any());
+        var shell = Ui.All<PhoneShell>(phone.Window).First();
+        if (tab is { } t) shell.OpenTab(t);
+        return shell;
+    }
+
+    /// <summary>The control with this test id in the window or in a dialog open over it.</summary>
+    public static T? Find<T>(Phone phone, string testId) where T : Control =>
+        All(phone).OfType<T>().FirstOrDefault(c => c.TestIdOf() == testId);
+
+    static IEnumerable<Control> All(Phone phone) => phone.Window.GetVisualDescendants().OfType<Control>();
+
+    /// <summary>True when some text on screen (or in an open dialog) contains this.</summary>
+    public static bool Shows(Phone phone, string text) =>
+        All(phone).OfType<TextBlock>().Any(t => (t.Text is { Length: > 0 } s ? s
+            : string.Concat(t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text) ?? [])).Contains(text, StringComparison.Ordinal));
+
+    /// <summary>Clicks the item with this test id in the context menu of the control with that test id.</summary>
+    public static void MenuClick(Phone phone, string owner, string item)
+    {
+        var menu = phone.Find<Control>(owner)!.ContextMenu!;
+        var mi = menu.Items.OfType<MenuItem>().First(m => m.TestIdOf() == item);
+        mi.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    /// <summary>Ui.Until that names what was on screen when it gave up.</summary>
+    public static async Task Until(Phone phone, Func<bool> done, int timeoutMs = 15000)
+    {
+        try { await Ui.Until(done, timeoutMs); }
+        catch (TimeoutException) { throw new TimeoutException("on screen: " + Screen(phone)); }
+    }
+
+    static string Screen(Phone phone) => string.Join(" ", All(phone)
+        .Select(c => c.TestIdOf() is { Length: > 0 } id ? id : (c as TextBlock)?.Text is { Length: > 0 } t ? "'" + t + "'" : null).Where(s => s != null));
+
+    /// <summary>Clicks the shown button whose caption is this text (a dialog's unnamed buttons).</summary>
+    public static async Task ClickText(Phone phone, string caption)
+    {
+        Button? Target() => All(phone).OfType<Button>().LastOrDefault(b => b.Content as string == caption && b.IsEffectivelyEnabled);
+        await Until(phone, () => Target() is not null);
+        Ui.Click(Target()!);
+    }
+
+    /// <summary>Waits for a control with this test id, then clicks it.</summary>
+    public static async Task ClickWhenShown(Phone phone, string testId)
+    {
+        await Until(phone, () => Find<Button>(phone, testId) is { IsEffectivelyEnabled: true });
+        Ui.Click(Find<Button>(phone, testId)!);
+    }
+}

@@ -1,0 +1,84 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Pbx;
+
+/// <summary>P45-P48 diagnostics and P16-P18 the device card reached from it.</summary>
+[Collection("Pbx")]
+public class DiagTests
+{
+    private static async Task<Pm> DiagAsync()
+    {
+        var pm = await Pm.OpenAsync();
+        await pm.Click("pm_hub_section_diagnostics");
+        await pm.Wait<Control>("pm_diag_links");
+        return pm;
+    }
+
+    [AvaloniaFact]
+    public async Task P45_the_overview_shows_the_lights_and_the_demo_trunk()
+    {
+        using var pm = await DiagAsync();
+        Assert.Contains("PBX is online", pm.Label("pm_diag_light_pbx"));
+        Assert.Contains("Sipgate", pm.Label("pm_diag_trunk_t-1"));
+    }
+
+    [AvaloniaFact]
+    public async Task P46_the_call_path_check_runs()
+    {
+        using var pm = await DiagAsync();
+        await pm.Click("pm_diag_chain");
+        await pm.Click("pm-run-chain");
+        await Ui.Until(() => pm.Find<Control>("pm_diag_chain_last_known") is null);
+        Assert.DoesNotContain("Not checked yet", pm.Label("pm_diag_chain_pane"));
+    }
+
+    [AvaloniaFact]
+    public async Task P47_the_server_status_is_shown()
+    {
+        using var pm = await DiagAsync();
+        await pm.Click("pm_diag_server");
+        await pm.Wait<Control>("pm_diag_server_state");
+        Assert.Null(pm.Find<Control>("pm_diag_server_unknown"));
+    }
+
+    [AvaloniaFact]
+    public async Task P48_the_audit_log_lists_changes()
+    {
+        using var pm = await DiagAsync();
+        await pm.Click("pm_diag_audit");
+        await Ui.Until(() => Ui.All<Control>(pm.Window).Any(c => c.TestIdOf()?.StartsWith("pm_diag_audit_row_") == true));
+    }
+
+    private static async Task<Pm> DeviceAsync()
+    {
+        var pm = await DiagAsync();
+        await pm.Click(await pm.RowWith("pm_diag_phone_", "101 · Dana Demo"));
+        await pm.Wait<Control>("pm_device_verdict");
+        return pm;
+    }
+
+    [AvaloniaFact]
+    public async Task P16_the_device_card_shows_what_the_pbx_sees()
+    {
+        using var pm = await DeviceAsync();
+        Assert.NotNull(pm.Find<Control>("pm_device_pbx_sees"));
+    }
+
+    [AvaloniaFact]
+    public async Task P17_a_device_check_is_asked_for()
+    {
+        using var pm = await DeviceAsync();
+        await pm.Click("pm-device-diag");
+        await Ui.Until(() => pm.Find<Control>("pm_device_message") is not null || pm.Find<Control>("pm_device_diag_timeout") is not null, 40000);
+    }
+
+    [AvaloniaFact]
+    public async Task P18_a_device_password_reset_shows_the_new_password_once()
+    {
+        using var pm = await DeviceAsync();
+        await pm.Click("pm-device-reset");
+        Assert.NotEmpty((await pm.Wait<TextBox>("pm_device_once_password")).Text!);
+    }
+}

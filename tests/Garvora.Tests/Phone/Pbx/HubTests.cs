@@ -1,0 +1,47 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+
+namespace Garvora.Tests.Phone.Pbx;
+
+/// <summary>P1-P3 the hub and P49 the wizard.</summary>
+[Collection("Pbx")]
+public class HubTests
+{
+    [AvaloniaFact]
+    public async Task P1_the_hub_shows_the_health_lights()
+    {
+        using var pm = await Pm.OpenAsync();
+        Assert.Contains("PBX is online", pm.Label("pm_hub_light_pbx"));
+        Assert.Contains("trunk", pm.Label("pm_hub_light_trunks"));
+    }
+
+    [AvaloniaFact]
+    public async Task P2_closing_for_the_day_offers_to_open_again()
+    {
+        using var pm = await Pm.OpenAsync();
+        var close = pm.Label("pm-light-toggle");
+        await pm.Click("pm-light-toggle");
+        await Ui.Until(() => pm.Find<Button>("pm-light-toggle") is { } b && pm.Label("pm-light-toggle") != close);
+        await pm.Click("pm-light-toggle");
+        await Ui.Until(() => pm.Label("pm-light-toggle") == close);
+    }
+
+    [AvaloniaFact]
+    public async Task P3_full_settings_open_the_web_admin()
+    {
+        using var pm = await Pm.OpenAsync();
+        var before = Browser.Opened().Length;
+        await pm.Click("pm-web-admin");
+        await Ui.Until(() => Browser.Opened().Skip(before).Any(u => u.Contains("/telephony")));
+    }
+
+    [AvaloniaFact]
+    public async Task P49_the_wizard_shows_its_steps()
+    {
+        using var pm = await Pm.OpenAsync();
+        await pm.Click("pm-more-step-by-step");
+        await pm.Wait<Control>("pm_wizard_progress");
+        Assert.Contains("Step", pm.Label("pm_wiz_progress_step"));
+        Assert.NotNull(pm.Find<Button>("pm_wiz_step_hours"));
+    }
+}

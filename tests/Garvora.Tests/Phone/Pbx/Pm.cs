@@ -1,0 +1,84 @@
+using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
+using Avalonia.Threading;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Pbx;
+
+/// <summary>The PBX management window as a user reaches it: signed in, home, the Manage chip.</summary>
+internal sealed class Pm : IDisposable
+{
+    public Phone Phone { get; } = new();
+    public Window Window { get; private set; } = null!;
+
+    public static async Task<Pm> OpenAsync()
+    {
+        var pm = new Pm();
+        await Ui.Until(() => pm.Phone.Find<TextBox>("sign-in-email") is not null || pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
+        if (pm.Phone.Find<TextBox>("sign-in-email") is not null) await pm.Phone.SignInAsync();
+        await Ui.Until(() => pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
+        Ui.Click(pm.Phone.Find<Button>("home-card-manage")!);
+        await Ui.Until(() => pm.Phone.Window.OwnedWindows.Count > 0);
+        pm.Window = pm.Phone.Window.OwnedWindows[0];
+        await Ui.Until(() => pm.Find<Control>("pm_hub_sections") is not null, 60000);
+        return pm;
+    }
+
+    public T? Find<T>(string id) where T : Control => Ui.Find<T>(Window, id);
+
+    /// <summary>Waits for the control with this test id in the window.</summary>
+    public async Task<T> Wait<T>(string id) where T : Control
+    {
+        await Ui.Until(() => Find<T>(id) is { IsEffectivelyVisible: true });
+        return Find<T>(id)!;
+    }
+
+    /// <summary>Waits for the button with this test id and presses it.</summary>
+    public async Task Click(string id)
+    {
+        var b = await Wait<Button>(id);
+        await Ui.Until(() => b.IsEffectivelyEnabled);
+        Ui.Click(b);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Presses the hold-to-confirm button with this test id until it confirms.</summary>
+    public async Task Hold(string id)
+    {
+        var b = await Wait<Button>(id);
+        var at = b.TranslatePoint(new Avalonia.Point(b.Bounds.Width / 2, b.Bounds.Height / 2), Window)!.Value;
+        Window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        var end = Environment.TickCount64 + 3000;
+        await Ui.Until(() => Environment.TickCount64 > end || !b.IsAttachedToVisualTree());
+        Window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+    }
+
+    /// <summary>The test id of the row (a button whose id starts so) that shows this text.</summary>
+    public async Task<string> RowWith(string prefix, string text)
+    {
+        Button? row = null;
+        await Ui.Until(() => (row = Ui.All<Button>(Window).FirstOrDefault(b => b.TestIdOf()?.StartsWith(prefix) == true
+            && Ui.All<TextBlock>(b).Any(t => t.Text?.Contains(text) == true))) is not null);
+        return row!.TestIdOf()!;
+    }
+
+    /// <summary>The window's back arrow.</summary>
+    public void Back() => Ui.Click(Window.GetVisualDescendants().OfType<Button>().First(b => b.TestIdOf() == "screen_back"));
+
+    /// <summary>The text a control shows (a button's label).</summary>
+    public string Label(string id) => string.Join(" ", Ui.All<TextBlock>(Find<Control>(id)!).Select(t => t.Text));
+
+    /// <summary>Every text the window shows now.</summary>
+    public string Texts => string.Join("\n", Ui.All<TextBlock>(Window).Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
+
+    public void Dispose() => Phone.Dispose();
+}
+
+/// <summary>The links the stand-in browser of .ci/hosts was handed.</summary>
+internal static class Browser
+{
+    public static string[] Opened() =>
+        Environment.GetEnvironmentVariable("GARVORA_BROWSER_LOG") is { } log && File.Exists(log) ? File.ReadAllLines(log) : [];
+}

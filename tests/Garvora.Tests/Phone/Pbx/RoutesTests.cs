@@ -1,0 +1,79 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Pbx;
+
+/// <summary>P29-P35: call routing.</summary>
+[Collection("Pbx")]
+public class RoutesTests
+{
+    private static async Task<Pm> RoutesAsync()
+    {
+        var pm = await Pm.OpenAsync();
+        await pm.Click("pm_hub_section_routes");
+        await pm.Wait<Control>("pm_routes_inbound");
+        return pm;
+    }
+
+    [AvaloniaFact]
+    public async Task P29_the_demo_number_goes_to_the_queue_then_voicemail()
+    {
+        using var pm = await RoutesAsync();
+        Assert.Contains("600 · Reservations · 20 s → Voicemail", pm.Label("pm_routes_line_l-1"));
+    }
+
+    [AvaloniaFact]
+    public async Task P30_a_changed_wait_is_saved_to_the_route()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_line_l-1");
+        var wait = await pm.Wait<ComboBox>("pm_route_wait");
+        var old = wait.SelectedIndex;
+        wait.SelectedIndex = old + 1;
+        await pm.Click("pm_route_save");
+        await Ui.Until(() => pm.Label("pm_routes_line_l-1").Contains("25 s"));
+        (await pm.Wait<ComboBox>("pm_route_wait")).SelectedIndex = old;
+        await pm.Click("pm_route_save");
+        await Ui.Until(() => pm.Label("pm_routes_line_l-1").Contains("20 s"));
+    }
+
+    [AvaloniaFact]
+    public async Task P32_outgoing_calls_use_the_demo_trunk()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_outbound");
+        var via = await pm.Wait<ComboBox>("pm_route_out_default");
+        Assert.Equal("pm_route_out_default_t-1", (via.SelectedItem as Control)?.TestIdOf());
+        Assert.True(pm.Find<CheckBox>("pm_route_out_enabled")!.IsChecked);
+    }
+
+    [AvaloniaFact]
+    public async Task P33_ring_groups_list_the_queue_and_its_members()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_groups");
+        Assert.Contains("All at once · 101, 102, 103", pm.Label(await pm.RowWith("pm_group_row_", "600 · Reservations")));
+    }
+
+    [AvaloniaFact]
+    public async Task P34_the_route_check_shows_where_a_call_goes()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_check");
+        (await pm.Wait<ComboBox>("pm_route_check_number")).SelectedIndex = 0;
+        await pm.Wait<Control>("pm_route_check_result");
+        Assert.Contains("600", pm.Label("pm_route_check_result"));
+    }
+
+    [AvaloniaFact]
+    public async Task P35_a_blocked_number_is_listed_and_removed()
+    {
+        using var pm = await RoutesAsync();
+        var number = "+49151" + Random.Shared.Next(1000000, 9999999);
+        (await pm.Wait<TextBox>("pm_routes_block_number")).Text = number;
+        await pm.Click("pm_routes_block_add");
+        await pm.Click("pm_routes_block_remove_" + number);
+        await Ui.Until(() => pm.Find<Button>("pm_routes_block_remove_" + number) is null);
+    }
+}

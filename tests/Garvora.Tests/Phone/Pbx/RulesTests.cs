@@ -1,0 +1,76 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.Pbx;
+
+/// <summary>P36-P44: the rule cards and their panes.</summary>
+[Collection("Pbx")]
+public class RulesTests
+{
+    private static async Task<Pm> RuleAsync(string card)
+    {
+        var pm = await Pm.OpenAsync();
+        await pm.Click("pm_hub_section_rules");
+        await pm.Click(card);
+        return pm;
+    }
+
+    [AvaloniaFact]
+    public async Task P36_the_rule_cards_show_their_state()
+    {
+        using var pm = await Pm.OpenAsync();
+        await pm.Click("pm_hub_section_rules");
+        await pm.Wait<Control>("pm_rules_connection");
+        Assert.Contains("Devices per person: 3", pm.Label("pm_rules_connection"));
+    }
+
+    /// <summary>P37-P41: each policy pane opens with the place's policy loaded, switched on as its card says.</summary>
+    [AvaloniaTheory]
+    [InlineData("pm_rules_translate", "pm_rule_tr_enabled")]
+    [InlineData("pm_rules_intercom", "pm_rule_ic_enabled")]
+    [InlineData("pm_rules_recording", "pm_rule_rec_enabled")]
+    [InlineData("pm_rules_presence", "pm_rule_pr_watchdog")]
+    public async Task P37_to_P40_a_policy_pane_shows_the_policy(string card, string enabled)
+    {
+        using var pm = await RuleAsync(card);
+        Assert.True((await pm.Wait<CheckBox>(enabled)).IsChecked);
+    }
+
+    [AvaloniaFact]
+    public async Task P41_connection_rules_show_the_device_limit()
+    {
+        using var pm = await RuleAsync("pm_rules_connection");
+        await pm.Wait<Control>("pm_rule_con_max");
+        Assert.Null(pm.Find<Control>("pm_rule_connection_loading"));
+    }
+
+    [AvaloniaFact]
+    public async Task P42_an_unblocked_address_is_counted()
+    {
+        using var pm = await RuleAsync("pm_rules_security");
+        (await pm.Wait<TextBox>("pm_rule_sec_address")).Text = "203.0.113." + Random.Shared.Next(1, 250);
+        await pm.Click("pm_rule_sec_unblock");
+        await Ui.Until(() => !pm.Label("pm_rules_security").Contains("0 addresses"));
+    }
+
+    [AvaloniaFact]
+    public async Task P43_opening_hours_save_from_the_hours_card()
+    {
+        using var pm = await RuleAsync("pm_rules_hours");
+        await pm.Click("pm_wiz_hours_save");
+        await Ui.Until(() => pm.Find<Button>("pm_wiz_hours_save") is { IsEffectivelyEnabled: true });
+        Assert.Null(pm.Find<Control>("pm_wiz_hours_error"));
+    }
+
+    /// <summary>P44 and P4: the demo's voicemail is the queue's overflow, set on the web; its greyed Save explains why.</summary>
+    [AvaloniaFact]
+    public async Task P44_P4_voicemail_of_a_queue_explains_that_it_is_set_on_the_web()
+    {
+        using var pm = await RuleAsync("pm_rules_hours");
+        Assert.False((await pm.Wait<Button>("pm_wiz_vm_save")).IsEffectivelyEnabled);
+        await pm.Click("pm_wiz_vm_save_why");
+        await Ui.Until(() => pm.Window.GetVisualDescendants().OfType<Control>().Any(c => c.TestIdOf() == "pm_hub_why"));
+    }
+}

@@ -1,0 +1,123 @@
+using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Garvora.Tests.Hosts;
+using Garvora.UI.Controls;
+
+namespace Garvora.Tests.Phone.SelfServe;
+
+/// <summary>O1, O5, O6, O7: the Home PBX section and the call boards it opens, against the cloud stand-in's board.</summary>
+public class BoardTests
+{
+    internal static string Texts(Control c) => string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
+
+    /// <summary>Signs in as the demo owner and taps a chip of Home's PBX section; answers the window it opens.</summary>
+    internal static async Task<Window> OpenAsync(Phone phone, string chip, string window)
+    {
+        await phone.HomeAsync();
+        await Ui.Until(() => phone.Find<Button>(chip) is not null);
+        Ui.Click(phone.Find<Button>(chip)!);
+        await Ui.Until(() => phone.Window.OwnedWindows.Any(w => w.GetType().Name == window));
+        return phone.Window.OwnedWindows.First(w => w.GetType().Name == window);
+    }
+
+    [AvaloniaFact] // O1
+    public async Task Home_shows_the_pbx_card_and_its_chips_for_the_owner_of_an_active_pbx()
+    {
+        using var phone = new Phone();
+        await phone.HomeAsync();
+        await Ui.Until(() => phone.Find<Button>("home-card-wall") is not null);
+        var section = phone.Find<Control>("home_pbx")!;
+        Assert.Contains("Your PBX", Texts(section));
+        Assert.All(new[] { "home-card-manage", "home-card-console", "home-card-wall" }, id => Assert.NotNull(Ui.Find<Button>(section, id)));
+        Assert.Null(Ui.Find<Button>(section, "home.order"));
+    }
+
+    [AvaloniaFact] // O5
+    public async Task The_console_shows_the_place_staff_and_queue_with_labelled_actions()
+    {
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        await Ui.Until(() => Ui.Find<Control>(w, "console.queue.600") is not null);
+        Assert.Contains("Anna Berg", Texts(Ui.Find<Control>(w, "board-console-operators")!));
+        Assert.Contains("Reservations", Texts(Ui.Find<Control>(w, "console.queue.600")!));
+        Assert.DoesNotContain(Ui.All<Button>(w), b => b.TestIdOf()?.StartsWith("console.act.") == true && b.Content as string == "Summary");
+    }
+
+    [AvaloniaFact] // O6
+    public async Task The_wall_board_goes_fullscreen_and_keeps_the_screen_awake()
+    {
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-wall", "WallWindow");
+        await Ui.Until(() => Ui.Find<Control>(w, "queue-600") is not null);
+        Ui.Click(Ui.Find<Button>(w, "wall-fullscreen")!);
+        Assert.Equal(WindowState.FullScreen, w.WindowState);
+        Assert.StartsWith("Full screen", Ui.Find<Button>(w, "wall-fullscreen")!.Content as string);
+        Ui.Find<CheckBox>(w, "wall-keep-awake")!.IsChecked = true;
+        Assert.True(await Host.Until(() => Host.Mock(Host.Session, "org.freedesktop.ScreenSaver", "/org/freedesktop/ScreenSaver", "GetCalls").Contains("call wall is open")));
+    }
+
+    [AvaloniaFact] // O7
+    public async Task A_wall_metric_opens_its_history_chart()
+    {
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-wall", "WallWindow");
+        await Ui.Until(() => Ui.Find<Button>(w, "tile-answered") is not null);
+        Ui.Click(Ui.Find<Button>(w, "tile-answered")!);
+        await Ui.Until(() => w.OwnedWindows.Any(h => Ui.Find<Control>(h, "wall.history.chart") is not null));
+    }
+
+    [AvaloniaTheory] // O5, O9: a live call on the console, with monitoring offered only in a monitor build
+    [InlineData("1", true)]
+    [InlineData(null, false)]
+    public async Task A_live_call_shows_on_the_console_with_monitoring_only_when_enabled(string? monitor, bool offered)
+    {
+        Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", monitor);
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        var from = "+49151" + Random.Shared.Next(10000000, 99999999);
+        var call = (await Cloud.StubAsync("ring", new { to = "104", from }))!["callId"]!.ToString();
+        try
+        {
+            await Cloud.StubAsync("answered", new { callId = call, by = "104" });
+            await Ui.Until(() => Ui.Find<Control>(w, "console.call." + call) is { } c && Texts(c).Contains(from));
+            Assert.Equal(offered, Ui.Find<Button>(Ui.Find<Control>(w, "console.call." + call)!, "console.monitor.listen") is not null);
+        }
+        finally
+        {
+            await Cloud.StubAsync("hangup", new { callId = call });
+            Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", null);
+        }
+    }
+
+    [AvaloniaFact] // O8
+    public async Task The_live_transcript_of_a_coached_call_shows_what_the_cloud_pushes()
+    {
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915122334455" }))!["callId"]!.ToString();
+        try
+        {
+            await Cloud.StubAsync("answered", new { callId = call, by = "104" });
+            await Ui.Until(() => Ui.Find<CheckBox>(w, "console.act.coach." + call) is not null);
+            Ui.Find<CheckBox>(w, "console.act.coach." + call)!.IsChecked = true;
+            await Ui.Until(() => Ui.Find<Button>(w, "console.act.transcript:" + call) is { IsEnabled: true });
+            Ui.Click(Ui.Find<Button>(w, "console.act.transcript:" + call)!);
+            await Ui.Until(() => w.OwnedWindows.Concat(phone.Window.OwnedWindows).Any(t => Ui.Find<Control>(t, "console.transcript") is not null));
+            var t = w.OwnedWindows.Concat(phone.Window.OwnedWindows).First(t => Ui.Find<Control>(t, "console.transcript") is not null);
+            bool Shown() => Texts(t).Contains("A table for four tonight?") && Texts(t).Contains("Offer the terrace at 8 pm");
+            // Pushed again until the window's socket has joined the place's coach line.
+            for (var i = 0; i < 15 && !Shown(); i++)
+            {
+                await Cloud.StubAsync("coach", new { location = "loc-main", frames = new object[]
+                {
+                    new { type = "transcript", callId = call, speaker = "guest", text = "A table for four tonight?" },
+                    new { type = "tip", callId = call, id = "tip-1", title = "Tonight", answer = "Offer the terrace at 8 pm" },
+                } });
+                try { await Ui.Until(Shown, 1000); } catch (TimeoutException) { }
+            }
+            Assert.True(Shown());
+        }
+        finally { await Cloud.StubAsync("hangup", new { callId = call }); }
+    }
+}
