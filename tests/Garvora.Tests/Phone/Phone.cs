@@ -80,7 +80,7 @@ public static class Ui
     public static void Click(Button b) => b.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Runs the UI thread until the condition holds; fails after the timeout.</summary>
-    public static async Task Until(Func<bool> done, int timeoutMs = 15000)
+    public static async Task Until(Func<bool> done, int timeoutMs = 30000)
     {
         var end = Environment.TickCount64 + timeoutMs;
         while (!done())

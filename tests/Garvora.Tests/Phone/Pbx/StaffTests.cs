@@ -37,6 +37,7 @@ public class StaffTests
     {
         using var pm = await Pm.OpenAsync();
         await pm.Click("pm_hub_section_staff");
+        await pm.Wait<Button>("pm_staff_row_101");
         (await pm.Wait<TextBox>("pm_staff_search")).Text = "Anna";
         await Ui.Until(() => pm.Find<Button>("pm_staff_row_101") is null);
         Assert.NotNull(pm.Find<Button>("pm_staff_row_102"));
