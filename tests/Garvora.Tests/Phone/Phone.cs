@@ -57,6 +57,26 @@ public sealed class Phone : IDisposable
         await Ui.Until(() => Find<Control>("sign-in") is null || Find<TextBlock>("sign-in-message")?.Text is { Length: > 0 });
     }
 
+    /// <summary>
+    /// Signs in unless a session came back from the keyring (the run's phones share it), takes the
+    /// place the cloud may offer this device instead of connecting it, and waits for the shell.
+    /// </summary>
+    public async Task<PhoneShell> ShellAsync(string email = "demo@garvora.test", string password = "garvora-demo")
+    {
+        PhoneShell? Shell() => Ui.All<PhoneShell>(Window).FirstOrDefault();
+        await Ui.Until(() => Find<TextBox>("sign-in-email") is not null || Shell() is not null);
+        if (Shell() is null) await SignInAsync(email, password);
+        await Ui.Until(() => Shell() is not null || Find<Button>("connect-places-go") is not null);
+        if (Shell() is null && Find<CheckBox>("connect-place-loc-main") is { } place)
+        {
+            if (place.IsChecked != true) place.IsChecked = true;
+            await Ui.Until(() => Find<Button>("connect-places-go")?.IsEnabled == true);
+            Ui.Click(Find<Button>("connect-places-go")!);
+        }
+        await Ui.Until(() => Shell() is not null);
+        return Shell()!;
+    }
+
     public void Dispose()
     {
         Window.Close();

@@ -15,17 +15,7 @@ internal static class CallSteps
     /// <summary>Signs in (the demo owner, ext 101) and waits for the shell and the place's registered line.</summary>
     public static async Task<PhoneShell> ReadyAsync(this Phone phone)
     {
-        // The session of an earlier phone of this run may come back from the keyring.
-        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || phone.Shell() is not null);
-        if (phone.Shell() is null) await phone.SignInAsync();
-        // The run's phones share one device id: the cloud may offer the place instead of connecting it at once.
-        await Ui.Until(() => phone.Shell() is not null || phone.Find<Button>("connect-places-go") is not null, 30000);
-        if (phone.Shell() is null && phone.Find<CheckBox>("connect-place-loc-main") is { } place)
-        {
-            if (place.IsChecked != true) place.IsChecked = true;
-            await Ui.Until(() => phone.Find<Button>("connect-places-go")?.IsEnabled == true);
-            Ui.Click(phone.Find<Button>("connect-places-go")!);
-        }
+        await phone.ShellAsync();
         await Ui.Until(() => phone.Host.Engine?.Line.Registered == true && phone.Shell() is not null, 30000);
         return phone.Shell()!;
     }

@@ -8,15 +8,7 @@ namespace Garvora.Tests.Phone.Intercom;
 /// <summary>Reaching the intercom's screens as a signed-in user does.</summary>
 internal static class IcomUi
 {
-    public static async Task<PhoneShell> ShellAsync(Phone phone)
-    {
-        await phone.SignInAsync();
-        // A new install picks its places: the one the person has a line at is ticked for "Connect".
-        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any() || phone.Find<Button>("connect-places-go") is { IsEnabled: true }, 30000);
-        if (phone.Find<Button>("connect-places-go") is { IsEnabled: true } go) Ui.Click(go);
-        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any());
-        return Ui.All<PhoneShell>(phone.Window).First();
-    }
+    public static Task<PhoneShell> ShellAsync(Phone phone) => phone.ShellAsync();
 
     /// <summary>Home's intercom row opens the intercom hub page.</summary>
     public static async Task<PhoneShell> HubAsync(Phone phone)

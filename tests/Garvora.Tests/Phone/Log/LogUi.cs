@@ -12,11 +12,7 @@ internal static class LogUi
 {
     public static async Task<PhoneShell> ShellAsync(Phone phone, PhoneTab? tab = null)
     {
-        // A session the keyring still holds from an earlier start skips the sign-in screen.
-        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || Ui.All<PhoneShell>(phone.Window).Any());
-        if (phone.Find<TextBox>("sign-in-email") is not null) await phone.SignInAsync();
-        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any());
-        var shell = Ui.All<PhoneShell>(phone.Window).First();
+        var shell = await phone.ShellAsync();
         if (tab is { } t) shell.OpenTab(t);
         return shell;
     }

@@ -16,8 +16,7 @@ internal sealed class Pm : IDisposable
     public static async Task<Pm> OpenAsync()
     {
         var pm = new Pm();
-        await Ui.Until(() => pm.Phone.Find<TextBox>("sign-in-email") is not null || pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
-        if (pm.Phone.Find<TextBox>("sign-in-email") is not null) await pm.Phone.SignInAsync();
+        await pm.Phone.ShellAsync();
         await Ui.Until(() => pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
         Ui.Click(pm.Phone.Find<Button>("home-card-manage")!);
         await Ui.Until(() => pm.Phone.Window.OwnedWindows.Count > 0);

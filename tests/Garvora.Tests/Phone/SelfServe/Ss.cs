@@ -8,8 +8,7 @@ static class Ss
     /// already (the session another test of this run left in the keyring); then waits for Home.</summary>
     public static async Task HomeAsync(this Phone phone, string email = "demo@garvora.test", string password = "garvora-demo")
     {
-        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || phone.Find<Control>("home_pbx") is not null);
-        if (phone.Find<TextBox>("sign-in-email") is not null) await phone.SignInAsync(email, password);
+        await phone.ShellAsync(email, password);
         await Ui.Until(() => phone.Find<Control>("home_pbx") is not null);
     }
 }

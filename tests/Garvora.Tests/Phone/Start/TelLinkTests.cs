@@ -24,10 +24,7 @@ public class TelLinkTests
     {
         using var phone = new Phone();
         if (beforeSignIn) phone.Window.Activate([link]);
-        // The run's phones share one keyring (notes/A5-harness.md): a phone may start signed in already.
-        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || Ui.All<PhoneShell>(phone.Window).Any());
-        if (phone.Find<TextBox>("sign-in-email") is not null) await phone.SignInAsync();
-        await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).Any());
+        await phone.ShellAsync();
         if (!beforeSignIn) phone.Window.Activate([link]);
 
         var input = PhoneUiElements.Id(PhoneUiElement.Input);
@@ -41,8 +38,7 @@ public class TelLinkTests
     public async Task Settings_tell_who_opens_tel_links()
     {
         using var phone = new Phone();
-        await Ui.Until(() => phone.Find<TextBox>("sign-in-email") is not null || Ui.All<PhoneShell>(phone.Window).Any());
-        if (phone.Find<TextBox>("sign-in-email") is not null) await phone.SignInAsync();
+        await phone.ShellAsync();
         await Ui.Until(() => phone.Find<Button>("header_settings") is not null);
         Ui.Click(phone.Find<Button>("header_settings")!);
         await Ui.Until(() => phone.Find<TextBlock>("tel-links-state") is not null);
