@@ -24,11 +24,14 @@ public class EmptyState : Border
     public string? Title
     {
         get => _title.Text;
-        set
-        {
-            _title.Text = value;
-            AutomationProperties.SetName(this, value);
-        }
+        set => Say(this, _title, value);
+    }
+
+    /// <summary>Shows the line and gives the owner the same accessible name.</summary>
+    internal static void Say(Control owner, TextBlock line, string? value)
+    {
+        line.Text = value;
+        AutomationProperties.SetName(owner, value);
     }
 
     internal static TextBlock Centred(string role) => new TextBlock
@@ -60,11 +63,7 @@ public class LoadingBox : Border
     public string? Text
     {
         get => _text.Text;
-        set
-        {
-            _text.Text = value;
-            AutomationProperties.SetName(this, value);
-        }
+        set => EmptyState.Say(this, _text, value);
     }
 }
 
@@ -85,11 +84,7 @@ public class ErrorBox : Border
     public string? Message
     {
         get => _message.Text;
-        set
-        {
-            _message.Text = value;
-            AutomationProperties.SetName(this, value);
-        }
+        set => EmptyState.Say(this, _message, value);
     }
 }
 
@@ -122,11 +117,7 @@ public class StateBanner : Border
     public string? Text
     {
         get => _text.Text;
-        set
-        {
-            _text.Text = value;
-            AutomationProperties.SetName(this, value);
-        }
+        set => EmptyState.Say(this, _text, value);
     }
 
     /// <summary>The tint of each kind: trouble in danger, waiting in warning.</summary>

@@ -26,6 +26,7 @@ public sealed class IntercomKnockHub(PhoneApi api, IntercomHub icom, Func<Cancel
     private static readonly TimeSpan Every = TimeSpan.FromSeconds(3);
     private int _polling;
     private bool _started;
+    private volatile bool _stopped;
 
     /// <summary>A new request arrived.</summary>
     public event Action<IntercomKnockCard>? Rang;
@@ -42,6 +43,9 @@ public sealed class IntercomKnockHub(PhoneApi api, IntercomHub icom, Func<Cancel
         _started = true;
         _ = LoopAsync();
     }
+
+    /// <summary>Ends the polling (the person signed out or the host closes).</summary>
+    public void Stop() => _stopped = true;
 
     /// <summary>Reads the request again now.</summary>
     public void Resync() => _ = PollAsync();
@@ -100,7 +104,7 @@ public sealed class IntercomKnockHub(PhoneApi api, IntercomHub icom, Func<Cancel
     {
         using var timer = new PeriodicTimer(Every);
         do await PollAsync();
-        while (await timer.WaitForNextTickAsync());
+        while (await timer.WaitForNextTickAsync() && !_stopped);
     }
 
     private async Task PollAsync()

@@ -68,6 +68,7 @@ public sealed partial class PhoneHost
         _intercom?.EndSession();
         _talk?.Close();
         _solo?.Close();
+        _knocks?.Stop();
         (_intercom, _talk, _solo, _knocks) = (null, null, null, null);
     }
 }
