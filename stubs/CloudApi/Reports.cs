@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Garvora.Stubs.CloudApi;
 
-/// <summary>What the phone reports is stored (and listable for tests under <c>/_stub/</c>); device reports answer with the problems they show.</summary>
+/// <summary>What the phone reports is stored (and listable for tests under <c>/_stub/</c>); device reports answer with the problems they show and the device's journal, newest first.</summary>
 static class Reports
 {
     /// <summary>The problems a device report's check shows: an error step is a blocker, a warning a warning.</summary>
@@ -60,7 +60,7 @@ static class Reports
                 ["supportCode"] = SupportCode(device),
                 ["health"] = new JsonObject { ["registered"] = device.Bo("registered"), ["lastSeenAt"] = device.S("lastSeenAt") },
                 ["problems"] = Problems(report).Select(pr => (JsonNode?)pr).ToArr(),
-                ["journal"] = reports.Objs().Where(r => r.S("deviceId") == x.R("deviceId")).TakeLast(20).Select(r => (JsonNode?)new JsonObject
+                ["journal"] = reports.Objs().Where(r => r.S("deviceId") == x.R("deviceId")).TakeLast(20).Reverse().Select(r => (JsonNode?)new JsonObject
                 {
                     ["id"] = r.S("id"), ["kind"] = r["body"]?["check"] is JsonObject ? "check" : "log", ["atMs"] = r.L("atMs"), ["state"] = "sent",
                 }).ToArr(),

@@ -1,12 +1,17 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
+using Garvora.Tests.Hosts;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Intercom;
 
-/// <summary>J1, J4, J5, J8, J9, J10: the intercom row, its hub, the guest code, a visitor's knock, Solo.</summary>
+/// <summary>J1-J5, J8, J9, J10: the intercom row, turning it on, an issue explained, its hub, the guest code, a visitor's knock, Solo.</summary>
 public class IntercomTests
 {
     [AvaloniaFact]
@@ -73,4 +78,56 @@ public class IntercomTests
             catch (HttpRequestException) when (i < 40) { await Ui.Until(() => true); await Task.Delay(250); }
         await Ui.Until(() => IcomUi.Shows(phone, "Hello there"));
     }
+
+    /// <summary>The owner turns the main place's intercom on or off, as the PBX rules page does.</summary>
+    static async Task SetIntercomAsync(bool on)
+    {
+        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
+        var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+        using var rules = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/rules.intercom?location=loc-main") { Content = JsonContent.Create(new { enabled = on }) };
+        rules.Headers.Authorization = new("Bearer", token);
+        (await Cloud.Http.SendAsync(rules)).EnsureSuccessStatusCode();
+    }
+
+    [AvaloniaFact] // J2
+    public async Task The_owner_turns_the_intercom_on_from_the_home_row_and_reaches_the_hub()
+    {
+        await SetIntercomAsync(false);
+        try
+        {
+            using var phone = new Phone();
+            await IcomUi.ShellAsync(phone);
+            await Ui.Until(() => IcomUi.Shows(phone, PhoneStrings.CtrIsEnableHint) && phone.Find<Button>("control-cic-home-row") is not null);
+            Ui.Click(phone.Find<Button>("control-cic-home-row")!);
+            await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-enable-submit") is not null);
+            Ui.Click(IcomUi.Seen<Button>(phone, "icom-enable-submit")!);
+            await Ui.Until(() => phone.Find<Control>("icom-hub") is not null);
+            Assert.Equal("on", phone.Host.Intercom!.Entry.State);
+        }
+        finally { await SetIntercomAsync(true); }
+    }
+
+    [AvaloniaFact] // J3
+    public async Task A_guest_row_off_with_the_intercom_explains_why_and_opens_the_admin_web()
+    {
+        using var phone = new Phone();
+        var shell = await IcomUi.HubAsync(phone);
+        await SetIntercomAsync(false);
+        try
+        {
+            // Back on the hub from Solo: the hub reads the intercom again.
+            Ui.Click(phone.Find<Button>("icom-hub-solo")!);
+            await Ui.Until(() => shell.Pages.Top is IntercomSoloPage);
+            shell.Pages.Pop(shell.Pages.Top!);
+            await Ui.Until(() => phone.Find<Button>("icom-hub-guest") is { Opacity: < 1 } b && AutomationProperties.GetHelpText(b) == PhoneStrings.CtrIcWhyOff);
+            Ui.Click(phone.Find<Button>("icom-hub-guest")!);
+            await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-issue-fix") is not null);
+            var before = Opened().Length;
+            Ui.Click(IcomUi.Seen<Button>(phone, "icom-issue-fix")!);
+            Assert.True(await Host.Until(() => Opened()[Math.Min(before, Opened().Length)..].Contains("https://admin.garvora.com/en/intercom?loc=loc-main")));
+        }
+        finally { await SetIntercomAsync(true); }
+    }
+
+    static string Opened() => File.Exists(Host.Env("GARVORA_BROWSER_LOG")) ? File.ReadAllText(Host.Env("GARVORA_BROWSER_LOG")) : "";
 }

@@ -4,13 +4,17 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Garvora.Core.Support;
+using Garvora.Peer;
 using Garvora.Phone.P2p;
+using Garvora.Phone.Strings;
+using Garvora.Phone.Ui.SipMode;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Intercom;
 
 /// <summary>
-/// K1-K6: P2P settings, pairing with the code compare, the device list and page. The other device is a
+/// K1-K8: P2P settings, turning it on from the sign-in screen, pairing with the code compare, the device
+/// list and page, a stranger's call. The other device is a
 /// second PeerHub (the program's own peer code) on 127.0.0.1; both stay hidden, so nothing is announced.
 /// </summary>
 public class P2pTests
@@ -106,5 +110,43 @@ public class P2pTests
         await Ui.Until(() => phone.Window.GetVisualDescendants().OfType<GarvoraDialog>().Any());
         phone.Window.GetVisualDescendants().OfType<GarvoraDialog>().Last().RequestClose(true);
         await Ui.Until(() => phone.Host.Peer.State.Devices.Count == 0 && other.State.Devices.Count == 0);
+    }
+
+    /// <summary>The sign-in screen's P2P button: P2P on (hidden), the SIP-mode shell and its pairing page.</summary>
+    private static async Task OnboardAsync(Phone phone)
+    {
+        await Ui.Until(() => phone.Find<Button>("p2p-onboarding") is not null);
+        phone.Host.Peer.Update(s => s with { Visibility = "off" });
+        Ui.Click(phone.Find<Button>("p2p-onboarding")!);
+        await Ui.Until(() => phone.Find<Control>("p2p-add") is not null);
+    }
+
+    [AvaloniaFact] // K7
+    public async Task P2p_from_the_sign_in_screen_opens_sip_mode_at_pairing()
+    {
+        using var phone = new Phone();
+        await OnboardAsync(phone);
+        Assert.True(phone.Host.Peer.Enabled);
+        Assert.Single(Ui.All<SipShell>(phone.Window));
+    }
+
+    [AvaloniaFact] // K8
+    public async Task A_strangers_call_shows_its_path_and_the_stranger_banner()
+    {
+        using var phone = new Phone();
+        await OnboardAsync(phone);
+        phone.Host.Peer.Update(s => s with { Strangers = "show" });
+        var dir = Directory.CreateTempSubdirectory("garvora-peer-").FullName;
+        using var stranger = new PeerNode(PeerIdentity.Load(Path.Combine(dir, "p2p.key")), () => "Stranger desk", _ => null, NullCoreLog.Instance) { Announce = false };
+        stranger.Start();
+        var me = Loopback(phone.Host.Peer);
+        stranger.Calls.EndpointOf = _ => me;
+        stranger.Calls.Invite("peer", "k8-call", "phone", null);
+
+        await Ui.Until(() => phone.Find<Control>("p2p-stranger") is not null && phone.Find<TextBlock>("p2p-path") is not null);
+        Assert.Equal(PhoneStrings.PpPathDirect, phone.Find<TextBlock>("p2p-path")!.Text);
+        Assert.True(IcomUi.Shows(phone, PhoneStrings.PpStrangerCalls("Stranger desk")));
+        Ui.Click(phone.Find<Button>("sip_call_decline")!);
+        await Ui.Until(() => phone.Find<Control>("sip_call") is null);
     }
 }

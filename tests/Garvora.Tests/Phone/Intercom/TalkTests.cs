@@ -14,6 +14,8 @@ public class TalkTests
     {
         using var phone = new Phone();
         await IcomUi.HubAsync(phone);
+        // The hub's own load reads who can be talked to; the colleague card then opens the roster.
+        await Ui.Until(() => phone.Host.Talk!.Roster.Available);
         Ui.Click(phone.Find<Button>("icom-hub-colleague")!);
         await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf() == "talk-roster-colleague" && b.IsEnabled));
         Ui.Click(Ui.All<Button>(phone.Window).First(b => b.TestIdOf() == "talk-roster-colleague"

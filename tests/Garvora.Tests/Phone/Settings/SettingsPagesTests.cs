@@ -7,7 +7,7 @@ using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Settings;
 
-/// <summary>N1-N3, N5-N15, N19-N21, sign out, connect at another place: the settings tab and its pages, signed in as a demo account.</summary>
+/// <summary>N1-N3, N5-N21, sign out, connect at another place: the settings tab and its pages, signed in as a demo account.</summary>
 public class SettingsPagesTests
 {
     /// <summary>Signs in and taps the header's settings button.</summary>
@@ -74,6 +74,22 @@ public class SettingsPagesTests
         await OpenAsync(phone, "help-run-check");
         await Ui.Until(() => Equals(phone.Find<Button>("check_run")?.Content, PhoneStrings.DiagCheckAgain), 40000);
         Assert.True(Ui.All<Control>(phone.Window).Count(c => c.TestIdOf()?.StartsWith("check.") == true) > 1);
+    }
+
+    /// <summary>N17: after the check's own report, "send now" sends another, and the server's journal lists it first.</summary>
+    [AvaloniaFact]
+    public async Task Send_now_reports_the_device_and_the_server_journal_lists_it()
+    {
+        using var phone = await SettingsAsync();
+        await OpenAsync(phone, "settings_call_help");
+        await OpenAsync(phone, "help-run-check");
+        await Ui.Until(() => Equals(phone.Find<Button>("check_run")?.Content, PhoneStrings.DiagCheckAgain)
+            && Ui.All<Control>(phone.Window).Any(c => c.TestIdOf()?.StartsWith("report.remote.") == true), 40000);
+        string[] Rows() => [.. Ui.All<Control>(phone.Window).Select(c => c.TestIdOf()).OfType<string>().Where(id => id.StartsWith("report.remote."))];
+        var before = Rows();
+        await OpenAsync(phone, "report.sendNow");
+        await Ui.Until(() => Rows() is [var first, ..] && !before.Contains(first));
+        Assert.DoesNotContain(phone.Find<TextBlock>("report.sent")!.Text, new[] { PhoneStrings.RptNever, PhoneStrings.RptQueued });
     }
 
     /// <summary>N18: "measure" on the call-quality card gives a score in place of "no measurements".</summary>
