@@ -343,6 +343,8 @@ public sealed class PhoneWindow : Window
         }
         if (_shell is not null)
             _shell.HandleCallRequest(request);
+        else if (_sipShell is not null)
+            _sipShell.Dial(request.Number);
         else
             _pendingRequest = request;
     }

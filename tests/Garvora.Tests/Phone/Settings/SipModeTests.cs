@@ -9,7 +9,7 @@ using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Settings;
 
-/// <summary>L1-L4, L6, L7: the no-cloud SIP mode, reached from the sign-in screen's "own SIP" button.</summary>
+/// <summary>L1-L7: the no-cloud SIP mode, reached from the sign-in screen's "own SIP" button.</summary>
 public class SipModeTests
 {
     /// <summary>Taps "own SIP" on the sign-in screen, fills the line form and taps "save and connect".</summary>
@@ -43,6 +43,15 @@ public class SipModeTests
         var phone = await OwnSipAsync("sip.example.test", "secret");
         await Ui.Until(() => Texts(Starting(phone, "home_sip_line_")).Contains(PhoneStrings.SaLineReady));
         return phone;
+    }
+
+    [AvaloniaFact] // D8 in SIP mode: the link fills the dial field, the call is not placed
+    public async Task A_call_link_in_sip_mode_fills_the_dial_field()
+    {
+        using var phone = await ConnectedAsync();
+        phone.Window.Activate(["tel:+49 30 555"]);
+        await Ui.Until(() => phone.Find<TextBox>("dial_number") is { IsEffectivelyVisible: true });
+        Assert.Equal("+4930555", phone.Find<TextBox>("dial_number")!.Text);
     }
 
     [AvaloniaTheory]
