@@ -89,11 +89,12 @@ public sealed class CommandLineTests : IDisposable
     [Fact] // A1, A9, Q7: the window opens, the log tells version and install channel, autostart is on by default
     public async Task Start_claims_the_instance_logs_and_turns_autostart_on()
     {
+        var autostart = Path.Combine(_home, ".config/autostart/garvora-phone.desktop");
         Start(true, new StringBuilder());
-        await Until(() => File.Exists(Path.Combine(Data, "run/phone.sock")) && Logged("start: секреты"));
+        await Until(() => File.Exists(Path.Combine(Data, "run/phone.sock")) && Logged("start: секреты") && File.Exists(autostart));
         Assert.Contains($"start: v{Program.Version} linux channel=unpacked lang=de autostart=False", Log);
         Assert.DoesNotContain("[Error]", Log);
-        Assert.Contains("Exec=", File.ReadAllText(Path.Combine(_home, ".config/autostart/garvora-phone.desktop")));
+        Assert.Contains("Exec=", File.ReadAllText(autostart));
     }
 
     [Fact] // A2, Q4
