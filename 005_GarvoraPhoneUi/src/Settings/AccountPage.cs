@@ -112,7 +112,7 @@ public sealed class AccountPage : PhonePage
             // row keeps no anchor and no automation name.
             if (info.Children.Count > 0 && info.Children[0] is TextBlock label)
             {
-                label.TestId(BrandRows.Anchor(PhoneUiElement.AccountBrands, outcome.Brand));
+                label.TestId(BrandRows.Anchor(PhoneUiElement.AccountBrand, outcome.Brand));
                 AutomationProperties.SetName(label, status is null ? outcome.Brand : $"{outcome.Brand} · {status}");
             }
             children.Add(info);
@@ -131,7 +131,7 @@ public sealed class AccountPage : PhonePage
             if (outcome.Status == BrandStatus.Burnt && !Host.BrandHub.State.Running)
             {
                 var reconnect = BrandRows.Reconnect(outcome.Brand, ReconnectAsync,
-                    BrandRows.Anchor(PhoneUiElement.AccountBrandsReconnect, outcome.Brand));
+                    BrandRows.Anchor(PhoneUiElement.AccountBrandReconnect, outcome.Brand));
                 reconnect.Margin = new Avalonia.Thickness(16, 0, 16, 8);
                 children.Add(reconnect);
             }

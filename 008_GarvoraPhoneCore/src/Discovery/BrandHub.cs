@@ -46,6 +46,8 @@ public interface IBrandAccess
     /// <summary>The brands besides the main one that the cloud knows.</summary>
     Task<IReadOnlyList<BrandInfo>> BrandsAsync(CancellationToken ct);
     Task<BrandSignIn> SignInAsync(BrandInfo brand, string email, string password, CancellationToken ct);
+    /// <summary>The e-mail of the main brand's session.</summary>
+    Task<string?> EmailAsync(CancellationToken ct);
     /// <summary>The brand's session still works (not revoked).</summary>
     Task<bool> SignedInAsync(BrandInfo brand, CancellationToken ct);
     /// <summary>How many places the signed-in brand offers.</summary>
@@ -127,7 +129,7 @@ public sealed class BrandHub(string mainBrand, IBrandAccess access)
     public async Task<BrandSignIn> SignInBrandAsync(string brand, string password)
     {
         if (_brands.FirstOrDefault(b => b.Domain == brand) is not { } info) return BrandSignIn.Error;
-        var email = (_held as DiscoveryCredential.Password)?.Email;
+        var email = (_held as DiscoveryCredential.Password)?.Email ?? await access.EmailAsync(CancellationToken.None);
         if (email is null) return BrandSignIn.Error;
         var result = await access.SignInAsync(info, email, password, CancellationToken.None);
         if (result == BrandSignIn.Connected) Put(await CountAsync(info, CancellationToken.None));

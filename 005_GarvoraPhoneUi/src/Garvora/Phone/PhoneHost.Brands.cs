@@ -157,6 +157,8 @@ public sealed partial class PhoneHost
             }
         }
 
+        public Task<string?> EmailAsync(CancellationToken ct) => host.Auth.Sessions.CurrentEmailAsync(ct);
+
         public Task<bool> SignedInAsync(BrandInfo brand, CancellationToken ct) => host.SessionOf(brand.Domain).IsSignedInAsync(ct);
 
         public async Task<int> PlacesAsync(BrandInfo brand, CancellationToken ct) =>
