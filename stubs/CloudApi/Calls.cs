@@ -509,7 +509,7 @@ static class Calls
                 var headers = new JsonObject
                 {
                     ["X-Garvora-Call-Id"] = live.S("callId"), ["X-Garvora-Ring-Key"] = live.S("key"),
-                    ["X-Garvora-Ring"] = group is null ? "direct" : "distributed", ["X-Garvora-Line"] = live.S("lineLabel"),
+                    ["X-Garvora-Ring"] = group is null ? "kind=direct" : $"kind=distributed;group={group.S("name")}", ["X-Garvora-Line"] = live.S("lineLabel"),
                     ["X-Garvora-Line-Number"] = live.S("lineNumber"), ["X-Garvora-Line-Id"] = live.S("lineId"),
                 };
                 if (x.Body["headers"] is JsonObject extra) foreach (var (k, v) in extra) headers[k] = v.C();

@@ -29,6 +29,8 @@ public sealed record PhoneCallView(string Id, bool Outgoing, string Number, stri
     public string? Line { get; init; }
     public string? LineNumber { get; init; }
     public string? LineId { get; init; }
+    /// <summary>The free desk phone the push said the call also rings on (its id).</summary>
+    public string? FreePhone { get; init; }
     /// <summary>Id of the local SIP line (SIP mode) the call runs on.</summary>
     public string? LocalLineId { get; init; }
     /// <summary>The place (location name) of the call when this phone serves more than one.</summary>

@@ -37,7 +37,7 @@ public sealed class PhoneEngine : IDisposable
     private readonly List<PhoneCallView> _recent = [];
     private readonly Dictionary<string, string> _lineOf = new(StringComparer.Ordinal);
     private readonly Dictionary<string, CallQuality> _quality = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string? Line, string? Number, string? LineId)> _pushLines = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string? Line, string? Number, string? LineId, string? FreePhone)> _pushLines = new(StringComparer.Ordinal);
     private readonly HashSet<string> _wakes = new(StringComparer.Ordinal);
     private readonly HashSet<string> _blockedPeers = new(StringComparer.Ordinal);
     private readonly HashSet<string> _remoteHeld = new(StringComparer.Ordinal);
@@ -425,7 +425,7 @@ public sealed class PhoneEngine : IDisposable
 
     /// <summary>The push's line facts, used when the INVITE does not carry them.</summary>
     public void RememberPushLine(string pbxCallId, string? line, string? lineNumber, string? lineId, string? freePhone) =>
-        _pushLines[pbxCallId] = (line, lineNumber, lineId);
+        _pushLines[pbxCallId] = (line, lineNumber, lineId, freePhone);
 
     /// <summary>A push came for a connection: every place line registers again so the INVITE can reach this phone.</summary>
     public void WakeRegister(string? connectionId)
@@ -539,6 +539,7 @@ public sealed class PhoneEngine : IDisposable
             Line = H("Line") ?? push.Line,
             LineNumber = H("Line-Number") ?? push.Number,
             LineId = H("Line-Id") ?? push.LineId,
+            FreePhone = push.FreePhone,
             LocalLineId = reg?.Line.LocalLineId,
             Place = PlaceName(reg?.Line),
             AutoAnswer = H("Auto-Answer") is { } aa ? ParseAuto(aa) : null,

@@ -158,11 +158,8 @@ public sealed partial class PhoneHost
     /// <summary>The place in view (owner, location).</summary>
     private (string, string)? Scope() => Connector.Account is { } a ? (a.OwnerId, a.LocationId) : null;
 
-    /// <summary>
-    /// The free desk phone a call rings on. The engine does not keep the push's desk phone on the
-    /// call (<see cref="PhoneEngine.RememberPushLine"/> drops it), so no call offers a claim yet.
-    /// </summary>
-    private static (string PhoneId, string? Label)? FreePhoneOf(PhoneCallView call) => null;
+    /// <summary>The free desk phone a call rings on, as the push named it; its label comes with the claim's answer.</summary>
+    private static (string PhoneId, string? Label)? FreePhoneOf(PhoneCallView call) => call.FreePhone is { } id ? (id, null) : null;
 
     /// <summary>The cloud line of a place (<c>GET …/cloud-line</c>: its SIP login; 404 when the place gives none).</summary>
     public sealed class CloudLineSource(Func<string, PhoneApi> apiFor, ICoreLog log)
