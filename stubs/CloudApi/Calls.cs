@@ -452,7 +452,7 @@ static class Calls
                 ["state"] = rb.S("consent") == "both" ? "awaitingConsent" : "recording",
             };
             p.Place.Arr("recordings").Add(r);
-            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == x.B("callRef")) is { } live) { live["recording"] = true; live["recorded"] = true; }
+            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == x.B("callRef") || c.S("hostCallId") == x.B("callRef")) is { } live) { live["recording"] = true; live["recorded"] = true; }
             return new JsonObject { ["id"] = r.S("id"), ["state"] = r.S("state") };
         });
         app.Get(P + "/record/{id}", x =>
@@ -466,7 +466,7 @@ static class Calls
             var p = Places.Of(x);
             var r = p.Place.Arr("recordings").By("id", x.R("id")) ?? throw new ApiError(404, "not_found", "no such recording");
             r["state"] = "idle";
-            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == r.S("callRef")) is { } live) live["recording"] = false;
+            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == r.S("callRef") || c.S("hostCallId") == r.S("callRef")) is { } live) live["recording"] = false;
             return new JsonObject { ["id"] = r.S("id"), ["state"] = "idle" };
         });
 

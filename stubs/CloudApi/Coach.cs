@@ -174,6 +174,14 @@ static class Coach
             await Hub.Serve(ws, sock, null);
         });
 
+        // Test control: sets a person's AI consent ({email, state}); without a state the person is not asked yet.
+        app.Post("/_stub/ai-consent", x =>
+        {
+            var me = Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email")) ?? throw new ApiError(404, "not_found", "no such account");
+            me["aiConsent"] = x.B("state");
+            return Consent(me);
+        }, anon: true);
+
         // Test control: pushes frames to a place's coach socket ({owner?, location, frame | frames}); a translate frame also becomes the call's translation state.
         app.Post("/_stub/coach", x =>
         {

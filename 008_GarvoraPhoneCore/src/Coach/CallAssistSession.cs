@@ -21,7 +21,7 @@ public sealed class CallAssistSession
     private readonly Dictionary<string, bool> _rated = [];
     private bool _transcriptWish, _coachWish;
     private bool _transcriptOffered, _coachOffered, _rejected;
-    private long _statusAt = long.MinValue;
+    private long _statusAt = -(long)StatusFresh.TotalMilliseconds;
     private bool _statusBusy;
     private LiveAssistCaptureView _capture = LiveAssistCaptureView.Off;
 
@@ -121,8 +121,8 @@ public sealed class CallAssistSession
             Feed = Feed with
             {
                 GuestCard = new CoachGuestCard(B(g, "known"), S(g, "name"),
-                    g.TryGetProperty("orders", out var o) && o.TryGetInt32(out var n) ? n : null, S(g, "reservationStart"),
-                    g.TryGetProperty("partySize", out var p) && p.TryGetInt32(out var ps) ? ps : null, B(g, "openCallback")),
+                    g.TryGetProperty("orders", out var o) && o.ValueKind == JsonValueKind.Number && o.TryGetInt32(out var n) ? n : null, S(g, "reservationStart"),
+                    g.TryGetProperty("partySize", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var ps) ? ps : null, B(g, "openCallback")),
             };
         if (e.TryGetProperty("work", out var w) && w.ValueKind == JsonValueKind.Object && !Work.Busy)
             Work = Work with { Mine = B(w, "mine"), TakenBy = S(w, "takenBy") };
@@ -344,7 +344,7 @@ public sealed class CallAssistSession
             Raise();
             return;
         }
-        _statusAt = long.MinValue;
+        _statusAt = -(long)StatusFresh.TotalMilliseconds;
         _ = LoadStatusAsync();
         if (_transcriptWish || _coachWish) _ = SendWishAsync();
     }

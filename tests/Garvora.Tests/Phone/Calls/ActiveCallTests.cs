@@ -1,0 +1,226 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Garvora.Phone.Strings;
+using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
+using Garvora.UI.Controls;
+using Garvora.Voip;
+
+namespace Garvora.Tests.Phone.Calls;
+
+/// <summary>F9, F12-F18, F20: what the cloud adds to a call: recording chip, intercom leg, translation, coach and transcript, AI consent, cloud line, transfer favourites.</summary>
+[Collection("calls-ring")]
+public class ActiveCallTests
+{
+    /// <summary>A PBX call rung to this device and answered on its call screen.</summary>
+    internal static async Task<Phone> AnsweredAsync()
+    {
+        var phone = new Phone();
+        await phone.ReadyAsync();
+        await phone.RingAsync();
+        await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+        phone.Tap("call_answer");
+        await Ui.Until(() => phone.Host.Engine!.Calls.SingleOrDefault()?.State == VoipCallState.Connected && phone.Find<Button>("call_more") is not null);
+        return phone;
+    }
+
+    /// <summary>Opens the call's More menu and clicks the item with this test id.</summary>
+    internal static async Task MoreAsync(Phone phone, string item)
+    {
+        await Ui.Until(() =>
+        {
+            foreach (var m in phone.Menus().ToList()) m.Close();
+            phone.Tap("call_more");
+            return phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).Any(i => i.TestIdOf() == item);
+        });
+        phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).First(i => i.TestIdOf() == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
+
+    private static bool Shown(Phone phone, string testId) => phone.Find<Control>(testId) is { IsVisible: true };
+
+    [AvaloniaFact] // F9
+    public async Task The_recording_chip_shows_while_the_call_is_recorded()
+    {
+        using var phone = await AnsweredAsync();
+        var chip = PhoneUiElement.RecChip.Id();
+        Assert.False(Shown(phone, chip));
+        await MoreAsync(phone, "ui-call-record");
+        await Ui.Until(() => phone.Seen<Button>("record-begin") is not null);
+        Ui.Click(phone.Seen<Button>("record-begin")!);
+        await Ui.Until(() => Shown(phone, chip));
+        await Ui.Until(() => phone.Find<Button>("record-stop") is not null);
+        phone.Tap("record-stop");
+        await Ui.Until(() => !Shown(phone, chip));
+    }
+
+    [AvaloniaFact] // F12
+    public async Task Intercom_from_the_call_joins_a_leg_and_says_so()
+    {
+        using var phone = await AnsweredAsync();
+        await MoreAsync(phone, PhoneUiElement.IntercomMenu.Id());
+        await Ui.Until(() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text is { Length: > 0 } t && t != PhoneStrings.Table.Get("CtrIcConnecting"));
+        var text = phone.Seen<TextBlock>("call-intercom-dialog-text")!.Text;
+        Assert.Contains(text, new[] { PhoneStrings.CtrIcCallTalkWaiting, PhoneStrings.Table.Get("CtrIcCallTalk") });
+    }
+
+    [AvaloniaFact] // F13
+    public async Task Translation_is_turned_on_from_the_sheet_and_off_again()
+    {
+        using var phone = await AnsweredAsync();
+        await MoreAsync(phone, "call.translate");
+        await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("translate-button")!);
+        await Ui.Until(() => Shown(phone, "translate-line"));
+        await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("translate-button")!);
+        await Ui.Until(() => !Shown(phone, "translate-line"));
+    }
+
+    /// <summary>Pushes coach frames to the place's socket until <paramref name="shown"/> holds (the phone's socket joins a moment after the call starts).</summary>
+    private static async Task PushUntilAsync(Func<bool> shown, params object[] frames)
+    {
+        for (var i = 0; i < 15 && !shown(); i++)
+        {
+            await Cloud.StubAsync("coach", new { location = "loc-main", frames });
+            try { await Ui.Until(shown, 1000); } catch (TimeoutException) { }
+        }
+        Assert.True(shown());
+    }
+
+    /// <summary>A call answered by a person who already allowed the AI features; the consent is taken back after the test.</summary>
+    private static async Task<(Phone, string)> CoachedAsync()
+    {
+        await Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test", state = "granted" });
+        var phone = new Phone();
+        await phone.ReadyAsync();
+        var call = await phone.RingAsync();
+        await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+        phone.Tap("call_answer");
+        await Ui.Until(() => phone.Host.Engine!.Calls.SingleOrDefault()?.State == VoipCallState.Connected);
+        return (phone, call);
+    }
+
+    private static Task ForgetConsentAsync() => Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test" });
+
+    /// <summary>Presses a toggle as the keyboard does (a raised click event would not toggle it).</summary>
+    private static void Press(Control c) => c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+
+    private static string Texts(Control? c) => c is null ? "" : string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
+
+    [AvaloniaFact] // F14
+    public async Task The_coach_session_follows_the_answered_call_and_ends_with_it()
+    {
+        try
+        {
+            var (phone, _) = await CoachedAsync();
+            using var _ = phone;
+            var chip = PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Transcript);
+            await Ui.Until(() => Shown(phone, chip));
+            phone.Tap("call_end");
+            await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0 && !Shown(phone, chip));
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
+    [AvaloniaFact] // F15
+    public async Task A_coach_tip_shows_in_the_call_and_takes_a_rating()
+    {
+        try
+        {
+            var (phone, call) = await CoachedAsync();
+            using var _ = phone;
+            await Ui.Until(() => phone.Find<Button>(PhoneUiElement.CoachPanel.Id()) is not null);
+            phone.Tap(PhoneUiElement.CoachPanel.Id()); // the coach opens on demand (the panel's default)
+            await PushUntilAsync(() => Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains("Offer the terrace at 8 pm"),
+                new { type = "tip", callId = call, id = "tip-f15", title = "Tonight", answer = "Offer the terrace at 8 pm" });
+            phone.Tap("coach_up");
+            await Ui.Until(() => Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains(PhoneStrings.ThanksFeedback));
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
+    [AvaloniaFact] // F16
+    public async Task The_live_transcript_turned_on_in_the_call_shows_what_the_guest_says()
+    {
+        try
+        {
+            var (phone, call) = await CoachedAsync();
+            using var _ = phone;
+            var chip = PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Transcript);
+            await Ui.Until(() => Shown(phone, chip));
+            if (phone.Find<ToggleButton>(chip)!.IsChecked != true) Press(phone.Find<ToggleButton>(chip)!);
+            await Ui.Until(() => Shown(phone, "call.liveTranscript"));
+            await PushUntilAsync(() => phone.Find<TextBlock>("transcript-line-guest")?.Inlines?.OfType<Avalonia.Controls.Documents.Run>()
+                    .Any(r => r.Text == "A table for four tonight?") == true,
+                new { type = "transcript", callId = call, speaker = "guest", text = "A table for four tonight?" });
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
+    [AvaloniaFact] // F17
+    public async Task Home_asks_for_ai_consent_and_the_settings_switch_takes_it_back()
+    {
+        await ForgetConsentAsync();
+        try
+        {
+            using var phone = new Phone();
+            var shell = await phone.ShellAsync();
+            await Ui.Until(() => phone.Seen<Button>("ai-consent-allow") is not null);
+            Ui.Click(phone.Seen<Button>("ai-consent-allow")!);
+            var consent = ContactsHub.Of(shell).Consent;
+            await Ui.Until(() => consent.State == Garvora.Phone.Coach.AiConsentState.Granted);
+            Ui.Click(phone.Find<Button>("header_settings")!);
+            await Ui.Until(() => phone.Find<ToggleButton>("ai-consent-setting") is { IsChecked: true });
+            phone.Find<ToggleButton>("ai-consent-setting")!.IsChecked = false;
+            await Ui.Until(() => consent.State == Garvora.Phone.Coach.AiConsentState.Declined);
+            await consent.RefreshAsync();
+            Assert.Equal(Garvora.Phone.Coach.AiConsentState.Declined, consent.State);
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
+    [AvaloniaFact] // F18
+    public async Task Home_and_my_number_show_the_cloud_line_state()
+    {
+        using var phone = new Phone();
+        await phone.ReadyAsync();
+        var ready = PhoneStrings.ClLineTitle + " · " + PhoneStrings.Table.Get("ClStateReady");
+        await Ui.Until(() => Texts(phone.Find<Control>(PhoneUiElement.CloudLineHome.Id())) == ready);
+        Ui.Click(phone.Find<Button>("header_settings")!);
+        await Ui.Until(() => phone.Find<Button>("settings_my_number") is not null);
+        phone.Tap("settings_my_number");
+        await Ui.Until(() => phone.Find<TextBlock>("cloud-line-state")?.Text == PhoneStrings.Table.Get("ClStateReady"));
+    }
+
+    [AvaloniaFact] // F20
+    public async Task A_favourite_added_from_the_transfer_sheet_is_offered_there_and_removed_again()
+    {
+        using var phone = new Phone();
+        await phone.ReadyAsync();
+        await phone.DialAsync("+4930555181");
+        await Ui.Until(() => phone.Find<Button>("call_transfer")?.IsEnabled == true);
+        phone.Tap("call_transfer");
+        await Ui.Until(() => phone.Seen<Button>("xfav-configure") is not null);
+        Ui.Click(phone.Seen<Button>("xfav-configure")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-add")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("xfav-add")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-add-colleague") is not null);
+        Ui.Click(phone.Seen<Button>("xfav-add-colleague")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-pick-102")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("xfav-pick-102")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-pick-102")?.IsEnabled == false);
+        phone.Window.UpdateLayout();
+        Ui.Click(phone.Window.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault && Equals(b.Content, PhoneStrings.Done)));
+        await Ui.Until(() => phone.Seen<Button>("xfav-remove-ext:102") is not null);
+        Ui.Click(phone.Seen<Button>("transfer_back")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-target-ext:102") is not null);
+        Ui.Click(phone.Seen<Button>("xfav-configure")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-remove-ext:102") is not null);
+        Ui.Click(phone.Seen<Button>("xfav-remove-ext:102")!);
+        await Ui.Until(() => phone.Seen<Button>("xfav-remove-ext:102") is null);
+    }
+}
