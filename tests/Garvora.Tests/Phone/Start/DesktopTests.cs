@@ -5,13 +5,15 @@ using System.Text.Json.Nodes;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
 using Garvora.Platform.Linux.Notifications;
+using Garvora.Platform.Notifications;
+using Garvora.Platform.Linux.Power;
 using Garvora.Tests.Hosts;
 
 namespace Garvora.Tests.Phone.Start;
 
 /// <summary>
 /// Q1 (the tray: tooltip, End calls, the quiet notice of closing into it), A6 (--sip-trace), Q10 (wake),
-/// Q15/Q16 (the push installation with the PC's health).
+/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code).
 /// </summary>
 public class DesktopTests
 {
@@ -73,5 +75,42 @@ public class DesktopTests
                 .Any(c => (string?)c!["connectionId"] == phone.Host.Connector.Account!.ConnectionId) && n["body"]!["health"] is not null);
         Assert.NotNull(mine);
         Assert.Equal("""{"notifications":true,"mic":false}""", mine["body"]!["health"]!.ToJsonString());
+    }
+
+    [AvaloniaFact] // Q6: the bind notice's click opens the user's desk phones
+    public async Task A_desk_phone_bind_notice_opens_my_desk_phones()
+    {
+        using var phone = new Garvora.Tests.Phone.Phone();
+        var shell = await phone.ShellAsync();
+        phone.Window.Activate(["garvora-phone://action/open?type=deskphone.bind&ownerId=o-demo&loc=loc-main&phoneId=dp-1"]);
+        await Ui.Until(() => shell.Pages.Top is Garvora.Phone.Ui.Settings.MyDeskPhonesPage);
+    }
+
+    [AvaloniaFact] // Q6: "Unbind" on a phone bound to someone else changes nothing and the outcome notice says so
+    public async Task Unbind_from_the_notice_of_a_colleagues_phone_says_it_is_not_yours()
+    {
+        using var phone = new DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter; // as Program.Main joins them
+        try
+        {
+            await phone.SignedInAsync();
+            phone.Window.Activate(["garvora-phone://action/detach?type=deskphone.bind&ownerId=o-demo&loc=loc-main&phoneId=dp-2"]);
+            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
+                "GetMethodCalls", "Notify").Contains($"<'{PhoneStrings.DphNotMine}'>")));
+        }
+        finally { WindowsToastPresenter.Shared = null; }
+    }
+
+    [AvaloniaFact] // Q12: the guest code's page keeps the machine awake while it shows (the run's other holds are not this one's)
+    public async Task The_guest_code_page_holds_keep_awake_until_it_closes()
+    {
+        using var phone = new Garvora.Tests.Phone.Phone();
+        await Garvora.Tests.Phone.Intercom.IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-guest")!);
+        await Ui.Until(() => phone.Find<Control>("icom-guest-code-qr") is not null);
+        var holds = KeepAwake.Reasons.Count(r => r == "intercom-guest-code");
+        Assert.True(holds > 0);
+        Ui.Click(phone.Find<Button>("page_back")!);
+        await Ui.Until(() => KeepAwake.Reasons.Count(r => r == "intercom-guest-code") == holds - 1);
     }
 }
