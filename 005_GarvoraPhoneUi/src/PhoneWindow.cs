@@ -134,6 +134,7 @@ public sealed class PhoneWindow : Window
         _tray = new PhoneTray(host.Desktop);
         _toast = new IncomingToast(log);
         _deskNotice = new DeskPhoneBindNotice(host, log);
+        host.Actions.Queue.RejectedRow += a => WpfCompat.BeginInvoke(Dispatcher, () => Attention.Notify(host, a));
         _wake = new PhoneWake(host, log, Dispatcher,
             id => _toast.Remove(id), () => _tray.Notify(PhoneStrings.WakeMissedTitle, PhoneStrings.WakeMissedText),
             id => AnswerCall(id), OnPbxEvent);

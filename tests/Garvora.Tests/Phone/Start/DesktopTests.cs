@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Garvora.UI.Controls;
 using System.Text.Json.Nodes;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
@@ -13,7 +15,7 @@ namespace Garvora.Tests.Phone.Start;
 
 /// <summary>
 /// Q1 (the tray: tooltip, End calls, the quiet notice of closing into it), A6 (--sip-trace), Q10 (wake),
-/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code).
+/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code), Q5 (the needs-attention notice).
 /// </summary>
 public class DesktopTests
 {
@@ -112,5 +114,31 @@ public class DesktopTests
         Assert.True(holds > 0);
         Ui.Click(phone.Find<Button>("page_back")!);
         await Ui.Until(() => KeepAwake.Reasons.Count(r => r == "intercom-guest-code") == holds - 1);
+    }
+
+    [AvaloniaFact] // Q5: a queued save the cloud refuses (the number has a client card) is told by a desktop notice
+    public async Task A_refused_contact_save_posts_a_needs_attention_notice()
+    {
+        using var phone = new DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter; // as Program.Main joins them
+        try
+        {
+            await phone.SignedInAsync();
+            var shell = Ui.All<PhoneShell>(phone.Window).First();
+            shell.OpenTab(Garvora.Phone.UiModel.PhoneTab.Dial);
+            var input = Garvora.Phone.UiModel.PhoneUiElements.Id(Garvora.Phone.UiModel.PhoneUiElement.Input);
+            await Ui.Until(() => Ui.Find<TextBox>(phone.Window, input) is not null);
+            Ui.Find<TextBox>(phone.Window, input)!.Text = "+4930555111";
+            Button? Shown(string id) => phone.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.TestIdOf() == id && b.IsEffectivelyEnabled);
+            await Ui.Until(() => Shown("save-contact") is not null);
+            Ui.Click(Shown("save-contact")!);
+            await Ui.Until(() => phone.Window.GetVisualDescendants().OfType<TextBox>().Any(t => t.TestIdOf() == "save_contact_name"));
+            phone.Window.GetVisualDescendants().OfType<TextBox>().First(t => t.TestIdOf() == "save_contact_name").Text = "Q5 Guest";
+            await Ui.Until(() => Shown("save_contact_save") is not null);
+            Ui.Click(Shown("save_contact_save")!);
+            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
+                "GetMethodCalls", "Notify").Contains($"<'{PhoneStrings.AttnTitle}'>")));
+        }
+        finally { WindowsToastPresenter.Shared = null; }
     }
 }
