@@ -96,6 +96,22 @@ public sealed class CommandLineTests : IDisposable
         Assert.Contains("Exec=", File.ReadAllText(Path.Combine(_home, ".config/autostart/garvora-phone.desktop")));
     }
 
+    [Theory] // A1: a crash report left from the last run goes to the cloud on start only with the user's consent
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_pending_crash_report_is_sent_only_with_consent(bool consent)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(Data, "telemetry"));
+        File.WriteAllText(Path.Combine(Data, "phone-prefs.json"), $$"""{"anonymousErrorReports":{{(consent ? "true" : "false")}}}""");
+        var pending = Path.Combine(Data, "telemetry", $"20250101000000000-{id}.json");
+        File.WriteAllText(pending, $$"""{"id":"{{id}}","app":"phone","source":"unhandled","message":"boom"}""");
+        Start(true, new StringBuilder());
+        await Until(() => !File.Exists(pending));
+        var received = await Cloud.Http.GetStringAsync(Cloud.Root + "/_stub/telemetry");
+        Assert.Equal(consent, received.Contains(id));
+    }
+
     [Fact] // A2, Q4
     public async Task A_second_launch_hands_its_link_to_the_first()
     {
