@@ -15,7 +15,7 @@ namespace Garvora.Tests.Phone.Start;
 
 /// <summary>
 /// Q1 (the tray: tooltip, End calls, the quiet notice of closing into it), A6 (--sip-trace), Q10 (wake),
-/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code), Q5 (the needs-attention notice).
+/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code), Q5 (the needs-attention notice), Q19 (Linux-only texts).
 /// </summary>
 public class DesktopTests
 {
@@ -141,4 +141,11 @@ public class DesktopTests
         }
         finally { WindowsToastPresenter.Shared = null; }
     }
+
+    [Theory] // Q19: the Linux-only texts come from the program's string table by the language's short code; an unknown one is English
+    [InlineData("de", "Anrufe können nicht starten")]
+    [InlineData("pt-BR", "Não é possível iniciar chamadas")]
+    [InlineData("xx", "Calls can't start")]
+    public void The_cef_missing_text_follows_the_language(string lang, string starts) =>
+        Assert.StartsWith(starts, PhoneStrings.Table.Get("CefMissing", lang));
 }
