@@ -1,17 +1,21 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Garvora.UI.Controls;
 using System.Text.Json.Nodes;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
 using Garvora.Platform.Linux.Notifications;
+using Garvora.Platform.Notifications;
+using Garvora.Platform.Linux.Power;
 using Garvora.Tests.Hosts;
 
 namespace Garvora.Tests.Phone.Start;
 
 /// <summary>
 /// Q1 (the tray: tooltip, End calls, the quiet notice of closing into it), A6 (--sip-trace), Q10 (wake),
-/// Q15/Q16 (the push installation with the PC's health).
+/// Q15/Q16 (the push installation with the PC's health), Q6 (the desk-phone bind notice), Q12 (keep-awake of the guest code), Q5 (the needs-attention notice), Q19 (Linux-only texts).
 /// </summary>
 public class DesktopTests
 {
@@ -74,4 +78,74 @@ public class DesktopTests
         Assert.NotNull(mine);
         Assert.Equal("""{"notifications":true,"mic":false}""", mine["body"]!["health"]!.ToJsonString());
     }
+
+    [AvaloniaFact] // Q6: the bind notice's click opens the user's desk phones
+    public async Task A_desk_phone_bind_notice_opens_my_desk_phones()
+    {
+        using var phone = new Garvora.Tests.Phone.Phone();
+        var shell = await phone.ShellAsync();
+        phone.Window.Activate(["garvora-phone://action/open?type=deskphone.bind&ownerId=o-demo&loc=loc-main&phoneId=dp-1"]);
+        await Ui.Until(() => shell.Pages.Top is Garvora.Phone.Ui.Settings.MyDeskPhonesPage);
+    }
+
+    [AvaloniaFact] // Q6: "Unbind" on a phone bound to someone else changes nothing and the outcome notice says so
+    public async Task Unbind_from_the_notice_of_a_colleagues_phone_says_it_is_not_yours()
+    {
+        using var phone = new DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter; // as Program.Main joins them
+        try
+        {
+            await phone.SignedInAsync();
+            phone.Window.Activate(["garvora-phone://action/detach?type=deskphone.bind&ownerId=o-demo&loc=loc-main&phoneId=dp-2"]);
+            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
+                "GetMethodCalls", "Notify").Contains($"<'{PhoneStrings.DphNotMine}'>")));
+        }
+        finally { WindowsToastPresenter.Shared = null; }
+    }
+
+    [AvaloniaFact] // Q12: the guest code's page keeps the machine awake while it shows (the run's other holds are not this one's)
+    public async Task The_guest_code_page_holds_keep_awake_until_it_closes()
+    {
+        using var phone = new Garvora.Tests.Phone.Phone();
+        await Garvora.Tests.Phone.Intercom.IcomUi.HubAsync(phone);
+        Ui.Click(phone.Find<Button>("icom-hub-guest")!);
+        await Ui.Until(() => phone.Find<Control>("icom-guest-code-qr") is not null);
+        var holds = KeepAwake.Reasons.Count(r => r == "intercom-guest-code");
+        Assert.True(holds > 0);
+        Ui.Click(phone.Find<Button>("page_back")!);
+        await Ui.Until(() => KeepAwake.Reasons.Count(r => r == "intercom-guest-code") == holds - 1);
+    }
+
+    [AvaloniaFact] // Q5: a queued save the cloud refuses (the number has a client card) is told by a desktop notice
+    public async Task A_refused_contact_save_posts_a_needs_attention_notice()
+    {
+        using var phone = new DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter; // as Program.Main joins them
+        try
+        {
+            await phone.SignedInAsync();
+            var shell = Ui.All<PhoneShell>(phone.Window).First();
+            shell.OpenTab(Garvora.Phone.UiModel.PhoneTab.Dial);
+            var input = Garvora.Phone.UiModel.PhoneUiElements.Id(Garvora.Phone.UiModel.PhoneUiElement.Input);
+            await Ui.Until(() => Ui.Find<TextBox>(phone.Window, input) is not null);
+            Ui.Find<TextBox>(phone.Window, input)!.Text = "+4930555111";
+            Button? Shown(string id) => phone.Window.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.TestIdOf() == id && b.IsEffectivelyEnabled);
+            await Ui.Until(() => Shown("save-contact") is not null);
+            Ui.Click(Shown("save-contact")!);
+            await Ui.Until(() => phone.Window.GetVisualDescendants().OfType<TextBox>().Any(t => t.TestIdOf() == "save_contact_name"));
+            phone.Window.GetVisualDescendants().OfType<TextBox>().First(t => t.TestIdOf() == "save_contact_name").Text = "Q5 Guest";
+            await Ui.Until(() => Shown("save_contact_save") is not null);
+            Ui.Click(Shown("save_contact_save")!);
+            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
+                "GetMethodCalls", "Notify").Contains($"<'{PhoneStrings.AttnTitle}'>")));
+        }
+        finally { WindowsToastPresenter.Shared = null; }
+    }
+
+    [Theory] // Q19: the Linux-only texts come from the program's string table by the language's short code; an unknown one is English
+    [InlineData("de", "Anrufe können nicht starten")]
+    [InlineData("pt-BR", "Não é possível iniciar chamadas")]
+    [InlineData("xx", "Calls can't start")]
+    public void The_cef_missing_text_follows_the_language(string lang, string starts) =>
+        Assert.StartsWith(starts, PhoneStrings.Table.Get("CefMissing", lang));
 }
