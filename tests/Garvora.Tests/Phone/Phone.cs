@@ -80,6 +80,12 @@ public sealed class Phone : IDisposable
     public void Dispose()
     {
         Window.Close();
+        // The connect screen's place hubs are the process's (PbxHub.ForPlace keeps one per place until a sign-out
+        // or a connect closes them), holding this phone's host and window: the next test phone would open its
+        // PBX windows from them. They are closed with the phone, by the step sign-out takes.
+        var places = (Task)typeof(PhoneWindow).Assembly.GetType("Garvora.Phone.Ui.SelfServe.PbxHub")!
+            .GetMethod("ClosePlacesAsync")!.Invoke(null, [TimeSpan.Zero, null])!;
+        while (!places.IsCompleted) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(5); }
         Host.Dispose();
         try { Directory.Delete(Data, true); } catch (IOException) { }
     }

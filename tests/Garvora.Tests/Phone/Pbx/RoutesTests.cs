@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Manage.Pbx;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Pbx;
@@ -56,14 +57,25 @@ public class RoutesTests
         Assert.Contains("All at once · 101, 102, 103", pm.Label(await pm.RowWith("pm_group_row_", "600 · Reservations")));
     }
 
+    /// <summary>P34 with P2: whatever the clock, the check follows the day/night switch: open, the queue 600;
+    /// closed, the route's after-hours voicemail. It checks the state it finds, then the other, and switches back.</summary>
     [AvaloniaFact]
-    public async Task P34_the_route_check_shows_where_a_call_goes()
+    public async Task P34_the_route_check_shows_where_a_call_goes_open_and_closed()
     {
         using var pm = await RoutesAsync();
+        var scope = PbxHubModel.Scope(pm.Phone.Host.Connector.Account!.OwnerId, "loc-main", pm.Phone.Host.Sub);
         await pm.Click("pm_routes_check");
         (await pm.Wait<ComboBox>("pm_route_check_number")).SelectedIndex = 0;
-        await pm.Wait<Control>("pm_route_check_result");
-        Assert.Contains("600", pm.Label("pm_route_check_result"));
+        foreach (var _ in new[] { "found", "switched" })
+        {
+            var closed = (await pm.Phone.Host.PbxManage.GetAsync("status", scope)).GetProperty("routingNow").GetProperty("closed").GetBoolean();
+            await pm.Wait<Control>("pm_route_check_result");
+            Assert.Contains(closed ? "Voicemail" : "600", pm.Label("pm_route_check_result"));
+            var day = pm.Label("pbx-day-toggle");
+            await pm.Click("pbx-day-toggle");
+            await Ui.Until(() => pm.Label("pbx-day-toggle") != day);
+            await pm.Click("pm_route_check_refresh");
+        }
     }
 
     [AvaloniaFact]
