@@ -15,29 +15,29 @@ public class TaskTests
     static string Texts(Avalonia.Visual c) => string.Join("|", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
 
     /// <summary>Home's "Add task" form, filled and saved; then the callbacks list from Home. Answers the task's row.</summary>
-    static async Task<Control> AddTaskAsync(Phone phone, string name, string comment)
+    internal static async Task<Control> AddTaskAsync(Window window, string name, string comment)
     {
-        await Ui.Until(() => phone.Find<Button>("task_new") is not null);
-        Ui.Click(phone.Find<Button>("task_new")!);
-        await Ui.Until(() => V<TextBox>(phone.Window, "task_form_phone") is not null);
-        V<TextBox>(phone.Window, "task_form_phone")!.Text = "+49151" + Random.Shared.Next(10000000, 99999999);
-        V<TextBox>(phone.Window, "task_form_name")!.Text = name;
-        V<TextBox>(phone.Window, "task_form_comment")!.Text = comment;
+        await Ui.Until(() => Ui.Find<Button>(window, "task_new") is not null);
+        Ui.Click(Ui.Find<Button>(window, "task_new")!);
+        await Ui.Until(() => V<TextBox>(window, "task_form_phone") is not null);
+        V<TextBox>(window, "task_form_phone")!.Text = "+49151" + Random.Shared.Next(10000000, 99999999);
+        V<TextBox>(window, "task_form_name")!.Text = name;
+        V<TextBox>(window, "task_form_comment")!.Text = comment;
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        Ui.Click(V<Button>(phone.Window, "task_form_save")!);
-        await Ui.Until(() => V<TextBox>(phone.Window, "task_form_phone") is null);
-        await Ui.Until(() => phone.Find<Button>("callbacks-action") is not null);
-        Ui.Click(phone.Find<Button>("callbacks-action")!);
-        Control? Row() => phone.Window.GetVisualDescendants().OfType<Control>()
+        Ui.Click(V<Button>(window, "task_form_save")!);
+        await Ui.Until(() => V<TextBox>(window, "task_form_phone") is null);
+        await Ui.Until(() => Ui.Find<Button>(window, "callbacks-action") is not null);
+        Ui.Click(Ui.Find<Button>(window, "callbacks-action")!);
+        Control? Row() => window.GetVisualDescendants().OfType<Control>()
             .FirstOrDefault(c => c.TestIdOf()?.StartsWith("callback_item_") == true && Texts(c).Contains(comment));
         await Ui.Until(() => Row() is not null);
         return Row()!;
     }
 
     /// <summary>Cancels this test's tasks, so the place's open callbacks stay as other tests expect them.</summary>
-    static async Task CancelAsync(Phone phone, string comment)
+    internal static async Task CancelAsync(Window window, string comment)
     {
-        var hub = Garvora.Phone.Ui.Tasks.TaskHub.Of(Ui.All<Garvora.Phone.Ui.PhoneShell>(phone.Window).First());
+        var hub = Garvora.Phone.Ui.Tasks.TaskHub.Of(Ui.All<Garvora.Phone.Ui.PhoneShell>(window).First());
         await hub.RefreshAsync(true);
         foreach (var c in hub.Service.List.Items.Where(c => c.Comment?.StartsWith(comment) == true && c.Status == "new").ToList())
             await hub.Service.ActAsync(c, "cancel");
@@ -49,8 +49,8 @@ public class TaskTests
         using var phone = new Phone();
         await phone.HomeAsync();
         var comment = "Table for four " + Guid.NewGuid().ToString("N")[..6];
-        try { Assert.Contains("Ms Weber", Texts(await AddTaskAsync(phone, "Ms Weber", comment))); }
-        finally { await CancelAsync(phone, comment); }
+        try { Assert.Contains("Ms Weber", Texts(await AddTaskAsync(phone.Window, "Ms Weber", comment))); }
+        finally { await CancelAsync(phone.Window, comment); }
     }
 
     [AvaloniaFact] // M5: a task whose name is cleared
@@ -61,7 +61,7 @@ public class TaskTests
         var comment = "Edit me " + Guid.NewGuid().ToString("N")[..6];
         try
         {
-            var row = await AddTaskAsync(phone, "Mr Brandt", comment);
+            var row = await AddTaskAsync(phone.Window, "Mr Brandt", comment);
             var id = row.TestIdOf()!["callback_item_".Length..];
             Ui.Click(V<Button>(row, "task_edit_" + id)!);
             await Ui.Until(() => V<TextBox>(phone.Window, "task_edit_name") is { Text: "Mr Brandt" });
@@ -72,7 +72,7 @@ public class TaskTests
             await Ui.Until(() => V<Control>(phone.Window, "callback_item_" + id) is { } r && Texts(r).Contains(comment + " edited"));
             Assert.DoesNotContain("Mr Brandt", Texts(V<Control>(phone.Window, "callback_item_" + id)!));
         }
-        finally { await CancelAsync(phone, comment); }
+        finally { await CancelAsync(phone.Window, comment); }
     }
 
     [AvaloniaTheory] // the form takes only an outside number
@@ -129,7 +129,7 @@ public class TaskTests
         using var phone = new Phone();
         await phone.HomeAsync();
         var comment = "Offer " + Guid.NewGuid().ToString("N")[..6];
-        await AddTaskAsync(phone, "Ms Offer", comment);
+        await AddTaskAsync(phone.Window, "Ms Offer", comment);
         var shell = Ui.All<Garvora.Phone.Ui.PhoneShell>(phone.Window).First();
         shell.OpenTab(Garvora.Phone.UiModel.PhoneTab.Home);
         var hub = Garvora.Phone.Ui.Tasks.TaskHub.Of(shell);
@@ -141,6 +141,6 @@ public class TaskTests
         Ui.Click(Ui.Find<Button>(phone.Find<Control>("task_offer_" + task.Id)!, "task_take")!);
         await Ui.Until(() => phone.Find<Control>("task_offer_" + task.Id) is null);
         await Ui.Until(() => hub.Service.List.Items.Any(c => c.Id == task.Id && c.Assignee is not null));
-        await CancelAsync(phone, comment);
+        await CancelAsync(phone.Window, comment);
     }
 }
