@@ -101,7 +101,7 @@ internal sealed class RingGroupsScreenPane
         var name = _name;
         name.TextChanged += (_, _) =>
         {
-            if (_s?.GroupDraft is { } cur) con.GroupDraft(cur with { Name = name.Text });
+            if (_s?.GroupDraft is { } cur && cur.Name != name.Text) Set(cur with { Name = name.Text });
         };
         PmKit.Grey(name, e);
         p.Children.Add(name);
@@ -197,7 +197,7 @@ internal sealed class RingGroupsScreenPane
             con.SelectGroup(d.Id)));
         p.Children.Add(buttons);
 
-        if (focusName) name.Focus();
+        if (focusName) { name.Focus(); name.CaretIndex = name.Text?.Length ?? 0; }
         if (ex is not null) p.Children.Add(Delete(s, c, ex));
         return p;
     }

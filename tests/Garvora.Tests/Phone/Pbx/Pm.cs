@@ -47,6 +47,8 @@ internal sealed class Pm : IDisposable
     public async Task Hold(string id)
     {
         var b = await Wait<Button>(id);
+        b.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
         var at = b.TranslatePoint(new Avalonia.Point(b.Bounds.Width / 2, b.Bounds.Height / 2), Window)!.Value;
         Window.MouseDown(at, Avalonia.Input.MouseButton.Left);
         var end = Environment.TickCount64 + 3000;

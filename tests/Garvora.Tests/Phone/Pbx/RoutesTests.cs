@@ -57,6 +57,25 @@ public class RoutesTests
         Assert.Contains("All at once · 101, 102, 103", pm.Label(await pm.RowWith("pm_group_row_", "600 · Reservations")));
     }
 
+    /// <summary>P33: a new group, named after its members were picked, saves; deleting it takes it off again.</summary>
+    [AvaloniaFact]
+    public async Task P33_a_new_ring_group_is_saved_and_deleted()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_groups");
+        await pm.Click("pm_groups_add");
+        (await pm.Wait<CheckBox>("pm_group_member_101")).IsChecked = true;
+        var name = "Bar " + Random.Shared.Next(1000, 9999);
+        (await pm.Wait<TextBox>("pm_group_name")).Text = name;
+        await Ui.Until(() => pm.Find<Button>("pm_group_save") is { IsEffectivelyEnabled: true });
+        await pm.Click("pm_group_save");
+        var row = await pm.RowWith("pm_group_row_", name);
+        Assert.Contains("101", pm.Label(row));
+        await pm.Click(row);
+        await pm.Hold("pm_group_delete");
+        await Ui.Until(() => pm.Find<Button>(row) is null);
+    }
+
     /// <summary>P34 with P2: whatever the clock, the check follows the day/night switch: open, the queue 600;
     /// closed, the route's after-hours voicemail. It checks the state it finds, then the other, and switches back.</summary>
     [AvaloniaFact]
