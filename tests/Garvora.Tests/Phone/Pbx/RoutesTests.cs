@@ -39,6 +39,19 @@ public class RoutesTests
         await Ui.Until(() => pm.Label("pm_routes_line_l-1").Contains("20 s"));
     }
 
+    /// <summary>P31: the demo trunk's holiday rule (set on the web, off) is switched on from its card and off again.</summary>
+    [AvaloniaFact]
+    public async Task P31_a_routing_rule_is_switched_on_and_off()
+    {
+        using var pm = await RoutesAsync();
+        foreach (var on in new[] { true, false })
+        {
+            (await pm.Wait<CheckBox>("pbx-route-rule-switch_r-2")).IsChecked = on;
+            // Greyed while it is written, then drawn again from the configuration read back.
+            await Ui.Until(() => pm.Find<CheckBox>("pbx-route-rule-switch_r-2") is { IsEffectivelyEnabled: true } s && s.IsChecked == on);
+        }
+    }
+
     [AvaloniaFact]
     public async Task P32_outgoing_calls_use_the_demo_trunk()
     {
