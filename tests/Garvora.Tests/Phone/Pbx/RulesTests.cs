@@ -26,24 +26,38 @@ public class RulesTests
         Assert.Contains("Devices per person: 3", pm.Label("pm_rules_connection"));
     }
 
-    /// <summary>P37-P41: each policy pane opens with the place's policy loaded, switched on as its card says.</summary>
+    /// <summary>P37-P40: each policy pane opens with the place's policy on; switched off and saved, its card
+    /// tells the new state read back, and switched on again it tells the old one.</summary>
     [AvaloniaTheory]
-    [InlineData("pm_rules_translate", "pm_rule_tr_enabled")]
-    [InlineData("pm_rules_intercom", "pm_rule_ic_enabled")]
-    [InlineData("pm_rules_recording", "pm_rule_rec_enabled")]
-    [InlineData("pm_rules_presence", "pm_rule_pr_watchdog")]
-    public async Task P37_to_P40_a_policy_pane_shows_the_policy(string card, string enabled)
+    [InlineData("pm_rules_translate", "pm_rule_tr_enabled", "pm_rule_translate")]
+    [InlineData("pm_rules_intercom", "pm_rule_ic_enabled", "pm_rule_intercom")]
+    [InlineData("pm_rules_recording", "pm_rule_rec_enabled", "pm_rule_recording")]
+    [InlineData("pm_rules_presence", "pm_rule_pr_watchdog", "pm_rule_presence")]
+    public async Task P37_to_P40_a_policy_switched_off_is_saved_and_on_again(string card, string enabled, string pane)
     {
         using var pm = await RuleAsync(card);
         Assert.True((await pm.Wait<CheckBox>(enabled)).IsChecked);
+        var on = pm.Label(card);
+        foreach (var value in new[] { false, true })
+        {
+            (await pm.Wait<CheckBox>(enabled)).IsChecked = value;
+            await pm.Click(pane + "_save");
+            await Ui.Until(() => (pm.Label(card) == on) == value);
+            Assert.Null(pm.Find<Control>(pane + "_error"));
+        }
     }
 
+    /// <summary>P41: the device limit changed and saved shows on the card, then is put back.</summary>
     [AvaloniaFact]
-    public async Task P41_connection_rules_show_the_device_limit()
+    public async Task P41_a_changed_device_limit_is_saved()
     {
         using var pm = await RuleAsync("pm_rules_connection");
-        await pm.Wait<Control>("pm_rule_con_max");
-        Assert.Null(pm.Find<Control>("pm_rule_connection_loading"));
+        foreach (var limit in new[] { 4, 3 })
+        {
+            (await pm.Wait<ComboBox>("pm_rule_con_max")).SelectedIndex = limit - 1;
+            await pm.Click("pm_rule_connection_save");
+            await Ui.Until(() => pm.Label("pm_rules_connection").Contains("Devices per person: " + limit));
+        }
     }
 
     [AvaloniaFact]
