@@ -90,6 +90,34 @@ public class BoardTests
         }
     }
 
+    [AvaloniaFact] // O9: listening in starts a monitor through the board; it goes live on this phone's line and stops
+    public async Task Listening_in_on_a_live_call_goes_live_and_stops()
+    {
+        Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", "1");
+        using var phone = new Phone();
+        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915133445566" }))!["callId"]!.ToString();
+        try
+        {
+            // Answered at 104: the ring this phone was also given ends, so this phone has no call of its own.
+            await Cloud.StubAsync("cancel", new { callId = call, answeredBy = "104" });
+            await Ui.Until(() => Ui.Find<Button>(w, "console.monitor.listen") is { IsEffectivelyEnabled: true });
+            Ui.Click(Ui.Find<Button>(w, "console.monitor.listen")!);
+            // The monitor's call rings this phone; answered, the monitor is live and offers the other modes.
+            await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+            Ui.Click(phone.Find<Button>("call_answer")!);
+            await Ui.Until(() => Ui.Find<Button>(w, "monitor.mode.whisper") is not null);
+            Ui.Click(Ui.Find<Button>(w, "monitor.stop")!);
+            await Ui.Until(() => Ui.Find<Button>(w, "monitor.stop") is null && !phone.Host.Engine!.Calls.Any(c => c.IsActive));
+        }
+        finally
+        {
+            await Cloud.StubAsync("hangup", new { callId = call });
+            phone.Host.Engine!.HangupAll();
+            Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", null);
+        }
+    }
+
     [AvaloniaFact] // O8
     public async Task The_live_transcript_of_a_coached_call_shows_what_the_cloud_pushes()
     {
