@@ -118,6 +118,25 @@ public class BoardTests
         }
     }
 
+    [AvaloniaFact] // O10: a call that rang here and was taken at 104 shows its live board card in its details
+    public async Task A_call_taken_elsewhere_shows_its_live_card_in_the_call_details()
+    {
+        using var phone = new Phone();
+        await phone.HomeAsync();
+        var from = "+49151" + Random.Shared.Next(10000000, 99999999);
+        var call = (await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from }))!["callId"]!.ToString();
+        try
+        {
+            await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => c.IsRinging));
+            await Cloud.StubAsync("cancel", new { callId = call, answeredBy = "104" });
+            Ui.All<Garvora.Phone.Ui.PhoneShell>(phone.Window).First().OpenTab(Garvora.Phone.UiModel.PhoneTab.Calls);
+            await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf()?.StartsWith("local_") == true));
+            Ui.Click(Ui.All<Button>(phone.Window).First(b => b.TestIdOf()?.StartsWith("local_") == true));
+            await Ui.Until(() => phone.Find<Control>("detail_live.card") is { } c && Texts(c).Contains(from));
+        }
+        finally { await Cloud.StubAsync("hangup", new { callId = call }); }
+    }
+
     [AvaloniaFact] // O8
     public async Task The_live_transcript_of_a_coached_call_shows_what_the_cloud_pushes()
     {
