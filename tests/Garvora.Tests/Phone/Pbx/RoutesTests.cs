@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Manage.Pbx;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Pbx;
@@ -38,6 +39,19 @@ public class RoutesTests
         await Ui.Until(() => pm.Label("pm_routes_line_l-1").Contains("20 s"));
     }
 
+    /// <summary>P31: the demo trunk's holiday rule (set on the web, off) is switched on from its card and off again.</summary>
+    [AvaloniaFact]
+    public async Task P31_a_routing_rule_is_switched_on_and_off()
+    {
+        using var pm = await RoutesAsync();
+        foreach (var on in new[] { true, false })
+        {
+            (await pm.Wait<CheckBox>("pbx-route-rule-switch_r-2")).IsChecked = on;
+            // Greyed while it is written, then drawn again from the configuration read back.
+            await Ui.Until(() => pm.Find<CheckBox>("pbx-route-rule-switch_r-2") is { IsEffectivelyEnabled: true } s && s.IsChecked == on);
+        }
+    }
+
     [AvaloniaFact]
     public async Task P32_outgoing_calls_use_the_demo_trunk()
     {
@@ -56,14 +70,44 @@ public class RoutesTests
         Assert.Contains("All at once · 101, 102, 103", pm.Label(await pm.RowWith("pm_group_row_", "600 · Reservations")));
     }
 
+    /// <summary>P33: a new group, named after its members were picked, saves; deleting it takes it off again.</summary>
     [AvaloniaFact]
-    public async Task P34_the_route_check_shows_where_a_call_goes()
+    public async Task P33_a_new_ring_group_is_saved_and_deleted()
     {
         using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_groups");
+        await pm.Click("pm_groups_add");
+        (await pm.Wait<CheckBox>("pm_group_member_101")).IsChecked = true;
+        var name = "Bar " + Random.Shared.Next(1000, 9999);
+        (await pm.Wait<TextBox>("pm_group_name")).Text = name;
+        await Ui.Until(() => pm.Find<Button>("pm_group_save") is { IsEffectivelyEnabled: true });
+        await pm.Click("pm_group_save");
+        var row = await pm.RowWith("pm_group_row_", name);
+        Assert.Contains("101", pm.Label(row));
+        await pm.Click(row);
+        await pm.Hold("pm_group_delete");
+        await Ui.Until(() => pm.Find<Button>(row) is null);
+    }
+
+    /// <summary>P34 with P2: whatever the clock, the check follows the day/night switch: open, the queue 600;
+    /// closed, the route's after-hours voicemail. It checks the state it finds, then the other, and switches back.</summary>
+    [AvaloniaFact]
+    public async Task P34_the_route_check_shows_where_a_call_goes_open_and_closed()
+    {
+        using var pm = await RoutesAsync();
+        var scope = PbxHubModel.Scope(pm.Phone.Host.Connector.Account!.OwnerId, "loc-main", pm.Phone.Host.Sub);
         await pm.Click("pm_routes_check");
         (await pm.Wait<ComboBox>("pm_route_check_number")).SelectedIndex = 0;
-        await pm.Wait<Control>("pm_route_check_result");
-        Assert.Contains("600", pm.Label("pm_route_check_result"));
+        foreach (var _ in new[] { "found", "switched" })
+        {
+            var closed = (await pm.Phone.Host.PbxManage.GetAsync("status", scope)).GetProperty("routingNow").GetProperty("closed").GetBoolean();
+            await pm.Wait<Control>("pm_route_check_result");
+            Assert.Contains(closed ? "Voicemail" : "600", pm.Label("pm_route_check_result"));
+            var day = pm.Label("pbx-day-toggle");
+            await pm.Click("pbx-day-toggle");
+            await Ui.Until(() => pm.Label("pbx-day-toggle") != day);
+            await pm.Click("pm_route_check_refresh");
+        }
     }
 
     [AvaloniaFact]
