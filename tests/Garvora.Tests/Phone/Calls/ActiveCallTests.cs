@@ -223,4 +223,28 @@ public class ActiveCallTests
         Ui.Click(phone.Seen<Button>("xfav-remove-ext:102")!);
         await Ui.Until(() => phone.Seen<Button>("xfav-remove-ext:102") is null);
     }
+
+    [AvaloniaFact] // F17: consent taken back during a call is asked again from the call's chip
+    public async Task Consent_taken_back_in_a_call_is_asked_again_from_its_chip()
+    {
+        try
+        {
+            var (phone, _) = await CoachedAsync();
+            using var _ = phone;
+            var chip = PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Transcript);
+            await Ui.Until(() => Shown(phone, chip));
+            phone.Tap("call_minimize");
+            await Ui.Until(() => phone.Find<Button>("header_settings") is not null);
+            Ui.Click(phone.Find<Button>("header_settings")!);
+            await Ui.Until(() => phone.Find<ToggleButton>("ai-consent-setting") is { IsChecked: true });
+            phone.Find<ToggleButton>("ai-consent-setting")!.IsChecked = false;
+            Press(phone.Window.GetVisualDescendants().OfType<CallBar>().First(b => b.IsVisible)); // back to the call
+            await Ui.Until(() => Shown(phone, chip) && phone.Find<ToggleButton>(chip)!.IsChecked != true);
+            Press(phone.Find<ToggleButton>(chip)!);
+            await Ui.Until(() => phone.Seen<Button>("ai-consent-allow") is not null);
+            Ui.Click(phone.Seen<Button>("ai-consent-allow")!);
+            await Ui.Until(() => Shown(phone, "call.liveTranscript"));
+        }
+        finally { await ForgetConsentAsync(); }
+    }
 }
