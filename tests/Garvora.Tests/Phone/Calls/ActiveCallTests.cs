@@ -247,4 +247,28 @@ public class ActiveCallTests
         }
         finally { await ForgetConsentAsync(); }
     }
+
+    [AvaloniaFact] // F20: "my translation language" is picked in the sound settings and back to the place's again
+    public async Task My_translation_language_is_picked_and_set_back_to_the_places()
+    {
+        using var phone = new Phone();
+        await phone.ReadyAsync();
+        Ui.Click(phone.Find<Button>("header_settings")!);
+        await Ui.Until(() => phone.Find<Button>("settings_sound") is not null);
+        phone.Tap("settings_sound");
+        var row = PhoneUiElement.TranslateLangRow.Id();
+        async Task PickAsync(string id)
+        {
+            await Ui.Until(() => phone.Find<Button>(row) is not null);
+            phone.Tap(row);
+            await Ui.Until(() => phone.Find<Button>(id) is not null);
+            phone.Tap(id);
+            await Ui.Until(() => phone.Find<Button>(id) is null && phone.Find<Button>(row) is not null);
+        }
+        var asPlace = PhoneStrings.CtrSetLangAsLocation("");
+        await PickAsync("translate-lang-fr");
+        await Ui.Until(() => Texts(phone.Find<Button>(row)) is { Length: > 0 } t && !t.Contains(asPlace));
+        await PickAsync("translate-lang-default");
+        await Ui.Until(() => Texts(phone.Find<Button>(row)).Contains(asPlace));
+    }
 }
