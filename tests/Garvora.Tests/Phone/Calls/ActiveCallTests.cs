@@ -223,4 +223,52 @@ public class ActiveCallTests
         Ui.Click(phone.Seen<Button>("xfav-remove-ext:102")!);
         await Ui.Until(() => phone.Seen<Button>("xfav-remove-ext:102") is null);
     }
+
+    [AvaloniaFact] // F17: consent taken back during a call is asked again from the call's chip
+    public async Task Consent_taken_back_in_a_call_is_asked_again_from_its_chip()
+    {
+        try
+        {
+            var (phone, _) = await CoachedAsync();
+            using var _ = phone;
+            var chip = PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Transcript);
+            await Ui.Until(() => Shown(phone, chip));
+            phone.Tap("call_minimize");
+            await Ui.Until(() => phone.Find<Button>("header_settings") is not null);
+            Ui.Click(phone.Find<Button>("header_settings")!);
+            await Ui.Until(() => phone.Find<ToggleButton>("ai-consent-setting") is { IsChecked: true });
+            phone.Find<ToggleButton>("ai-consent-setting")!.IsChecked = false;
+            Press(phone.Window.GetVisualDescendants().OfType<CallBar>().First(b => b.IsVisible)); // back to the call
+            await Ui.Until(() => Shown(phone, chip) && phone.Find<ToggleButton>(chip)!.IsChecked != true);
+            Press(phone.Find<ToggleButton>(chip)!);
+            await Ui.Until(() => phone.Seen<Button>("ai-consent-allow") is not null);
+            Ui.Click(phone.Seen<Button>("ai-consent-allow")!);
+            await Ui.Until(() => Shown(phone, "call.liveTranscript"));
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
+    [AvaloniaFact] // F20: "my translation language" is picked in the sound settings and back to the place's again
+    public async Task My_translation_language_is_picked_and_set_back_to_the_places()
+    {
+        using var phone = new Phone();
+        await phone.ReadyAsync();
+        Ui.Click(phone.Find<Button>("header_settings")!);
+        await Ui.Until(() => phone.Find<Button>("settings_sound") is not null);
+        phone.Tap("settings_sound");
+        var row = PhoneUiElement.TranslateLangRow.Id();
+        async Task PickAsync(string id)
+        {
+            await Ui.Until(() => phone.Find<Button>(row) is not null);
+            phone.Tap(row);
+            await Ui.Until(() => phone.Find<Button>(id) is not null);
+            phone.Tap(id);
+            await Ui.Until(() => phone.Find<Button>(id) is null && phone.Find<Button>(row) is not null);
+        }
+        var asPlace = PhoneStrings.CtrSetLangAsLocation("");
+        await PickAsync("translate-lang-fr");
+        await Ui.Until(() => Texts(phone.Find<Button>(row)) is { Length: > 0 } t && !t.Contains(asPlace));
+        await PickAsync("translate-lang-default");
+        await Ui.Until(() => Texts(phone.Find<Button>(row)).Contains(asPlace));
+    }
 }
