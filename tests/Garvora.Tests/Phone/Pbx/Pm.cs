@@ -37,9 +37,9 @@ internal sealed class Pm : IDisposable
     /// <summary>Waits for the button with this test id and presses it.</summary>
     public async Task Click(string id)
     {
-        var b = await Wait<Button>(id);
-        await Ui.Until(() => b.IsEffectivelyEnabled);
-        Ui.Click(b);
+        // Found again each time: a pane drawn again meanwhile (a load, a busy write) replaces its buttons.
+        await Ui.Until(() => Find<Button>(id) is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true });
+        Ui.Click(Find<Button>(id)!);
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -66,7 +66,13 @@ internal sealed class Pm : IDisposable
     }
 
     /// <summary>The window's back arrow.</summary>
-    public void Back() => Ui.Click(Window.GetVisualDescendants().OfType<Button>().First(b => b.TestIdOf() == "screen_back"));
+    public void Back()
+    {
+        // Its press runs the command the scaffold binds to it (a raised Click event alone does not).
+        var back = Window.GetVisualDescendants().OfType<Button>().First(b => b.TestIdOf() == "screen_back");
+        back.Command!.Execute(back.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+    }
 
     /// <summary>The text a control shows (a button's label).</summary>
     public string Label(string id) => string.Join(" ", Ui.All<TextBlock>(Find<Control>(id)!).Select(t => t.Text));

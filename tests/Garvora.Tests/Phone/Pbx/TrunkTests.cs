@@ -97,6 +97,26 @@ public class TrunkTests
         await DeleteAsync(pm, name);
     }
 
+    /// <summary>P24: a number added to the trunk lists under it; its label edited shows in its row.</summary>
+    [AvaloniaFact]
+    public async Task P24_a_number_is_added_to_the_trunk_and_labelled()
+    {
+        var (pm, name) = await CardAsync();
+        using var _ = pm;
+        var number = "+4930" + Random.Shared.Next(1000000, 9999999);
+        await pm.Click("pm_trunk_numbers");
+        await pm.Click("pm_trunk_line_add");
+        (await pm.Wait<TextBox>("pm_trunk_line_new_number")).Text = number;
+        await pm.Click("pm_trunk_line_new_save");
+        var row = await pm.RowWith("pm_trunk_line_", number);
+        await pm.Click(row);
+        (await pm.Wait<TextBox>("pm_trunk_line_label")).Text = "Bar";
+        await pm.Click("pm_trunk_line_save");
+        await Ui.Until(() => pm.Find<Button>(row) is { } r && pm.Label(row).Contains("Bar · " + number));
+        await ReopenAsync(pm, name);
+        await DeleteAsync(pm, name);
+    }
+
     [AvaloniaFact]
     public async Task P26_switching_a_trunk_off_and_on_flips_its_button()
     {
