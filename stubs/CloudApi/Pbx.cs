@@ -501,6 +501,16 @@ static class Pbx
             Audit(p, x, group, note, objects);
             return answer ?? new JsonObject();
         });
+
+        // Test control: makes a staff member (by e-mail) an administrator of the place's PBX ("admin": true), or takes it back.
+        app.Post("/_stub/pbx-admin", x =>
+        {
+            var p = Places.Find(x.B("owner"), x.B("location")) ?? throw new ApiError(404, "not_found", "no such place");
+            var sub = Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+            var op = Places.OpOf(p, sub) ?? throw new ApiError(404, "not_found", "no staff member with that e-mail");
+            op["admin"] = x.Body.Bo("admin");
+            return new JsonObject { ["admin"] = op.Bo("admin") };
+        }, anon: true);
     }
 
     private static (JsonObject? Answer, string Group, string Note, string[] Objects) Apply(X x, PlaceRef p, string op)

@@ -44,4 +44,31 @@ public class HubTests
         Assert.Contains("Step", pm.Label("pm_wiz_progress_step"));
         Assert.NotNull(pm.Find<Button>("pm_wiz_step_hours"));
     }
+
+    /// <summary>Access revoked mid-edit, and O3: Anna, made an administrator, edits a rule; her rights are taken
+    /// before she saves. The save is refused, and the window gives way to the hub for staff without them.</summary>
+    [AvaloniaFact]
+    public async Task Rights_taken_mid_edit_refuse_the_save_and_leave_the_staff_hub()
+    {
+        static Task Admin(bool on) => Cloud.StubAsync("pbx-admin", new { location = "loc-main", email = "anna@garvora.test", admin = on });
+        await Admin(true);
+        try
+        {
+            using var pm = await Pm.OpenAsync("anna@garvora.test", "garvora-anna");
+            await pm.Click("pm_hub_section_rules");
+            await pm.Click("pm_rules_translate");
+            (await pm.Wait<CheckBox>("pm_rule_tr_enabled")).IsChecked = false;
+            await Admin(false);
+            await pm.Click("pm_rule_translate_save");
+            await Ui.Until(() => pm.Phone.Window.OwnedWindows.Any(w => w.GetType().Name == "ManageHubWindow"));
+            var hub = pm.Phone.Window.OwnedWindows.First(w => w.GetType().Name == "ManageHubWindow");
+            await Ui.Until(() => Ui.Find<Control>(hub, "pbx.manage.screen") is { } b && Ui.All<TextBlock>(b).Any());
+            Assert.DoesNotContain(pm.Phone.Window.OwnedWindows, w => w.GetType().Name == "PbxManageWindow");
+        }
+        finally
+        {
+            await Admin(false);
+            new Phone().Dispose(); // a new install drops the run's stored session (Anna's), as the next test's phone expects
+        }
+    }
 }

@@ -13,10 +13,10 @@ internal sealed class Pm : IDisposable
     public Phone Phone { get; } = new();
     public Window Window { get; private set; } = null!;
 
-    public static async Task<Pm> OpenAsync()
+    public static async Task<Pm> OpenAsync(string email = "demo@garvora.test", string password = "garvora-demo")
     {
         var pm = new Pm();
-        await pm.Phone.ShellAsync();
+        await pm.Phone.ShellAsync(email, password);
         await Ui.Until(() => pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
         Ui.Click(pm.Phone.Find<Button>("home-card-manage")!);
         await Ui.Until(() => pm.Phone.Window.OwnedWindows.Count > 0);
