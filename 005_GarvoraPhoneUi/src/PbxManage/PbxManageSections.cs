@@ -586,3 +586,36 @@ internal sealed class PmHoldButton : StackPanel
 
     public Button Button => _button;
 }
+
+/// <summary>
+/// The load routine the staff, trunk, route and rules sections share: a read whose answer is kept only
+/// while the page that asked for it is still the one shown (its generation), a failure taken as the page
+/// shows it (lost rights also tell the window), then the page drawn and, once loaded, the follow-up.
+/// </summary>
+internal static class PmSectionLoad
+{
+    /// <param name="generation">The section's page generation now; a change while reading drops the answer.</param>
+    /// <param name="read">Reads, and answers how the reply is taken into the section.</param>
+    /// <param name="load">Records the page's load state.</param>
+    public static async Task RunAsync(Func<int> generation, Func<Task<Action>> read, Action<PbxHubLoad> load,
+        Action revoked, Action render, Action? then)
+    {
+        var gen = generation();
+        var state = PbxHubLoad.Loaded;
+        try
+        {
+            var take = await read();
+            if (gen != generation()) return;
+            take();
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            if (gen != generation()) return;
+            state = PbxHubModel.LoadOf(e);
+        }
+        load(state);
+        if (state == PbxHubLoad.AccessRevoked) revoked();
+        render();
+        if (state == PbxHubLoad.Loaded) then?.Invoke();
+    }
+}

@@ -118,22 +118,12 @@ internal sealed class PmRouteSection
     private async Task LoadAsync(Action? then = null)
     {
         if (Scope() is not { } scope) return;
-        var gen = _gen;
         if (_s.Canon is null) Show(_s with { Load = PbxHubLoad.Loading });
-        try
+        await PmSectionLoad.RunAsync(() => _gen, async () =>
         {
             var canon = await Api.StatusAsync(scope);
-            if (gen != _gen) return;
-            _s = _s with { Load = PbxHubLoad.Loaded, Canon = canon, Hours = canon.Hours, RoutingNow = canon.RoutingNow };
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            if (gen != _gen) return;
-            _s = _s with { Load = PbxHubModel.LoadOf(e) };
-            if (_s.Load == PbxHubLoad.AccessRevoked) _host.Revoked();
-        }
-        Show(_s);
-        if (_s.Load == PbxHubLoad.Loaded) then?.Invoke();
+            return () => _s = _s with { Canon = canon, Hours = canon.Hours, RoutingNow = canon.RoutingNow };
+        }, load => _s = _s with { Load = load }, _host.Revoked, () => Show(_s), then);
     }
 
     private void OpenLine(string lineId)

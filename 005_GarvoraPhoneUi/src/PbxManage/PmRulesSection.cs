@@ -76,22 +76,11 @@ internal sealed class PmRulesSection
     private async Task LoadAsync(Action? then = null)
     {
         if (Scope() is not { } scope) return;
-        var gen = _gen;
-        try
+        await PmSectionLoad.RunAsync(() => _gen, async () =>
         {
             var data = PbxRulesData.Parse(await Api.GetAsync("rules", scope));
-            if (gen != _gen) return;
-            (_data, _load) = (data, PbxHubLoad.Loaded);
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            if (gen != _gen) return;
-            _load = PbxHubModel.LoadOf(e);
-            if (_load == PbxHubLoad.AccessRevoked) _host.Revoked();
-        }
-        RenderList();
-        RenderCard();
-        if (_load == PbxHubLoad.Loaded) then?.Invoke();
+            return () => _data = data;
+        }, load => _load = load, _host.Revoked, () => { RenderList(); RenderCard(); }, then);
     }
 
     private void RenderList() => _list.Render(new PmRulesListView(_load, Ctx, _overview()!, _data, _selected));

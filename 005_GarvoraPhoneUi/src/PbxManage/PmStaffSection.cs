@@ -162,27 +162,20 @@ internal sealed class PmStaffSection
     private async Task LoadAsync(Action? then = null)
     {
         if (Scope() is not { } scope) return;
-        var gen = _gen;
         if (_canon is null) { _load = PbxHubLoad.Loading; RenderList(); }
-        try
+        await PmSectionLoad.RunAsync(() => _gen, async () =>
         {
             var health = TryAsync(() => PbxStaffApi.DeviceHealthAsync(Api, scope));
             var people = TryAsync(() => PbxStaffApi.PeopleAsync(Api, scope));
             var canon = await Api.StatusAsync(scope);
-            if (gen != _gen) return;
-            (_canon, _health, _people, _load) = (canon, await health, await people, PbxHubLoad.Loaded);
-            _regs = PbxStaffModel.Registrations(canon.Raw);
-            _rows = PbxStaffModel.Rows(canon.Operators, _health, _regs);
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            if (gen != _gen) return;
-            _load = PbxHubModel.LoadOf(e);
-            if (_load == PbxHubLoad.AccessRevoked) _host.Revoked();
-        }
-        RenderList();
-        RenderCard();
-        if (_load == PbxHubLoad.Loaded) then?.Invoke();
+            var (h, p) = (await health, await people);
+            return () =>
+            {
+                (_canon, _health, _people) = (canon, h, p);
+                _regs = PbxStaffModel.Registrations(canon.Raw);
+                _rows = PbxStaffModel.Rows(canon.Operators, _health, _regs);
+            };
+        }, load => _load = load, _host.Revoked, () => { RenderList(); RenderCard(); }, then);
     }
 
     private static async Task<T?> TryAsync<T>(Func<Task<T>> read) where T : class

@@ -150,23 +150,12 @@ internal sealed class PmTrunkSection
     private async Task LoadAsync(Action? then = null)
     {
         if (Scope() is not { } scope) return;
-        var gen = _gen;
         if (_canon is null) { _load = PbxHubLoad.Loading; RenderList(); }
-        try
+        await PmSectionLoad.RunAsync(() => _gen, async () =>
         {
             var canon = await Api.StatusAsync(scope);
-            if (gen != _gen) return;
-            (_canon, _load) = (canon, PbxHubLoad.Loaded);
-        }
-        catch (Exception e) when (e is not OperationCanceledException)
-        {
-            if (gen != _gen) return;
-            _load = PbxHubModel.LoadOf(e);
-            if (_load == PbxHubLoad.AccessRevoked) _host.Revoked();
-        }
-        RenderList();
-        RenderCard();
-        if (_load == PbxHubLoad.Loaded) then?.Invoke();
+            return () => _canon = canon;
+        }, load => _load = load, _host.Revoked, () => { RenderList(); RenderCard(); }, then);
     }
 
     private void RenderList() => _list.Render(new PmTrunkListView(_load, Ctx, _overview(),
