@@ -619,6 +619,8 @@ internal sealed class CallFeaturesHub {
         try {
             if (await PaCallActions.SetDefaultLineAsync(
                     _shell.Host.Ops, picked.Via) is { } fresh) Lines = fresh.KeepInboundOnly(_lines);
+            // The PBX channel's own view is laid over Lines when read, so it takes the new default too.
+            await _shell.Host.Ops.RefreshAsync();
             // The TTL now counts from this write, so a routine refresh does not replace the result
             // straight away.
             _linesAt = DateTimeOffset.UtcNow;

@@ -6,7 +6,7 @@ using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Calls;
 
-/// <summary>D4, D5, D7: the translation of outgoing calls, line readiness, "call me first".</summary>
+/// <summary>D4, D5, D7, D10: the translation of outgoing calls, line readiness, "call me first", the default outgoing line.</summary>
 public class OutgoingTests
 {
     private static async Task TypeAsync(Phone phone, string number)
@@ -64,5 +64,25 @@ public class OutgoingTests
         string? Title() => phone.Seen<TextBlock>("connect_progress_title")?.Text;
         await Ui.Until(() => Title() == PhoneStrings.Table.Format("CbRingingYou", ("last4", "2233")));
         await Ui.Until(() => Title() == PhoneStrings.Table.Format("CbReady", ("number", "+4930555192")), 10000);
+    }
+
+    /// <summary>D10: the settings row changes the line my outgoing calls leave on (and back, for the next test).</summary>
+    [AvaloniaFact]
+    public async Task The_default_line_row_changes_the_outgoing_line()
+    {
+        using var phone = new Phone();
+        var shell = await phone.ReadyAsync();
+        shell.OpenSettings();
+        async Task PickAsync(string via, string label)
+        {
+            await Ui.Until(() => phone.Find<Button>("default_line_change") is not null);
+            phone.Tap("default_line_change");
+            await Ui.Until(() => phone.Seen<Button>("line_" + via) is not null);
+            Ui.Click(phone.Seen<Button>("line_" + via)!);
+            await Ui.Until(() => Ui.All<TextBlock>(phone.Find<Button>("default_line_change")!).Any(t => t.Text == label));
+        }
+        await PickAsync("l-2", "Delivery");
+        Assert.Contains(PhoneStrings.DefaultLineChanged("Delivery"), phone.Toasts());
+        await PickAsync("l-1", "Main");
     }
 }
