@@ -131,7 +131,7 @@ public sealed partial class PhoneHost
         return engine;
     }
 
-    /// <summary>Signed in: a line per connected place, the one in view first choice; SIP mode: the local lines.</summary>
+    /// <summary>Signed in: a line per connected place, the one in view first choice, and the local lines; SIP mode: the local lines.</summary>
     private IReadOnlyList<EngineLine> EngineLines()
     {
         if (!SignedIn) return Local.EngineLines();
@@ -142,7 +142,7 @@ public sealed partial class PhoneHost
         if (view is not null && Cloud.Config is { } cloud)
             lines = lines.Append(new EngineLine("cloud", (view with { Sip = cloud }).ToVoip(UserAgent, Prefs.ForceTurnsOnly),
                 "cloud", view.LocationId, view.LocationName));
-        return [.. lines];
+        return [.. lines, .. Local.EngineLines().Select(l => l with { IsView = false })];
     }
 
     /// <summary>The engine's upkeep: relay credentials, the lines' status at the cloud, the PBX's grant.</summary>
