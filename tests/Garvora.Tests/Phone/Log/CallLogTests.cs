@@ -19,7 +19,7 @@ public class CallLogTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is not null);
+        await LogUi.RowAsync(phone, "pbx_pbx-seed-1");
         Ui.Find<Control>(phone.Window, "calllog_search_field")!.SetValue(SearchBox.TextProperty, query);
         await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_search_results") is not null
             && (LogUi.Find<Control>(phone, "calllog_search_nothing") is not null || LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is null));
@@ -33,7 +33,7 @@ public class CallLogTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-1");
+        Ui.Click(await LogUi.RowAsync(phone, "pbx_pbx-seed-1"));
         await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "call_detail") is not null && LogUi.Find<Control>(phone, "detail_summary") is not null);
         await LogUi.Until(phone, () => LogUi.Shows(phone, "booked a table for six on Friday at 19:00"));
         await LogUi.Until(phone, () => LogUi.Shows(phone, "I'd like to book a table for six"));
@@ -46,7 +46,7 @@ public class CallLogTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-1");
+        Ui.Click(await LogUi.RowAsync(phone, "pbx_pbx-seed-1"));
         await LogUi.ClickWhenShown(phone, "recording_pbx_play");
         await LogUi.Until(phone, () => (LogUi.Find<Button>(phone, "recording_pbx_play")?.Content as string)?.StartsWith("⏸") == true);
         await LogUi.ClickWhenShown(phone, "recording_pbx_play");
@@ -100,7 +100,7 @@ public class CallLogActionTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is not null);
+        await LogUi.RowAsync(phone, "pbx_pbx-seed-3");
         LogUi.MenuClick(phone, "pbx_pbx-seed-3", "row_all_calls");
         await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_by_number") is not null && LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is null);
         Assert.NotNull(LogUi.Find<Button>(phone, "pbx_pbx-seed-3"));
@@ -112,7 +112,7 @@ public class CallLogActionTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.ClickWhenShown(phone, "pbx_pbx-seed-3");
+        Ui.Click(await LogUi.RowAsync(phone, "pbx_pbx-seed-3"));
         await LogUi.ClickWhenShown(phone, "forget_number");
         await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "forget_confirm") is not null);
         await LogUi.ClickText(phone, "Apply");

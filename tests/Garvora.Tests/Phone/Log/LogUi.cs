@@ -54,6 +54,22 @@ internal static class LogUi
         Ui.Click(Target()!);
     }
 
+    /// <summary>
+    /// Waits for the call-log row with this test id, pressing "Older" while it is on a later page
+    /// (the run's other calls come first in the log).
+    /// </summary>
+    public static async Task<Button> RowAsync(Phone phone, string testId)
+    {
+        Button? pressed = null;
+        await Until(phone, () =>
+        {
+            if (Find<Button>(phone, testId) is not null) return true;
+            if (Find<Button>(phone, "calllog_older") is { } older && older != pressed) Ui.Click(pressed = older);
+            return false;
+        }, 30000);
+        return Find<Button>(phone, testId)!;
+    }
+
     /// <summary>Waits for a control with this test id, then clicks it.</summary>
     public static async Task ClickWhenShown(Phone phone, string testId)
     {

@@ -18,7 +18,7 @@ public class NumberCardTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, row) is not null);
+        await LogUi.RowAsync(phone, row);
         LogUi.MenuClick(phone, row, "row_action_number_card");
         await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "number_card_crm") is not null);
         Assert.True(LogUi.Shows(phone, shown) || LogUi.Find<TextBox>(phone, "number_card_description")?.Text == shown);

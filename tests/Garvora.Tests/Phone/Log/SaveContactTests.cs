@@ -39,7 +39,7 @@ public class OpenInTests
     {
         using var phone = new Phone();
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
-        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is not null);
+        await LogUi.RowAsync(phone, "pbx_pbx-seed-3");
         var openIn = LogUi.Find<Button>(phone, "pbx_pbx-seed-3")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.TestIdOf() == "row_action_open_in");
         openIn.Items.OfType<MenuItem>().First(m => m.TestIdOf() == "open_in_whatsapp").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         var log = Environment.GetEnvironmentVariable("GARVORA_BROWSER_LOG")!;

@@ -96,6 +96,7 @@ public class BoardTests
         Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", "1");
         using var phone = new Phone();
         var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
         var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915133445566" }))!["callId"]!.ToString();
         try
         {
@@ -123,6 +124,7 @@ public class BoardTests
     {
         using var phone = new Phone();
         await phone.HomeAsync();
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
         var from = "+49151" + Random.Shared.Next(10000000, 99999999);
         var call = (await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from }))!["callId"]!.ToString();
         try
