@@ -19,8 +19,8 @@ public class ToastTests
     static string Mock(string method, params string[] args) =>
         Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath, method, args);
 
-    /// <summary>The new notices (not replacing one) the daemon was asked for, in turn.</summary>
-    static List<string> Notices() => Mock("GetMethodCalls", "Notify").Split("(uint64 ").Skip(1)
+    /// <summary>The new notices (not replacing one) the daemon was asked for, in turn (only the first call's time is typed "uint64").</summary>
+    static List<string> Notices() => Regex.Split(Mock("GetMethodCalls", "Notify"), @"\((?:uint64 )?(?=\d+, \[<')").Skip(1)
         .Where(n => Regex.IsMatch(n, @"^\d+, \[<'[^']*'>, <uint32 0>")).ToList();
 
     static DesktopPhone Start()
