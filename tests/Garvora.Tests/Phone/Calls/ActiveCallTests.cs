@@ -16,39 +16,15 @@ namespace Garvora.Tests.Phone.Calls;
 [Collection("calls-ring")]
 public class ActiveCallTests
 {
-    /// <summary>A PBX call rung to this device and answered on its call screen.</summary>
-    internal static async Task<Phone> AnsweredAsync()
-    {
-        var phone = new Phone();
-        await phone.ReadyAsync();
-        await phone.RingAsync();
-        await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
-        phone.Tap("call_answer");
-        await Ui.Until(() => phone.Host.Engine!.Calls.SingleOrDefault()?.State == VoipCallState.Connected && phone.Find<Button>("call_more") is not null);
-        return phone;
-    }
-
-    /// <summary>Opens the call's More menu and clicks the item with this test id.</summary>
-    internal static async Task MoreAsync(Phone phone, string item)
-    {
-        await Ui.Until(() =>
-        {
-            foreach (var m in phone.Menus().ToList()) m.Close();
-            phone.Tap("call_more");
-            return phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).Any(i => i.TestIdOf() == item);
-        });
-        phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).First(i => i.TestIdOf() == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-    }
-
     private static bool Shown(Phone phone, string testId) => phone.Find<Control>(testId) is { IsVisible: true };
 
     [AvaloniaFact] // F9
     public async Task The_recording_chip_shows_while_the_call_is_recorded()
     {
-        using var phone = await AnsweredAsync();
+        using var phone = await CallSteps.AnsweredAsync();
         var chip = PhoneUiElement.RecChip.Id();
         Assert.False(Shown(phone, chip));
-        await MoreAsync(phone, "ui-call-record");
+        await phone.MoreAsync("ui-call-record");
         await Ui.Until(() => phone.Seen<Button>("record-begin") is not null);
         Ui.Click(phone.Seen<Button>("record-begin")!);
         await Ui.Until(() => Shown(phone, chip));
@@ -60,8 +36,8 @@ public class ActiveCallTests
     [AvaloniaFact] // F12
     public async Task Intercom_from_the_call_joins_a_leg_and_says_so()
     {
-        using var phone = await AnsweredAsync();
-        await MoreAsync(phone, PhoneUiElement.IntercomMenu.Id());
+        using var phone = await CallSteps.AnsweredAsync();
+        await phone.MoreAsync(PhoneUiElement.IntercomMenu.Id());
         await Ui.Until(() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text is { Length: > 0 } t && t != PhoneStrings.Table.Get("CtrIcConnecting"));
         var text = phone.Seen<TextBlock>("call-intercom-dialog-text")!.Text;
         Assert.Contains(text, new[] { PhoneStrings.CtrIcCallTalkWaiting, PhoneStrings.Table.Get("CtrIcCallTalk") });
@@ -70,8 +46,8 @@ public class ActiveCallTests
     [AvaloniaFact] // F13
     public async Task Translation_is_turned_on_from_the_sheet_and_off_again()
     {
-        using var phone = await AnsweredAsync();
-        await MoreAsync(phone, "call.translate");
+        using var phone = await CallSteps.AnsweredAsync();
+        await phone.MoreAsync("call.translate");
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => Shown(phone, "translate-line"));

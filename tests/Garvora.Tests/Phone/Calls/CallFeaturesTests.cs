@@ -11,33 +11,11 @@ namespace Garvora.Tests.Phone.Calls;
 [Collection("calls-ring")]
 public class CallFeaturesTests
 {
-    private static async Task<Phone> AnsweredAsync()
-    {
-        var phone = new Phone();
-        await phone.ReadyAsync();
-        await phone.RingAsync();
-        await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
-        phone.Tap("call_answer");
-        await Ui.Until(() => phone.Host.Engine!.Calls.SingleOrDefault()?.State == VoipCallState.Connected && phone.Find<Button>("call_more") is not null);
-        return phone;
-    }
-
-    private static async Task MoreAsync(Phone phone, string item)
-    {
-        await Ui.Until(() =>
-        {
-            foreach (var m in phone.Menus().ToList()) m.Close();
-            phone.Tap("call_more");
-            return phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).Any(i => i.TestIdOf() == item);
-        });
-        phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).First(i => i.TestIdOf() == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-    }
-
     [AvaloniaFact]
     public async Task Recording_starts_after_the_explainer_and_the_other_sides_consent()
     {
-        using var phone = await AnsweredAsync();
-        await MoreAsync(phone, "ui-call-record");
+        using var phone = await CallSteps.AnsweredAsync();
+        await phone.MoreAsync("ui-call-record");
         await Ui.Until(() => phone.Seen<Button>("record-begin") is not null);
         Assert.Contains(Ui.All<TextBlock>(phone.Seen<Control>("record-sheet")!), t => t.Text!.Contains("Deutschland"));
         Ui.Click(phone.Seen<Button>("record-begin")!);
@@ -48,8 +26,8 @@ public class CallFeaturesTests
     [AvaloniaFact]
     public async Task Add_participant_holds_the_caller_and_calls_the_new_one()
     {
-        using var phone = await AnsweredAsync();
-        await MoreAsync(phone, "ui-call-add-participant");
+        using var phone = await CallSteps.AnsweredAsync();
+        await phone.MoreAsync("ui-call-add-participant");
         await Ui.Until(() => phone.Seen<Button>("transfer_dial_number") is not null);
         Ui.Click(phone.Seen<Button>("transfer_dial_number")!);
         await Ui.Until(() => phone.Seen<TextBox>("transfer_number") is not null);

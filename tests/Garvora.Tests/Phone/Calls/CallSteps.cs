@@ -1,9 +1,11 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Garvora.Phone.Ui;
 using Garvora.UI.Controls;
+using Garvora.Voip;
 
 namespace Garvora.Tests.Phone.Calls;
 
@@ -57,4 +59,28 @@ internal static class CallSteps
     public static IEnumerable<ContextMenu> Menus(this Phone phone) =>
         phone.Seen<ContextMenu>().Concat(phone.Window.GetVisualDescendants().OfType<ContextMenu>())
             .Concat(Avalonia.Application.Current!.ApplicationLifetime is null ? [] : []).Where(m => m.IsOpen);
+
+    /// <summary>A PBX call rung to this device and answered on its call screen.</summary>
+    public static async Task<Phone> AnsweredAsync()
+    {
+        var phone = new Phone();
+        await phone.ReadyAsync();
+        await phone.RingAsync();
+        await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+        phone.Tap("call_answer");
+        await Ui.Until(() => phone.Host.Engine!.Calls.SingleOrDefault()?.State == VoipCallState.Connected && phone.Find<Button>("call_more") is not null);
+        return phone;
+    }
+
+    /// <summary>Opens the call's More menu and clicks the item with this test id.</summary>
+    public static async Task MoreAsync(this Phone phone, string item)
+    {
+        await Ui.Until(() =>
+        {
+            foreach (var m in phone.Menus().ToList()) m.Close();
+            phone.Tap("call_more");
+            return phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).Any(i => i.TestIdOf() == item);
+        });
+        phone.Menus().SelectMany(m => m.Items.OfType<MenuItem>()).First(i => i.TestIdOf() == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+    }
 }

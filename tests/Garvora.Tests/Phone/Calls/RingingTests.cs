@@ -64,6 +64,9 @@ public class RingingTests
 
     private static string SinkInputs() => Host.Run("pactl", "list", "sink-inputs");
 
+    /// <summary>Waits until nothing plays on the sound server (a ring an earlier test's phone started runs out).</summary>
+    private static Task SilenceAsync() => Ui.Until(() => !SinkInputs().Contains("Sink Input"), 30000);
+
     /// <summary>E2: the ringing card answers, declines, hands the call to the deflect sheet, or declines it for everyone.</summary>
     [AvaloniaTheory]
     [InlineData("call_answer")]
@@ -178,6 +181,7 @@ public class RingingTests
         using var phone = new Phone();
         phone.Host.Prefs.RingVolume = volume;
         await phone.ReadyAsync();
+        await SilenceAsync();
         var (_, pbx) = await RingAsync(phone, "+4915100000610", to: "600");
         try
         {
@@ -198,6 +202,7 @@ public class RingingTests
     {
         using var phone = new Phone();
         var shell = await phone.ReadyAsync();
+        await SilenceAsync();
         shell.OpenSettings();
         await Ui.Until(() => phone.Find<Button>("settings_sound") is not null);
         phone.Tap("settings_sound");

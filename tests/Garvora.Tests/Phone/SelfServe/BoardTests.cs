@@ -102,8 +102,10 @@ public class BoardTests
         {
             // Answered at 104: the ring this phone was also given ends, so this phone has no call of its own.
             await Cloud.StubAsync("cancel", new { callId = call, answeredBy = "104" });
-            await Ui.Until(() => Ui.Find<Button>(w, "console.monitor.listen") is { IsEffectivelyEnabled: true });
-            Ui.Click(Ui.Find<Button>(w, "console.monitor.listen")!);
+            // The board may list other live calls of the run: this call's own card offers the listening.
+            Button? Listen() => Ui.Find<Control>(w, "console.call." + call) is { } card ? Ui.Find<Button>(card, "console.monitor.listen") : null;
+            await Ui.Until(() => Listen() is { IsEffectivelyEnabled: true });
+            Ui.Click(Listen()!);
             // The monitor's call rings this phone; answered, the monitor is live and offers the other modes.
             await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
             Ui.Click(phone.Find<Button>("call_answer")!);
