@@ -62,10 +62,8 @@ public class RingingTests
     private static Button Shown(Control root, string testId) =>
         Ui.All<Button>(root).First(b => b.TestIdOf() == testId && b.IsEffectivelyVisible);
 
-    private static string SinkInputs() => Host.Run("pactl", "list", "sink-inputs");
-
-    /// <summary>Waits until nothing plays on the sound server (a ring an earlier test's phone started runs out).</summary>
-    private static Task SilenceAsync() => Ui.Until(() => !SinkInputs().Contains("Sink Input"), 30000);
+    /// <summary>The sound server's playing streams, one block each (other tests' phones may play too).</summary>
+    private static string[] Streams() => Host.Run("pactl", "list", "sink-inputs").Split("Sink Input #")[1..];
 
     /// <summary>E2: the ringing card answers, declines, hands the call to the deflect sheet, or declines it for everyone.</summary>
     [AvaloniaTheory]
@@ -181,19 +179,20 @@ public class RingingTests
         using var phone = new Phone();
         phone.Host.Prefs.RingVolume = volume;
         await phone.ReadyAsync();
-        await SilenceAsync();
+        // This phone's ring plays a file from its own data folder.
+        bool Mine(string stream) => stream.Contains(phone.Data, StringComparison.Ordinal);
         var (_, pbx) = await RingAsync(phone, "+4915100000610", to: "600");
         try
         {
-            if (volume > 0) await Ui.Until(() => SinkInputs().Contains($"{volume}%"), 10000);
+            if (volume > 0) await Ui.Until(() => Streams().Any(s => Mine(s) && s.Contains($"{volume}%")), 10000);
             else
             {
                 await Task.Delay(1500);
-                Assert.DoesNotContain("Sink Input", SinkInputs());
+                Assert.DoesNotContain(Streams(), Mine);
             }
         }
         finally { await EndAsync(pbx); }
-        await Ui.Until(() => !SinkInputs().Contains("Sink Input"), 10000);
+        await Ui.Until(() => !Streams().Any(Mine), 10000);
     }
 
     /// <summary>E11: moving the ring volume in sound settings plays a short sample at that volume.</summary>
@@ -202,7 +201,6 @@ public class RingingTests
     {
         using var phone = new Phone();
         var shell = await phone.ReadyAsync();
-        await SilenceAsync();
         shell.OpenSettings();
         await Ui.Until(() => phone.Find<Button>("settings_sound") is not null);
         phone.Tap("settings_sound");
@@ -211,8 +209,8 @@ public class RingingTests
         slider.Value = 35;
         slider.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.Left });
         Assert.Equal(35, phone.Host.Prefs.RingVolume);
-        await Ui.Until(() => SinkInputs().Contains("35%"), 5000);
-        await Ui.Until(() => !SinkInputs().Contains("Sink Input"), 10000);
+        await Ui.Until(() => Streams().Any(s => s.Contains("35%")), 10000);
+        await Ui.Until(() => !Streams().Any(s => s.Contains("35%")), 10000);
     }
 
     /// <summary>E12: Home's "ringing now" strip names the group call and who it rings.</summary>
