@@ -76,7 +76,8 @@ static class Pa
                     return new JsonObject { ["frames"] = frames.Select(f => f.C()).ToArr(), ["seq"] = frames.Select(f => f.L("seq") ?? 0).DefaultIfEmpty(since).Max() };
                 case "journal.recording":
                     var row = p.Place.Arr("calls").Objs().FirstOrDefault(r => (r.S("paRef") ?? r.S("callId")) == a.S("ref"));
-                    return row is { } r && r.Bo("recorded") ? new JsonObject { ["file"] = "rec/" + r.S("callId") + ".wav" } : new JsonObject();
+                    // A row with "_paFile": false was recorded in the cloud only: the PBX keeps no file of it.
+                    return row is { } r && r.Bo("recorded") && r.Bo("_paFile", true) ? new JsonObject { ["file"] = "rec/" + r.S("callId") + ".wav" } : new JsonObject();
                 case "media.fetch":
                     var file = a.S("file") ?? "";
                     var id = file.StartsWith("rec/", StringComparison.Ordinal) && file.EndsWith(".wav", StringComparison.Ordinal) ? file[4..^4] : null;

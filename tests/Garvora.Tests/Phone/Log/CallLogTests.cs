@@ -52,6 +52,21 @@ public class CallLogTests
         await LogUi.ClickWhenShown(phone, "recording_pbx_play");
         await LogUi.Until(phone, () => (LogUi.Find<Button>(phone, "recording_pbx_play")?.Content as string)?.StartsWith("▶") == true);
     }
+
+    /// <summary>G7, Q18: a recording the PBX keeps no file of plays from the cloud through GStreamer's playbin
+    /// (its position runs) and holds on the second press.</summary>
+    [AvaloniaFact]
+    public async Task The_cloud_recording_plays_through_gstreamer_and_pauses()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        Ui.Click(await LogUi.RowAsync(phone, "pbx_pbx-seed-5"));
+        await LogUi.ClickWhenShown(phone, "play");
+        await LogUi.Until(phone, () => LogUi.Find<Slider>(phone, "recording_seek")?.Value > 0);
+        await LogUi.ClickWhenShown(phone, "play");
+        Assert.StartsWith("▶", LogUi.Find<Button>(phone, "play")!.Content as string);
+        Assert.Null(LogUi.Find<Control>(phone, "play_retry"));
+    }
 }
 
 /// <summary>G2, G3, G8: callbacks, the row menu and "don't remember this number".</summary>
