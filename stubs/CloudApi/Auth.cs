@@ -71,7 +71,7 @@ static class Auth
         // Test control: ends every session of an account (or all sessions); their tokens and sockets are refused from now on.
         app.Post("/_stub/revoke-session", x =>
         {
-            var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+            var sub = x.B("sub") ?? Store.AccountByEmail(x.B("email"))?.S("sub");
             var ended = 0;
             foreach (var s in Sessions.Values.Where(s => sub is null || s.S("sub") == sub).Where(s => !s.Bo("revoked") && (x.B("sid") is not { } sid || s.S("sid") == sid)))
             {

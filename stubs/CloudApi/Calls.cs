@@ -44,6 +44,10 @@ static class Calls
         };
     }
 
+    /// <summary>The live call a recording names: by the PBX's call id or the SIP call id the phone knows it by.</summary>
+    private static JsonObject? LiveOf(PlaceRef p, string? callRef) =>
+        p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == callRef || c.S("hostCallId") == callRef);
+
     private static JsonObject Callback(X x, PlaceRef p) =>
         p.Place.Arr("callbacks").By("id", x.R("id")) ?? throw new ApiError(404, "not_found", "no such callback");
 
@@ -452,7 +456,7 @@ static class Calls
                 ["state"] = rb.S("consent") == "both" ? "awaitingConsent" : "recording",
             };
             p.Place.Arr("recordings").Add(r);
-            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == x.B("callRef") || c.S("hostCallId") == x.B("callRef")) is { } live) { live["recording"] = true; live["recorded"] = true; }
+            if (LiveOf(p, x.B("callRef")) is { } live) { live["recording"] = true; live["recorded"] = true; }
             return new JsonObject { ["id"] = r.S("id"), ["state"] = r.S("state") };
         });
         app.Get(P + "/record/{id}", x =>
@@ -466,7 +470,7 @@ static class Calls
             var p = Places.Of(x);
             var r = p.Place.Arr("recordings").By("id", x.R("id")) ?? throw new ApiError(404, "not_found", "no such recording");
             r["state"] = "idle";
-            if (p.Place.Arr("live").Objs().FirstOrDefault(c => c.S("callId") == r.S("callRef") || c.S("hostCallId") == r.S("callRef")) is { } live) live["recording"] = false;
+            if (LiveOf(p, r.S("callRef")) is { } live) live["recording"] = false;
             return new JsonObject { ["id"] = r.S("id"), ["state"] = "idle" };
         });
 

@@ -177,7 +177,7 @@ static class Coach
         // Test control: sets a person's AI consent ({email, state}); without a state the person is not asked yet.
         app.Post("/_stub/ai-consent", x =>
         {
-            var me = Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email")) ?? throw new ApiError(404, "not_found", "no such account");
+            var me = Store.AccountByEmail(x.B("email")) ?? throw new ApiError(404, "not_found", "no such account");
             me["aiConsent"] = x.B("state");
             return Consent(me);
         }, anon: true);

@@ -376,13 +376,13 @@ static class Intercom
             else if (x.B("room") is { } roomId)
             {
                 var room = Room(p, roomId);
-                var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+                var sub = x.B("sub") ?? Store.AccountByEmail(x.B("email"))?.S("sub");
                 room.Arr("feed").Add(new JsonObject { ["sub"] = sub, ["text"] = text, ["translated"] = translated });
                 Refresh(p, "talk:" + roomId);
             }
             else
             {
-                var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+                var sub = x.B("sub") ?? Store.AccountByEmail(x.B("email"))?.S("sub");
                 var solo = Hub.All.FirstOrDefault(s => s.Topic == "solo:" + p.Topic + ":" + sub) ?? throw new ApiError(404, "not_found", "no Solo running");
                 solo.State.Arr("feed").Add(new JsonObject { ["side"] = x.B("side") ?? "guest", ["text"] = text, ["translated"] = translated });
                 if (x.B("side") != "me" && x.B("lang") is { } lang && lang != solo.State.S("peer"))

@@ -506,7 +506,7 @@ static class Pbx
         app.Post("/_stub/pbx-admin", x =>
         {
             var p = Places.Find(x.B("owner"), x.B("location")) ?? throw new ApiError(404, "not_found", "no such place");
-            var sub = Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+            var sub = Store.AccountByEmail(x.B("email"))?.S("sub");
             var op = Places.OpOf(p, sub) ?? throw new ApiError(404, "not_found", "no staff member with that e-mail");
             op["admin"] = x.Body.Bo("admin");
             return new JsonObject { ["admin"] = op.Bo("admin") };

@@ -581,7 +581,7 @@ static class Places
         {
             var p = Find(x.B("owner"), x.B("location")) ?? throw new ApiError(404, "not_found", "no such place");
             var reason = x.B("reason") ?? "deleted";
-            var sub = x.B("sub") ?? Store.Accounts.Objs().FirstOrDefault(a => a.S("email") == x.B("email"))?.S("sub");
+            var sub = x.B("sub") ?? Store.AccountByEmail(x.B("email"))?.S("sub");
             var devices = p.Place.Arr("devices").Objs().Where(d => (sub is null || d.S("sub") == sub) && (x.B("device") is not { } only || d.S("deviceId") == only)).ToList();
             switch (reason)
             {

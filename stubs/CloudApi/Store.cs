@@ -58,6 +58,7 @@ static class Store
     }
 
     public static JsonObject? Account(string? sub) => Accounts.Objs().FirstOrDefault(a => a.S("sub") == sub);
+    public static JsonObject? AccountByEmail(string? email) => Accounts.Objs().FirstOrDefault(a => a.S("email") == email);
     public static JsonObject? Owner(string? id) => Owners.Objs().FirstOrDefault(o => o.S("id") == id);
     public static IEnumerable<(JsonObject Owner, JsonObject Place)> AllPlaces() =>
         Owners.Objs().SelectMany(o => o.Arr("places").Objs().Select(p => (o, p)));

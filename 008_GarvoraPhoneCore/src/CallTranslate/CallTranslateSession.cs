@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Phone.Api;
+using Garvora.Phone.Board;
 using Garvora.Phone.Settings;
 using Garvora.Voip.Cloud;
 
@@ -39,7 +40,7 @@ public sealed record TranslateSnapshot(PhoneTranslateState State, string? Mine, 
     internal static TranslateSnapshot Parse(JsonElement e)
     {
         string? S(JsonElement o, string n) => o.ValueKind == JsonValueKind.Object && o.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-        long? L(string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var l) ? l : null;
+        long? L(string n) => BoardJson.L(e, n);
         bool B(string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
         var offer = e.TryGetProperty("offer", out var o) && o.ValueKind == JsonValueKind.Object && S(o, "lang") is { } ol
             ? new TranslateOffer(S(o, "id") ?? "", S(o, "kind") ?? "start", ol, S(o, "from")) : null;

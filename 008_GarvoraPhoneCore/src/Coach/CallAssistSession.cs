@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Phone.Api;
+using Garvora.Phone.Board;
 using Garvora.Phone.UiModel;
 
 namespace Garvora.Phone.Coach;
@@ -121,8 +122,8 @@ public sealed class CallAssistSession
             Feed = Feed with
             {
                 GuestCard = new CoachGuestCard(B(g, "known"), S(g, "name"),
-                    g.TryGetProperty("orders", out var o) && o.ValueKind == JsonValueKind.Number && o.TryGetInt32(out var n) ? n : null, S(g, "reservationStart"),
-                    g.TryGetProperty("partySize", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var ps) ? ps : null, B(g, "openCallback")),
+                    BoardJson.I(g, "orders"), S(g, "reservationStart"),
+                    BoardJson.I(g, "partySize"), B(g, "openCallback")),
             };
         if (e.TryGetProperty("work", out var w) && w.ValueKind == JsonValueKind.Object && !Work.Busy)
             Work = Work with { Mine = B(w, "mine"), TakenBy = S(w, "takenBy") };

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Garvora.Phone.Api;
+using Garvora.Phone.Board;
 
 namespace Garvora.Phone.Ring;
 
@@ -188,6 +189,6 @@ public sealed class RingBoard
     private static IReadOnlyList<string> Strings(JsonElement e, string n) =>
         e.TryGetProperty(n, out var a) && a.ValueKind == JsonValueKind.Array ? [.. a.EnumerateArray().Select(x => x.GetString()).OfType<string>()] : [];
     private static string? Str(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-    private static long? Long(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var l) ? l : null;
+    private static long? Long(JsonElement e, string n) => BoardJson.L(e, n);
     private static bool Bool(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
 }
