@@ -50,10 +50,7 @@ public sealed class Phone : IDisposable
     public async Task SignInAsync(string email = "demo@garvora.test", string password = "garvora-demo")
     {
         await Ui.Until(() => Find<TextBox>("sign-in-email") is not null);
-        Find<TextBox>("sign-in-email")!.Text = email;
-        Find<PasswordBox>("sign-in-password")!.Password = password;
-        Dispatcher.UIThread.RunJobs();
-        Ui.Click(Find<Button>("sign-in-submit")!);
+        Ui.SubmitSignIn(Window, email, password);
         await Ui.Until(() => Find<Control>("sign-in") is null || Find<TextBlock>("sign-in-message")?.Text is { Length: > 0 });
     }
 
@@ -101,6 +98,18 @@ public static class Ui
         (root is T self ? [self] : Enumerable.Empty<T>()).Concat(root.GetLogicalDescendants().OfType<T>())
             .Concat(root is Visual v && TopLevel.GetTopLevel(v) is { } top && !ReferenceEquals(top, root)
                 ? [] : Enumerable.Empty<T>());
+
+    /// <summary>Types the e-mail and password into the sign-in screen shown in the window and presses Sign in.</summary>
+    public static void SubmitSignIn(Window w, string email, string password)
+    {
+        Find<TextBox>(w, "sign-in-email")!.Text = email;
+        Find<PasswordBox>(w, "sign-in-password")!.Password = password;
+        Dispatcher.UIThread.RunJobs();
+        Click(Find<Button>(w, "sign-in-submit")!);
+    }
+
+    /// <summary>The texts shown in a control, joined by "|" ("" without the control).</summary>
+    public static string Texts(Control? c) => c is null ? "" : string.Join("|", All<TextBlock>(c).Select(t => t.Text));
 
     /// <summary>Raises the button's click as a user's press does.</summary>
     public static void Click(Button b) => b.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));

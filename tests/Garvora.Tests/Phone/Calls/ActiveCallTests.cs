@@ -85,7 +85,6 @@ public class ActiveCallTests
     /// <summary>Presses a toggle as the keyboard does (a raised click event would not toggle it).</summary>
     private static void Press(Control c) => c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
 
-    private static string Texts(Control? c) => c is null ? "" : string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
 
     [AvaloniaFact] // F14
     public async Task The_coach_session_follows_the_answered_call_and_ends_with_it()
@@ -111,10 +110,10 @@ public class ActiveCallTests
             using var _ = phone;
             await Ui.Until(() => phone.Find<Button>(PhoneUiElement.CoachPanel.Id()) is not null);
             phone.Tap(PhoneUiElement.CoachPanel.Id()); // the coach opens on demand (the panel's default)
-            await PushUntilAsync(() => Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains("Offer the terrace at 8 pm"),
+            await PushUntilAsync(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains("Offer the terrace at 8 pm"),
                 new { type = "tip", callId = call, id = "tip-f15", title = "Tonight", answer = "Offer the terrace at 8 pm" });
             phone.Tap("coach_up");
-            await Ui.Until(() => Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains(PhoneStrings.ThanksFeedback));
+            await Ui.Until(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains(PhoneStrings.ThanksFeedback));
         }
         finally { await ForgetConsentAsync(); }
     }
@@ -165,7 +164,7 @@ public class ActiveCallTests
         using var phone = new Phone();
         await phone.ReadyAsync();
         var ready = PhoneStrings.ClLineTitle + " · " + PhoneStrings.Table.Get("ClStateReady");
-        await Ui.Until(() => Texts(phone.Find<Control>(PhoneUiElement.CloudLineHome.Id())) == ready);
+        await Ui.Until(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CloudLineHome.Id())) == ready);
         Ui.Click(phone.Find<Button>("header_settings")!);
         await Ui.Until(() => phone.Find<Button>("settings_my_number") is not null);
         phone.Tap("settings_my_number");
@@ -243,8 +242,8 @@ public class ActiveCallTests
         }
         var asPlace = PhoneStrings.CtrSetLangAsLocation("");
         await PickAsync("translate-lang-fr");
-        await Ui.Until(() => Texts(phone.Find<Button>(row)) is { Length: > 0 } t && !t.Contains(asPlace));
+        await Ui.Until(() => Ui.Texts(phone.Find<Button>(row)) is { Length: > 0 } t && !t.Contains(asPlace));
         await PickAsync("translate-lang-default");
-        await Ui.Until(() => Texts(phone.Find<Button>(row)).Contains(asPlace));
+        await Ui.Until(() => Ui.Texts(phone.Find<Button>(row)).Contains(asPlace));
     }
 }

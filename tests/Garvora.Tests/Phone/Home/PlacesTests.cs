@@ -17,13 +17,7 @@ public class PlacesTests
     internal static async Task HomeAsync(PhoneWindow w, string email = "demo@garvora.test", string password = "garvora-demo")
     {
         await Ui.Until(() => Ui.Find<TextBox>(w, "sign-in-email") is not null || Ui.Find<Control>(w, "location_switcher") is not null, 30000);
-        if (Ui.Find<TextBox>(w, "sign-in-email") is { } box)
-        {
-            box.Text = email;
-            Ui.Find<PasswordBox>(w, "sign-in-password")!.Password = password;
-            Dispatcher.UIThread.RunJobs();
-            Ui.Click(Ui.Find<Button>(w, "sign-in-submit")!);
-        }
+        if (Ui.Find<TextBox>(w, "sign-in-email") is not null) Ui.SubmitSignIn(w, email, password);
         // The only allowed place is connected by itself, or (when it is not) ticked for the user's "Connect".
         await Ui.Until(() => Ui.Find<Control>(w, "location_switcher") is not null || Ui.Find<Button>(w, "connect-places-go") is { IsEnabled: true }, 30000);
         if (Ui.Find<Button>(w, "connect-places-go") is { IsEnabled: true } go) Ui.Click(go);

@@ -9,7 +9,6 @@ namespace Garvora.Tests.Phone.SelfServe;
 /// <summary>O1, O5, O6, O7: the Home PBX section and the call boards it opens, against the cloud stand-in's board.</summary>
 public class BoardTests
 {
-    internal static string Texts(Control c) => string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
 
     /// <summary>Signs in as the demo owner and taps a chip of Home's PBX section; answers the window it opens.</summary>
     internal static async Task<Window> OpenAsync(Phone phone, string chip, string window)
@@ -28,7 +27,7 @@ public class BoardTests
         await phone.HomeAsync();
         await Ui.Until(() => phone.Find<Button>("home-card-wall") is not null);
         var section = phone.Find<Control>("home_pbx")!;
-        Assert.Contains("Your PBX", Texts(section));
+        Assert.Contains("Your PBX", Ui.Texts(section));
         Assert.All(new[] { "home-card-manage", "home-card-console", "home-card-wall" }, id => Assert.NotNull(Ui.Find<Button>(section, id)));
         Assert.Null(Ui.Find<Button>(section, "home.order"));
     }
@@ -39,8 +38,8 @@ public class BoardTests
         using var phone = new Phone();
         var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
         await Ui.Until(() => Ui.Find<Control>(w, "console.queue.600") is not null);
-        Assert.Contains("Anna Berg", Texts(Ui.Find<Control>(w, "board-console-operators")!));
-        Assert.Contains("Reservations", Texts(Ui.Find<Control>(w, "console.queue.600")!));
+        Assert.Contains("Anna Berg", Ui.Texts(Ui.Find<Control>(w, "board-console-operators")!));
+        Assert.Contains("Reservations", Ui.Texts(Ui.Find<Control>(w, "console.queue.600")!));
         Assert.DoesNotContain(Ui.All<Button>(w), b => b.TestIdOf()?.StartsWith("console.act.") == true && b.Content as string == "Summary");
     }
 
@@ -80,7 +79,7 @@ public class BoardTests
         try
         {
             await Cloud.StubAsync("answered", new { callId = call, by = "104" });
-            await Ui.Until(() => Ui.Find<Control>(w, "console.call." + call) is { } c && Texts(c).Contains(from));
+            await Ui.Until(() => Ui.Find<Control>(w, "console.call." + call) is { } c && Ui.Texts(c).Contains(from));
             Assert.Equal(offered, Ui.Find<Button>(Ui.Find<Control>(w, "console.call." + call)!, "console.monitor.listen") is not null);
         }
         finally
@@ -136,7 +135,7 @@ public class BoardTests
             Ui.All<Garvora.Phone.Ui.PhoneShell>(phone.Window).First().OpenTab(Garvora.Phone.UiModel.PhoneTab.Calls);
             await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf()?.StartsWith("local_") == true));
             Ui.Click(Ui.All<Button>(phone.Window).First(b => b.TestIdOf()?.StartsWith("local_") == true));
-            await Ui.Until(() => phone.Find<Control>("detail_live.card") is { } c && Texts(c).Contains(from));
+            await Ui.Until(() => phone.Find<Control>("detail_live.card") is { } c && Ui.Texts(c).Contains(from));
         }
         finally { await Cloud.StubAsync("hangup", new { callId = call }); }
     }
@@ -156,7 +155,7 @@ public class BoardTests
             Ui.Click(Ui.Find<Button>(w, "console.act.transcript:" + call)!);
             await Ui.Until(() => w.OwnedWindows.Concat(phone.Window.OwnedWindows).Any(t => Ui.Find<Control>(t, "console.transcript") is not null));
             var t = w.OwnedWindows.Concat(phone.Window.OwnedWindows).First(t => Ui.Find<Control>(t, "console.transcript") is not null);
-            bool Shown() => Texts(t).Contains("A table for four tonight?") && Texts(t).Contains("Offer the terrace at 8 pm");
+            bool Shown() => Ui.Texts(t).Contains("A table for four tonight?") && Ui.Texts(t).Contains("Offer the terrace at 8 pm");
             // Pushed again until the window's socket has joined the place's coach line.
             for (var i = 0; i < 15 && !Shown(); i++)
             {

@@ -30,7 +30,6 @@ public class SettingsPagesTests
         Ui.Click(phone.Find<Button>(row)!);
     }
 
-    static string Texts(Control? c) => c is null ? "" : string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
 
     [AvaloniaTheory]
     [InlineData("language-menu", "settings-language-ru")]            // N2
@@ -99,7 +98,7 @@ public class SettingsPagesTests
         using var phone = await SettingsAsync();
         await OpenAsync(phone, "settings_call_help");
         await OpenAsync(phone, "help_quality_measure");
-        await Ui.Until(() => Texts(phone.Find<Control>("help_quality_gauge")) is var t && t.Any(char.IsDigit) && !t.Contains('—'), 40000);
+        await Ui.Until(() => Ui.Texts(phone.Find<Control>("help_quality_gauge")) is var t && t.Any(char.IsDigit) && !t.Contains('—'), 40000);
     }
 
     [AvaloniaFact]
@@ -118,7 +117,7 @@ public class SettingsPagesTests
     {
         using var phone = await SettingsAsync();
         await OpenAsync(phone, "settings_my_number");
-        await Ui.Until(() => phone.Find<Control>("hours-card") is { } card && Texts(card).Length > 0);
+        await Ui.Until(() => phone.Find<Control>("hours-card") is { } card && Ui.Texts(card).Length > 0);
         await Ui.Until(() => phone.Find<Control>("plan-entry") is not null);
         Assert.Single(Ui.All<Control>(phone.Window), c => c.TestIdOf() == "plan-entry");
     }
@@ -132,7 +131,7 @@ public class SettingsPagesTests
         await Ui.Until(() => phone.Find<Control>("settings-language-sheet") is not null);
         Ui.Click(phone.Find<Button>("page_back")!);
         await Ui.Until(() => phone.Find<Button>("language-menu") is not null);
-        Assert.Contains(PhoneStrings.LangSystem, Texts(phone.Find<Button>("language-menu")));
+        Assert.Contains(PhoneStrings.LangSystem, Ui.Texts(phone.Find<Button>("language-menu")));
     }
 
     [AvaloniaFact]
@@ -143,7 +142,7 @@ public class SettingsPagesTests
         await OpenAsync(phone, "settings_sound");
         await OpenAsync(phone, PhoneUiElements.Id(PhoneUiElement.TranslateLangRow));
         await OpenAsync(phone, "translate-lang-fr");
-        await Ui.Until(() => phone.Find<Control>("settings_sound_screen") is not null && Texts(phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.TranslateLangRow))).Contains("Fr"));
+        await Ui.Until(() => phone.Find<Control>("settings_sound_screen") is not null && Ui.Texts(phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.TranslateLangRow))).Contains("Fr"));
     }
 
     [AvaloniaFact]

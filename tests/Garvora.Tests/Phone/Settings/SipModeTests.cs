@@ -26,7 +26,6 @@ public class SipModeTests
         return phone;
     }
 
-    static string Texts(Control? c) => c is null ? "" : string.Join("|", Ui.All<TextBlock>(c).Select(t => t.Text));
 
     static Control? Starting(Garvora.Tests.Phone.Phone phone, string prefix) =>
         Ui.All<Control>(phone.Window).FirstOrDefault(c => c.TestIdOf()?.StartsWith(prefix) == true);
@@ -41,7 +40,7 @@ public class SipModeTests
     static async Task<Garvora.Tests.Phone.Phone> ConnectedAsync()
     {
         var phone = await OwnSipAsync("sip.example.test", "secret");
-        await Ui.Until(() => Texts(Starting(phone, "home_sip_line_")).Contains(PhoneStrings.SaLineReady));
+        await Ui.Until(() => Ui.Texts(Starting(phone, "home_sip_line_")).Contains(PhoneStrings.SaLineReady));
         return phone;
     }
 
@@ -61,7 +60,7 @@ public class SipModeTests
     {
         using var phone = await OwnSipAsync("sip.example.test", password);
         var expect = shown == "Ready" ? PhoneStrings.SaLineReady : PhoneStrings.SaLineFailed(shown);
-        await Ui.Until(() => Texts(Starting(phone, "home_sip_line_")).Contains(expect));
+        await Ui.Until(() => Ui.Texts(Starting(phone, "home_sip_line_")).Contains(expect));
         Assert.Single(Ui.All<SipShell>(phone.Window));
         Assert.Equal(["home", "dial", "calls", "contacts"], phone.Find<Control>("tab-bar")!.GetVisualDescendants()
             .OfType<Button>().Select(b => b.TestIdOf()).Where(id => id is "home" or "dial" or "calls" or "contacts"));
@@ -88,7 +87,7 @@ public class SipModeTests
         await Ui.Until(() => phone.Find<Control>("sip_call") is null);
         Ui.Click(Visual(phone, b => b.TestIdOf() == "calls")!);
         await Ui.Until(() => Starting(phone, "sa-recent-item-") is not null);
-        Assert.Contains("201", Texts(Starting(phone, "sa-recent-item-")));
+        Assert.Contains("201", Ui.Texts(Starting(phone, "sa-recent-item-")));
         var menu = Starting(phone, "sa-recent-item-")!.ContextMenu!.Items.OfType<MenuItem>().Single(m => m.TestIdOf()!.EndsWith("-menu-delete"));
         menu.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         await Ui.Until(() => Starting(phone, "sa-recent-item-") is null);
@@ -102,7 +101,7 @@ public class SipModeTests
         await Ui.Until(() => phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.LinesNav)) is not null);
         Ui.Click(phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.LinesNav))!);
         await Ui.Until(() => Starting(phone, "sa_line_") is not null);
-        Assert.Contains(PhoneStrings.SaLineDefault, Texts(Starting(phone, "sa_line_")));
+        Assert.Contains(PhoneStrings.SaLineDefault, Ui.Texts(Starting(phone, "sa_line_")));
         Ui.Click(phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.SipLocalWipe))!);
         await Ui.Until(() => Visual(phone, b => b.IsDefault && Equals(b.Content, PhoneStrings.SaWipeLocal)) is not null);
         Ui.Click(Visual(phone, b => b.IsDefault && Equals(b.Content, PhoneStrings.SaWipeLocal))!);

@@ -50,13 +50,7 @@ internal sealed class DesktopPhone : IDisposable, ICoreLog
     public async Task SignedInAsync()
     {
         await Ui.Until(() => Ui.Find<TextBox>(Window, "sign-in-email") is not null || Ui.All<PhoneShell>(Window).Any());
-        if (Ui.Find<TextBox>(Window, "sign-in-email") is { } email)
-        {
-            email.Text = "demo@garvora.test";
-            Ui.Find<Garvora.Phone.Compat.PasswordBox>(Window, "sign-in-password")!.Password = "garvora-demo";
-            Dispatcher.UIThread.RunJobs();
-            Ui.Click(Ui.Find<Button>(Window, "sign-in-submit")!);
-        }
+        if (Ui.Find<TextBox>(Window, "sign-in-email") is not null) Ui.SubmitSignIn(Window, "demo@garvora.test", "garvora-demo");
         await Ui.Until(() => Host.Engine?.Line.Registered == true && Ui.All<PhoneShell>(Window).Any(), 30000);
     }
 
