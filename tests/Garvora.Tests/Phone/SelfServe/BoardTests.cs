@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Platform.Linux.Power;
 using Garvora.Tests.Hosts;
 using Garvora.UI.Controls;
 
@@ -53,7 +54,10 @@ public class BoardTests
         Assert.Equal(WindowState.FullScreen, w.WindowState);
         Assert.StartsWith("Full screen", Ui.Find<Button>(w, "wall-fullscreen")!.Content as string);
         Ui.Find<CheckBox>(w, "wall-keep-awake")!.IsChecked = true;
-        Assert.True(await Host.Until(() => Host.Mock(Host.Session, "org.freedesktop.ScreenSaver", "/org/freedesktop/ScreenSaver", "GetCalls").Contains("call wall is open")));
+        // The process holds one screensaver inhibit for all its holds: while another test's hold still runs, the wall
+        // joins it rather than sending its own reason to the bus.
+        await Ui.Until(() => KeepAwake.Reasons.Contains("call wall is open") && KeepAwake.Default.Path == InhibitPath.ScreenSaver);
+        Assert.True(await Host.Until(() => Host.Mock(Host.Session, "org.freedesktop.ScreenSaver", "/org/freedesktop/ScreenSaver", "GetCalls").Contains("Inhibit")));
     }
 
     [AvaloniaFact] // O7
