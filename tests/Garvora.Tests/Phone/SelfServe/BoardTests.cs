@@ -78,6 +78,7 @@ public class BoardTests
         Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", monitor);
         using var phone = new Phone();
         var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
         var from = "+49151" + Random.Shared.Next(10000000, 99999999);
         var call = (await Cloud.StubAsync("ring", new { to = "104", from }))!["callId"]!.ToString();
         try
@@ -149,6 +150,7 @@ public class BoardTests
     {
         using var phone = new Phone();
         var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
         var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915122334455" }))!["callId"]!.ToString();
         try
         {
