@@ -1,10 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Garvora.Phone.Ui;
+using Garvora.UI.Controls;
 using Garvora.Voip;
 
 namespace Garvora.Tests.Phone.Calls;
 
-/// <summary>D1, D2, D9: the dial screen places a call through the engine, with its emergency check and one-call rule.</summary>
+/// <summary>D1, D2, D3, D9: the dial screen places a call through the engine, with its emergency check and one-call rule.</summary>
 public class DialTests
 {
     [AvaloniaFact]
@@ -68,5 +71,25 @@ public class DialTests
         phone.Tap("dial_other_ways");
         await Ui.Until(() => phone.Seen<Button>("way_connect") is not null);
         Assert.Contains(Ui.All<TextBlock>(phone.Seen<Control>("call_ways_sheet")!), t => t.Text == "+4930555191");
+    }
+
+    [AvaloniaFact] // D3: with a number at two places, the dial screen offers the other one and switches the view to it
+    public async Task The_dial_screen_switches_the_place_a_call_goes_out_from()
+    {
+        using var own = new Home.OwnPhone();
+        await Ui.Until(() => Ui.Find<TextBox>(own.Window, "sign-in-email") is not null, 30000);
+        Ui.SubmitSignIn(own.Window, "carla@garvora.test", "garvora-carla");
+        await Ui.Until(() => Ui.Find<CheckBox>(own.Window, "connect-place-loc-deli-south") is { IsEnabled: true }, 30000);
+        foreach (var place in new[] { "north", "south" }) Ui.Find<CheckBox>(own.Window, "connect-place-loc-deli-" + place)!.IsChecked = true;
+        Ui.Click(Ui.Find<Button>(own.Window, "connect-places-go")!);
+        await Ui.Until(() => own.Host.Engine?.Places.Count == 2 && Ui.All<PhoneShell>(own.Window).Any(), 30000);
+        var from = own.Host.Connector.Account!.LocationId;
+        var other = from == "loc-deli-north" ? "loc-deli-south" : "loc-deli-north";
+        Ui.All<PhoneShell>(own.Window).Single().OpenTab(Garvora.Phone.UiModel.PhoneTab.Dial);
+        await Ui.Until(() => Ui.Find<Button>(own.Window, "dial_call_from") is not null);
+        var menu = Ui.Find<Button>(own.Window, "dial_call_from")!.ContextMenu!;
+        Assert.True(menu.Items.OfType<MenuItem>().Single(i => i.TestIdOf() == "dial_call_from_" + from).IsChecked);
+        menu.Items.OfType<MenuItem>().Single(i => i.TestIdOf() == "dial_call_from_" + other).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Ui.Until(() => own.Host.Connector.Account?.LocationId == other && Ui.All<CallsView>(own.Window).Any());
     }
 }
