@@ -46,10 +46,19 @@ internal sealed class Pm : IDisposable
     /// <summary>Presses the hold-to-confirm button with this test id until it confirms.</summary>
     public async Task Hold(string id)
     {
-        var b = await Wait<Button>(id);
-        b.BringIntoView();
-        Dispatcher.UIThread.RunJobs();
-        var at = b.TranslatePoint(new Avalonia.Point(b.Bounds.Width / 2, b.Bounds.Height / 2), Window)!.Value;
+        // Found again until it is placed: a pane drawn again meanwhile replaces the button.
+        Button b = null!;
+        var at = default(Avalonia.Point);
+        await Ui.Until(() =>
+        {
+            if (Find<Button>(id) is not { IsEffectivelyVisible: true } found) return false;
+            b = found;
+            b.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            if (b.TranslatePoint(new Avalonia.Point(b.Bounds.Width / 2, b.Bounds.Height / 2), Window) is not { } p) return false;
+            at = p;
+            return true;
+        });
         Window.MouseDown(at, Avalonia.Input.MouseButton.Left);
         var end = Environment.TickCount64 + 3000;
         await Ui.Until(() => Environment.TickCount64 > end || !b.IsAttachedToVisualTree());

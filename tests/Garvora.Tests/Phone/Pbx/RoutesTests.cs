@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Garvora.Phone.Manage.Pbx;
 using Garvora.UI.Controls;
@@ -37,6 +38,20 @@ public class RoutesTests
         (await pm.Wait<ComboBox>("pm_route_wait")).SelectedIndex = old;
         await pm.Click("pm_route_save");
         await Ui.Until(() => pm.Label("pm_routes_line_l-1").Contains("20 s"));
+    }
+
+    /// <summary>P30: after hours forwarded: Save waits for a number, and typing one lets it save.</summary>
+    [AvaloniaFact]
+    public async Task P30_an_after_hours_forward_saves_once_its_number_is_typed()
+    {
+        using var pm = await RoutesAsync();
+        await pm.Click("pm_routes_line_l-1");
+        (await pm.Wait<RadioButton>("pm_route_after_forward")).IsChecked = true;
+        await Ui.Until(() => pm.Find<Button>("pm_route_save") is { IsEffectivelyEnabled: false } && pm.Find<Control>("pm_route_problem") is not null);
+        (await pm.Wait<TextBox>("pm_route_after_number")).Focus();
+        foreach (var key in "+49 30 555 999") { pm.Window.KeyTextInput(key.ToString()); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+        await Ui.Until(() => pm.Find<Button>("pm_route_save") is { IsEffectivelyEnabled: true } && pm.Find<Control>("pm_route_problem") is null);
+        Assert.Equal("+4930555999", pm.Find<TextBox>("pm_route_after_number")!.Text);
     }
 
     /// <summary>P31: the demo trunk's holiday rule (set on the web, off) is switched on from its card and off again.</summary>
@@ -79,7 +94,8 @@ public class RoutesTests
         await pm.Click("pm_groups_add");
         (await pm.Wait<CheckBox>("pm_group_member_101")).IsChecked = true;
         var name = "Bar " + Random.Shared.Next(1000, 9999);
-        (await pm.Wait<TextBox>("pm_group_name")).Text = name;
+        (await pm.Wait<TextBox>("pm_group_name")).Focus();
+        foreach (var key in name) { pm.Window.KeyTextInput(key.ToString()); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
         await Ui.Until(() => pm.Find<Button>("pm_group_save") is { IsEffectivelyEnabled: true });
         await pm.Click("pm_group_save");
         var row = await pm.RowWith("pm_group_row_", name);
