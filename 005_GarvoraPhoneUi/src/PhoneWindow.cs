@@ -292,6 +292,15 @@ public sealed class PhoneWindow : Window
                 _pendingTask = taskClick;
             return;
         }
+        // A reminder's notice: its Call button calls the colleague (the reminder is done); a click on the body shows the window.
+        if (Garvora.Platform.Notifications.NotificationLaunch.FromArgs(args, "phone") is { Type: ReminderNotice.Type } remind)
+        {
+            BringToFront();
+            if (remind.Action == ReminderNotice.CallAction && _shell is not null
+                && ContactsHub.Of(_shell).Reminders.Here.FirstOrDefault(r => r.Id == remind.Data.GetValueOrDefault("id")) is { } due)
+                ContactsHub.Of(_shell).Reminders.Call(due);
+            return;
+        }
         if (MissedCallNotice.Parse(args) is { } missed)
         {
             BringToFront();

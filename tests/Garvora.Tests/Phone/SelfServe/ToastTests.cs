@@ -23,6 +23,22 @@ public class ToastTests
     static List<string> Notices() => Regex.Split(Mock("GetMethodCalls", "Notify"), @"\((?:uint64 )?(?=\d+, \[<')").Skip(1)
         .Where(n => Regex.IsMatch(n, @"^\d+, \[<'[^']*'>, <uint32 0>")).ToList();
 
+    /// <summary>Where the notices stand before the one a test waits for: how many were asked for, and the daemon's next number.</summary>
+    static (int Before, int Next) Mark()
+    {
+        Mock("AddMethod", FreedesktopNotifications.Interface, "NextId", "", "u", "ret = self.next_id");
+        return (Notices().Count, int.Parse(Regex.Match(Host.Run("gdbus", "call", "--address", Host.Session, "--dest", FreedesktopNotifications.BusName,
+            "--object-path", FreedesktopNotifications.ObjectPath, "--method", FreedesktopNotifications.Interface + ".NextId"), @"uint32 (\d+)").Groups[1].Value));
+    }
+
+    /// <summary>Waits for the first new notice (the daemon numbers them in turn) that matches, and presses its first button.</summary>
+    static async Task PressFirstButtonAsync((int Before, int Next) mark, Func<string, bool> match)
+    {
+        var at = -1;
+        Assert.True(await Host.Until(() => (at = Notices().FindIndex(mark.Before, n => match(n))) >= 0));
+        Mock("EmitSignal", FreedesktopNotifications.Interface, "ActionInvoked", "us", $"[<uint32 {mark.Next + at - mark.Before}>, <'a0'>]");
+    }
+
     static DesktopPhone Start()
     {
         var phone = new DesktopPhone();
@@ -43,17 +59,10 @@ public class ToastTests
             await TaskTests.AddTaskAsync(phone.Window, name, comment);
             var hub = TaskHub.Of(Ui.All<PhoneShell>(phone.Window).First());
             var task = hub.Service.List.Items.First(c => c.Comment == comment);
-            // The notice daemon numbers new notices in turn, from the next number it tells.
-            Mock("AddMethod", FreedesktopNotifications.Interface, "NextId", "", "u", "ret = self.next_id");
-            var before = Notices().Count;
-            var next = int.Parse(Regex.Match(Host.Run("gdbus", "call", "--address", Host.Session, "--dest", FreedesktopNotifications.BusName,
-                "--object-path", FreedesktopNotifications.ObjectPath, "--method", FreedesktopNotifications.Interface + ".NextId"), @"uint32 (\d+)").Groups[1].Value);
+            var mark = Mark();
             hub.OnFrame(System.Text.Json.JsonDocument.Parse($$"""{"type":"task.offer","id":"{{task.Id}}","waiting":true}""").RootElement);
             var buttons = $"'a0', '{PhoneStrings.TaskTake}', 'a1', '{PhoneStrings.TaskCall}', 'a2', '{PhoneStrings.TaskNotNow}'";
-            var at = -1;
-            Assert.True(await Host.Until(() => (at = Notices().FindIndex(before, n => n.Contains(name) && n.Contains(buttons))) >= 0));
-
-            Mock("EmitSignal", FreedesktopNotifications.Interface, "ActionInvoked", "us", $"[<uint32 {next + at - before}>, <'a0'>]");
+            await PressFirstButtonAsync(mark, n => n.Contains(name) && n.Contains(buttons));
             await Ui.Until(() => hub.Service.List.Items.Any(c => c.Id == task.Id && c.Assignee is not null));
         }
         finally
@@ -64,7 +73,7 @@ public class ToastTests
     }
 
     [AvaloniaFact] // M8
-    public async Task A_reminder_falling_due_pops_a_notice_with_a_call_button()
+    public async Task A_reminder_falling_due_pops_a_notice_whose_call_button_calls_the_colleague()
     {
         using var phone = Start();
         try
@@ -75,11 +84,16 @@ public class ToastTests
             // "Later" is half an hour on: the book's clock is moved past it rather than waited for.
             typeof(ReminderBook).GetField("_now", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                 .SetValue(book, (Func<DateTimeOffset>)(() => DateTimeOffset.UtcNow + ReminderBook.Later + TimeSpan.FromMinutes(1)));
+            var mark = Mark();
             book.Tick();
-            Assert.True(await Host.Until(() => Mock("GetMethodCalls", "Notify").Split('\n').Any(n =>
-                n.Contains(PhoneStrings.RemindNotifTitle("Boris Kim")) && n.Contains($"'a0', '{PhoneStrings.RemindCall}'"))));
-            book.Cancel(book.Here.Single().Id);
+            // Its Call button calls the colleague, and the reminder is done.
+            await PressFirstButtonAsync(mark, n => n.Contains(PhoneStrings.RemindNotifTitle("Boris Kim")) && n.Contains($"'a0', '{PhoneStrings.RemindCall}'"));
+            await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => c.Outgoing && c.Number == "103") && book.Here.Count == 0);
         }
-        finally { WindowsToastPresenter.Shared = null; }
+        finally
+        {
+            WindowsToastPresenter.Shared = null;
+            phone.Host.Engine?.HangupAll();
+        }
     }
 }
