@@ -99,7 +99,7 @@ static class Places
         };
     }
 
-    /// <summary>The user's ring plan, made on first use with every connection ringing in all slots.</summary>
+    /// <summary>The user's ring plan, made on first use with every connection ringing in all slots, but the paid (outside) ones, which the tariff does not allow.</summary>
     public static JsonObject Plan(JsonObject op)
     {
         if (op["plan"] is JsonObject plan) return plan;
@@ -108,7 +108,7 @@ static class Places
             ["rev"] = 1, ["slotSec"] = 5, ["maxSlots"] = 12, ["directFollows"] = true, ["directLocked"] = false, ["paidAllowed"] = false,
             ["personal"] = new JsonObject { ["slots"] = 4, ["masks"] = new JsonObject(), ["variants"] = new JsonArray(), ["variantNowKnown"] = true },
         };
-        foreach (var c in op.Arr("connections").Objs()) plan["personal"]!["masks"]![c.S("id")!] = "1111";
+        foreach (var c in op.Arr("connections").Objs()) plan["personal"]!["masks"]![c.S("id")!] = c.S("kind") == "external" ? "0000" : "1111";
         op["plan"] = plan;
         return plan;
     }

@@ -76,7 +76,7 @@ public class HomeBlocksTests
         using (var connected = await PlacesTests.AtHomeAsync(new Phone())) me = connected.Host.Connector.Account!.ConnectionId;
         var banner = PhoneUiElements.Id(PhoneUiElement.RingPlanBlocker);
         var plan = (await DemoAsync(HttpMethod.Get, "/my/connections"))!["plan"]!;
-        // Nothing rings in the plan: this computer is out, and the paid mobile is not allowed on the demo's tariff.
+        // Nothing rings in the plan: this computer is out (the paid mobile is not allowed on the demo's tariff).
         var personal = plan["personal"]!.DeepClone();
         foreach (var id in personal["masks"]!.AsObject().Select(m => m.Key).ToList()) personal["masks"]![id] = "0000";
         await DemoAsync(HttpMethod.Put, "/my/plan", new JsonObject { ["rev"] = plan["rev"]!.DeepClone(), ["personal"] = personal });
