@@ -32,11 +32,12 @@ internal static class CallSteps
         Ui.Click(phone.Find<Button>("dial_call")!);
     }
 
-    /// <summary>The cloud stand-in's PBX rings this device; returns the PBX call id.</summary>
-    public static async Task<string> RingAsync(this Phone phone, string from = "+4915112345678", string? name = "Eva Gast")
+    /// <summary>The cloud stand-in's PBX rings this device, or <paramref name="to"/> (the group 600 rings Anna and Boris too),
+    /// with extra headers; returns the PBX call id once the call rings here.</summary>
+    public static async Task<string> RingAsync(this Phone phone, string from = "+4915112345678", string? name = "Eva Gast", string? to = null, object? headers = null)
     {
-        var answer = await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from, name });
-        await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing));
+        var answer = await Cloud.StubAsync("ring", new { to = to ?? phone.Host.Connector.Account!.ConnectionId, from, name, headers });
+        await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing && c.Number == from));
         return answer!["callId"]!.GetValue<string>();
     }
 

@@ -37,14 +37,6 @@ public class RingingTests
         MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, _) => _menu = m);
     }
 
-    /// <summary>Rings this device from <paramref name="from"/>, or the group 600 (which rings Anna and Boris too); returns the engine call id and the PBX's.</summary>
-    private static async Task<(string Id, string Pbx)> RingAsync(Phone phone, string from, string? to = null, object? headers = null, string? name = null)
-    {
-        var answer = await Cloud.StubAsync("ring", new { to = to ?? phone.Host.Connector.Account!.ConnectionId, from, name, headers });
-        await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing && c.Number == from));
-        return (phone.Host.Engine!.Calls.First(c => c.Number == from).Id, answer!["callId"]!.GetValue<string>());
-    }
-
     /// <summary>The caller gives up, unless the call has ended already; every card is closed.</summary>
     private static async Task EndAsync(string pbx)
     {
@@ -75,7 +67,7 @@ public class RingingTests
     {
         using var phone = new Phone();
         await phone.ReadyAsync();
-        var (_, pbx) = await RingAsync(phone, "103", headers: new Dictionary<string, string> { ["X-Garvora-Decline-All"] = "1" }, name: "Boris Kim");
+        var pbx = await phone.RingAsync("103", "Boris Kim", headers: new Dictionary<string, string> { ["X-Garvora-Decline-All"] = "1" });
         try
         {
             var card = await CardAsync();
@@ -100,7 +92,7 @@ public class RingingTests
     {
         using var phone = new Phone();
         await phone.ReadyAsync();
-        var (_, pbx) = await RingAsync(phone, "+4930555111");
+        var pbx = await phone.RingAsync("+4930555111", null);
         try
         {
             var card = await CardAsync();
@@ -124,7 +116,7 @@ public class RingingTests
         using var phone = new Phone();
         await phone.ReadyAsync();
         const string caller = "+4915100000606";
-        var (_, pbx) = await RingAsync(phone, caller);
+        var pbx = await phone.RingAsync(caller, null);
         var a = phone.Host.Connector.Account!;
         string? task = null;
         try
@@ -161,7 +153,7 @@ public class RingingTests
     {
         using var phone = new Phone();
         await phone.ReadyAsync();
-        var (_, pbx) = await RingAsync(phone, "+4915100000609", headers: new Dictionary<string, string> { ["X-Garvora-Translate"] = "auto" });
+        var pbx = await phone.RingAsync("+4915100000609", null, headers: new Dictionary<string, string> { ["X-Garvora-Translate"] = "auto" });
         try
         {
             await Ui.Until(() => phone.Find<Control>("call.translateAuto") is not null);
@@ -181,7 +173,7 @@ public class RingingTests
         await phone.ReadyAsync();
         // This phone's ring plays a file from its own data folder.
         bool Mine(string stream) => stream.Contains(phone.Data, StringComparison.Ordinal);
-        var (_, pbx) = await RingAsync(phone, "+4915100000610", to: "600");
+        var pbx = await phone.RingAsync("+4915100000610", null, to: "600");
         try
         {
             if (volume > 0) await Ui.Until(() => Streams().Any(s => Mine(s) && s.Contains($"{volume}%")), 10000);
@@ -223,7 +215,7 @@ public class RingingTests
         var a = phone.Host.Connector.Account!;
         var board = await phone.Host.Api.CallAsync(HttpMethod.Get, $"/v1/phone/ring-board?owner={a.OwnerId}&location={a.LocationId}");
         foreach (var c in board.GetProperty("calls").EnumerateArray()) await EndAsync(c.GetProperty("callId").GetString()!);
-        var (_, pbx) = await RingAsync(phone, "+4915100000612", to: "600");
+        var pbx = await phone.RingAsync("+4915100000612", null, to: "600");
         try
         {
             shell.OpenTab(PhoneTab.Home);
@@ -240,7 +232,7 @@ public class RingingTests
     {
         using var phone = new Phone();
         await phone.ReadyAsync();
-        var (_, pbx) = await RingAsync(phone, "+4915100000613", to: "600");
+        var pbx = await phone.RingAsync("+4915100000613", null, to: "600");
         try
         {
             var who = PhoneUiElements.Id(PhoneUiElement.RingWhoLine);
@@ -261,7 +253,7 @@ public class RingingTests
         var a = phone.Host.Connector.Account!;
         var pbxId = "pbx-claim-" + Guid.NewGuid().ToString("N")[..8];
         phone.Window.Activate([$"garvora-phone://action/open?type=call&callId={pbxId}&freePhone=dp-1"]);
-        var (_, pbx) = await RingAsync(phone, "+4915100000616", headers: new Dictionary<string, string> { ["X-Garvora-Call-Id"] = pbxId });
+        var pbx = await phone.RingAsync("+4915100000616", null, headers: new Dictionary<string, string> { ["X-Garvora-Call-Id"] = pbxId });
         try
         {
             await Ui.Until(() => phone.Find<Button>("call.claimDeskPhone") is { IsEnabled: true });
