@@ -143,9 +143,10 @@ public class P2pTests
         stranger.Calls.EndpointOf = _ => me;
         stranger.Calls.Invite("peer", "k8-call", "phone", null);
 
-        await Ui.Until(() => phone.Find<Control>("p2p-stranger") is not null && phone.Find<TextBlock>("p2p-path") is not null);
+        // The caller's name may reach the banner a moment after the call.
+        await Ui.Until(() => phone.Find<Control>("p2p-stranger") is not null && phone.Find<TextBlock>("p2p-path") is not null
+            && IcomUi.Shows(phone, PhoneStrings.PpStrangerCalls("Stranger desk")));
         Assert.Equal(PhoneStrings.PpPathDirect, phone.Find<TextBlock>("p2p-path")!.Text);
-        Assert.True(IcomUi.Shows(phone, PhoneStrings.PpStrangerCalls("Stranger desk")));
         Ui.Click(phone.Find<Button>("sip_call_decline")!);
         await Ui.Until(() => phone.Find<Control>("sip_call") is null);
     }
