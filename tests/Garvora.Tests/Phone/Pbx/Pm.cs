@@ -46,12 +46,15 @@ internal sealed class Pm : IDisposable
     /// <summary>Presses the hold-to-confirm button with this test id until it confirms.</summary>
     public async Task Hold(string id)
     {
-        // Found again until it is placed: a pane drawn again meanwhile replaces the button.
-        Button b = null!;
+        // Found again until it is placed: a pane drawn again meanwhile replaces the button. One that was
+        // there and is gone was confirmed by an earlier hold (its write took it away).
+        Button? b = null;
         var at = default(Avalonia.Point);
+        var seen = Find<Button>(id) is not null;
         await Ui.Until(() =>
         {
-            if (Find<Button>(id) is not { IsEffectivelyVisible: true } found) return false;
+            if (Find<Button>(id) is not { } found) return seen;
+            if (!found.IsEffectivelyVisible) return false;
             b = found;
             b.BringIntoView();
             Dispatcher.UIThread.RunJobs();
@@ -59,6 +62,7 @@ internal sealed class Pm : IDisposable
             at = p;
             return true;
         });
+        if (b is null || Find<Button>(id) is null) return;
         Window.MouseDown(at, Avalonia.Input.MouseButton.Left);
         var end = Environment.TickCount64 + 3000;
         await Ui.Until(() => Environment.TickCount64 > end || !b.IsAttachedToVisualTree());
