@@ -39,6 +39,8 @@ internal sealed class PmHubScreenPane
     private PmHubView _view;
     private readonly DispatcherTimer _poll;
     private int _gen;
+    // Overview requests in the order they were asked, and the latest one drawn.
+    private int _asked, _drawn;
 
     /// <summary>Список правой панели.</summary>
     public StackPanel ListPart { get; } = new IdStack { Margin = new Avalonia.Thickness(16, 8, 16, 16) };
@@ -112,18 +114,21 @@ internal sealed class PmHubScreenPane
     {
         if (Scope() is not { } scope || _view.Ctx is null)
             return;
-        int gen = _gen;
+        int gen = _gen, asked = ++_asked;
         try
         {
             var overview = await _hub.Host.PbxManage.OverviewAsync(scope);
-            if (gen != _gen)
+            // An answer to an older request (a poll sent before a write) is not drawn over a newer one.
+            if (gen != _gen || asked < _drawn)
                 return;
+            _drawn = asked;
             Render(_view with { Load = PbxHubLoad.Loaded, Overview = overview, Now = DateTimeOffset.UtcNow });
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            if (gen != _gen)
+            if (gen != _gen || asked < _drawn)
                 return;
+            _drawn = asked;
             var load = PbxHubModel.LoadOf(e);
             Render(_view with { Load = load });
             // Доступ отозван — голос перечитывает контекст.
