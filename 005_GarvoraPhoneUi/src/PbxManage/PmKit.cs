@@ -100,6 +100,11 @@ internal static class PmKit
 
     public static TextBlock FieldLabel(string text) => Kit.Caption(text);
 
+    /// <summary>A field of a form drawn again takes the focus back, caret at the end, once the form is shown
+    /// (the form joins its pane after it is built, and a field out of the window takes no focus).</summary>
+    public static void FocusWhenShown(WpfTextBox box) =>
+        box.AttachedToVisualTree += (_, _) => { box.Focus(); box.CaretIndex = box.Text?.Length ?? 0; };
+
     public static TextBlock Error(string text, string testId)
         => Kit.Colored(Kit.Caption(text, 4), "Garvora.Brand.Danger.Brush").TestId(testId);
 

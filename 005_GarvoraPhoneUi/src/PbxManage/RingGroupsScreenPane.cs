@@ -197,8 +197,7 @@ internal sealed class RingGroupsScreenPane
             con.SelectGroup(d.Id)));
         p.Children.Add(buttons);
 
-        // The form joins the pane after it is built; the field takes focus once it is shown.
-        if (focusName) name.AttachedToVisualTree += (_, _) => { name.Focus(); name.CaretIndex = name.Text?.Length ?? 0; };
+        if (focusName) PmKit.FocusWhenShown(name);
         if (ex is not null) p.Children.Add(Delete(s, c, ex));
         return p;
     }

@@ -272,13 +272,13 @@ internal sealed class RouteInboundScreenPane
             AutomationProperties.SetName(box, SsText.T("pmRtThenForward"));
             box.TextChanged += (_, _) =>
             {
-                if (_s?.Draft is not { } cur || cur.AfterHours is PbxAfterHours.Forward { } was && was.Number == PbxRoutes.CleanPhone(box.Text)) return;
-                Set(cur with { AfterHours = new PbxAfterHours.Forward(PbxRoutes.CleanPhone(box.Text)) });
+                var after = new PbxAfterHours.Forward(PbxRoutes.CleanPhone(box.Text));
+                if (_s?.Draft is not { } cur || Equals(cur.AfterHours, after)) return;
+                Set(cur with { AfterHours = after });
             };
             PmKit.Grey(box, edit);
             form.Children.Add(box);
-            // The form joins the pane after it is built; the field takes focus once it is shown.
-            if (focusForward) box.AttachedToVisualTree += (_, _) => { box.Focus(); box.CaretIndex = box.Text?.Length ?? 0; };
+            if (focusForward) PmKit.FocusWhenShown(box);
         }
 
         if (!sameOffered) form.Children.Add(PmKit.WhyLine("pmScheduleWeb", _actions.Why, "pm_route_hours_web"));
