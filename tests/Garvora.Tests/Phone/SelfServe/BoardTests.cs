@@ -21,6 +21,14 @@ public class BoardTests
         return phone.Window.OwnedWindows.First(w => w.GetType().Name == window);
     }
 
+    /// <summary>Opens the console, then (once this phone's line is registered, as the call host needs) the PBX rings 104; returns the console and the PBX call id.</summary>
+    private static async Task<(Window Console, string Call)> ConsoleRingAsync(Phone phone, string from)
+    {
+        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
+        return (w, (await Cloud.StubAsync("ring", new { to = "104", from }))!["callId"]!.ToString());
+    }
+
     [AvaloniaFact] // O1
     public async Task Home_shows_the_pbx_card_and_its_chips_for_the_owner_of_an_active_pbx()
     {
@@ -77,10 +85,8 @@ public class BoardTests
     {
         Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", monitor);
         using var phone = new Phone();
-        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
-        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
         var from = "+49151" + Random.Shared.Next(10000000, 99999999);
-        var call = (await Cloud.StubAsync("ring", new { to = "104", from }))!["callId"]!.ToString();
+        var (w, call) = await ConsoleRingAsync(phone, from);
         try
         {
             await Cloud.StubAsync("answered", new { callId = call, by = "104" });
@@ -99,9 +105,7 @@ public class BoardTests
     {
         Environment.SetEnvironmentVariable("GARVORA_PHONE_MONITOR", "1");
         using var phone = new Phone();
-        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
-        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
-        var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915133445566" }))!["callId"]!.ToString();
+        var (w, call) = await ConsoleRingAsync(phone, "+4915133445566");
         try
         {
             // Answered at 104: the ring this phone was also given ends, so this phone has no call of its own.
@@ -149,9 +153,7 @@ public class BoardTests
     public async Task The_live_transcript_of_a_coached_call_shows_what_the_cloud_pushes()
     {
         using var phone = new Phone();
-        var w = await OpenAsync(phone, "home-card-console", "ConsoleWindow");
-        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true);
-        var call = (await Cloud.StubAsync("ring", new { to = "104", from = "+4915122334455" }))!["callId"]!.ToString();
+        var (w, call) = await ConsoleRingAsync(phone, "+4915122334455");
         try
         {
             await Cloud.StubAsync("answered", new { callId = call, by = "104" });
