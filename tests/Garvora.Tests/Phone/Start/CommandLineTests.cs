@@ -6,12 +6,12 @@ using Garvora.Phone;
 namespace Garvora.Tests.Phone.Start;
 
 /// <summary>
-/// A1-A10: the built program run the way a user runs it (<c>dotnet garvora-phone.dll args</c>), with its own
+/// A1-A10: the built program run the way a user runs it (its launcher, <c>garvora-phone args</c>), with its own
 /// home, XDG folders and data folder, against the cloud stand-in; a window gets an Xvfb display of its own.
 /// </summary>
 public sealed class CommandLineTests : IDisposable
 {
-    private static readonly string Dll = ProgramDll();
+    private static readonly string Launcher = ProgramLauncher();
     private readonly string _home = Directory.CreateTempSubdirectory("garvora-start-").FullName;
     private readonly List<Process> _started = [];
     private string? _display;
@@ -21,7 +21,7 @@ public sealed class CommandLineTests : IDisposable
 
     private Process Start(bool display, StringBuilder output, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet", [Dll, .. args]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo(Launcher, args) { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["DISPLAY"] = display ? Display() : null;
         Directory.CreateDirectory(Path.Combine(_home, "run"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         foreach (var (k, v) in new[] { ("HOME", ""), ("XDG_CONFIG_HOME", ".config"), ("XDG_DATA_HOME", ".local/share"),
@@ -68,12 +68,12 @@ public sealed class CommandLineTests : IDisposable
         }
     }
 
-    private static string ProgramDll()
+    private static string ProgramLauncher()
     {
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "Garvora.sln"))) repo = Path.GetDirectoryName(repo)!;
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        return Path.Combine(repo, "005_GarvoraPhoneUi/bin", config, "net10.0/garvora-phone.dll");
+        return Path.Combine(repo, "005_GarvoraPhoneUi/bin", config, "net10.0/garvora-phone");
     }
 
     private bool Logged(string text) => Directory.Exists(Path.Combine(Data, "logs")) && Log.Contains(text);
@@ -94,7 +94,7 @@ public sealed class CommandLineTests : IDisposable
         await Until(() => File.Exists(Path.Combine(Data, "run/phone.sock")) && Logged("start: секреты") && File.Exists(autostart));
         Assert.Contains($"start: v{Program.Version} linux channel=unpacked lang=de autostart=False", Log);
         Assert.DoesNotContain("[Error]", Log);
-        Assert.Contains("Exec=", File.ReadAllText(autostart));
+        Assert.Contains($"Exec={Launcher} --autostart\n", File.ReadAllText(autostart));
     }
 
     [Theory] // A1: a crash report left from the last run goes to the cloud on start only with the user's consent
@@ -140,7 +140,7 @@ public sealed class CommandLineTests : IDisposable
     {
         await RunAsync(true, "--register-protocol", "--smoke", Path.Combine(_home, "smoke"));
         var entry = File.ReadAllText(Path.Combine(_home, ".local/share/applications/garvora-phone.desktop"));
-        Assert.Contains($"{Dll} %U", entry);
+        Assert.Contains($"Exec={Launcher} %U", entry);
         Assert.Contains("x-scheme-handler/tel;", entry);
         Assert.Contains("x-scheme-handler/phone;", entry);
         var mime = File.ReadAllText(Path.Combine(_home, ".config/mimeapps.list"));
