@@ -26,7 +26,8 @@ public sealed class TalkIncomingStrip : ContentControl
         Loaded += (_, _) =>
         {
             var hub = _shell.Host.Talk;
-            if (hub != null) hub.Changed += Queue;
+            // The hub polls the invitations from here on, so one that comes while the program runs shows.
+            if (hub != null) { hub.Changed += Queue; hub.Start(); }
             // Covers invitations that were already pending before the handler was attached.
             Update();
         };

@@ -67,6 +67,7 @@ public sealed partial class PhoneHost
         _generation++;
         _intercom?.EndSession();
         _talk?.Close();
+        _talk?.Stop();
         _solo?.Close();
         _knocks?.Stop();
         (_intercom, _talk, _solo, _knocks) = (null, null, null, null);

@@ -32,15 +32,15 @@ public class TalkTests
     [AvaloniaFact]
     public async Task A_colleagues_invitation_shows_on_the_strip_and_can_be_declined()
     {
+        // The invitation comes while the program runs, after Home's intercom row read the invitations.
+        using var phone = new Phone();
+        await IcomUi.ShellAsync(phone);
+        await Ui.Until(() => phone.Find<Button>("control-cic-home-row") is not null && phone.Host.Talk!.Roster.Available);
         using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
         var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
         using var talk = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/phone/places/o-demo/loc-main/intercom/talk") { Content = JsonContent.Create(new { to = "101" }) };
         talk.Headers.Authorization = new("Bearer", token);
         (await Cloud.Http.SendAsync(talk)).EnsureSuccessStatusCode();
-
-        // The phone starts with the invitation waiting.
-        using var phone = new Phone();
-        await IcomUi.ShellAsync(phone);
         await Ui.Until(() => IcomUi.Seen<Control>(phone, "talk-incoming") is not null && IcomUi.Shows(phone, "Anna Berg wants to talk"));
         Ui.Click(IcomUi.Seen<Button>(phone, "talk-incoming-decline")!);
         await Ui.Until(() => IcomUi.Seen<Control>(phone, "talk-incoming") is null);
