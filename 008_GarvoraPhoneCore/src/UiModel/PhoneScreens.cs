@@ -47,7 +47,7 @@ public static class PhoneScreens
         [PhoneScreen.Home] =
         [
             B("pending_actions"), B("global.connectionProblem"), B("global.ringPlanBanner"), B("home.identity"),
-            B("home.checkConnection"), B("home.presenceButtons"), B("home.voicemail"), B("home.ringingNow"),
+            B("home.checkConnection"), B("home.presenceButtons"), B("home.telLinksHint"), B("home.voicemail"), B("home.ringingNow"),
             B("home_task_offers"), B("home.callbacks"), B("remind-pending"), B("home.favorites"), B("home.groups"),
             B("home.hours"), B("home.devices"), B("home_pbx"), B("task_new"),
         ],

@@ -34,11 +34,14 @@ public class TelLinkTests
         Assert.Equal(shown.Length == 0, toasts.Contains(PhoneStrings.TelLinkNoNumber));
     }
 
-    [AvaloniaFact] // Q8: the run's home names no tel: handler, so the system asks
-    public async Task Settings_tell_who_opens_tel_links()
+    [AvaloniaFact] // Q8: the run's home names no tel: handler, so the system asks; Home hints at it until dismissed
+    public async Task Home_and_settings_tell_who_opens_tel_links()
     {
         using var phone = new Phone();
         await phone.ShellAsync();
+        await Ui.Until(() => phone.Find<Button>("tel-links-hint-dismiss") is not null);
+        Ui.Click(phone.Find<Button>("tel-links-hint-dismiss")!);
+        await Ui.Until(() => phone.Find<Control>("tel-links-hint") is null);
         await Ui.Until(() => phone.Find<Button>("header_settings") is not null);
         Ui.Click(phone.Find<Button>("header_settings")!);
         await Ui.Until(() => phone.Find<TextBlock>("tel-links-state") is not null);
