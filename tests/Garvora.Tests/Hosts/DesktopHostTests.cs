@@ -1,10 +1,11 @@
+using System.Runtime.InteropServices;
 using Garvora.Platform.Linux;
 using Garvora.Platform.Linux.Protocol;
 using Garvora.Tests.Platform;
 
 namespace Garvora.Tests.Hosts;
 
-/// <summary>R9 against a dbusmock desktop portal and xdg-utils' xdg-open; A4 against desktop-file-utils.</summary>
+/// <summary>R9 against a dbusmock desktop portal and xdg-utils' xdg-open; A4 against desktop-file-utils; N19's save dialog.</summary>
 public class DesktopHostTests
 {
     static string Opened() => File.Exists(Host.Env("GARVORA_BROWSER_LOG")) ? File.ReadAllText(Host.Env("GARVORA_BROWSER_LOG")) : "";
@@ -23,6 +24,10 @@ public class DesktopHostTests
         Assert.True(await new UrlLauncher(address: Host.System).OpenAsync(url + "/b"));
         Assert.Contains(url + "/b\n", Opened());
     }
+
+    [Fact] // N19: Avalonia's X11 file picker asks the portal for a FileChooser (the mock portal has none), then
+    // takes GTK 3's, loaded by this name; without it "Save report to a file" opens nothing
+    public void The_save_dialog_has_gtks_file_chooser() => Assert.True(NativeLibrary.TryLoad("libgtk-3.so.0", out _));
 
     [Fact] // A4
     public void RegisterUser_leaves_a_valid_handler_that_the_desktop_tools_find()
