@@ -453,7 +453,7 @@ static class Places
             if (presence.Obj(rule).S("access") is "none" || presence.Obj(rule).S("access") is "list" && !presence.Obj(rule)["operatorIds"].Strs().Contains(op.S("id")))
                 throw new ApiError(403, "forbidden", "the administrator does not allow this switch");
             op[kind] = on;
-            if (kind == "inOffice") { op["paused"] = !on; op["pausedAtMs"] = on ? null : Store.Now; }
+            if (kind == "inOffice") { op["paused"] = on; op["pausedAtMs"] = on ? Store.Now : null; }
             Board.Changed(p);
             return new JsonObject { ["kind"] = kind, ["on"] = on };
         });

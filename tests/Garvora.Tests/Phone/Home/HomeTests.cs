@@ -62,8 +62,8 @@ public class HomeTests
         Assert.Contains(mine.List, c => c.Label == name);
     }
 
-    [AvaloniaFact]
-    public async Task The_dnd_button_turns_do_not_disturb_on_at_the_cloud()
+    [AvaloniaFact] // C19
+    public async Task The_dnd_and_on_site_buttons_switch_at_the_cloud()
     {
         using var own = new OwnPhone();
         await PlacesTests.HomeAsync(own.Window, "boris@garvora.test", "garvora-boris");
@@ -72,6 +72,13 @@ public class HomeTests
         var shell = PlacesTests.Shell(own.Window);
         await Ui.Until(() => (shell.Data.Extension?.DndControl?.On ?? shell.Data.Extension?.Dnd) == true);
         await Ui.Until(() => Ui.Find<ToggleButton>(own.Window, "home.dnd") is { IsChecked: true });
+        // Stepping away pauses me at the cloud; coming back ends the pause.
+        foreach (var away in new[] { true, false })
+        {
+            await Ui.Until(() => Ui.Find<ToggleButton>(own.Window, "home.onSite") is { IsChecked: var on, IsEnabled: true } && on == away);
+            Ui.Find<ToggleButton>(own.Window, "home.onSite")!.IsChecked = !away;
+            await Ui.Until(() => shell.Data.Extension?.SelfPause?.Paused == away);
+        }
     }
 
     /// <summary>C9 and C14: the plan entry of the hours card opens my ring plan; Settings opens the outbox.</summary>
