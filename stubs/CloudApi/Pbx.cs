@@ -632,6 +632,23 @@ static class Pbx
                 var d = Device(p, b.S("connectionId"));
                 d.Arr("history").Add(new JsonObject { ["at"] = Store.Iso(Store.Now), ["kind"] = "check", ["detail"] = "check requested" });
                 d["checkRequestedAt"] = Store.Iso(Store.Now);
+                // A phone still connected here (the lookup found it) and not turned off answers with a run of what the PBX knows of it;
+                // a turned-off one never answers, and the check times out.
+                if (!d.Bo("revoked"))
+                {
+                    var reports = p.Place.Arr("deviceReports");
+                    var body = reports.Objs().LastOrDefault(r => r.S("deviceId") == d.S("deviceId"))?["body"].C() as JsonObject ?? new JsonObject();
+                    body["reason"] = "check";
+                    body["check"] = new JsonObject
+                    {
+                        ["mode"] = "check", ["results"] = new JsonArray(new JsonObject { ["step"] = "signaling", ["status"] = "ok", ["detail"] = "line connected" }),
+                    };
+                    reports.Add(new JsonObject
+                    {
+                        ["id"] = Store.NewId("rep"), ["deviceId"] = d.S("deviceId"), ["connectionId"] = d.S("connectionId"), ["at"] = Store.Iso(Store.Now),
+                        ["atMs"] = Store.Now, ["body"] = body,
+                    });
+                }
                 return (new JsonObject { ["requested"] = true }, "system", "device check requested", [d.S("label") ?? ""]);
             }
             case "device.resetPassword":
@@ -639,6 +656,7 @@ static class Pbx
                 var d = Device(p, b.S("connectionId"));
                 d["sipPassword"] = Secret();
                 d["registered"] = false;
+                d.Remove("revoked");
                 return (new JsonObject { ["desk"] = Desk(p, d.S("sipUser") ?? d.S("connectionId")!, d.S("sipPassword")!) }, "security", "device password reset", [d.S("label") ?? ""]);
             }
             case "device.revoke":

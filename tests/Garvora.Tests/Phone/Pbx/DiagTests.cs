@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Pbx;
@@ -67,18 +68,24 @@ public class DiagTests
     }
 
     [AvaloniaFact]
-    public async Task P17_a_device_check_is_asked_for()
+    public async Task P17_a_check_of_this_connected_phone_is_answered_with_a_run()
     {
         using var pm = await DeviceAsync();
         await pm.Click("pm-device-diag");
-        await Ui.Until(() => pm.Find<Control>("pm_device_message") is not null || pm.Find<Control>("pm_device_diag_timeout") is not null, 40000);
+        // The button is offered again once the check is answered or has timed out.
+        await Ui.Until(() => pm.Find<Button>("pm-device-diag") is { IsEffectivelyEnabled: true }, 40000);
+        Assert.Null(pm.Find<Control>("pm_device_diag_timeout"));
+        Assert.Null(pm.Find<Control>("pm_device_runs_empty"));
     }
 
     [AvaloniaFact]
-    public async Task P18_a_device_password_reset_shows_the_new_password_once()
+    public async Task P18_a_turned_off_device_is_turned_back_on_by_its_password_reset()
     {
         using var pm = await DeviceAsync();
+        await pm.Click("pm-device-revoke");
+        await Ui.Until(() => pm.Find<Button>("pm-device-revoke") is null && pm.Find<Button>("pm-device-reset")?.Content as string == PhoneStrings.PmEnableBack);
         await pm.Click("pm-device-reset");
         Assert.NotEmpty((await pm.Wait<TextBox>("pm_device_once_password")).Text!);
+        await pm.Wait<Button>("pm-device-revoke");
     }
 }
