@@ -211,8 +211,11 @@ static class Board
                     op!["dnd"] = args.Bo("on");
                     break;
                 case "queue.reserve":
-                    var g = p.Pbx.Arr("groups").By("ext", args.S("queue")) ?? throw new ApiError(404, "not_found", "no such queue");
-                    g["reserve"] = !g.Bo("reserve");
+                    // No queue named: all the place's queues.
+                    List<JsonObject> gs = args.S("queue") is { } q ? [p.Pbx.Arr("groups").By("ext", q) ?? throw new ApiError(404, "not_found", "no such queue")]
+                        : p.Pbx.Arr("groups").Objs().Where(g => g.Bo("queue")).ToList();
+                    var reserve = !gs.All(g => g.Bo("reserve"));
+                    foreach (var g in gs) g["reserve"] = reserve;
                     break;
                 case "call.coach":
                     var call = p.Place.Arr("live").By("callId", args.S("callId")) ?? throw new ApiError(404, "call_ended", "the call is over");

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Strings;
+using Garvora.Phone.UiModel;
 using Garvora.Platform.Linux.Power;
 using Garvora.Tests.Hosts;
 using Garvora.UI.Controls;
@@ -50,6 +52,10 @@ public class BoardTests
         Assert.Contains("Anna Berg", Ui.Texts(Ui.Find<Control>(w, "board-console-operators")!));
         Assert.Contains("Reservations", Ui.Texts(Ui.Find<Control>(w, "console.queue.600")!));
         Assert.DoesNotContain(Ui.All<Button>(w), b => b.TestIdOf()?.StartsWith("console.act.") == true && b.Content as string == "Summary");
+        // "Help with the queue" under the summary names no queue: all of them.
+        Ui.Click(Ui.Find<Button>(w, PhoneUiElements.Id(PhoneUiElement.BoardConsoleReserve))!);
+        await Ui.Until(() => Ui.Find<TextBlock>(w, "console.cmd.reserve.all")?.Text?.StartsWith(PhoneStrings.BrdCmdSending) == false);
+        Assert.StartsWith(PhoneStrings.BrdCmdAccepted, Ui.Find<TextBlock>(w, "console.cmd.reserve.all")!.Text);
     }
 
     [AvaloniaFact] // O6
