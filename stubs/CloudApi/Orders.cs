@@ -128,7 +128,7 @@ static class Orders
             var (p, order) = Find(x);
             if (order.S("state") is not ("created" or "awaiting_payment" or "paid")) throw new ApiError(409, "target_unsupported", "the order can no longer be cancelled");
             order["state"] = "cancelled";
-            order.Obj("payment")["state"] = order.S("paymentStatus") == "paid" ? "refunded" : "cancelled";
+            order.Obj("payment")["state"] = order.S("paymentStatus") == "settled" ? "refunded" : "cancelled";
             return Answer(p, order);
         });
 
@@ -153,8 +153,8 @@ static class Orders
             if (order is null) throw new ApiError(404, "not_found", "no such order");
             if (order.S("state") is not ("created" or "awaiting_payment")) throw new ApiError(409, "not_payable", "the order is " + order.S("state"));
             order["state"] = "paid";
-            order["paymentStatus"] = "paid";
-            order.Obj("payment")["state"] = "paid";
+            order["paymentStatus"] = "settled";
+            order.Obj("payment")["state"] = "settled";
             var answer = Answer(p, order);
             answer["returnUrl"] = order.S("returnUrl") is { } r ? r + "&result=paid" : null;
             return answer;

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
 using Garvora.Tests.Hosts;
 using Garvora.UI.Controls;
 
@@ -45,6 +47,7 @@ public class OrderTests
         // Only the billing provider's own report pays it; the window then offers activation.
         await Cloud.StubAsync($"orders/{id}/paid");
         await Ui.Until(() => Find<Button>("order-activate") is not null, 20000);
+        await Ui.Until(() => Ui.Texts(Find<Control>(PhoneUiElements.Id(PhoneUiElement.OrderHistory))).Contains(PhoneStrings.SsPaymentCredited));
 
         // Leave the place without a PBX for the other tests: cancel (refund) the paid order.
         Ui.Click(Find<Button>("order-cancel")!);
