@@ -322,7 +322,7 @@ static class Calls
             {
                 var id = file.EndsWith(".wav", StringComparison.Ordinal) ? file[..^4] : file;
                 var row = Store.AllPlaces().SelectMany(t => t.Place.Arr("calls").Objs()).FirstOrDefault(r => r.S("callId") == id && r.Bo("recorded"));
-                return row is null ? Results.NotFound() : Results.Bytes(Places.Tone(id, Math.Clamp(row.L("talkSec") ?? 1, 1, 30)), "audio/wav");
+                return row is null ? Results.NotFound() : Results.Bytes(Places.Tone(id, Math.Clamp(row.L("talkSec") ?? 1, 1, 30)), "audio/wav", enableRangeProcessing: true);
             }
         });
 

@@ -54,7 +54,7 @@ public class CallLogTests
     }
 
     /// <summary>G7, Q18: a recording the PBX keeps no file of plays from the cloud through GStreamer's playbin
-    /// (its position runs) and holds on the second press.</summary>
+    /// (its position runs), goes on from where it is sought (a byte range of the file) and holds on the second press.</summary>
     [AvaloniaFact]
     public async Task The_cloud_recording_plays_through_gstreamer_and_pauses()
     {
@@ -63,6 +63,8 @@ public class CallLogTests
         Ui.Click(await LogUi.RowAsync(phone, "pbx_pbx-seed-5"));
         await LogUi.ClickWhenShown(phone, "play");
         await LogUi.Until(phone, () => LogUi.Find<Slider>(phone, "recording_seek")?.Value > 0);
+        LogUi.Find<Slider>(phone, "recording_seek")!.Value = 15000;
+        await LogUi.Until(phone, () => LogUi.Find<Slider>(phone, "recording_seek")?.Value > 15000);
         await LogUi.ClickWhenShown(phone, "play");
         Assert.StartsWith("▶", LogUi.Find<Button>(phone, "play")!.Content as string);
         Assert.Null(LogUi.Find<Control>(phone, "play_retry"));
