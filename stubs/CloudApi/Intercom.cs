@@ -130,7 +130,7 @@ static class Intercom
             {
                 ["enable"] = new JsonObject
                 {
-                    ["can"] = owner, ["monthlyCapUsd"] = p.Policy("translate").D("monthlyCapUsd"), ["needsConsent"] = p.Place.S("country") == "RU",
+                    ["can"] = owner && !On(p), ["monthlyCapUsd"] = p.Policy("translate").D("monthlyCapUsd"), ["needsConsent"] = p.Place.S("country") == "RU",
                 },
                 ["guest"] = new JsonObject { ["available"] = On(p) && guestOn, ["reason"] = !On(p) ? "intercom_off" : guestOn ? "" : "guest_off" },
                 ["entry"] = new JsonObject
@@ -146,6 +146,7 @@ static class Intercom
             if (!Places.IsOwner(x.Me, p.OwnerId)) throw new ApiError(403, "owner_only", "only the owner turns the intercom on");
             if (p.Place.S("country") == "RU" && !x.Body.Bo("consent")) throw new ApiError(422, "consent_required", "the data-transfer consent is needed");
             p.Policy("intercom")["enabled"] = true;
+            p.Policy("intercom")["guestEnabled"] = true;
             return null;
         });
         app.Get(P + "/stands", x =>

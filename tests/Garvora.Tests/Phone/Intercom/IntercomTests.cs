@@ -79,12 +79,12 @@ public class IntercomTests
         await Ui.Until(() => IcomUi.Shows(phone, "Hello there"));
     }
 
-    /// <summary>The owner turns the main place's intercom on or off, as the PBX rules page does.</summary>
-    static async Task SetIntercomAsync(bool on)
+    /// <summary>The owner turns the main place's intercom and its guest phones on or off, as the PBX rules page does.</summary>
+    static async Task SetIntercomAsync(bool on, bool guests = true)
     {
         using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
         var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
-        using var rules = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/rules.intercom?location=loc-main") { Content = JsonContent.Create(new { enabled = on }) };
+        using var rules = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/rules.intercom?location=loc-main") { Content = JsonContent.Create(new { enabled = on, guestEnabled = guests }) };
         rules.Headers.Authorization = new("Bearer", token);
         (await Cloud.Http.SendAsync(rules)).EnsureSuccessStatusCode();
     }
@@ -92,7 +92,7 @@ public class IntercomTests
     [AvaloniaFact] // J2
     public async Task The_owner_turns_the_intercom_on_from_the_home_row_and_reaches_the_hub()
     {
-        await SetIntercomAsync(false);
+        await SetIntercomAsync(false, guests: false);
         try
         {
             using var phone = new Phone();
@@ -103,23 +103,24 @@ public class IntercomTests
             Ui.Click(IcomUi.Seen<Button>(phone, "icom-enable-submit")!);
             await Ui.Until(() => phone.Find<Control>("icom-hub") is not null);
             Assert.Equal("on", phone.Host.Intercom!.Entry.State);
+            Assert.True(phone.Host.Intercom.Overview!.Policy.Guest.Available);
         }
         finally { await SetIntercomAsync(true); }
     }
 
     [AvaloniaFact] // J3
-    public async Task A_guest_row_off_with_the_intercom_explains_why_and_opens_the_admin_web()
+    public async Task A_guest_row_off_explains_why_and_opens_the_admin_web()
     {
         using var phone = new Phone();
         var shell = await IcomUi.HubAsync(phone);
-        await SetIntercomAsync(false);
+        await SetIntercomAsync(true, guests: false);
         try
         {
             // Back on the hub from Solo: the hub reads the intercom again.
             Ui.Click(phone.Find<Button>("icom-hub-solo")!);
             await Ui.Until(() => shell.Pages.Top is IntercomSoloPage);
             shell.Pages.Pop(shell.Pages.Top!);
-            await Ui.Until(() => phone.Find<Button>("icom-hub-guest") is { Opacity: < 1 } b && AutomationProperties.GetHelpText(b) == PhoneStrings.CtrIcWhyOff);
+            await Ui.Until(() => phone.Find<Button>("icom-hub-guest") is { Opacity: < 1 } b && AutomationProperties.GetHelpText(b) == PhoneStrings.CtrIcGuestPolicy);
             Ui.Click(phone.Find<Button>("icom-hub-guest")!);
             await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-issue-fix") is not null);
             var before = Opened().Length;
