@@ -116,6 +116,10 @@ static class Intercom
         return room;
     }
 
+    /// <summary>Who a talk can invite: the place's other enabled staff with an account.</summary>
+    private static List<JsonObject> Colleagues(PlaceRef p, string? sub) =>
+        p.Ops.Objs().Where(o => o.S("staffSub") is { } s && s != sub && o.Bo("enabled", true)).ToList();
+
     private static JsonObject Room(PlaceRef p, string id) =>
         Icom(p).Arr("talks").By("room", id) is { } r && r.S("ended") is null ? r : throw new ApiError(410, "gone", "the talk has ended");
 
@@ -243,7 +247,7 @@ static class Intercom
             else if (Icom(p).Arr("stands").Objs().FirstOrDefault(s => s.S("staffSub") == x.Sub && s["guest"] is null) is { } served)
                 legs[x.B("callId") ?? ""] = new JsonObject { ["mode"] = "staff", ["standDeviceId"] = served.S("deviceId") };
             else
-                legs[x.B("callId") ?? ""] = new JsonObject { ["mode"] = "talk", ["room"] = NewRoom(p, x, [], null).S("room") };
+                legs[x.B("callId") ?? ""] = new JsonObject { ["mode"] = "talk", ["room"] = NewRoom(p, x, Colleagues(p, x.Sub).Select(o => o.S("staffSub")!), null).S("room") };
             return legs[x.B("callId") ?? ""].C();
         });
         app.Delete(P + "/call-leg/{callId}", x =>
@@ -264,7 +268,7 @@ static class Intercom
         {
             var p = Places.Of(x);
             var me = Places.OpOf(p, x.Sub)?.S("extension");
-            var colleagues = p.Ops.Objs().Where(o => o.S("staffSub") is { } s && s != x.Sub && o.Bo("enabled", true)).ToList();
+            var colleagues = Colleagues(p, x.Sub);
             return new JsonObject
             {
                 ["available"] = On(p) && colleagues.Count > 0, ["reason"] = !On(p) ? "intercom_off" : colleagues.Count == 0 ? "no_colleagues" : null,

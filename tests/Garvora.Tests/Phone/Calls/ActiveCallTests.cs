@@ -1,3 +1,6 @@
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
@@ -34,13 +37,22 @@ public class ActiveCallTests
     }
 
     [AvaloniaFact] // F12
-    public async Task Intercom_from_the_call_joins_a_leg_and_says_so()
+    public async Task Intercom_from_the_call_joins_a_leg_and_hangs_the_call_up()
     {
         using var phone = await CallSteps.AnsweredAsync();
         await phone.MoreAsync(PhoneUiElement.IntercomMenu.Id());
         await Ui.Until(() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text is { Length: > 0 } t && t != PhoneStrings.Table.Get("CtrIcConnecting"));
         var text = phone.Seen<TextBlock>("call-intercom-dialog-text")!.Text;
         Assert.Contains(text, new[] { PhoneStrings.CtrIcCallTalkWaiting, PhoneStrings.Table.Get("CtrIcCallTalk") });
+        // A talk (no stand of this computer's at the place yet) invites the place's colleagues: Anna joins it.
+        using var anna = new ClientWebSocket();
+        if (text == PhoneStrings.CtrIcCallTalkWaiting)
+        {
+            using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
+            anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+            await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={phone.Host.Talk!.Session!.Room}"), default);
+        }
+        await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
     }
 
     [AvaloniaFact] // F13
