@@ -266,13 +266,17 @@ public sealed class PhoneEngine : IDisposable
 
     /// <summary>
     /// Declines the ringing call for everybody the PBX rings with it (603 with the
-    /// "decline-all" reason); <paramref name="elsewhere"/> records it as taken on another device.
+    /// "decline-all" reason), and with it every other ringing call that offers the same;
+    /// <paramref name="elsewhere"/> records the one call as taken on another device.
     /// </summary>
     public void DeclineAll(string id, bool elsewhere = false)
     {
         if (Find(id) is not { IsRinging: true }) return;
-        HostOf(id).Reject(HostId(id), 603);
-        End(id, 603, elsewhere ? "CANCEL answered elsewhere" : "declined for all");
+        foreach (var c in _calls.Where(c => c.Id == id || !elsewhere && DeclineAllSignal.Offered(c)).ToList())
+        {
+            HostOf(c.Id).Reject(HostId(c.Id), 603);
+            End(c.Id, 603, elsewhere ? "CANCEL answered elsewhere" : "declined for all");
+        }
     }
 
     public void Hangup(string id)
