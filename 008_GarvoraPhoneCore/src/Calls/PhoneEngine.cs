@@ -350,9 +350,9 @@ public sealed class PhoneEngine : IDisposable
         return true;
     }
 
-    /// <summary>The line key of the place a call runs on; null for local, peer and single-place calls' unknown lines.</summary>
+    /// <summary>The line key of the place (or cloud line) a call runs on; null for local, peer and single-place calls' unknown lines.</summary>
     public string? PlaceOf(string id) =>
-        _lineOf.GetValueOrDefault(id) is { } key && _regs.GetValueOrDefault(key)?.Line.Kind == "place" ? key : null;
+        _lineOf.GetValueOrDefault(id) is { } key && _regs.GetValueOrDefault(key)?.Line.Kind is "place" or "cloud" ? key : null;
 
     /// <summary>The PBX's reference of a call, for the PBX channel.</summary>
     public string? PaCallRefFor(string id) => Find(id)?.PbxCallId;

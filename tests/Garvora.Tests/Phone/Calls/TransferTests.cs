@@ -9,11 +9,19 @@ namespace Garvora.Tests.Phone.Calls;
 [Collection("calls-ring")]
 public class TransferTests
 {
-    private static async Task<Phone> TalkingAsync(string number)
+    /// <summary>A talking call: dialled from here, or (<paramref name="cloudLine"/>) rung on the cloud line and answered.</summary>
+    private static async Task<Phone> TalkingAsync(string number, bool cloudLine = false)
     {
         var phone = new Phone();
         await phone.ReadyAsync();
-        await phone.DialAsync(number);
+        if (cloudLine)
+        {
+            await Ui.Until(() => phone.Host.Engine!.CloudSnapshot?.Status == "ready");
+            await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from = number, line = "cloud" });
+            await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+            phone.Tap("call_answer");
+        }
+        else await phone.DialAsync(number);
         await Ui.Until(() => phone.Find<Button>("call_transfer")?.IsEnabled == true);
         return phone;
     }
@@ -43,10 +51,12 @@ public class TransferTests
         await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => c.IsActive) != handedOver);
     }
 
-    [AvaloniaFact]
-    public async Task Talk_first_then_join_transfers_the_held_caller()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)] // the consult call goes out on the cloud line the caller came in on
+    public async Task Talk_first_then_join_transfers_the_held_caller(bool cloudLine)
     {
-        using var phone = await TalkingAsync("+4930555143");
+        using var phone = await TalkingAsync("+4930555143", cloudLine);
         await PickAsync(phone, "call_transfer", "+4930555144");
         Ui.Click(phone.Seen<Button>("transfer_talk_first")!);
         await Ui.Until(() => phone.Host.Engine!.Calls.Count(c => c.State == VoipCallState.Connected) == 1
