@@ -106,7 +106,7 @@ internal sealed class CallAssistService
         if (string.IsNullOrEmpty(extension)) return;
 
         var session = new CallAssistSession(host.Api, account.OwnerId, account.LocationId,
-            extension, () => _consent.State);
+            extension, () => _consent.State) { CallId = call.PbxCallId };
         session.InitWishes(host.Sub is { } s && host.Prefs.LiveTranscriptOn(s),
             LiveAssistLogic.CoachWish(_shell.View)); // транскрипту — сохранённый выбор
         session.Changed += () => Changed?.Invoke();

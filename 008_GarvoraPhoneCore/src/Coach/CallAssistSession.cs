@@ -42,6 +42,9 @@ public sealed class CallAssistSession
 
     public string Extension => _ext;
 
+    /// <summary>The PBX's id of the call this session follows, as the phone knows it; null when the PBX gave none.</summary>
+    public string? CallId { get; init; }
+
     /// <summary>The place runs the assistant, consent is granted, and the channel was not refused.</summary>
     public bool AiOn { get; private set; }
 
@@ -301,10 +304,10 @@ public sealed class CallAssistSession
         catch (PhoneApiException) { }
     }
 
-    /// <summary>A frame of the call's assist channel. Dropped without consent.</summary>
+    /// <summary>A frame of the call's assist channel. Dropped without consent, or when it is another call's.</summary>
     public void OnFrame(CoachFrame f)
     {
-        if (!Granted) return;
+        if (!Granted || f.CallId is { } id && (CallId ?? Coach.CallId) is { } mine && id != mine) return;
         if (f is CoachFrame.Work w)
             Work = new CoachWork(w.Mine, w.Mine ? null : w.TakenBy, false, false);
         Feed = CoachFeed.Apply(Feed, f);

@@ -171,6 +171,8 @@ public sealed class CoachLiveClient
 public sealed class PaCoachFeed(IPaChannel? channel, ICoreLog? log)
 {
     private CancellationTokenSource? _cts;
+    /// <summary>The last frame read; null until the first answer, whose older frames are not replayed.</summary>
+    private long? _since;
 
     /// <summary>
     /// Starts polling; a running poll is stopped first. <paramref name="interval"/> defaults to one
@@ -194,13 +196,13 @@ public sealed class PaCoachFeed(IPaChannel? channel, ICoreLog? log)
 
     private async Task PollAsync(IPaChannel ch, Action<CoachFrame> onFrame, TimeSpan interval, Action? onAuthRejected, CancellationToken ct)
     {
-        long since = 0;
         var idle = interval;
         while (!ct.IsCancellationRequested)
         {
             try
             {
-                var r = await ch.CallAsync("coach.frames", new JsonObject { ["since"] = since }).ConfigureAwait(false);
+                var since = _since;
+                var r = await ch.CallAsync("coach.frames", new JsonObject { ["since"] = since ?? 0 }).ConfigureAwait(false);
                 if (ct.IsCancellationRequested) return;
                 if (!r.Ok)
                 {
@@ -215,8 +217,8 @@ public sealed class PaCoachFeed(IPaChannel? channel, ICoreLog? log)
                     {
                         if (r.Data.TryGetProperty("frames", out var frames) && frames.ValueKind == JsonValueKind.Array)
                             foreach (var e in frames.EnumerateArray())
-                                if (CoachFrame.Parse(e) is { } f) onFrame(f);
-                        if (r.Data.TryGetProperty("seq", out var s) && s.TryGetInt64(out var seq)) since = seq;
+                                if (since is not null && CoachFrame.Parse(e) is { } f) onFrame(f);
+                        if (r.Data.TryGetProperty("seq", out var s) && s.TryGetInt64(out var seq)) _since = seq;
                     }
                 }
             }

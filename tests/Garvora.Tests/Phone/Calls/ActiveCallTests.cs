@@ -101,19 +101,36 @@ public class ActiveCallTests
         finally { await ForgetConsentAsync(); }
     }
 
-    [AvaloniaFact] // F15
+    [AvaloniaFact] // F15; F14, F16: a call's assist starts clean (no frames from before it) and takes no other call's frames
     public async Task A_coach_tip_shows_in_the_call_and_takes_a_rating()
     {
         try
         {
+            await Cloud.StubAsync("coach", new { location = "loc-main", frame = new { type = "tip", id = "tip-f15-before", answer = "Before this call" } });
             var (phone, call) = await CoachedAsync();
             using var _ = phone;
-            await Ui.Until(() => phone.Find<Button>(PhoneUiElement.CoachPanel.Id()) is not null);
-            phone.Tap(PhoneUiElement.CoachPanel.Id()); // the coach opens on demand (the panel's default)
-            await PushUntilAsync(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains("Offer the terrace at 8 pm"),
+            string Coach() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id()));
+            async Task OpenAsync()
+            {
+                await Ui.Until(() => phone.Find<Button>(PhoneUiElement.CoachPanel.Id()) is not null);
+                phone.Tap(PhoneUiElement.CoachPanel.Id()); // the coach opens on demand (the panel's default)
+            }
+            await OpenAsync();
+            await PushUntilAsync(() => Coach().Contains("Offer the terrace at 8 pm"),
                 new { type = "tip", callId = call, id = "tip-f15", title = "Tonight", answer = "Offer the terrace at 8 pm" });
             phone.Tap("coach_up");
-            await Ui.Until(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains(PhoneStrings.ThanksFeedback));
+            await Ui.Until(() => Coach().Contains(PhoneStrings.ThanksFeedback));
+            Assert.DoesNotContain("Before this call", Coach());
+            phone.Tap("call_end");
+            var next = await phone.RingAsync("+4915112345679");
+            await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+            phone.Tap("call_answer");
+            await OpenAsync();
+            await PushUntilAsync(() => Coach().Contains("Ask for the party size"),
+                new { type = "tip", callId = next, id = "tip-f15-next", answer = "Ask for the party size" },
+                new { type = "tip", callId = call, id = "tip-f15-late", answer = "Not this call" });
+            Assert.DoesNotContain("Offer the terrace at 8 pm", Coach());
+            Assert.DoesNotContain("Not this call", Coach());
         }
         finally { await ForgetConsentAsync(); }
     }
