@@ -130,7 +130,10 @@ internal sealed class CallTranslateHub
     private void StartSession(PhoneCallView c, ITranslateBackend backend, string? socketLocation)
     {
         var prefsTl = new PrefsTranslateMemory(Host.Prefs, () => Host.Sub);
-        var session = new CallTranslateSession(c.Id, backend, prefsTl, () => UiTag);
+        // "My language" starts as the user's translation language (F20), read now if it never was.
+        var xfer = XferHub.Of(_shell);
+        if (xfer.Lang is null) _ = xfer.RefreshLangAsync();
+        var session = new CallTranslateSession(c.Id, backend, prefsTl, () => UiTag, () => xfer.Lang?.Effective);
         session.AutoExpected = c.TranslateAuto is not null;
         session.Changed += OnSession;
         session.Kick += Wake;

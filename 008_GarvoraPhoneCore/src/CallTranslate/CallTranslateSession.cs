@@ -160,7 +160,8 @@ public sealed record TranslateFrame(string CallRef, TranslateSnapshot Snapshot)
 /// draw <see cref="Ui"/>; <see cref="Changed"/> says when it changed, <see cref="Kick"/> asks the
 /// hub's loop to poll now.
 /// </summary>
-public sealed class CallTranslateSession(string callId, ITranslateBackend backend, PrefsTranslateMemory memory, Func<string> uiTag)
+public sealed class CallTranslateSession(string callId, ITranslateBackend backend, PrefsTranslateMemory memory, Func<string> uiTag,
+    Func<string?> myLang)
 {
     /// <summary>An offer shows as a card (outside the sheet) once it waited this long as a chip.</summary>
     public const long OfferCardAfterMs = 4000;
@@ -188,7 +189,7 @@ public sealed class CallTranslateSession(string callId, ITranslateBackend backen
         {
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var s = _snap;
-            var mine = _mine ?? s.Mine ?? uiTag().Split('-', '_')[0];
+            var mine = _mine ?? s.Mine ?? myLang() ?? uiTag().Split('-', '_')[0];
             var guest = _guest ?? s.Guest ?? "auto";
             var active = PhoneTranslateStates.IsActive(s.State);
             var offer = s.Offer;

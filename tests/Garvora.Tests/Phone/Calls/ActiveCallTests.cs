@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using Garvora.Phone.CallTranslate;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
 using Garvora.Phone.UiModel;
@@ -47,8 +48,12 @@ public class ActiveCallTests
     public async Task Translation_is_turned_on_from_the_sheet_and_off_again()
     {
         using var phone = await CallSteps.AnsweredAsync();
+        var a = phone.Host.Connector.Account!;
+        var mine = CallTranslateLanguages.ByCode((await phone.Host.Api.MyTranslateLangAsync(a.OwnerId, a.LocationId)).Effective)!;
         await phone.MoreAsync("call.translate");
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        // "My language" starts as my translation language (F20).
+        await Ui.Until(() => Ui.Texts(phone.Seen<Control>("translate-my-lang")) is var t && (t.Contains(mine.NameEn) || t.Contains(mine.SelfName)));
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => Shown(phone, "translate-line"));
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
