@@ -252,9 +252,13 @@ public sealed class CallsView : UserControl, IScreenHeader
         var v = _shell.View;
         var page = _shell.Data.Log;
         var items = page?.Items ?? [];
+        // A search or number feed came filtered from the cloud: only the local calls it would find join it.
+        var data = _shell.Data;
+        var locals = _hub.Locals.Where(l => data.FeedNumber is { } n ? LocalLogMerge.PeerKey(l.Number) == LocalLogMerge.PeerKey(n)
+            : data.SearchText is not { } q || new[] { l.Name, l.Number }.Any(s => s?.Contains(q, StringComparison.CurrentCultureIgnoreCase) == true)).ToList();
         // The merge flag is true on the last page and also while no page has loaded yet, since a
         // null page has no NextBefore. Grouping then folds repeated attempts into one row each.
-        var rows = CallAttempts.Group(LocalLogMerge.Merge(_hub.Locals, items, page?.NextBefore == null));
+        var rows = CallAttempts.Group(LocalLogMerge.Merge(locals, items, page?.NextBefore == null));
         if (Freshness.PendingBanner(_shell) is { } pendingBanner) _list.Children.Add(pendingBanner.TestId("pending_actions"));
         if (Freshness.Line(_shell.Data.LogNote, 2) is { } note) _list.Children.Add(note);
 

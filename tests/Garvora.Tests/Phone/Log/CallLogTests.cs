@@ -11,13 +11,14 @@ namespace Garvora.Tests.Phone.Log;
 /// <summary>G1, G5, G6: the call log, its search and the call card.</summary>
 public class CallLogTests
 {
-    /// <summary>G1: the search narrows the log; a search that finds nothing says so.</summary>
+    /// <summary>G1: the search narrows the log (this phone's own calls too); a search that finds nothing says so.</summary>
     [AvaloniaTheory]
     [InlineData("Müller", true)]
     [InlineData("Zzyzx-nobody", false)]
     public async Task The_log_search_shows_matches_or_nothing(string query, bool found)
     {
         using var phone = new Phone();
+        await LogUi.LocalCallAsync(phone, "+4930555147");
         await LogUi.ShellAsync(phone, PhoneTab.Calls);
         await LogUi.RowAsync(phone, "pbx_pbx-seed-1");
         Ui.Find<Control>(phone.Window, "calllog_search_field")!.SetValue(SearchBox.TextProperty, query);
@@ -25,6 +26,7 @@ public class CallLogTests
             && (LogUi.Find<Control>(phone, "calllog_search_nothing") is not null || LogUi.Find<Button>(phone, "pbx_pbx-seed-3") is null));
         Assert.Equal(found, LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is not null);
         Assert.Equal(!found, LogUi.Find<Control>(phone, "calllog_search_nothing") is not null);
+        Assert.Null(LogUi.Find<Button>(phone, "local_" + phone.Host.Engine!.Recent[0].Id));
     }
 
     /// <summary>G5 + G6: a recorded call's card shows its summary and transcript.</summary>
@@ -109,16 +111,19 @@ public class CallLogActionTests
         finally { WindowsToastPresenter.Shared = null; }
     }
 
-    /// <summary>G3: "all calls with this number" from a row's menu narrows the log to that number.</summary>
+    /// <summary>G3: "all calls with this number" from a row's menu narrows the log to that number (this phone's own calls too).</summary>
     [AvaloniaFact]
     public async Task The_row_menu_shows_all_calls_with_the_number()
     {
         using var phone = new Phone();
-        await LogUi.ShellAsync(phone, PhoneTab.Calls);
+        await LogUi.LocalCallAsync(phone, "+4930555148");
+        var shell = await LogUi.ShellAsync(phone, PhoneTab.Calls);
         await LogUi.RowAsync(phone, "pbx_pbx-seed-3");
         LogUi.MenuClick(phone, "pbx_pbx-seed-3", "row_all_calls");
-        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_by_number") is not null && LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is null);
+        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "calllog_by_number") is not null && shell.Data.FeedNumber is not null
+            && LogUi.Find<Button>(phone, "pbx_pbx-seed-1") is null);
         Assert.NotNull(LogUi.Find<Button>(phone, "pbx_pbx-seed-3"));
+        Assert.Null(LogUi.Find<Button>(phone, "local_" + phone.Host.Engine!.Recent[0].Id));
     }
 
     /// <summary>G8: forgetting the number is confirmed first, then the cloud's answer shows in its place.</summary>

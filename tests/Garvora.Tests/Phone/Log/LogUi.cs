@@ -17,6 +17,16 @@ internal static class LogUi
         return shell;
     }
 
+    /// <summary>A call placed from this phone and ended, so the log has a row from this phone.</summary>
+    public static async Task LocalCallAsync(Phone phone, string number)
+    {
+        await Calls.CallSteps.ReadyAsync(phone);
+        await Calls.CallSteps.DialAsync(phone, number);
+        await Ui.Until(() => phone.Find<Button>("call_end") is not null);
+        Calls.CallSteps.Tap(phone, "call_end");
+        await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
+    }
+
     /// <summary>The control with this test id in the window or in a dialog open over it.</summary>
     public static T? Find<T>(Phone phone, string testId) where T : Control =>
         All(phone).OfType<T>().FirstOrDefault(c => c.TestIdOf() == testId);
