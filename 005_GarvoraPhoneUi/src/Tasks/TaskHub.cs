@@ -183,9 +183,13 @@ public sealed class TaskHub
         return result is CallbackCaseResult.Ok;
     }
 
-    /// <summary>The list changed: offers of closed or taken tasks go, and a finished preparation of the user's own task gets a note.</summary>
+    /// <summary>
+    /// The list changed: offers of closed or taken tasks go, a finished preparation of the user's own
+    /// task gets a note, and the home data's callbacks (which hold the tasks) are read again.
+    /// </summary>
     private void OnList()
     {
+        _ = Garvora.Phone.Home.HomeData.For(Shell).RefreshAsync();
         foreach (var o in Rows.Where(r => r.Item2 is null && Service.List.AtMs > r.Item1.OfferedAtMs).ToList()) Drop(o.Item1.TaskId);
         var open = Rows.Select(r => r.Item1.TaskId).ToHashSet(StringComparer.Ordinal);
         foreach (var o in _offers.Where(o => !open.Contains(o.TaskId)).ToList()) Drop(o.TaskId);

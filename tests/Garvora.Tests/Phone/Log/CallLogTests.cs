@@ -126,6 +126,22 @@ public class CallLogActionTests
         Assert.Null(LogUi.Find<Button>(phone, "local_" + phone.Host.Engine!.Recent[0].Id));
     }
 
+    /// <summary>G2: a task cancelled in the callbacks leaves the list at once.</summary>
+    [AvaloniaFact]
+    public async Task A_task_cancelled_in_the_callbacks_leaves_the_list()
+    {
+        using var phone = new Phone();
+        await LogUi.ShellAsync(phone, PhoneTab.Home);
+        var comment = "Cancel me " + Guid.NewGuid().ToString("N")[..6];
+        try
+        {
+            var id = (await SelfServe.TaskTests.AddTaskAsync(phone.Window, "Ms Ott", comment)).TestIdOf()!["callback_item_".Length..];
+            await LogUi.ClickWhenShown(phone, "task_cancel_" + id);
+            await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "callback_item_" + id) is null);
+        }
+        finally { await SelfServe.TaskTests.CancelAsync(phone.Window, comment); }
+    }
+
     /// <summary>G8: forgetting the number is confirmed first, then the cloud's answer shows in its place.</summary>
     [AvaloniaFact]
     public async Task Forgetting_the_number_asks_first_and_shows_the_result()
