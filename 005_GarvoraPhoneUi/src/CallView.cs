@@ -313,7 +313,12 @@ public sealed class CallView : UserControl
         // Partner-call trust signals (§H5.6), and a warning banner for a stranger peer.
         var peer = PhoneEngine.IsPeer(call.Id);
         if (P2pUi.PathChip(call) is { } peerPathChip) _top.Children.Add(peerPathChip);
-        if (P2pUi.StrangerBanner(_shell.Host, call, () => _shell.Pages.Push(new Garvora.Phone.Ui.P2p.P2pAddDevicePage(_shell.Host))) is { } stranger)
+        if (P2pUi.StrangerBanner(_shell.Host, call, () =>
+            {
+                // The call is minimized, not ended, so the page opens over the tab stack.
+                _shell.MinimizeCall();
+                _shell.Pages.Push(new Garvora.Phone.Ui.P2p.P2pAddDevicePage(_shell.Host));
+            }) is { } stranger)
             _top.Children.Add(stranger);
 
         var live = LiveAssistPanel.Of(_shell);

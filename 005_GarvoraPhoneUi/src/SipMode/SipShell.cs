@@ -39,6 +39,7 @@ public sealed class SipShell : UserControl
     private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
     private SipCallPanel? _call;
     private bool _callMinimized;
+    private string[] _callIds = [];
     private PhoneTab _tab;
     private readonly WpfTextBox _number = new() { MinHeight = 36, FontSize = 20 };
     private string? _dialLine;
@@ -218,6 +219,10 @@ public sealed class SipShell : UserControl
             };
             _callMinimized = false;
         }
+        // A call the panel has not shown yet (placed from a device page, or ringing in) comes to the
+        // front over a minimized one.
+        if (calls.Any(c => !_callIds.Contains(c.Id))) _callMinimized = false;
+        _callIds = [.. calls.Select(c => c.Id)];
         _call.Render(calls);
         // A minimized panel is still rendered with the current calls, but it stays out of view.
         if (!_callMinimized)

@@ -166,12 +166,12 @@ public sealed class PeerHub : IDisposable
         done((BitConverter.ToUInt64(hash, 0) % 1_000_000_000_000UL).ToString("D12", System.Globalization.CultureInfo.InvariantCulture));
     }
 
-    /// <summary>Whether the device answers directly: "ok", "lan_isolated", "mdns_blocked", "different_networks".</summary>
+    /// <summary>Whether the device answers directly: "ok", "lan_isolated", "mdns_blocked", "different_networks", "unreachable".</summary>
     public void CheckDirect(string hex, Action<string> done)
     {
         if (_node is not { } node) { done("unreachable"); return; }
         var at = ParseAddress(Device(hex)?.Endpoint);
-        _ = Task.Run(async () => done(await node.CheckAsync(at, CancellationToken.None)));
+        _ = Task.Run(async () => done(await node.CheckAsync(hex, at, CancellationToken.None)));
     }
 
     /// <summary>While the add page is open, pairing requests are accepted.</summary>
@@ -257,7 +257,7 @@ public sealed class PeerHub : IDisposable
         foreach (var d in _doc.Devices.ToList())
         {
             var at = ParseAddress(d.Endpoint) ?? node.Nearby.FirstOrDefault(n => n.Hex == d.Hex).At;
-            var busy = at is null ? null : await node.PingAsync(at, CancellationToken.None);
+            var busy = at is null ? null : await node.PingAsync(d.Hex, at, CancellationToken.None);
             Change(d.Hex, x => x with
             {
                 Lamp = busy is null ? BlfLamp.State.Offline : busy.Value ? BlfLamp.State.Busy : BlfLamp.State.Idle,
@@ -320,7 +320,7 @@ public sealed class PeerHub : IDisposable
         switch (e)
         {
             case PeerEvent.Paired p:
-                var device = new PeerDevice(p.Hex, p.Name, p.PublicKey, Verified: true, Endpoint: p.At.ToString(),
+                var device = new PeerDevice(p.Hex, p.Name, p.PublicKey, Endpoint: p.At.ToString(),
                     Lamp: BlfLamp.State.Idle, Reach: "lan");
                 lock (_gate) Save(_doc with { Devices = [.. _doc.Devices.Where(d => d.Hex != p.Hex), device] });
                 Paired?.Invoke(device);

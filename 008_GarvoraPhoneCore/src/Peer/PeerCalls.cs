@@ -48,7 +48,7 @@ public sealed class PeerCalls : ISipMediaHost
     private async Task OutgoingAsync(string callId, string hex)
     {
         if (EndpointOf?.Invoke(hex) is not { } at
-            || await _node.ConnectAsync(at, "call", null, CancellationToken.None) is not var (link, _))
+            || await _node.ConnectAsync(at, "call", null, CancellationToken.None, hex) is not var (link, _))
         {
             Raise(new SipUaEvent.Ended(callId, 480, "peer unreachable"));
             return;

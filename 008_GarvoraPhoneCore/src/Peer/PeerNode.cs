@@ -195,9 +195,12 @@ public sealed partial class PeerNode : IDisposable
 
     // ----- connections --------------------------------------------------------------------------
 
-    /// <summary>Opens a signed link to a device for a purpose; the other side's hello, or null when refused.</summary>
+    /// <summary>
+    /// Opens a signed link to a device for a purpose; the other side's hello, or null when refused or,
+    /// for the paired device <paramref name="hex"/>, when another key answers.
+    /// </summary>
     internal async Task<(PeerLink Link, JsonObject Hello)?> ConnectAsync(IPEndPoint at, string purpose, JsonObject? extra,
-        CancellationToken ct)
+        CancellationToken ct, string? hex = null)
     {
         var tcp = new TcpClient();
         try
@@ -208,13 +211,16 @@ public sealed partial class PeerNode : IDisposable
         }
         catch (Exception e) when (e is SocketException or OperationCanceledException)
         {
+            // Nothing listens at an address that refuses: a device announced there is off.
+            if (e is SocketException { SocketErrorCode: SocketError.ConnectionRefused })
+                foreach (var gone in _nearby.Where(n => n.Value.At.Equals(at))) _nearby.TryRemove(gone);
             tcp.Dispose();
             return null;
         }
         var link = new PeerLink(tcp);
         await link.SendAsync(Hello(purpose, extra));
         var hello = await link.ReadAsync(ct);
-        if (hello is null || !Valid(hello) || (string?)hello["t"] != "hello")
+        if (hello is null || !Valid(hello) || (string?)hello["t"] != "hello" || hex is not null && (string?)hello["pub"] != _paired(hex))
         {
             link.Dispose();
             return null;
@@ -298,19 +304,23 @@ public sealed partial class PeerNode : IDisposable
     // ----- presence, checks, unpair ---------------------------------------------------------------
 
     /// <summary>Asks a paired device how it is; null when it does not answer.</summary>
-    public async Task<bool?> PingAsync(IPEndPoint at, CancellationToken ct)
+    public async Task<bool?> PingAsync(string hex, IPEndPoint at, CancellationToken ct)
     {
-        if (await ConnectAsync(at, "ping", new JsonObject { ["busy"] = Calls.Busy }, ct) is not var (link, hello)) return null;
+        if (await ConnectAsync(at, "ping", new JsonObject { ["busy"] = Calls.Busy }, ct, hex) is not var (link, hello)) return null;
         using (link) return (bool?)hello["busy"] == true;
     }
 
-    /// <summary>Whether the device answers directly: "ok", or why not.</summary>
-    public async Task<string> CheckAsync(IPEndPoint? at, CancellationToken ct)
+    /// <summary>
+    /// Whether the paired device answers directly: "ok", or why not ("lan_isolated": it announces itself
+    /// here but does not answer; "unreachable": it does not answer, or another key does).
+    /// </summary>
+    public async Task<string> CheckAsync(string hex, IPEndPoint? at, CancellationToken ct)
     {
         if (at is null) return MdnsError is null ? "different_networks" : "mdns_blocked";
-        if (await ConnectAsync(at, "check", null, ct) is not var (link, _)) return "lan_isolated";
+        if (await ConnectAsync(at, "check", null, ct) is not var (link, hello))
+            return Nearby.Any(n => n.Hex == hex) ? "lan_isolated" : "unreachable";
         link.Dispose();
-        return "ok";
+        return (string?)hello["pub"] == _paired(hex) ? "ok" : "unreachable";
     }
 
     /// <summary>Tells a device the pairing is gone (best effort).</summary>

@@ -133,8 +133,8 @@ public sealed partial class PeerNode
                 Abort(p, answer is null ? "closed" : "mismatch");
                 return;
             }
-            Set(p, p.State with { St = "done" });
             Raise(new PeerEvent.Paired(hex, name, (string)other["pub"]!, at ?? link.Remote ?? new IPEndPoint(IPAddress.Loopback, 0)));
+            Set(p, p.State with { St = "done" });
         }
     }
 

@@ -2,6 +2,7 @@ using System.Net;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
 using Garvora.Core.Support;
 using Garvora.Peer;
@@ -64,7 +65,7 @@ public class P2pTests
     }
 
     [AvaloniaFact]
-    public async Task A_code_the_person_says_does_not_match_pairs_nothing_and_a_matching_one_pairs_both()
+    public async Task A_code_the_person_says_does_not_match_pairs_nothing_and_a_matching_one_by_link_pairs_both()
     {
         using var phone = new Phone();
         var dir = Directory.CreateTempSubdirectory("garvora-peer-").FullName;
@@ -86,11 +87,17 @@ public class P2pTests
         Ui.Click(phone.Find<Button>("p2p-code-close")!);
         other.SasDismiss();
 
-        sid = other.PairByCode(me)!;
-        await Ui.Until(() => phone.Find<Button>("p2p-code-match") is not null);
+        // The other device's link, pasted here: both confirm, and the page says it is added, not failed.
+        string link = "";
+        other.PairLinkShow(l => link = l);
+        await phone.Window.Clipboard!.SetTextAsync(link);
+        Ui.Click(phone.Find<Button>("p2p-qr-scan")!);
+        await Ui.Until(() => phone.Find<Button>("p2p-code-match") is not null && other.State.Sas?.St == "compare");
         Ui.Click(phone.Find<Button>("p2p-code-match")!);
-        other.PairCodeAnswer(sid, true);
-        await Ui.Until(() => phone.Host.Peer.State.Devices.Count == 1 && other.State.Devices.Count == 1);
+        other.PairCodeAnswer(other.State.Sas!.Sid, true);
+        await Ui.Until(() => phone.Host.Peer.State.Devices.Count == 1 && other.State.Devices.Count == 1
+            && phone.Find<TextBlock>("p2p-add-message")?.Text != PhoneStrings.PpConnecting);
+        Assert.Null(phone.Find<TextBlock>("p2p-add-message"));
 
         // The paired device in the list, and its page with the safety number both sides compute alike.
         Ui.Click(phone.Find<Button>("page_back")!);
@@ -104,6 +111,10 @@ public class P2pTests
         other.SafetyNumber(other.State.Devices[0].Hex, n => theirs = n);
         await Ui.Until(() => theirs is not null);
         Assert.Equal(theirs!.Replace(" ", ""), phone.Find<TextBlock>("p2p-safety-number")!.Text!.Replace(" ", ""));
+        // Not verified until this person says the safety numbers match.
+        Ui.Click(phone.Find<Button>("p2p-safety-match")!);
+        await Ui.Until(() => phone.Find<Button>("p2p-safety-match") is null);
+        Assert.True(phone.Host.Peer.State.Devices[0].Verified);
 
         // Removing it (confirmed) unpairs both sides.
         Ui.Click(phone.Find<Button>("p2p-remove")!);
@@ -121,6 +132,81 @@ public class P2pTests
         await Ui.Until(() => phone.Find<Control>("p2p-add") is not null);
     }
 
+    /// <summary>On the pairing page OnboardAsync opens: the other device pairs by code, both confirm; then its device page.</summary>
+    private static async Task PairAndOpenAsync(Phone phone, PeerHub other)
+    {
+        var sid = other.PairByCode(Loopback(phone.Host.Peer))!;
+        await Ui.Until(() => phone.Find<Button>("p2p-code-match") is not null);
+        Ui.Click(phone.Find<Button>("p2p-code-match")!);
+        other.PairCodeAnswer(sid, true);
+        await Ui.Until(() => phone.Host.Peer.State.Devices.Count == 1 && other.State.Devices.Count == 1);
+        foreach (var id in new[] { "page_back", "settings_p2p", "p2p-settings-devices", "p2p-device-row" })
+        {
+            await Ui.Until(() => phone.Find<Button>(id) is not null);
+            Ui.Click(phone.Find<Button>(id)!);
+        }
+        await Ui.Until(() => phone.Find<Button>("p2p-device-call") is not null);
+    }
+
+    /// <summary>A device that keeps this one among its own (this one does not list it) calls it.</summary>
+    private static PeerNode StrangerCalls(Phone phone)
+    {
+        var dir = Directory.CreateTempSubdirectory("garvora-peer-").FullName;
+        var mine = PeerIdentity.Load(Directory.GetFiles(phone.Data, "p2p.key", SearchOption.AllDirectories).Single()).Public;
+        var stranger = new PeerNode(PeerIdentity.Load(Path.Combine(dir, "p2p.key")), () => "Stranger desk", _ => mine, NullCoreLog.Instance) { Announce = false };
+        stranger.Start();
+        var me = Loopback(phone.Host.Peer);
+        stranger.Calls.EndpointOf = _ => me;
+        stranger.Calls.Invite("peer", "k8-call", "phone", null);
+        return stranger;
+    }
+
+    [AvaloniaFact] // K4
+    public async Task A_paired_device_is_reached_only_when_its_own_key_answers()
+    {
+        using var phone = new Phone();
+        await OnboardAsync(phone);
+        var other = OtherDevice(Directory.CreateTempSubdirectory("garvora-peer-").FullName);
+        var at = Loopback(other);
+        await PairAndOpenAsync(phone, other);
+        other.Dispose();
+
+        async Task CheckAsync()
+        {
+            Ui.Click(phone.Find<Button>("p2p-diag")!);
+            await Ui.Until(() => phone.Find<TextBlock>("p2p-diag-verdict")?.Text is { } t && t != PhoneStrings.PpChecking);
+            Assert.Equal(PhoneStrings.PpDiagUnreachable, phone.Find<TextBlock>("p2p-diag-verdict")!.Text);
+        }
+        // The device is off: it can't be reached (the network isolates nothing).
+        await CheckAsync();
+        // Another device takes its address: neither the check nor a call takes it for the paired one.
+        using var stranger = new PeerNode(PeerIdentity.Load(Path.Combine(Directory.CreateTempSubdirectory("garvora-peer-").FullName, "p2p.key")),
+            () => "Other desk", _ => null, NullCoreLog.Instance) { Announce = false, RejectStrangers = false };
+        Environment.SetEnvironmentVariable("GARVORA_PEER_PORT", at.Port.ToString());
+        try { stranger.Start(); }
+        finally { Environment.SetEnvironmentVariable("GARVORA_PEER_PORT", null); }
+        Assert.Equal(at.Port, stranger.Port);
+        await CheckAsync();
+        Ui.Click(phone.Find<Button>("p2p-device-call")!);
+        await Ui.Until(() => phone.Host.Engine!.Recent.Any(c => c.EndCode == 480));
+        Assert.False(stranger.Calls.Busy);
+    }
+
+    [AvaloniaFact] // K3, K4
+    public async Task A_call_from_the_device_page_shows_its_screen_over_a_minimized_one()
+    {
+        using var phone = new Phone();
+        await OnboardAsync(phone);
+        using var other = OtherDevice(Directory.CreateTempSubdirectory("garvora-peer-").FullName);
+        await PairAndOpenAsync(phone, other);
+        Ui.Click(phone.Find<Button>("p2p-device-call")!);
+        await Ui.Until(() => phone.Find<Button>("sip_call_minimize") is not null);
+        Ui.Click(phone.Find<Button>("sip_call_minimize")!);
+        await Ui.Until(() => phone.Find<Button>("p2p-device-call") is not null);
+        Ui.Click(phone.Find<Button>("p2p-device-call")!);
+        await Ui.Until(() => phone.Find<Control>("sip_call") is not null);
+    }
+
     [AvaloniaFact] // K7
     public async Task P2p_from_the_sign_in_screen_opens_sip_mode_at_pairing()
     {
@@ -136,12 +222,7 @@ public class P2pTests
         using var phone = new Phone();
         await OnboardAsync(phone);
         phone.Host.Peer.Update(s => s with { Strangers = "show" });
-        var dir = Directory.CreateTempSubdirectory("garvora-peer-").FullName;
-        using var stranger = new PeerNode(PeerIdentity.Load(Path.Combine(dir, "p2p.key")), () => "Stranger desk", _ => null, NullCoreLog.Instance) { Announce = false };
-        stranger.Start();
-        var me = Loopback(phone.Host.Peer);
-        stranger.Calls.EndpointOf = _ => me;
-        stranger.Calls.Invite("peer", "k8-call", "phone", null);
+        using var stranger = StrangerCalls(phone);
 
         // The caller's name may reach the banner a moment after the call.
         await Ui.Until(() => phone.Find<Control>("p2p-stranger") is not null && phone.Find<TextBlock>("p2p-path") is not null
@@ -149,5 +230,17 @@ public class P2pTests
         Assert.Equal(PhoneStrings.PpPathDirect, phone.Find<TextBlock>("p2p-path")!.Text);
         Ui.Click(phone.Find<Button>("sip_call_decline")!);
         await Ui.Until(() => phone.Find<Control>("sip_call") is null);
+    }
+
+    [AvaloniaFact] // K8
+    public async Task Adding_a_stranger_from_the_signed_in_call_screen_opens_the_pairing_page_over_the_call()
+    {
+        using var phone = new Phone();
+        await OpenP2pSettingsAsync(phone);
+        phone.Host.Peer.Update(s => s with { Strangers = "show" });
+        using var stranger = StrangerCalls(phone);
+        await Ui.Until(() => phone.Find<Button>("p2p-add-after") is not null);
+        Ui.Click(phone.Find<Button>("p2p-add-after")!);
+        await Ui.Until(() => phone.Find<Control>("p2p-nearby") is not null);
     }
 }
