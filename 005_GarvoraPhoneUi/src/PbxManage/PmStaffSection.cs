@@ -23,7 +23,8 @@ internal sealed class PmStaffSection
     private readonly PmStaffHost _host;
     private readonly StaffListScreenPane _list;
     private readonly StaffCardScreenPane _card;
-    private readonly StaffAddSheetPane _add;
+    private readonly PmStaffAddActions _addActions;
+    private StaffAddSheetPane _add;
     private readonly StaffDeleteSheetPane _delete;
     private readonly TranslateRightSheetPane _translate;
     private readonly DeviceScreenPane _device;
@@ -59,7 +60,8 @@ internal sealed class PmStaffSection
         (_hub, _ctx, _overview, _host) = (hub, ctx, overview, host);
         _list = new StaffListScreenPane(new PmStaffListActions(
             Add: () => OpenAdd(null),
-            Select: id => { _selected = id; ShowCard(CardKind.Card); },
+            // Another member's card shows none of this one's one-time login or "Saved" line.
+            Select: id => { _oneTime?.Password?.Wipe(); (_selected, _oneTime, _message) = (id, null, null); ShowCard(CardKind.Card); },
             Search: q => { _query = q; RenderList(); },
             Filter: f => { _filter = f; RenderList(); },
             Why: host.Why,
@@ -77,7 +79,7 @@ internal sealed class PmStaffSection
             FireWeb: () => { if (Selected is { } op) host.OpenAdmin("/telephony/staff/" + Uri.EscapeDataString(op.Id)); },
             Copy: Copy,
             Why: host.Why));
-        _add = new StaffAddSheetPane(new PmStaffAddActions(
+        _add = new StaffAddSheetPane(_addActions = new PmStaffAddActions(
             Create: (external, name, ext, person, number, trunk) => _ = CreateAsync(external, name, ext, person, number, trunk),
             Invite: email => _ = AddWriteAsync("staff.invite", new JsonObject { ["email"] = email.Trim() }),
             DeskPassword: () => _ = AddWriteAsync("staff.resetPassword", null),
@@ -234,7 +236,10 @@ internal sealed class PmStaffSection
     private void OpenAdd(PbxStaffOp? fromCard)
     {
         Wipe1();
-        (_fromCard, _created, _addStep) = (fromCard is not null, fromCard, fromCard is null ? 1 : 2);
+        // A new sheet and no old suggestion: the pane keeps its typed fields across renders, so the
+        // last member's name, extension and e-mail would stand in this one's.
+        _add = new StaffAddSheetPane(_addActions);
+        (_fromCard, _created, _addStep, _suggested) = (fromCard is not null, fromCard, fromCard is null ? 1 : 2, null);
         ShowCard(CardKind.Add);
         if (fromCard is null) _ = SuggestAsync();
     }
@@ -277,6 +282,8 @@ internal sealed class PmStaffSection
         if (op == "staff.invite") _inviteSent = true;
         else _oneTime = OneTimeOf(e);
         RenderCard();
+        // The write raised the PBX revision; the next create sends the new one.
+        await LoadAsync();
     }
 
     private async Task SaveHeadAsync(string name, string ext, string? person, bool personDirty)

@@ -54,13 +54,20 @@ public class StaffTests
     }
 
     [AvaloniaFact]
-    public async Task P7_an_invitation_waits_for_the_member()
+    public async Task P6_P7_an_invitation_waits_for_the_member_and_the_next_add_starts_empty()
     {
         var (pm, _) = await NewMemberAsync();
         using var __ = pm;
         (await pm.Wait<TextBox>("pm_staff_add_email")).Text = "new" + Guid.NewGuid().ToString("N")[..6] + "@example.test";
         await pm.Click("pm-staff-add-send-invite");
         await pm.Wait<Control>("pm_staff_add_invite_waiting");
+        // The next member starts from an empty form, and its create is taken after the invite's write.
+        await pm.Click("pm_staff_add_done");
+        await pm.Click("pm-staff-add");
+        Assert.Empty((await pm.Wait<TextBox>("pm_staff_add_name")).Text ?? "");
+        pm.Find<TextBox>("pm_staff_add_name")!.Text = "Next " + Guid.NewGuid().ToString("N")[..6];
+        await pm.Click("pm_staff_add_create");
+        Assert.Empty((await pm.Wait<TextBox>("pm_staff_add_email")).Text ?? "");
     }
 
     [AvaloniaFact]
@@ -92,6 +99,8 @@ public class StaffTests
         using var __ = pm;
         await pm.Click("pbx-staff-card-password");
         Assert.NotEmpty((await pm.Wait<TextBox>("pm_staff_once_password")).Text!);
+        await pm.Click("pm_staff_row_101");
+        Assert.Null(pm.Find<TextBox>("pm_staff_once_password"));
     }
 
     [AvaloniaFact]
