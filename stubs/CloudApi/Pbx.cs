@@ -162,7 +162,8 @@ static class Pbx
             ["updatedAt"] = Store.Iso(Store.Now), ["timezone"] = p.Place.S("timezone"),
             ["state"] = p.Pbx.S("state") == "active" ? "active" : "preparing",
             ["pbx"] = new JsonObject { ["online"] = server.Bo("online", true), ["seenAt"] = Store.Iso(Store.Now) },
-            ["trunks"] = new JsonObject { ["total"] = trunks.Count, ["down"] = down.Count },
+            // A trunk turned off carries no calls: it counts as down, not as working.
+            ["trunks"] = new JsonObject { ["total"] = trunks.Count, ["down"] = down.Count + trunks.Count(t => !t.Bo("enabled", true)) },
             ["phones"] = new JsonObject
             {
                 ["staff"] = p.Ops.Count, ["total"] = devices.Count, ["online"] = devices.Count(d => d.Bo("registered") && !d.Bo("revoked")),
@@ -284,8 +285,9 @@ static class Pbx
     private static JsonObject Selftest(PlaceRef p)
     {
         var server = p.Pbx.Obj("server").Bo("online", true);
-        var trunks = p.Pbx.Arr("trunks").Objs().Where(t => t.Bo("enabled", true)).ToList();
-        var up = trunks.Count(t => TrunkState(t) is "registered" or "static");
+        // A trunk turned off is found as one that is not up (fixed on its card), not as no trunk at all.
+        var trunks = p.Pbx.Arr("trunks").Objs().ToList();
+        var up = trunks.Count(t => t.Bo("enabled", true) && TrunkState(t) is "registered" or "static");
         var routed = p.Pbx.Arr("lines").Objs().All(l => p.Pbx.Arr("rules").Objs().Any(r => r.S("lineId") == l.S("id") && r.Bo("enabled", true)));
         var phones = p.Place.Arr("devices").Objs().Any(d => d.Bo("registered")) || p.Ops.Objs().Any(o => o.S("kind") == "external");
         JsonNode Step(string id, string link, string status, string key, string? fix, JsonObject? args = null) => new JsonObject

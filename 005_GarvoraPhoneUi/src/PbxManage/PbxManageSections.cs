@@ -116,6 +116,11 @@ internal sealed class PmDiagSection
         {
             Wipe();
         }
+        // Back from a page opened here (a fix, a trunk): read again what a write there changed.
+        else if (ReferenceEquals(_host.Top()?.List, _list.Root))
+        {
+            _ = LoadAsync();
+        }
     }
 
     public void Wipe()

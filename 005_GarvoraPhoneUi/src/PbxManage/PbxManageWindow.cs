@@ -225,7 +225,8 @@ internal sealed class PbxManageWindow : SsWindow
             OpenUrl: PbxHub.OpenExternal,
             Open: Open,
             Window: () => this,
-            Revoked: () => _ = _hubPane.ReloadAsync()));
+            Revoked: () => _ = _hubPane.ReloadAsync(),
+            Changed: () => _ = _hubPane.RefreshAsync()));
     private PmRulesSection Rules() => _rules ??= new PmRulesSection(
         Hub,
         () => _hubPane.Ctx,

@@ -220,6 +220,7 @@ internal sealed class PmTrunkSection
             if (op == "trunk.probe") _probe = result is { ValueKind: JsonValueKind.Object } r && r.TryGetProperty("ok", out var ok) && ok.GetBoolean();
             else _message = SsText.T(op == "trunk.testCall" ? "pmTrkCallPlaced" : "pmSaved");
             if (op == "trunk.testCall") _callAsk = false;
+            if (op == "trunk.register") StartCheck();
         }
         catch (PbxManageException e)
         {
@@ -229,6 +230,7 @@ internal sealed class PmTrunkSection
         }
         finally { if (gen == _gen) _busy.Remove(busyKey); }
         await LoadAsync();
+        if (result is not null) _host.Changed();
         return result;
     }
 
@@ -321,16 +323,20 @@ internal sealed class PmTrunkSection
         _checkPoll.Start();
     }
 
-    /// <summary><c>GET /v1/pbx/trunk/check?id=</c> every 2 s, for up to a minute, until the trunk answers and registers or fails.</summary>
+    /// <summary>
+    /// <c>GET /v1/pbx/trunk/check?id=</c> every 2 s, for up to a minute, until the trunk answers and registers or fails: the
+    /// new trunk of the add flow, or the card's trunk after "Register again".
+    /// </summary>
     private async Task PollCheckAsync()
     {
-        if (Scope() is not { } scope || _addView?.TrunkId is not { } id) { _checkPoll.Stop(); return; }
+        var add = _shown == CardKind.Add;
+        if (Scope() is not { } scope || (add ? _addView?.TrunkId : _selected) is not { } id) { _checkPoll.Stop(); return; }
         try
         {
             var check = PbxTrunkCheck.Parse(await Api.GetAsync("trunk/check", scope, new Dictionary<string, string?> { ["id"] = id }));
             var late = DateTimeOffset.UtcNow - _checkSince > TimeSpan.FromMinutes(1);
             if (check.Done || late) _checkPoll.Stop();
-            SetAdd(_addView! with
+            if (add) SetAdd(_addView! with
             {
                 Answers = late && check.Answers == PbxStep.Waiting ? PbxStep.Fail : check.Answers,
                 Registered = late && !check.Done ? PbxStep.Fail : check.Registered,
@@ -339,12 +345,13 @@ internal sealed class PmTrunkSection
                 FailKey = check.FailKey ?? (late && !check.Done ? "pmTrkTimeout" : null), FailCode = check.FailCode,
                 FixKey = check.FixKey,
             });
-            if (check.Done) _ = LoadAsync();
+            // The configuration read before the check still holds the trunk as registering.
+            if (check.Done) { Api.Canon.Drop(scope); _ = LoadAsync(); _host.Changed(); }
         }
         catch (PbxManageException e)
         {
             _checkPoll.Stop();
-            SetAdd(_addView! with { Error = e.Key, Answers = PbxStep.Fail, Registered = PbxStep.Fail });
+            if (add) SetAdd(_addView! with { Error = e.Key, Answers = PbxStep.Fail, Registered = PbxStep.Fail });
         }
     }
 

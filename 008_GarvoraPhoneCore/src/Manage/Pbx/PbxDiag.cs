@@ -154,8 +154,9 @@ public static class PbxDiag
         };
     }
 
+    /// <summary>The trunk a trunks fix opens: one that fails, else one turned off.</summary>
     public static string? ProblemTrunkId(IReadOnlyList<PbxTrunkRow> rows) =>
-        rows.FirstOrDefault(r => !r.Status.Off && r.Status.Level == PbxLevel.Red)?.Trunk.Id;
+        (rows.FirstOrDefault(r => !r.Status.Off && r.Status.Level == PbxLevel.Red) ?? rows.FirstOrDefault(r => r.Status.Off))?.Trunk.Id;
 
     public static IReadOnlyList<PbxProblemPhone> Phones(IReadOnlyList<PbxStaffOp> ops, IReadOnlyList<PbxDeviceHealth>? health) =>
         [.. (health ?? []).Where(h => h.Health != "ok")

@@ -24,14 +24,28 @@ public class DiagTests
         Assert.Contains("Sipgate", pm.Label("pm_diag_trunk_t-1"));
     }
 
+    /// <summary>P26 turns the demo trunk off; P45 lights and P46 the check find it, whose fix opens it to turn it on again.</summary>
     [AvaloniaFact]
-    public async Task P46_the_call_path_check_runs()
+    public async Task P45_P46_a_trunk_turned_off_shows_in_the_lights_and_the_check_fix_opens_it()
     {
-        using var pm = await DiagAsync();
+        using var pm = await Pm.OpenAsync();
+        await pm.Click("pm_hub_section_trunks");
+        await pm.Click("pm_trunk_row_t-1");
+        await pm.Click("trunk-toggle");
+        await Ui.Until(() => pm.Label("pm_trunk_state").Contains("Turned off"));
+        pm.Back();
+        await pm.Click("pm_hub_section_diagnostics");
+        await pm.Wait<Control>("pm_diag_links");
+        Assert.Contains("down", pm.Label("pm_diag_light_trunks"));
         await pm.Click("pm_diag_chain");
         await pm.Click("pm-run-chain");
-        await Ui.Until(() => pm.Find<Control>("pm_diag_chain_last_known") is null);
-        Assert.DoesNotContain("Not checked yet", pm.Label("pm_diag_chain_pane"));
+        await Ui.Until(() => pm.Find<Control>("pm_diag_chain_last_known") is null && pm.Find<Control>("pm_diag_chain_running") is null);
+        await pm.Click("pm_diag_chain_fix_trunks");
+        await Ui.Until(() => pm.Find<Control>("pm_trunk_state") is not null && pm.Label("pm_trunk_card").Contains("Sipgate"));
+        await pm.Click("trunk-toggle");
+        await Ui.Until(() => !pm.Label("pm_trunk_state").Contains("Turned off"));
+        pm.Back();
+        await Ui.Until(() => pm.Label("pm_diag_light_trunks").Contains("works"));
     }
 
     [AvaloniaFact]

@@ -81,7 +81,8 @@ public class TrunkTests
         await pm.Click("trunk-probe");
         await pm.Wait<TextBlock>("pm_trunk_probe_result");
         await pm.Click("trunk-register");
-        await Ui.Until(() => pm.Texts.Contains("Registered"));
+        await pm.Wait<TextBlock>("pm_trunk_card_message");
+        await Ui.Until(() => pm.Label("pm_trunk_state").Contains("Registered"));
         await DeleteAsync(pm, name);
     }
 
