@@ -8,7 +8,7 @@ using Garvora.Voip.Rtc;
 namespace Garvora.Stubs.CallHost;
 
 /// <summary>
-/// The media/SIP host the engine drives when CEF is absent. Rules (see notes/callhost-W3.md):
+/// The media/SIP host the engine drives when CEF is absent. Rules:
 /// registration succeeds unless the password is "wrong" (401) or the host ends in ".invalid" (no
 /// answer on any path); a dialled number ending in 0 is busy (486), in 9 rings unanswered, any
 /// other is answered after <see cref="RingFor"/>; "*43" answers at once. Incoming calls arrive

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Garvora.Phone.Api;
 
-// The phone's own endpoints (see /work/notes/endpoints-W2.md). Place-scoped paths are
+// The phone's own endpoints. Place-scoped paths are
 // /v1/phone/places/{ownerId}/{locationId}/….
 public sealed partial class PhoneApi
 {

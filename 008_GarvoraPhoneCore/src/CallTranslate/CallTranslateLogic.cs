@@ -55,7 +55,7 @@ public sealed class TranslateStatus(bool available, string? why, bool disclose, 
         e.TryGetProperty("pricePerMinUsd", out var p) && p.TryGetDecimal(out var price) ? price : null);
 }
 
-/// <summary>The translate endpoints of a place (see notes/endpoints-W3.md).</summary>
+/// <summary>The translate endpoints of a place.</summary>
 public static class TranslateApi
 {
     public static async Task<TranslateStatus> MyTranslateDialAsync(this PhoneApi api, string ownerId, string locationId, string uiTag) =>

@@ -31,7 +31,7 @@ public interface IRecordBackend
     Task StopAsync(string id);
 }
 
-/// <summary>Recording through the cloud: <c>/v1/phone/places/{owner}/{location}/record</c> (see notes/endpoints-W3.md).</summary>
+/// <summary>Recording through the cloud: <c>/v1/phone/places/{owner}/{location}/record</c>.</summary>
 public sealed class ApiRecordBackend(PhoneApi api, Func<(string Owner, string Location)?> scope) : IRecordBackend
 {
     public async Task<RecordPolicy?> PolicyAsync(CancellationToken ct)

@@ -40,7 +40,7 @@ public interface IConnectBackend
     Task CancelAsync(string owner, string id);
 }
 
-/// <summary>Connects through the cloud: <c>/v1/phone/connect</c> (see notes/endpoints-W3.md).</summary>
+/// <summary>Connects through the cloud: <c>/v1/phone/connect</c>.</summary>
 public sealed class ApiConnectBackend(PhoneApi api) : IConnectBackend
 {
     public async Task<IReadOnlyList<PhoneClickLine>> LinesAsync(string owner, CancellationToken ct)

@@ -89,7 +89,7 @@ public sealed class RingBoard
             $"/v1/phone/ring-board?owner={Uri.EscapeDataString(owner)}&location={Uri.EscapeDataString(location)}", null, ct));
     }
 
-    /// <summary>Takes a board answer (see notes/endpoints-W3.md).</summary>
+    /// <summary>Takes a board answer.</summary>
     public void Apply(JsonElement e)
     {
         _serverAt = e.TryGetProperty("now", out var now) && now.TryGetInt64(out var n) ? n : Now;

@@ -80,7 +80,7 @@ public static class TransferFavoritesLogic
     };
 }
 
-/// <summary>Where the favorites live: <c>/v1/phone/owners/{owner}/transfer-favorites?ns=</c> (see notes/endpoints-W3.md).</summary>
+/// <summary>Where the favorites live: <c>/v1/phone/owners/{owner}/transfer-favorites?ns=</c>.</summary>
 public sealed class ApiTransferFavoritesBackend(PhoneApi api, string ns, string owner)
 {
     private string Path => $"/v1/phone/owners/{Uri.EscapeDataString(owner)}/transfer-favorites?ns={Uri.EscapeDataString(ns)}";

@@ -46,7 +46,7 @@ internal sealed class DesktopPhone : IDisposable, ICoreLog
     public void Write(CoreLogLevel level, string category, string message, Exception? error = null) =>
         Lines.Enqueue($"{category}: {message}");
 
-    /// <summary>Signed in (unless the run's shared keyring already holds a session, notes/A5-harness.md), the line registered.</summary>
+    /// <summary>Signed in (unless the run's shared keyring already holds a session), the line registered.</summary>
     public async Task SignedInAsync()
     {
         await Ui.Until(() => Ui.Find<TextBox>(Window, "sign-in-email") is not null || Ui.All<PhoneShell>(Window).Any());
