@@ -433,7 +433,7 @@ internal sealed class PbxWizardScreenPane
     private void InboundForm(StackPanel p, PbxRouteCanon c, PbxElementState st)
     {
         // Who takes it: staff, a group, everyone or voicemail.
-        p.Children.Add(Kit.Label(SsText.T(""), 8));
+        p.Children.Add(Kit.Label(SsText.T("pmRtWho"), 8));
         var kind = _inbound.Who is PbxRouteWho.Staff ? "staff" : _inbound.Who is PbxRouteWho.Group ? "group" : _inbound.Who is PbxRouteWho.All ? "all" : "voicemail";
         var who = Kit.Segmented<string>(new[] { "staff", "group", "all", "voicemail" }, kind,
                 k => k switch { "staff" => SsText.T("pmRtWhoStaff"), "group" => SsText.T("pmRtWhoGroup"), "all" => SsText.T("pmRtWhoAll"), _ => SsText.T("pmRtWhoVoicemail") },
@@ -458,7 +458,7 @@ internal sealed class PbxWizardScreenPane
             // A current target missing from the choices still gets its own item, so the box shows it.
             var cb = new ComboBox { MinHeight = 32, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch }
                 .TestId("pm_wiz_inbound_ext");
-            AutomationProperties.SetName(cb, SsText.T(""));
+            AutomationProperties.SetName(cb, SsText.T("pmRtWhoPerson"));
             if (choices.All(x => x.Item1 != selected))
                 cb.Items.Add(new ComboBoxItem { Content = selected.Length == 0 ? "—" : PbxRoutes.ExtensionLabel(selected, c, PmKit.T), Tag = selected });
             foreach (var (ext, name) in choices)
@@ -476,11 +476,11 @@ internal sealed class PbxWizardScreenPane
         if (_inbound.Who is PbxRouteWho.Voicemail) return;
 
         // How long it rings, then what happens.
-        p.Children.Add(Kit.Label(SsText.T(""), 12));
+        p.Children.Add(Kit.Label(SsText.T("pmRtWait"), 12));
         // A combobox rather than a segmented row, which would not fit the card.
         var wait = new ComboBox { MinHeight = 32, MinWidth = 160, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left }
             .TestId("pm_wiz_inbound_wait");
-        AutomationProperties.SetName(wait, SsText.T(""));
+        AutomationProperties.SetName(wait, SsText.T("pmRtWait"));
         for (var s = 5; s <= 120; s += 5)
             wait.Items.Add(new ComboBoxItem { Content = SsText.F("pmRtWaitSec", ("sec", s)), Tag = s });
         if (!wait.Items.OfType<ComboBoxItem>().Any(i => (int?)i.Tag == _inbound.WaitSec))

@@ -105,7 +105,7 @@ sealed class PmHoursForm
             // Holidays are shown here but can only be edited on the web.
             var holidays = new IdStack { Margin = new Avalonia.Thickness(0, 6, 0, 0) }
                 .TestId("pm_wiz_hours_holidays");
-            holidays.Children.Add(Kit.Colored(Kit.Text(SsText.T(ResX.Empty), "Garvora.Text.Body", 0),
+            holidays.Children.Add(Kit.Colored(Kit.Text(SsText.T("pmHrsHolidays"), "Garvora.Text.Body", 0),
                 "Garvora.Brand.TextMuted.Brush"));
             holidays.Children.Add(PmKit.WhyLine("pmWhyWebOnly", _why, "pm_wiz_hours_holidays_why"));
             body.Children.Add(holidays);
@@ -175,7 +175,7 @@ sealed class PmHoursForm
         card.Children.Add(days);
 
         var times = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
-        times.Children.Add(TimePicker(SsText.T(""), window.From, $"pm_wiz_hours_from_{index}", st,
+        times.Children.Add(TimePicker(SsText.T("pmHrsOpen"), window.From, $"pm_wiz_hours_from_{index}", st,
             v => SetWindow(index, _draft.Windows[index] with { From = v })));
         times.Children.Add(TimePicker(SsText.T("pmHrsClose"), window.To, $"pm_wiz_hours_to_{index}", st,
             v => SetWindow(index, _draft.Windows[index] with { To = v })));

@@ -113,18 +113,6 @@ internal static class K
     public const string PmTrunkOutTitle = "pmTrunkOutTitle";
 }
 
-/// <summary>The empty text key (a label that has no text of its own).</summary>
-internal static class ResX
-{
-    public const string Empty = "";
-}
-
-/// <summary>Self-serve text keys the forms name as constants.</summary>
-internal static class SsKeys
-{
-    public const string SsTimezoneLabel = "ssTimezoneLabel";
-}
-
 /// <summary>The clipboard as the password fields use it.</summary>
 internal static class PmSecureScreen
 {

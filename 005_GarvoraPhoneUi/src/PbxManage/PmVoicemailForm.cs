@@ -65,7 +65,7 @@ internal sealed class PmVoicemailForm
             stack.Children.Add(Kit.Caption(group).TestId("pm_wiz_vm_group"));
         }
 
-        stack.Children.Add(Kit.Label(SsText.T(SsKeys.SsTimezoneLabel)));
+        stack.Children.Add(Kit.Label(SsText.T("pmVmNoAnswer")));
         if (view?.GroupOverflow == true)
         {
             stack.Children.Add(PmKit.WhyLine("pmWhyWebOnly", _why, "pm_wiz_vm_group_overflow"));

@@ -39,7 +39,7 @@ internal sealed class RingGroupsScreenPane
         if (c is null) return;
         var e = s.S("ringGroups.edit", "group");
         var head = new DockPanel();
-        var back = PmKit.Action(SsText.T(""), s.S("ringGroups.edit"), "pm_groups_add", false,
+        var back = PmKit.Action(SsText.T("pmGrpNew"), s.S("ringGroups.edit"), "pm_groups_add", false,
             () => con.SelectGroup(null), con.Why);
         DockPanel.SetDock(back, Dock.Right);
         head.Children.Add(back);

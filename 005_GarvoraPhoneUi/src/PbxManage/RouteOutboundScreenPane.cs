@@ -100,7 +100,7 @@ internal sealed class RouteOutboundScreenPane
         pboxp.Children.Add(Kit.Label(T("pmRtOutPatternRules"), 0));
         foreach (var p in v.PatternRules)
             pboxp.Children.Add(Kit.Caption(p.Enabled ? p.Name
-                : p.Name + " · " + T(""), 2));
+                : p.Name + " · " + T("pmSrOff"), 2));
         pboxp.Children.Add(Kit.Caption(T("pmRtOutLimits"), 6));
         if (pt.Why is { } ptWhy)
             pboxp.Children.Add(PmKit.WhyLine(ptWhy, cot.Why, "pm_route_out_patterns_why"));

@@ -83,7 +83,7 @@ internal sealed class TrunkAddScreenPane
                 sip.Children.Add(Kit.Caption(SsText.T("pmTrkIpHint"), 2));
                 if (v.PbxAddress is { } addr)
                 {
-                    sip.Children.Add(Kit.Text($"{SsText.T("")}: {addr}", "Garvora.Text.Body", 6));
+                    sip.Children.Add(Kit.Text($"{SsText.T("pmSecAddress")}: {addr}", "Garvora.Text.Body", 6));
                     var copy = Kit.TextButton(SsText.T("pmCopy"), "pm_trunk_add_ip_copy", () => _a.Copy(addr));
                     copy.HorizontalAlignment = HorizontalAlignment.Left;
                     sip.Children.Add(copy);

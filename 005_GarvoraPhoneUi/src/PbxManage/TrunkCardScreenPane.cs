@@ -115,7 +115,7 @@ internal sealed class TrunkCardScreenPane(PmTrunkCardActions actions)
                     SsText.T(K.PmTrunkInboundTitle),
                     use.InboundRules.Count > 0
                         ? string.Join(", ", use.InboundRules)
-                        : SsText.T("pmTrkOutNone"),
+                        : SsText.T("pmNumNowhere"),
                     "pm_trunk_inbound",
                     actions.Inbound)));
         Root.Children.Add(Row(Kit.NavRow(SsText.T(K.PmTrunkOutTitle), PbxTrunkModel.OutboundText(use, PmKit.T), "pm_trunk_outbound", actions.Outbound)));
@@ -141,7 +141,7 @@ internal sealed class TrunkCardScreenPane(PmTrunkCardActions actions)
         Root.Children.Add(
             Row(
                 Kit.NavRow(
-                    SsText.T(""),
+                    SsText.T("pmTrunkEditTitle"),
                     PbxTrunkModel.CredentialsText(t, PmKit.T),
                     "pm_trunk_creds",
                     actions.Edit)));

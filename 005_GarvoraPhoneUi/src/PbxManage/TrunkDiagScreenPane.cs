@@ -31,7 +31,7 @@ sealed class TrunkDiagScreenPane
         Root.Children.Add(Kit.Caption(v.TrunkName, 2));
         // The offline receipt answers "why": the trunk is busy.
         var run = v.Running ? PbxElementState.Off("pmWhyBusy") : PbxHubModel.State("trunk.diag", v.Ctx, v.Overview);
-        Root.Children.Add(Action(T("run"), run, PhoneUiElements.Id(PhoneUiElement.PmTrunkDiagRun), true, actions.Run, actions.Why));
+        Root.Children.Add(Action(T("pmTrkDiagRun"), run, PhoneUiElements.Id(PhoneUiElement.PmTrunkDiagRun), true, actions.Run, actions.Why));
         if (v.Running)
         {
             Root.Children.Add(Kit.Caption(T("pmTrkDiagCollecting"), 6));
@@ -62,7 +62,7 @@ sealed class TrunkDiagScreenPane
             box.Children.Add(Kit.Label(T("pmTrkDiagFound"))); // the verdict: there is a report
             if (r.FinishedAt is { } at)
             {
-                box.Children.Add(Kit.Caption(at, 2));
+                box.Children.Add(Kit.Caption(PbxDiag.Stamp(at, v.Overview, DateTimeOffset.UtcNow), 2));
             }
             // The daemon's own judgement: an empty list is the clean report.
             if (r.Findings.Count == 0)
@@ -91,7 +91,7 @@ sealed class TrunkDiagScreenPane
             foreach (var ev in hl.Take(30))
             {
                 var row = new DockPanel { Margin = new Avalonia.Thickness(0, 2, 0, 0) };
-                var at = Kit.Caption(ev.At);
+                var at = Kit.Caption(PbxDiag.Stamp(ev.At, v.Overview, DateTimeOffset.UtcNow));
                 at.Margin = new Avalonia.Thickness(0, 0, 12, 0);
                 DockPanel.SetDock(at, Dock.Left);
                 row.Children.Add(at);

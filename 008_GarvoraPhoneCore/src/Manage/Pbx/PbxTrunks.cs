@@ -89,10 +89,10 @@ public sealed record PbxTrunkFinding(string Code, string Key, IReadOnlyList<(str
 }
 
 /// <summary>The PBX's own diagnosis of a trunk, with the facts it was made from.</summary>
-public sealed record PbxTrunkDiag(string? FinishedAt, IReadOnlyList<PbxTrunkFinding> Findings,
+public sealed record PbxTrunkDiag(DateTimeOffset? FinishedAt, IReadOnlyList<PbxTrunkFinding> Findings,
     IReadOnlyList<(string Name, string Value)> Facts)
 {
-    public static PbxTrunkDiag Parse(JsonElement e) => new(e.Str("finishedAt"),
+    public static PbxTrunkDiag Parse(JsonElement e) => new(e.Time("finishedAt"),
         [.. e.Arr("findings").Select(f => new PbxTrunkFinding(f.S("code"), f.S("key", "pmWhyUnknown"),
             [.. f.Obj("args") is { ValueKind: JsonValueKind.Object } a ? a.EnumerateObject().Select(p => (p.Name, (object?)p.Value.ToString())) : []]))],
         [.. e.Obj("facts") is { ValueKind: JsonValueKind.Object } o ? o.EnumerateObject().Select(p => (p.Name, p.Value.ToString())) : []]);
@@ -101,7 +101,7 @@ public sealed record PbxTrunkDiag(string? FinishedAt, IReadOnlyList<PbxTrunkFind
     public string Report(string title, string trunkName, string noPasswordNote)
     {
         var s = new StringBuilder().AppendLine(title).AppendLine(trunkName);
-        if (FinishedAt is { } at) s.AppendLine(at);
+        if (FinishedAt is { } at) s.AppendLine(at.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
         foreach (var f in Findings) s.AppendLine("- " + f.Code + string.Concat(f.Args.Select(a => " " + a.Name + "=" + a.Value)));
         foreach (var (name, value) in Facts) s.AppendLine(name + ": " + value);
         return s.AppendLine(noPasswordNote).ToString();
@@ -109,9 +109,9 @@ public sealed record PbxTrunkDiag(string? FinishedAt, IReadOnlyList<PbxTrunkFind
 }
 
 /// <summary>One registration event of a trunk.</summary>
-public sealed record PbxTrunkRegEvent(string At, string Kind, string? Detail)
+public sealed record PbxTrunkRegEvent(DateTimeOffset At, string Kind, string? Detail)
 {
-    public static PbxTrunkRegEvent Parse(JsonElement e) => new(e.S("at"), e.S("kind"), e.Str("detail"));
+    public static PbxTrunkRegEvent Parse(JsonElement e) => new(e.Time("at") ?? DateTimeOffset.MinValue, e.S("kind"), e.Str("detail"));
 }
 
 /// <summary>Trunk texts and input checks.</summary>

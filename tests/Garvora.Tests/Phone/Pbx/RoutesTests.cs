@@ -62,6 +62,7 @@ public class RoutesTests
         foreach (var on in new[] { true, false })
         {
             (await pm.Wait<CheckBox>("pbx-route-rule-switch_r-2")).IsChecked = on;
+            Assert.DoesNotContain("Summary", pm.Texts);
             // Greyed while it is written, then drawn again from the configuration read back.
             await Ui.Until(() => pm.Find<CheckBox>("pbx-route-rule-switch_r-2") is { IsEffectivelyEnabled: true } s && s.IsChecked == on);
         }
@@ -91,6 +92,7 @@ public class RoutesTests
     {
         using var pm = await RoutesAsync();
         await pm.Click("pm_routes_groups");
+        Assert.Equal("New ring group", pm.Label("pm_groups_add"));
         await pm.Click("pm_groups_add");
         (await pm.Wait<CheckBox>("pm_group_member_101")).IsChecked = true;
         var name = "Bar " + Random.Shared.Next(1000, 9999);

@@ -76,6 +76,7 @@ public class RulesTests
         await pm.Click("pm_wiz_hours_save");
         await Ui.Until(() => pm.Find<Button>("pm_wiz_hours_save") is { IsEffectivelyEnabled: true });
         Assert.Null(pm.Find<Control>("pm_wiz_hours_error"));
+        Assert.DoesNotContain("Summary", pm.Texts);
     }
 
     /// <summary>P44 and P4: the demo's voicemail is the queue's overflow, set on the web; its greyed Save explains why.</summary>
@@ -84,6 +85,7 @@ public class RulesTests
     {
         using var pm = await RuleAsync("pm_rules_hours");
         Assert.False((await pm.Wait<Button>("pm_wiz_vm_save")).IsEffectivelyEnabled);
+        Assert.Contains("When nobody answers", pm.Texts);
         await pm.Click("pm_wiz_vm_save_why");
         await Ui.Until(() => pm.Window.GetVisualDescendants().OfType<Control>().Any(c => c.TestIdOf() == "pm_hub_why"));
     }

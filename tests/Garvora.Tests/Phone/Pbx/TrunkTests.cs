@@ -78,6 +78,7 @@ public class TrunkTests
     {
         var (pm, name) = await CardAsync();
         using var _ = pm;
+        Assert.Contains("Goes nowhere", pm.Label("pm_trunk_inbound"));
         await pm.Click("trunk-probe");
         await pm.Wait<TextBlock>("pm_trunk_probe_result");
         await pm.Click("trunk-register");
@@ -151,6 +152,7 @@ public class TrunkTests
         await pm.Click("pm_trunk_diag");
         await pm.Click("pm-trunk-diag-run");
         await Ui.Until(() => pm.Find<Control>("pm_trunk_diag_running") is null && pm.Find<Control>("pm_trunk_diag_share") is not null);
+        Assert.DoesNotMatch(@"\d{4}-\d\d-\d\dT", pm.Texts);
         await pm.Click("pm_trunk_diag_share");
         string? report = null;
         await Ui.Until(() => (report = Avalonia.Input.Platform.ClipboardExtensions.TryGetTextAsync(pm.Window.Clipboard!).Result) is { Length: > 0 });

@@ -186,6 +186,11 @@ public static partial class PhoneStrings
     public static string XfNoteRepeat => T("Calling again", "Звонит повторно");
     public static string XfNoteSales => T("About a purchase", "По покупке");
 
+    // PBX codes the server sends as they are and the panes read as keys: a routing rule's kind, the opening hours' next change.
+    public static string TimeCondition => T("Depends on the date and time", "Зависит от даты и времени");
+    public static string Opens => T("Closed now, opens on schedule", "Сейчас закрыто, откроется по расписанию");
+    public static string Closes => T("Open now, closes on schedule", "Сейчас открыто, закроется по расписанию");
+
     // Call log: special outcomes ("LogSpecial" + code) and step results ("TraceResult" + result) the server sends.
     public static string LogSpecialConnect => T("“Call me first” call", "Звонок «Сначала позвонить мне»");
     public static string LogSpecialTestCall => T("Test call", "Проверочный звонок");
