@@ -137,9 +137,9 @@ public static class CallTranslateLogic
         return new Picked(rec, all);
     }
 
-    /// <summary>"$0.04/min"; null when free or unknown.</summary>
+    /// <summary>The price of a minute, "$0.04" (the sheet's text says "per minute"); null when free or unknown.</summary>
     public static string? Price(decimal? usdPerMinute) =>
-        usdPerMinute is { } p && p > 0 ? "$" + p.ToString("0.00##", CultureInfo.InvariantCulture) + "/min" : null;
+        usdPerMinute is { } p && p > 0 ? "$" + p.ToString("0.00##", CultureInfo.InvariantCulture) : null;
 
     /// <summary>Whole minutes between two stamps (Unix ms); 0 without a start.</summary>
     public static int Minutes(long? sinceMs, long nowMs) => sinceMs is { } s && nowMs > s ? (int)((nowMs - s) / 60_000) : 0;

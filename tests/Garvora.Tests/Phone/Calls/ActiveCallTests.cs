@@ -49,6 +49,7 @@ public class ActiveCallTests
         using var phone = await CallSteps.AnsweredAsync();
         await phone.MoreAsync("call.translate");
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        await Ui.Until(() => phone.Seen<TextBlock>().Any(t => t.Text == "$0.05 per minute"));
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => Shown(phone, "translate-line"));
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
@@ -132,6 +133,11 @@ public class ActiveCallTests
             await PushUntilAsync(() => phone.Find<TextBlock>("transcript-line-guest")?.Inlines?.OfType<Avalonia.Controls.Documents.Run>()
                     .Any(r => r.Text == "A table for four tonight?") == true,
                 new { type = "transcript", callId = call, speaker = "guest", text = "A table for four tonight?" });
+            // A checklist point the assistant sends reads in words.
+            var coach = PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Coach);
+            if (phone.Find<ToggleButton>(coach)!.IsChecked != true) Press(phone.Find<ToggleButton>(coach)!);
+            await PushUntilAsync(() => Ui.Texts(phone.Find<Control>("checklist-item-greet")).Contains("Greet the caller"),
+                new { type = "checklist", callId = call, topic = "general", items = new[] { new { id = "greet", done = true } } });
         }
         finally { await ForgetConsentAsync(); }
     }

@@ -142,7 +142,7 @@ public static partial class PhoneStrings
     public static string CtrNoticeRevert(string from) => T($"Back to {from}", $"Вернуть {from}");
     public static string CtrOfferChip(string lang) => T($"Switch to {lang}?", $"Перейти на {lang}?");
     public static string CtrOfferChipA11y(string lang) => T($"Offer to switch to {lang}", $"Предложение перейти на {lang}");
-    public static string CtrOfferContinues(string who) => T($"{who} keeps the current language", $"{who}: язык остаётся прежним");
+    public static string CtrOfferContinues(string from) => T($"Until then, translation stays in {from}", $"Пока перевод остаётся: {from}");
     public static string CtrOfferSame => T("You both speak the same language. Turn translation off?", "Вы говорите на одном языке. Выключить перевод?");
     public static string CtrOfferSameNo => T("Keep translating", "Оставить перевод");
     public static string CtrOfferSameYes => T("Turn off", "Выключить");

@@ -85,6 +85,7 @@ public static partial class PhoneStrings
     public static string LaTopicBooking => T("Booking", "Бронирование");
     public static string LaTopicDelivery => T("Delivery", "Доставка");
     public static string LaTopicComplaint => T("Complaint", "Жалоба");
+    public static string LaCheckGreet => T("Greet the caller", "Поприветствовать");
     public static string LaCheckGreeting => T("Greet the caller", "Поприветствовать");
     public static string LaCheckName => T("Ask the name", "Узнать имя");
     public static string LaCheckNeed => T("Find out what they need", "Выяснить, что нужно");
