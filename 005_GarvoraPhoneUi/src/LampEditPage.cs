@@ -70,11 +70,10 @@ public sealed class LampEditPage : PhonePage
         {
             Host.Local.RemoveLamp(before.LineId, before.Target);
         }
-        // A false result shows the sixty-lamp limit text and keeps the page open.
+        // A false result keeps the page open and says why: no number to watch, or the sixty-lamp limit.
         if (!Host.Local.PutLamp(new LocalSip.LocalLamp(lineId, target, _name.Text.Trim())))
         {
-            _error.Text = PhoneStrings.SaLampLimit(60)
-                + " · " + PhoneStrings.SaLampTarget;
+            _error.Text = target.Length == 0 ? PhoneStrings.SaLampNoTarget : PhoneStrings.SaLampLimit(60);
             return;
         }
         Stack?.Pop(this);

@@ -12,7 +12,7 @@ namespace Garvora.Tests.Phone.Log;
 /// <summary>H4, H5: local lamps of an own SIP line, and choosing favourite colleagues.</summary>
 public class LampTests
 {
-    /// <summary>H4: on an own SIP line, a local lamp is added, renamed from its menu and removed.</summary>
+    /// <summary>H4: on an own SIP line, a local lamp is added (not without its number), renamed from its menu and removed.</summary>
     [AvaloniaFact]
     public async Task A_local_lamp_is_added_renamed_and_removed()
     {
@@ -26,6 +26,9 @@ public class LampTests
         await LogUi.ClickWhenShown(phone, "contacts");
         await LogUi.ClickWhenShown(phone, "blf_add");
         await LogUi.Until(phone, () => LogUi.Find<TextBox>(phone, "blf_edit_target") is not null);
+        // Saved without a number, the page stays and asks for one.
+        await LogUi.ClickWhenShown(phone, "blf_edit_save");
+        await LogUi.Until(phone, () => LogUi.Shows(phone, "Enter the number to watch"));
         LogUi.Find<TextBox>(phone, "blf_edit_target")!.Text = "202";
         LogUi.Find<TextBox>(phone, "blf_edit_name")!.Text = "Reception";
         await LogUi.ClickWhenShown(phone, "blf_edit_save");

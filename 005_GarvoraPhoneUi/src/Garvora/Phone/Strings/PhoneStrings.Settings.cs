@@ -244,6 +244,7 @@ public static partial class PhoneStrings
     public static string SaLampLimit(long max) => T($"Up to {max} lamps", $"Не больше {max} ламп");
     public static string SaLampLine => T("Line", "Линия");
     public static string SaLampName => T("Name", "Имя");
+    public static string SaLampNoTarget => T("Enter the number to watch", "Укажите номер для наблюдения");
     public static string SaLampRinging => T("Ringing", "Звонит");
     public static string SaLampRingingFrom(string from) => T($"from {from}", $"от {from}");
     public static string SaLampTarget => T("Number to watch", "Номер для наблюдения");
