@@ -286,11 +286,11 @@ static class Intercom
             RequireOn(p);
             if (x.B("group") is { } code)
             {
-                var g = Icom(p).Arr("groups").By("code", code) ?? throw new ApiError(404, "gone", "no such group");
+                var g = Icom(p).Arr("groups").By("code", code) ?? throw new ApiError(404, "not_found", "no such group");
                 var subs = g["members"].Strs().Select(e => Places.OpByExt(p, e)?.S("staffSub")).OfType<string>();
                 return new JsonObject { ["room"] = NewRoom(p, x, subs, g).S("room") };
             }
-            var to = Places.OpByExt(p, x.B("to"))?.S("staffSub") ?? throw new ApiError(404, "gone", "the colleague cannot be talked to");
+            var to = Places.OpByExt(p, x.B("to"))?.S("staffSub") ?? throw new ApiError(404, "not_found", "the colleague cannot be talked to");
             return new JsonObject { ["room"] = NewRoom(p, x, [to], null).S("room") };
         });
         app.Post(P + "/talk/{room}/join", x =>

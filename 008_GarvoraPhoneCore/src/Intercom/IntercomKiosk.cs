@@ -125,11 +125,11 @@ public static class IntercomGuestLangs
     }
 
     /// <summary>
-    /// The invitation's languages, at most <paramref name="n"/>: the point's default language, the
-    /// languages of the region that have a UI table, then the shipped UI languages.
+    /// The invitation's languages, at most <paramref name="n"/>: the point's default language, then the
+    /// languages of the region that have a UI table (the page shows its own language when there are none).
     /// </summary>
     public static IReadOnlyList<string> Invite(string? defaultLang, string? country, IReadOnlyList<string> locales, int n) =>
-        [.. new[] { defaultLang }.Concat(OfCountry(country, locales)).Concat(locales)
+        [.. new[] { defaultLang }.Concat(OfCountry(country, locales))
             .Select(l => UiLangFor(l, locales)).OfType<string>().Distinct().Take(n)];
 
     /// <summary>The shipped UI languages spoken in a country ("CH" → de, fr, it).</summary>

@@ -31,10 +31,15 @@ public class IntercomTests
         Ui.Click(phone.Find<Button>("icom-hub-guest")!);
         await Ui.Until(() => phone.Find<Control>("icom-guest-code-qr") is not null);
         Assert.StartsWith("Code valid for", phone.Find<TextBlock>("icom-guest-code-ttl")!.Text);
+        // J5: the invite turns every 3 s through the point's and the region's languages; here both are the program's English.
+        var end = Environment.TickCount64 + 4000;
+        await Ui.Until(() => phone.Find<TextBlock>("icom-guest-code-scan")!.Text != "Scan to talk with translation" || Environment.TickCount64 > end);
+        Assert.Equal("Scan to talk with translation", phone.Find<TextBlock>("icom-guest-code-scan")!.Text);
 
         var label = "Visitor " + Guid.NewGuid().ToString("N")[..6];
         await Cloud.StubAsync("knock", new { location = "loc-main", label, lang = "fr" });
         await Ui.Until(() => IcomUi.Seen<Control>(phone, "icom-knock") is not null && IcomUi.Shows(phone, label));
+        Assert.Equal("Name: " + label, IcomUi.Seen<TextBlock>(phone, "icom-knock-code")!.Text);
         Ui.Click(IcomUi.Seen<Button>(phone, "icom-knock-accept")!);
         await Ui.Until(() => shell.Pages.Top is IntercomStaffPage && phone.Find<TextBlock>("icom-staff-device")?.Text == label);
         Assert.Null(IcomUi.Seen<Control>(phone, "icom-knock"));

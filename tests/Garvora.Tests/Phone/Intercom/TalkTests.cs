@@ -18,6 +18,12 @@ public class TalkTests
         await Ui.Until(() => phone.Host.Talk!.Roster.Available);
         Ui.Click(phone.Find<Button>("icom-hub-colleague")!);
         await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf() == "talk-roster-colleague" && b.IsEnabled));
+        // An extension nobody has is refused as such.
+        Ui.Click(phone.Find<Button>("talk-roster-more")!);
+        await Ui.Until(() => phone.Find<TextBox>("talk-roster-dial-number") is not null);
+        phone.Find<TextBox>("talk-roster-dial-number")!.Text = "999";
+        Ui.Click(phone.Find<Button>("talk-roster-dial-go")!);
+        await Ui.Until(() => phone.Find<TextBlock>("talk-roster-error")?.Text == "No colleague or group in the app has this number.");
         Ui.Click(Ui.All<Button>(phone.Window).First(b => b.TestIdOf() == "talk-roster-colleague"
             && Ui.All<TextBlock>(b).Any(t => t.Text == "Anna Berg")));
         await Ui.Until(() => phone.Find<Control>("talk-screen") is not null && phone.Find<Control>("talk-ptt") is not null);
