@@ -436,11 +436,6 @@ public sealed class PhoneWindow : Window
         var lang = Kit.TextButton("", "sign-in-language", () => { });
         void RefreshLang() => lang.Content = PhoneStrings.LangTitle + " · " + LanguagePage.CurrentLabel(_host);
         RefreshLang();
-        lang.Click += (_, _) => stack.Push(new LanguagePage(_host, () =>
-        {
-            flow.Language = GarvoraLanguage.Current;
-            RefreshLang();
-        }));
         lang.HorizontalAlignment = HorizontalAlignment.Right;
         lang.VerticalAlignment = VerticalAlignment.Top;
         lang.Margin = new Thickness(0, 8, 12, 0);
@@ -457,16 +452,27 @@ public sealed class PhoneWindow : Window
             VerticalAlignment = VerticalAlignment.Bottom,
             MaxWidth = 420,
         };
-        onb.Children.Add(P2p.P2pUi.Onboarding(() => _host.EnablePeerAsync(),
+        Control Onboarding() => P2p.P2pUi.Onboarding(() => _host.EnablePeerAsync(),
             () => WpfCompat.BeginInvoke(Dispatcher, () =>
             {
                 ShowSipMode();
                 _sipShell?.OpenAddDevice();
-            })));
+            }));
+        onb.Children.Add(Onboarding());
         sip.VerticalAlignment = VerticalAlignment.Top;
         sip.Margin = new Thickness(0, 8, 0, 12);
         onb.Children.Add(sip);
         grid.Children.Add(onb);
+        // A language picked here redraws the texts this screen set itself; the sign-in view follows the flow.
+        lang.Click += (_, _) => stack.Push(new LanguagePage(_host, () =>
+        {
+            flow.Language = GarvoraLanguage.Current;
+            RefreshLang();
+            sip.Content = PhoneStrings.SaOnbOwnSip;
+            Avalonia.Automation.AutomationProperties.SetName(sip, PhoneStrings.SaOnbOwnSip);
+            WpfCompat.set_ToolTip(sip, PhoneStrings.SaOnbOwnSipHint);
+            onb.Children[0] = Onboarding();
+        }));
         stack.Root = grid;
         return stack;
     }

@@ -1,9 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.UiModel;
+using Garvora.UI.Localization;
+using Garvora.UI.Preferences;
+using Garvora.UI.Theme;
 
 namespace Garvora.Tests.Phone;
 
-/// <summary>B3: sign in by e-mail and password against the cloud stand-in.</summary>
+/// <summary>B3: sign in by e-mail and password against the cloud stand-in; N2: its language button.</summary>
 public class SignInTests
 {
     [AvaloniaFact]
@@ -23,5 +27,23 @@ public class SignInTests
         Assert.NotNull(phone.Find<Control>("sign-in"));
         Assert.NotEmpty(phone.Find<TextBlock>("sign-in-message")!.Text!);
         Assert.False(await phone.Host.Auth.Sessions.IsSignedInAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task A_language_picked_on_the_sign_in_screen_turns_its_own_rows_too()
+    {
+        // The picked language is applied through the theme, as the program installs it.
+        GarvoraTheme.Install(Avalonia.Application.Current!, UiPreferences.Default);
+        try
+        {
+            using var phone = new Phone();
+            await Ui.Until(() => phone.Find<Button>("sign-in-language") is not null);
+            Ui.Click(phone.Find<Button>("sign-in-language")!);
+            await Ui.Until(() => phone.Find<RadioButton>("settings-language-ru") is not null);
+            phone.Find<RadioButton>("settings-language-ru")!.IsChecked = true;
+            await Ui.Until(() => Ui.Texts(phone.Find<Button>("p2p-onboarding")).Contains("Включить звонки между устройствами"));
+            Assert.Contains("Свой SIP-аккаунт", Ui.Texts(phone.Find<Button>(PhoneUiElements.Id(PhoneUiElement.OwnSip))));
+        }
+        finally { GarvoraTheme.Uninstall(); GarvoraLanguage.SetOverride(null); }
     }
 }
