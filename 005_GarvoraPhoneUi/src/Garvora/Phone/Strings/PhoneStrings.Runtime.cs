@@ -85,6 +85,7 @@ public static partial class PhoneStrings
     public static string LaTopicBooking => T("Booking", "Бронирование");
     public static string LaTopicDelivery => T("Delivery", "Доставка");
     public static string LaTopicComplaint => T("Complaint", "Жалоба");
+    public static string LaCheckGreet => T("Greet the caller", "Поприветствовать");
     public static string LaCheckGreeting => T("Greet the caller", "Поприветствовать");
     public static string LaCheckName => T("Ask the name", "Узнать имя");
     public static string LaCheckNeed => T("Find out what they need", "Выяснить, что нужно");
@@ -185,6 +186,11 @@ public static partial class PhoneStrings
     public static string XfNoteAngry => T("Upset caller", "Недоволен");
     public static string XfNoteRepeat => T("Calling again", "Звонит повторно");
     public static string XfNoteSales => T("About a purchase", "По покупке");
+
+    // PBX codes the server sends as they are and the panes read as keys: a routing rule's kind, the opening hours' next change.
+    public static string TimeCondition => T("Depends on the date and time", "Зависит от даты и времени");
+    public static string Opens => T("Closed now, opens on schedule", "Сейчас закрыто, откроется по расписанию");
+    public static string Closes => T("Open now, closes on schedule", "Сейчас открыто, закроется по расписанию");
 
     // Call log: special outcomes ("LogSpecial" + code) and step results ("TraceResult" + result) the server sends.
     public static string LogSpecialConnect => T("“Call me first” call", "Звонок «Сначала позвонить мне»");
