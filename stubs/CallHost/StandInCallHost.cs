@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
+using Garvora.Core.Config;
 using Garvora.Voip;
 using Garvora.Voip.Rtc;
 
@@ -12,7 +13,9 @@ namespace Garvora.Stubs.CallHost;
 /// registration succeeds unless the password is "wrong" (401) or the host ends in ".invalid" (no
 /// answer on any path); a dialled number ending in 0 is busy (486), in 9 rings unanswered, any
 /// other is answered after <see cref="RingFor"/>; "*43" answers at once. Incoming calls arrive
-/// through <see cref="Ring"/>, the far end hangs up through <see cref="HangUpFarEnd"/>.
+/// through <see cref="Ring"/>, the far end hangs up through <see cref="HangUpFarEnd"/>. What the phone
+/// does with a call the PBX rang (answer, decline, hang up, transfer) goes to the PBX, the cloud
+/// stand-in at <c>GARVORA_API_ROOT</c>, as it would over SIP (<see cref="Tell"/>).
 /// </summary>
 public sealed class StandInCallHost : ISipMediaHost
 {
@@ -20,6 +23,7 @@ public sealed class StandInCallHost : ISipMediaHost
     private readonly ConcurrentDictionary<string, SipAccount> _lines = new();
     private readonly ConcurrentDictionary<string, DateTimeOffset> _answeredAt = new();
     private readonly ConcurrentDictionary<string, string> _targetOf = new();
+    private readonly ConcurrentDictionary<string, string> _pbxOf = new();
     private readonly ConcurrentQueue<(string CallId, char Digit)> _dtmf = new();
 
     /// <summary>How long an outgoing call rings before the far end answers or says busy.</summary>
@@ -51,9 +55,9 @@ public sealed class StandInCallHost : ISipMediaHost
 
     public void Unregister(string lineKey)
     {
-        _lines.TryRemove(lineKey, out _);
         foreach (var (call, line) in _lineOfCall)
-            if (line == lineKey) Forget(call);
+            if (line == lineKey) { Tell(call, "ended"); Forget(call); }
+        _lines.TryRemove(lineKey, out _);
     }
 
     public void Invite(string lineKey, string callId, string target, IReadOnlyDictionary<string, string>? headers)
@@ -73,9 +77,17 @@ public sealed class StandInCallHost : ISipMediaHost
 
     public void Answer(string callId) => Later(Latency, () => Answer(callId, false));
 
-    public void Reject(string callId, int code) => Forget(callId);
+    public void Reject(string callId, int code)
+    {
+        Tell(callId, "declined");
+        Forget(callId);
+    }
 
-    public void Hangup(string callId) => Forget(callId);
+    public void Hangup(string callId)
+    {
+        Tell(callId, "ended");
+        Forget(callId);
+    }
 
     public void Hold(string callId, bool on) { }
 
@@ -86,14 +98,15 @@ public sealed class StandInCallHost : ISipMediaHost
     /// <summary>The PBX takes a REFER to any number but one ending in 0; a ringing call is deflected without an answer.</summary>
     public void Refer(string callId, string target, string? replacesCallId = null)
     {
-        if (!_answeredAt.ContainsKey(callId)) { Forget(callId); return; }
+        if (!_answeredAt.ContainsKey(callId)) { Tell(callId, "transferred"); Forget(callId); return; }
         Later(Latency, () =>
         {
             var ok = !target.EndsWith('0');
             Raise(new SipUaEvent.Transferred(callId, ok, ok ? 202 : 603));
             if (!ok) return;
+            Tell(callId, "transferred");
             Forget(callId);
-            if (replacesCallId is not null) { Forget(replacesCallId); Raise(new SipUaEvent.Ended(replacesCallId, null, "BYE")); }
+            if (replacesCallId is not null) { Tell(replacesCallId, "transferred"); Forget(replacesCallId); Raise(new SipUaEvent.Ended(replacesCallId, null, "BYE")); }
         });
     }
 
@@ -134,6 +147,7 @@ public sealed class StandInCallHost : ISipMediaHost
         var callId = "in-" + Guid.NewGuid().ToString("N")[..12];
         _lineOfCall[callId] = lineKey;
         var h = new Dictionary<string, string>(headers ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+        if (h.TryGetValue("X-Garvora-Call-Id", out var pbx)) _pbxOf[callId] = pbx;
         h.TryAdd("X-Garvora-Call-Id", callId);
         h.TryAdd("X-Garvora-Deflect", "any");
         Raise(new SipUaEvent.Incoming(lineKey, callId, from, name, h));
@@ -191,6 +205,7 @@ public sealed class StandInCallHost : ISipMediaHost
 
     public void Dispose()
     {
+        foreach (var call in _lineOfCall.Keys) Tell(call, "ended");
         lock (Hosts)
         {
             if (!Hosts.Remove(this) || Hosts.Count > 0) return;
@@ -201,6 +216,8 @@ public sealed class StandInCallHost : ISipMediaHost
 
     private static readonly List<StandInCallHost> Hosts = [];
     private static HttpListener? s_control;
+    private static readonly HttpClient Pbx = new() { Timeout = TimeSpan.FromSeconds(5) };
+    private static Task s_told = Task.CompletedTask;
 
     private static void Route(HttpListenerContext ctx)
     {
@@ -248,6 +265,7 @@ public sealed class StandInCallHost : ISipMediaHost
         if (!_lineOfCall.ContainsKey(callId)) return;
         var at = DateTimeOffset.UtcNow;
         _answeredAt[callId] = at;
+        if (!outgoing) Tell(callId, "answered");
         Raise(new SipUaEvent.Answered(callId, MediaPath.Host));
         Raise(new SipUaEvent.Stats(callId, Stats(at)));
     }
@@ -256,8 +274,30 @@ public sealed class StandInCallHost : ISipMediaHost
     private static MediaStats Stats(DateTimeOffset answeredAt) =>
         new(MediaPath.Host, "opus", 40, 2, 0, (long)(DateTimeOffset.UtcNow - answeredAt).TotalSeconds * 50, "connected");
 
+    /// <summary>
+    /// The PBX sees what the phone does with a call it rang (<paramref name="what"/>: answered, declined,
+    /// ended, transferred): POST <c>{GARVORA_API_ROOT}/_stub/call-event</c> {"callId","hostCallId","event","user"},
+    /// one after another in the order they happen. Calls the PBX did not ring are not told.
+    /// </summary>
+    private void Tell(string callId, string what)
+    {
+        if (!_pbxOf.TryGetValue(callId, out var pbx) || Environment.GetEnvironmentVariable(Brands.ApiRootVariable) is not { Length: > 0 } root) return;
+        var body = JsonSerializer.Serialize(new
+        {
+            callId = pbx, hostCallId = callId, @event = what,
+            user = _lineOfCall.TryGetValue(callId, out var line) && _lines.TryGetValue(line, out var a) ? a.Username : null,
+        });
+        lock (Hosts)
+            s_told = s_told.ContinueWith(async _ =>
+            {
+                try { (await Pbx.PostAsync(root.TrimEnd('/') + "/_stub/call-event", new StringContent(body, System.Text.Encoding.UTF8, "application/json"))).Dispose(); }
+                catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
+            }, TaskScheduler.Default).Unwrap();
+    }
+
     private bool Forget(string callId)
     {
+        _pbxOf.TryRemove(callId, out _);
         _answeredAt.TryRemove(callId, out _);
         _targetOf.TryRemove(callId, out _);
         return _lineOfCall.TryRemove(callId, out _);

@@ -217,6 +217,16 @@ static class Calls
         Board.Changed(p);
     }
 
+    /// <summary>The call is answered by the extension <paramref name="by"/> (else the one it rang): it talks on the board.</summary>
+    private static JsonObject Answered(PlaceRef p, JsonObject call, string? by)
+    {
+        call["state"] = "talking";
+        call["answeredAt"] = Store.Now;
+        call["answeredBy"] = by ?? call.S("to");
+        Board.Changed(p);
+        return new JsonObject { ["callId"] = call.S("callId"), ["state"] = "talking" };
+    }
+
     /// <summary>Hands a call to the call host's control API (<c>GARVORA_CALLHOST_URL</c>); the host's answer, or an error code.</summary>
     public static async Task<(int Status, JsonNode? Body)> ToCallHost(string op, JsonObject body)
     {
@@ -550,19 +560,30 @@ static class Calls
             lock (Store.Gate)
             {
                 var (p, call) = Live(x.B("callId"));
-                if (x.B("answeredBy") is { } by) { call["state"] = "talking"; call["answeredBy"] = by; call["answeredAt"] = Store.Now; Board.Changed(p); }
-                else End(p, call);
+                if (x.B("answeredBy") is { } by) return Answered(p, call, by);
+                End(p, call);
                 return new JsonObject { ["callId"] = call.S("callId"), ["state"] = call.S("state") };
             }
         }, anon: true);
         app.Post("/_stub/answered", x =>
         {
             var (p, call) = Live(x.B("callId"));
-            call["state"] = "talking";
-            call["answeredAt"] = Store.Now;
-            call["answeredBy"] = x.B("by") ?? call.S("to");
-            Board.Changed(p);
-            return new JsonObject { ["callId"] = call.S("callId"), ["state"] = "talking" };
+            return Answered(p, call, x.B("by"));
+        }, anon: true);
+        // The call host tells what the phone did with a call the PBX rang it (the PBX sees it over SIP):
+        // answered, declined, ended (hung up, or the phone went away), transferred. Only the leg the PBX
+        // rang counts (not a monitor's), and not after another extension answered the call.
+        app.Post("/_stub/call-event", x =>
+        {
+            var (p, call) = Live(x.B("callId"));
+            var by = (x.B("user") is { } user && p.Place.Arr("devices").By("sipUser", user) is { } d ? p.Ops.By("id", d.S("operatorId"))?.S("extension") : null)
+                ?? call.S("to");
+            if (call.S("hostCallId") is { } leg && leg != x.B("hostCallId") || call.S("answeredBy") is { } other && other != by)
+                return new JsonObject { ["callId"] = call.S("callId"), ["state"] = call.S("state") };
+            if (x.B("event") == "answered") return Answered(p, call, by);
+            if (x.B("event") == "transferred") call["transferredBy"] ??= by;
+            End(p, call);
+            return new JsonObject { ["callId"] = call.S("callId"), ["state"] = "ended" };
         }, anon: true);
         app.OnAsync("POST", "/_stub/hangup", async x =>
         {

@@ -118,7 +118,7 @@ public class ActiveCallTests
         finally { await ForgetConsentAsync(); }
     }
 
-    [AvaloniaFact] // F15; F14, F16: a call's assist starts clean (no frames from before it) and takes no other call's frames
+    [AvaloniaFact] // F15; F14, F16: a call's assist starts clean (no frames from before it) and takes no other call's frames or work
     public async Task A_coach_tip_shows_in_the_call_and_takes_a_rating()
     {
         try
@@ -138,11 +138,17 @@ public class ActiveCallTests
             phone.Tap("coach_up");
             await Ui.Until(() => Coach().Contains(PhoneStrings.ThanksFeedback));
             Assert.DoesNotContain("Before this call", Coach());
+            string Work() => Ui.Texts(phone.Find<Control>("call_work"));
+            phone.Tap("call_take_on");
+            await Ui.Until(() => phone.Find<Button>("call_take_on") is null);
             phone.Tap("call_end");
             var next = await phone.RingAsync("+4915112345679");
             await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
             phone.Tap("call_answer");
             await OpenAsync();
+            // The next call's work row (once the status names its call) is not the taken first call's.
+            await Ui.Until(() => phone.Find<Control>("call_work") is not null);
+            Assert.DoesNotContain(PhoneStrings.TakenOn, Work());
             await PushUntilAsync(() => Coach().Contains("Ask for the party size"),
                 new { type = "tip", callId = next, id = "tip-f15-next", answer = "Ask for the party size" },
                 new { type = "tip", callId = call, id = "tip-f15-late", answer = "Not this call" });

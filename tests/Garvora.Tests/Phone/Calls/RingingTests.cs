@@ -211,10 +211,6 @@ public class RingingTests
     {
         using var phone = new Phone();
         var shell = await phone.ReadyAsync();
-        // Rings other tests declined still wait at the PBX; past three the strip sums them up in one line.
-        var a = phone.Host.Connector.Account!;
-        var board = await phone.Host.Api.CallAsync(HttpMethod.Get, $"/v1/phone/ring-board?owner={a.OwnerId}&location={a.LocationId}");
-        foreach (var c in board.GetProperty("calls").EnumerateArray()) await EndAsync(c.GetProperty("callId").GetString()!);
         var pbx = await phone.RingAsync("+4915100000612", null, to: "600");
         try
         {
