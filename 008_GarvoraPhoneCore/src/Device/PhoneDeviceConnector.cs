@@ -208,9 +208,10 @@ public sealed class PhoneDeviceConnector
                 status = await _statusFor(line.Brand).ReportAsync(line.OwnerId, line.LocationId, DeviceId, line.ConnectionId,
                     null, ct).ConfigureAwait(false);
             }
-            catch (PhoneApiException e) when (e.Status is 404 or 410)
+            catch (PhoneApiException e) when (e.Status is 403 or 404 or 410)
             {
-                status = new PhoneDeviceStatus(false, "deleted");
+                // 403: the person is no longer staff of the place; 404/410: the place or the line is gone.
+                status = new PhoneDeviceStatus(false, e.Status == 403 ? "staffRemoved" : "deleted");
             }
             catch (PhoneApiException e)
             {

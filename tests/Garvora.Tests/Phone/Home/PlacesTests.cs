@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -96,6 +98,30 @@ public class PlacesTests
         await Ui.Until(() => Told() is not null);
         Assert.Equal(PhoneStrings.BrdPlaceLostDeviceRevoked, Ui.Find<TextBlock>(Told()!, "place_lost_reason")?.Text);
         Assert.True(own.Host.Connector.Lines.Single().Revoked);
+    }
+
+    /// <summary>B8: the cloud took boris off the place's staff (his device status answers 403): the connect screen says why.</summary>
+    [AvaloniaFact]
+    public async Task A_removed_staff_member_is_told_as_a_lost_place()
+    {
+        try
+        {
+            using var own = new OwnPhone();
+            await HomeAsync(own.Window, "boris@garvora.test", "garvora-boris");
+            await Cloud.StubAsync("place-lost", new { location = "loc-main", reason = "staffRemoved", email = "boris@garvora.test", device = own.Host.Connector.DeviceId });
+            await own.Host.Connector.VerifyAsync();
+            await Ui.Until(() => Ui.Find<TextBlock>(own.Window, "place_lost_reason")?.Text == PhoneStrings.BrdPlaceLostStaffRemoved);
+            Assert.Empty(own.Host.Connector.Lines);
+        }
+        finally
+        {
+            // The run's one cloud keeps boris as staff for the tests after this one (his extension 103 is op-3),
+            // once this phone is gone (its connect screen would connect him again).
+            using var owner = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
+            using var back = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/staff.update?location=loc-main") { Content = JsonContent.Create(new { id = "op-3", staffSub = "u-boris" }) };
+            back.Headers.Authorization = new("Bearer", (await owner.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+            (await Cloud.Http.SendAsync(back)).EnsureSuccessStatusCode();
+        }
     }
 
     [AvaloniaFact]
