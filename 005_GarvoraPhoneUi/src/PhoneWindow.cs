@@ -1215,11 +1215,14 @@ public sealed class PhoneWindow : Window
         CloseIncomingUi();
         _incoming.Clear();
         await CloseSelfServeAsync("отзыв сессии");
+        // What sign-out clears goes too: the session, the brands, this device's places and lines.
+        await _host.SignOutAsync();
         await _host.Person.RevokedAsync(who);
         _shell = null;
         // Clearing _started lets the next StartAsync run in full.
         _started = false;
         ShowSignedOut();
+        GarvoraToasts.Show(this, PhoneStrings.SessionEnded);
     }
 
     private async Task SignOutAsync()

@@ -71,9 +71,11 @@ public sealed class ClientWebSocketCoachTransport : ICoachTransport
 
 /// <summary>
 /// The place's live socket as the host hands it out (<c>host.SocketOf(owner, location)</c>): the
-/// API root, the session's token, and the owner the socket speaks for.
+/// API root, the session's token, the owner the socket speaks for, and what ends the session when the
+/// cloud closes the socket with 4401.
 /// </summary>
-public sealed class CoachSocket(string apiRoot, Func<CancellationToken, Task<string?>> token, string? ownerId, string locationId)
+public sealed class CoachSocket(string apiRoot, Func<CancellationToken, Task<string?>> token, string? ownerId, string locationId,
+    Action? refused = null)
 {
     public string? OwnerId => ownerId;
 
@@ -81,13 +83,13 @@ public sealed class CoachSocket(string apiRoot, Func<CancellationToken, Task<str
 
     /// <summary>The coach channel over <paramref name="transport"/>.</summary>
     public CoachLiveClient Coach(ICoachTransport transport, ICoreLog? log = null) =>
-        new(apiRoot, token, ownerId, () => transport, log);
+        new(apiRoot, token, ownerId, () => transport, log, refused);
 }
 
 /// <summary>
 /// The coach channel of a location: <c>wss://{root}/v1/phone/coach/ws?location=&amp;owner=</c>, one
 /// JSON frame per message (<see cref="CoachFrame.Parse"/>). Reconnects after drops (1 s, doubling up
-/// to 30 s) until cancelled.
+/// to 30 s) until cancelled. A close with 4401 (the session was ended) also calls <c>refused</c>.
 /// </summary>
 public sealed class CoachLiveClient
 {
@@ -96,16 +98,18 @@ public sealed class CoachLiveClient
     private readonly string? _owner;
     private readonly Func<ICoachTransport> _transport;
     private readonly ICoreLog _log;
+    private readonly Action? _refused;
     private bool _firstUsed;
 
     public CoachLiveClient(string apiRoot, Func<CancellationToken, Task<string?>> token, string? ownerId,
-        Func<ICoachTransport> transport, ICoreLog? log = null)
+        Func<ICoachTransport> transport, ICoreLog? log = null, Action? refused = null)
     {
         _root = apiRoot.TrimEnd('/');
         _token = token;
         _owner = ownerId;
         _transport = transport;
         _log = log ?? NullCoreLog.Instance;
+        _refused = refused;
     }
 
     /// <summary>The socket address of a location.</summary>
@@ -148,6 +152,7 @@ public sealed class CoachLiveClient
                         catch (JsonException) { _log.Debug("coach", "unreadable frame dropped"); }
                         if (f is not null) onFrame(f);
                     }
+                    if (t.CloseStatus is 4401) _refused?.Invoke();
                     if (t.CloseStatus is 4401 or 4403) return true;
                 }
                 catch (CoachRefusedException) { return true; }

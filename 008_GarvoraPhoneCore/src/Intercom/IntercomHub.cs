@@ -90,9 +90,10 @@ public sealed class IntercomSession : IDisposable
 /// <summary>
 /// The intercom of the place in view (<c>host.Intercom</c>): its overview and the person's entry,
 /// the stands, the guest phone code and the staff session with a stand. Every change raises
-/// <see cref="Changed"/> (on any thread).
+/// <see cref="Changed"/> (on any thread). Its live lines end the session through <c>refused</c> when closed with 4401.
 /// </summary>
-public sealed class IntercomHub(PhoneApi api, Func<IntercomPlace?> place, Func<CancellationToken, Task<string?>> token, ICoreLog log)
+public sealed class IntercomHub(PhoneApi api, Func<IntercomPlace?> place, Func<CancellationToken, Task<string?>> token, ICoreLog log,
+    Action? refused = null)
 {
     private IReadOnlyList<IntercomStand> _stands = [];
     private bool _placeAllowed;
@@ -111,6 +112,7 @@ public sealed class IntercomHub(PhoneApi api, Func<IntercomPlace?> place, Func<C
 
     public string ApiRoot => api.ApiRoot;
     public Func<CancellationToken, Task<string?>> Token => token;
+    public Action? Refused => refused;
     public PhoneApi Api => api;
 
     /// <summary>Reads the overview and the entry (<c>GET …/intercom</c>).</summary>
@@ -222,7 +224,7 @@ public sealed class IntercomHub(PhoneApi api, Func<IntercomPlace?> place, Func<C
     {
         Session?.Dispose();
         var link = new IntercomLink(api.ApiRoot, token,
-            $"owner={Uri.EscapeDataString(p.OwnerId)}&loc={Uri.EscapeDataString(p.LocationId)}&role=source&device={Uri.EscapeDataString(deviceId)}", log);
+            $"owner={Uri.EscapeDataString(p.OwnerId)}&loc={Uri.EscapeDataString(p.LocationId)}&role=source&device={Uri.EscapeDataString(deviceId)}", log, refused);
         var session = new IntercomSession(IcomRole.Source, link);
         session.Changed += _ => Changed?.Invoke();
         Session = session;

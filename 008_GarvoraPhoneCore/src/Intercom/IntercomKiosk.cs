@@ -365,7 +365,7 @@ public sealed class IntercomKiosk : IDisposable
         if (place is null) { _reason = "unavailable"; Attaching = false; Raise(); return; }
         var link = new IntercomLink(_hub.ApiRoot, _hub.Token,
             $"owner={Uri.EscapeDataString(place.OwnerId)}&loc={Uri.EscapeDataString(place.LocationId)}&role=client"
-            + $"&device={Uri.EscapeDataString(_machine)}&listen={Prefs.Listen}&volume={VolumeDb}", null);
+            + $"&device={Uri.EscapeDataString(_machine)}&listen={Prefs.Listen}&volume={VolumeDb}", null, _hub.Refused);
         var session = new IntercomSession(IcomRole.Client, link);
         session.Changed += OnView;
         Session = session;

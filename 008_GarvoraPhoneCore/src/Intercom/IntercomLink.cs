@@ -31,9 +31,11 @@ public sealed record IntercomPlace(string OwnerId, string LocationId, string? Na
 /// <summary>
 /// The live line of an intercom conversation: a WebSocket under the API root
 /// (<c>wss://…/v1/phone/intercom/live?…</c>) that sends the conversation's view as it changes and
-/// takes commands. It reconnects on <see cref="RetryAsync"/>.
+/// takes commands. It reconnects on <see cref="RetryAsync"/>. A close with 4401 (the session was ended)
+/// calls <paramref name="refused"/>.
 /// </summary>
-public sealed class IntercomLink(string apiRoot, Func<CancellationToken, Task<string?>> token, string query, ICoreLog? log) : IDisposable
+public sealed class IntercomLink(string apiRoot, Func<CancellationToken, Task<string?>> token, string query, ICoreLog? log,
+    Action? refused = null) : IDisposable
 {
     private ClientWebSocket? _ws;
     private CancellationTokenSource _stop = new();
@@ -105,6 +107,7 @@ public sealed class IntercomLink(string apiRoot, Func<CancellationToken, Task<st
         {
             reason = ct.IsCancellationRequested ? "closed" : "offline";
         }
+        if (ws.CloseStatus == (WebSocketCloseStatus)4401) refused?.Invoke();
         if (!ct.IsCancellationRequested) Closed?.Invoke(reason);
     }
 

@@ -167,7 +167,7 @@ public sealed class SoloHub(IntercomHub icom, Func<RtcMediaFactory?> media, Func
         var link = new IntercomLink(icom.ApiRoot, icom.Token,
             $"owner={Uri.EscapeDataString(p.OwnerId)}&loc={Uri.EscapeDataString(p.LocationId)}&role=solo"
             + $"&my={Uri.EscapeDataString(u.StaffLang ?? "")}&peer={Uri.EscapeDataString(u.PeerChosen ?? "")}"
-            + $"&talk={u.Plan.Talk}&facing={(u.GuestFacing ? 1 : 0)}", log);
+            + $"&talk={u.Plan.Talk}&facing={(u.GuestFacing ? 1 : 0)}", log, icom.Refused);
         link.Message += (type, data) =>
         {
             if (type == "solo" && data.Deserialize<SoloView>(Json) is { } v) { View = v; Changed?.Invoke(); }

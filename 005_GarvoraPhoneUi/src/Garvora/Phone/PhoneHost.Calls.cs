@@ -73,7 +73,7 @@ public sealed partial class PhoneHost
     }
 
     /// <summary>The coach and transcript socket of a place.</summary>
-    public CoachSocket SocketOf(string? owner, string location) => new(Api.ApiRoot, IdTokenAsync, owner, location);
+    public CoachSocket SocketOf(string? owner, string location) => new(Api.ApiRoot, IdTokenAsync, owner, location, Refused);
 
     /// <summary>Sends the push attempts that ended without a call (<c>POST …/call-reports</c>); unsent ones wait for the next flush.</summary>
     public async Task FlushCallReportsAsync()

@@ -16,9 +16,9 @@ public sealed partial class PhoneHost
     private IntercomKnockHub? _knocks;
 
     /// <summary>The intercom of the place in view; built at first use after sign-in, null while signed out.</summary>
-    public IntercomHub? Intercom => SignedIn ? _intercom ??= new(Api, PlaceOf(_generation), IntercomTokenAsync, Log) : null;
+    public IntercomHub? Intercom => SignedIn ? _intercom ??= new(Api, PlaceOf(_generation), IntercomTokenAsync, Log, Refused) : null;
 
-    public TalkHub? Talk => SignedIn ? _talk ??= new(Api, PlaceOf(_generation), IntercomTokenAsync, Log) : null;
+    public TalkHub? Talk => SignedIn ? _talk ??= new(Api, PlaceOf(_generation), IntercomTokenAsync, Log, Refused) : null;
 
     public SoloHub? Solo => Intercom is { } icom ? _solo ??= new(icom, () => Media, () => (Prefs.AudioOutput, Prefs.SoloGuestOutput), Log) : null;
 

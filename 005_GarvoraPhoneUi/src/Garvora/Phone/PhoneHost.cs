@@ -43,7 +43,7 @@ public sealed partial class PhoneHost : IDisposable
     };
 
     private readonly LinuxAppLayout _layout;
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly HttpClient _http;
     private readonly PendingQueue _outbox;
     private bool _signedIn, _revoked;
 
@@ -51,6 +51,7 @@ public sealed partial class PhoneHost : IDisposable
     {
         _layout = layout;
         Log = log;
+        _http = new(new Refusals(this)) { Timeout = TimeSpan.FromSeconds(20) };
         (Auth, Secrets) = Garvora.Auth.UI.GarvoraAuthApp.Create(layout, Social, log);
         var root = layout.Data.Root;
         var sessions = Auth.Sessions;
@@ -204,17 +205,38 @@ public sealed partial class PhoneHost : IDisposable
         if (sub is not null) UiPersonalizationAdapter.ForgetPerson(this, sub);
     }
 
-    /// <summary>The session's id token; a refused session while signed in raises <see cref="SessionRevoked"/>.</summary>
+    /// <summary>The session's id token; a refused renewal while signed in raises <see cref="SessionRevoked"/>.</summary>
     private async Task<string?> IdTokenAsync(CancellationToken ct)
     {
         var token = await Auth.Sessions.CurrentIdTokenAsync(ct);
-        if (token is null && SignedIn && Auth.Sessions.LastKnownIdToken is null && !_revoked)
-        {
-            _revoked = true;
-            _ = DropPush?.Invoke();
-            SessionRevoked?.Invoke("server");
-        }
+        if (token is null && Auth.Sessions.LastKnownIdToken is null) Refused();
         return token;
+    }
+
+    /// <summary>
+    /// The cloud refused the session: its renewal, a request with its unexpired id token (401), or a live
+    /// socket closed with 4401. While signed in, the first refusal raises <see cref="SessionRevoked"/>.
+    /// </summary>
+    private void Refused()
+    {
+        if (!SignedIn || _revoked) return;
+        _revoked = true;
+        _ = DropPush?.Invoke();
+        SessionRevoked?.Invoke("server");
+    }
+
+    /// <summary>The host's requests: an answer 401 to the session's own unexpired id token ends the session.</summary>
+    private sealed class Refusals(PhoneHost host) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var answer = await base.SendAsync(request, ct).ConfigureAwait(false);
+            if (answer.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                && request.Headers.Authorization?.Parameter is { } token && token == host.Auth.Sessions.LastKnownIdToken
+                && long.TryParse(Jwt.Claim(token, "exp"), out var exp) && exp > DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                host.Refused();
+            return answer;
+        }
     }
 
     /// <summary>Disposes what the host owns, the last built first.</summary>

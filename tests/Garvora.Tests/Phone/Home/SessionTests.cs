@@ -1,16 +1,23 @@
 using System.Text;
 using System.Text.Json.Nodes;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Garvora.Core.Net;
 using Garvora.Core.Support;
 using Garvora.Phone;
+using Garvora.Phone.Coach;
+using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
 using Garvora.Platform.Linux;
+using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Home;
 
 /// <summary>B2/B9 rules: a stored session whose id token has expired is renewed on the next start, unless the
-/// cloud ended the session meanwhile; then the start leads to sign-in.</summary>
+/// cloud ended the session meanwhile; then the start leads to sign-in. A session the cloud ends while the
+/// program runs ends at the first refusal.</summary>
 public class SessionTests
 {
     [AvaloniaTheory]
@@ -48,6 +55,44 @@ public class SessionTests
         Assert.Equal(!revoked, await next.Auth.Sessions.IsSignedInAsync());
         Assert.Equal(revoked ? null : "anna@garvora.test", await next.Auth.Sessions.CurrentEmailAsync());
         Assert.NotEqual(expired, next.Auth.Sessions.LastKnownIdToken);
+        try { Directory.Delete(data, true); } catch (IOException) { }
+    }
+
+    /// <summary>B9: the cloud ends the session while the window is at home: the first refused request ends it as sign-out does, and says why.</summary>
+    [AvaloniaFact]
+    public async Task A_session_the_cloud_ended_ends_at_the_first_refused_request()
+    {
+        using var own = new OwnPhone();
+        await PlacesTests.HomeAsync(own.Window, "boris@garvora.test", "garvora-boris");
+        await Cloud.StubAsync("revoke-session", new { sid = Jwt.Claim(own.Host.Auth.Sessions.LastKnownIdToken, "sid") });
+        await own.Host.Connector.VerifyAsync();
+        await Ui.Until(() => Ui.Find<TextBox>(own.Window, "sign-in-email") is not null);
+        Assert.Contains(own.Window.GetVisualDescendants().OfType<Control>(), c => c.TestIdOf() == "toast" && AutomationProperties.GetName(c) == PhoneStrings.SessionEnded);
+        Assert.Null(own.Host.Connector.Account);
+    }
+
+    /// <summary>B9: a place's coach socket that the cloud closes with 4401 (it ended every session of the person) ends the session by itself.</summary>
+    [AvaloniaFact]
+    public async Task A_coach_socket_closed_with_4401_ends_the_session()
+    {
+        var data = Directory.CreateTempSubdirectory("garvora-session-").FullName;
+        var env = new Dictionary<string, string?> { [LinuxAppPaths.DataRootVariable] = data, ["XDG_RUNTIME_DIR"] = Path.Combine(data, "run") };
+        using var host = new PhoneHost(LinuxAppPaths.Resolve(Program.App + "-" + Guid.NewGuid().ToString("n")[..12], n => env.GetValueOrDefault(n) ?? Environment.GetEnvironmentVariable(n)).Ensure(), NullCoreLog.Instance);
+        await host.Auth.Sessions.SignInAsync("carla@garvora.test", "garvora-carla");
+        host.SignedIn = true;
+        var ended = new TaskCompletionSource<string>();
+        host.SessionRevoked += who => ended.TrySetResult(who);
+        var open = new TaskCompletionSource();
+        using var stop = new CancellationTokenSource();
+        _ = host.SocketOf("o-deli", "loc-deli-north").Coach(new ClientWebSocketCoachTransport()).RunAsync("loc-deli-north", _ => open.TrySetResult(), stop.Token);
+        while (!open.Task.IsCompleted)
+        {
+            await Cloud.StubAsync("coach", new { owner = "o-deli", location = "loc-deli-north", frame = new { type = "said", text = "hello" } });
+            await Task.WhenAny(open.Task, Task.Delay(200));
+        }
+        await Cloud.StubAsync("revoke-session", new { email = "carla@garvora.test" });
+        Assert.Equal("server", await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await stop.CancelAsync();
         try { Directory.Delete(data, true); } catch (IOException) { }
     }
 }
