@@ -11,8 +11,9 @@ namespace Garvora.Tests.Phone;
 
 /// <summary>
 /// The cloud stand-in (stubs/CloudApi) as a process of its own on 127.0.0.1 with its demo seed, one
-/// for the whole test run; the program under test reaches it through GARVORA_API_ROOT, and it rings
-/// the program's call-host stand-in through GARVORA_CALLHOST_PORT.
+/// for the whole test run; the program under test reaches it through GARVORA_API_ROOT over https (the
+/// development certificate .ci/hosts trusts), and it rings the program's call-host stand-in through
+/// GARVORA_CALLHOST_PORT.
 /// </summary>
 public sealed class Cloud : IAsyncLifetime
 {
@@ -29,7 +30,7 @@ public sealed class Cloud : IAsyncLifetime
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
         var dll = Path.Combine(repo, "stubs/CloudApi/bin", config, "net10.0/Garvora.Stubs.CloudApi.dll");
         CallHostPort = FreePort();
-        var start = new ProcessStartInfo("dotnet", [dll, "--urls", "http://127.0.0.1:0"])
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", "https://127.0.0.1:0"])
         {
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };

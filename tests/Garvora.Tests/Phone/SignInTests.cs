@@ -1,9 +1,12 @@
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Platform.Linux;
+using Garvora.Tests.Hosts;
 
 namespace Garvora.Tests.Phone;
 
-/// <summary>B3: sign in by e-mail and password against the cloud stand-in.</summary>
+/// <summary>B3: sign in by e-mail and password, or with Google, against the cloud stand-in.</summary>
 public class SignInTests
 {
     [AvaloniaFact]
@@ -23,5 +26,26 @@ public class SignInTests
         Assert.NotNull(phone.Find<Control>("sign-in"));
         Assert.NotEmpty(phone.Find<TextBlock>("sign-in-message")!.Text!);
         Assert.False(await phone.Host.Auth.Sessions.IsSignedInAsync());
+    }
+
+    /// <summary>
+    /// "Sign in with Google" hands the provider page (https) to the desktop portal. The desktop's part follows:
+    /// the browser opens the page, which sends it to the program's own scheme, and that scheme's handler (a
+    /// second start) hands the answer to the window, which ends signed in.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Google_sign_in_runs_through_the_browser_and_back()
+    {
+        using var phone = new Phone();
+        await Ui.Until(() => phone.Find<Button>("sign-in-google") is not null);
+        Ui.Click(phone.Find<Button>("sign-in-google")!);
+        string Opened() => Regex.Matches(Host.Mock(Host.Session, UrlLauncher.PortalName, UrlLauncher.PortalPath, "GetMethodCalls", "OpenURI"),
+            "'(https://[^']*/v1/auth/social/google[^']*)'").LastOrDefault()?.Groups[1].Value ?? "";
+        await Ui.Until(() => Opened().StartsWith(Cloud.Root, StringComparison.Ordinal));
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var page = await browser.GetAsync(Opened());
+        phone.Window.Activate([page.Headers.Location!.OriginalString]);
+        await Ui.Until(() => phone.Find<Control>("sign-in") is null);
+        Assert.Equal("demo@garvora.test", await phone.Host.Auth.Sessions.CurrentEmailAsync());
     }
 }
