@@ -9,13 +9,21 @@ namespace Garvora.Tests.Phone.Log;
 /// <summary>H2, H5, H6: the lamp board's layouts, choosing favourite colleagues, the colleague row's menu.</summary>
 public class ColleagueTests
 {
-    /// <summary>H6: "add to favourites" in a colleague row's menu stars the colleague.</summary>
+    /// <summary>
+    /// H6: a click on a colleague row opens its menu under it, which stays open while the list is drawn
+    /// again; "add to favourites" in it stars the colleague.
+    /// </summary>
     [AvaloniaFact]
     public async Task The_colleague_menu_adds_a_favourite()
     {
         using var phone = new Phone();
-        await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+        var shell = await LogUi.ShellAsync(phone, PhoneTab.Contacts);
         await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "colleague_102") is not null);
+        var row = LogUi.Find<Button>(phone, "colleague_102")!;
+        Ui.Click(row);
+        Assert.True(row.ContextMenu!.IsOpen);
+        await shell.Data.RefreshDirectoryAsync();
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "colleague_102") is { } now && now != row && now.ContextMenu!.IsOpen);
         var fav = LogUi.Find<Button>(phone, "colleague_102")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header as string == "Add to favorites");
         fav.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Assert.Contains("102", phone.Host.Prefs.Favorites(phone.Host.Sub!));

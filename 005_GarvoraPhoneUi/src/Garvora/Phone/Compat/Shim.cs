@@ -92,16 +92,55 @@ public class WpfContextMenu : ContextMenu
 {
     protected override Type StyleKeyOverride => typeof(ContextMenu);
 
+    /// <summary>The control whose ContextMenu this is: Avalonia opens a menu only on that control.</summary>
+    private Control? _owner;
+    private TopLevel? _top;
+    private bool _picked;
+
+    static WpfContextMenu() => ContextMenuProperty.Changed.AddClassHandler<Control>((c, e) =>
+    {
+        if (e.OldValue is WpfContextMenu old && old._owner == c) old._owner = null;
+        if (e.NewValue is WpfContextMenu menu) menu._owner = c;
+    });
+
+    public WpfContextMenu()
+    {
+        Opened += (_, _) => (_top, _picked) = (_owner is null ? null : TopLevel.GetTopLevel(_owner), false);
+        AddHandler(MenuItem.ClickEvent, (_, _) => _picked = true, handledEventsToo: true);
+        // WPF leaves an open menu open when the list it was opened on is drawn again; Avalonia closes
+        // it as its control leaves the window. The menu of the control drawn in its place opens instead.
+        Closed += (_, _) =>
+        {
+            if (_owner is not { } gone || TopLevel.GetTopLevel(gone) is not null || _top is not { } top) return;
+            var (at, placement) = (PlacementTarget, Placement);
+            Dispatcher.UIThread.Post(() =>
+            {
+                // A picked item may draw the list again before its click reaches the menu.
+                if (_picked || Find(top, gone) is not { ContextMenu: WpfContextMenu menu } now) return;
+                menu.PlacementTarget = at is null || at == gone ? now : Find(now, at) ?? now;
+                menu.Placement = placement;
+                menu.IsOpen = true;
+            }, DispatcherPriority.Loaded);
+        };
+    }
+
+    /// <summary>The control under <paramref name="root"/> with the test id of <paramref name="like"/>; null when it has none.</summary>
+    private static Control? Find(AVisual root, Control like) =>
+        Avalonia.Automation.AutomationProperties.GetAutomationId(like) is { } id
+            ? root.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c) == id)
+            : null;
+
     /// <summary>
     /// Hides the base property, so only code holding a WpfContextMenu reference goes through Open
-    /// and Close; reads pass straight through.
+    /// and Close; reads pass straight through. Like WPF's, the menu opens at PlacementTarget whichever
+    /// control holds it.
     /// </summary>
     public new bool IsOpen
     {
         get => base.IsOpen;
         set
         {
-            if (value) Open(PlacementTarget);
+            if (value) Open(_owner ?? PlacementTarget);
             else Close();
         }
     }
