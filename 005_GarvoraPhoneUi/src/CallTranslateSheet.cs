@@ -258,6 +258,9 @@ internal sealed class CallTranslateSheet : UserControl
         // Setting an already empty text may not raise TextChanged, so the list is also rendered
         // explicitly below.
         _search.Text = "";
+        // The search box and the list are kept across opens; they leave the picker drawn before.
+        (_search.Parent as Panel)?.Children.Remove(_search);
+        (_list.Parent as Panel)?.Children.Remove(_list);
         tasks.Children.Add(_search);
         tasks.Children.Add(_list);
         _body.Children.Add(TaskGroup.Of(tasks, "translate-picker", PhoneStrings.CtrPickTitle));

@@ -151,6 +151,9 @@ public sealed class SipAccountPage : PhonePage
         Field(form, PhoneStrings.SaFieldUsername, _user, "sa_username");
         form.Children.Add(Kit.Label(PhoneStrings.SaFieldPassword));
         var pwRow = new Grid();
+        // The long-lived boxes leave the panels of the last render before they join the new ones.
+        (_password.Parent as Panel)?.Children.Remove(_password);
+        (_passwordShown.Parent as Panel)?.Children.Remove(_passwordShown);
         pwRow.Children.Add(_password.TestId("sa_password"));
         pwRow.Children.Add(_passwordShown);
         form.Children.Add(pwRow);
@@ -282,6 +285,7 @@ public sealed class SipAccountPage : PhonePage
     private static void Field(Panel into, string label, WpfTextBox box, string testId, string? hint = null)
     {
         into.Children.Add(Kit.Label(label));
+        (box.Parent as Panel)?.Children.Remove(box);
         box.TestId(testId);
         // The label is not bound to the box; screen readers need the name set explicitly.
         AutomationProperties.SetName(box, label);

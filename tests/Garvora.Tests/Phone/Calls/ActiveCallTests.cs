@@ -48,6 +48,13 @@ public class ActiveCallTests
     {
         using var phone = await CallSteps.AnsweredAsync();
         await phone.MoreAsync("call.translate");
+        // The language picker opens a second time.
+        for (var i = 0; i < 2; i++)
+        {
+            await Ui.Until(() => phone.Seen<Button>("translate-my-lang")?.IsEnabled == true);
+            Ui.Click(phone.Seen<Button>("translate-my-lang")!);
+            Ui.Click(phone.Seen<Button>("translate-picker-back")!);
+        }
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => Shown(phone, "translate-line"));

@@ -12,7 +12,7 @@ namespace Garvora.Tests.Phone.Settings;
 /// <summary>L1-L7: the no-cloud SIP mode, reached from the sign-in screen's "own SIP" button.</summary>
 public class SipModeTests
 {
-    /// <summary>Taps "own SIP" on the sign-in screen, fills the line form and taps "save and connect".</summary>
+    /// <summary>Taps "own SIP" on the sign-in screen, fills the line form (over TCP, which draws the form again) and taps "save and connect".</summary>
     static async Task<Garvora.Tests.Phone.Phone> OwnSipAsync(string domain, string password)
     {
         var phone = new Garvora.Tests.Phone.Phone();
@@ -21,6 +21,7 @@ public class SipModeTests
         await Ui.Until(() => phone.Find<TextBox>("sa_domain") is not null);
         phone.Find<TextBox>("sa_domain")!.Text = domain;
         phone.Find<TextBox>("sa_username")!.Text = "201";
+        phone.Find<RadioButton>("sa_transport_tcp")!.IsChecked = true;
         phone.Find<PasswordBox>("sa_password")!.Password = password;
         Ui.Click(phone.Find<Button>("sa_save")!);
         return phone;
