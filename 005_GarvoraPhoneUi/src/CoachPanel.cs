@@ -36,8 +36,9 @@ internal sealed class CoachPanel
         _shell = shell;
         _hub = ContactsHub.Of(shell);
         // Render runs on every assist change, even while the card is not hosted, so it must cope
-        // with a missing call or session.
-        _hub.Assist.Changed += Render;
+        // with a missing call or session. The session raises changes off the UI thread (a finished
+        // search): the render is posted to the shell's dispatcher.
+        _hub.Assist.Changed += () => WpfCompat.BeginInvoke(_shell.Dispatcher, Render);
         _query = new WpfTextBox { MinHeight = 32, MaxLength = 200 }.TestId("coach_query");
         AutomationProperties.SetName(_query, Strings.PhoneStrings.TipQuery);
         // Enter is marked handled so the key press stops at the query box after starting the

@@ -121,6 +121,11 @@ public class ActiveCallTests
                 new { type = "tip", callId = call, id = "tip-f15", title = "Tonight", answer = "Offer the terrace at 8 pm" });
             phone.Tap("coach_up");
             await Ui.Until(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains(PhoneStrings.ThanksFeedback));
+            // "Find a tip": the answer comes back off the UI thread.
+            phone.Tap("coach_find_tip");
+            phone.Find<TextBox>("coach_query")!.Text = "deposit";
+            phone.Tap("coach_search");
+            await Ui.Until(() => Ui.Texts(phone.Find<Control>(PhoneUiElement.CoachPanel.Id())).Contains("Tables for more than eight"));
         }
         finally { await ForgetConsentAsync(); }
     }
