@@ -177,6 +177,8 @@ public sealed class CommandLineTests : IDisposable
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(Path.Combine(dir, "window.png"))[..4]);
         var report = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "report.json")))!;
         Assert.Equal("Garvora Phone", (string?)report["geometry"]!["title"]);
+        // The window takes its height from the work area of the display's one screen (which Xvfb does not name primary): 90% of 900.
+        Assert.Equal(810, (double)report["geometry"]!["height"]!);
         Assert.False((bool)report["cef"]!["ok"]!);
         Assert.Contains(cefError, (string?)report["cef"]!["error"]);
     }

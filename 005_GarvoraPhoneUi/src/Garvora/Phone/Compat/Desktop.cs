@@ -21,11 +21,13 @@ public static class SystemParameters
     private static Window? _probe;
 
     /// <summary>
-    /// The primary screen's working area (without panels) in device-independent units. Read through
-    /// the main window; before there is one, through a window that is never shown.
+    /// The primary screen's working area (without panels) in device-independent units, or the first
+    /// screen's when the display names no primary (an X server without one). Read through the main
+    /// window; before there is one, through a window that is never shown.
     /// </summary>
     public static Rect WorkArea =>
-        ((Application.Current?.MainWindow ?? (_probe ??= new Window())).Screens?.Primary) is { } s
+        ((Application.Current?.MainWindow ?? (_probe ??= new Window())).Screens is { } screens
+            && (screens.Primary ?? screens.All.FirstOrDefault()) is { } s)
             ? s.WorkingArea.ToRect(s.Scaling)
             : default;
 }
