@@ -76,6 +76,10 @@ public sealed class PhoneApp : Avalonia.Application
             window.ShowFront(args);
         else
         {
+            // The desktop lifetime shows its MainWindow as it starts, once this method returns: a
+            // launch at login makes the window the main one only when the loop runs, still hidden.
+            desktop.MainWindow = null;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.MainWindow = window);
             window.StartHidden();
             Program.Log.Info("start",
                 "автозапуск — окно в трее, регистрация держится");

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
 using Garvora.Phone;
+using Garvora.Phone.Ui;
+using Garvora.Tests.Phone.Home;
 
 namespace Garvora.Tests.Phone.Start;
 
@@ -28,6 +31,8 @@ public sealed class CommandLineTests : IDisposable
                      ("XDG_STATE_HOME", ".local/state"), ("XDG_CACHE_HOME", ".cache"), ("XDG_RUNTIME_DIR", "run"), ("GARVORA_DATA_ROOT", "data") })
             start.Environment[k] = Path.Combine(_home, v);
         start.Environment["LANG"] = "de_DE.UTF-8";
+        // The call-host control port is held by the test process's own phones.
+        start.Environment.Remove("GARVORA_CALLHOST_PORT");
         var p = Process.Start(start)!;
         _started.Add(p);
         p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -158,12 +163,26 @@ public sealed class CommandLineTests : IDisposable
         Assert.Contains($" lang={shown} ", Log);
     }
 
-    [Fact] // A8
+    [AvaloniaFact] // A8: signed in with its place (an earlier start), a launch at login puts no window on the display
     public async Task An_autostart_launch_starts_hidden_in_the_tray()
     {
+        using var first = await PlacesTests.AtHomeAsync(new Garvora.Tests.Phone.Phone(Path.Combine(_home, "data")));
+        first.Window.Close();
+        first.Host.Dispose();
         Start(true, new StringBuilder(), "--autostart");
         await Until(() => Logged("автозапуск — окно в трее"));
+        await Task.Delay(2000); // the desktop lifetime shows its main window as its loop starts, right after that line
         Assert.Contains("autostart=True", Log);
+        Assert.Contains("IsUnMapped", Xwininfo(PhoneWindow.AppTitle));
+    }
+
+    /// <summary>What xwininfo (x11-utils) tells of the window with this title on the test's display.</summary>
+    private string Xwininfo(string title)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xwininfo", ["-display", Display(), "-name", title]) { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
     }
 
     [Theory] // A10: without the Chromium runtime the CEF check fails (4) and says why; --smoke-no-cef skips it (0)
