@@ -101,8 +101,9 @@ public sealed class LinuxDesktopShell : IDisposable
     /// Подключить оболочку к запущенному приложению: значок с меню («Открыть», свои пункты,
     /// автозапуск, «Выход») и закрытие окна в значок. Вызывается на потоке интерфейса.
     /// </summary>
+    /// <param name="exit">What «Выход» runs: the application's own exit steps, which end in <see cref="Quit"/>.</param>
     public void Attach(Application app, IClassicDesktopStyleApplicationLifetime desktop, Window window, Bitmap icon,
-        TrayTexts texts, IReadOnlyList<TrayItem> items, string title)
+        TrayTexts texts, IReadOnlyList<TrayItem> items, string title, Action exit)
     {
         _desktop = desktop;
         var menu = new NativeMenu();
@@ -124,7 +125,7 @@ public sealed class LinuxDesktopShell : IDisposable
         menu.Opening += (_, _) => autostart.IsChecked = Autostart.IsEnabled;
         menu.Add(autostart);
         menu.Add(new NativeMenuItemSeparator());
-        menu.Add(Item(texts.Exit, Quit));
+        menu.Add(Item(texts.Exit, exit));
 
         var tray = new TrayIcon { Icon = new WindowIcon(icon), ToolTipText = title, Menu = menu };
         tray.Clicked += (_, _) => Open();

@@ -53,7 +53,7 @@ public sealed class PhoneApp : Avalonia.Application
             Autostart = Garvora.Phone.Strings.PhoneStrings.WinAutostart,
             ConcealedTitle = Garvora.Phone.Ui.PhoneWindow.AppTitle,
             ConcealedBody = Garvora.Phone.Strings.PhoneStrings.WinTrayHint,
-        }, [Garvora.Phone.Ui.PhoneTray.EndCallsItem(() => host.Engine?.HangupAll())], Garvora.Phone.Ui.PhoneWindow.AppTitle);
+        }, [Garvora.Phone.Ui.PhoneTray.EndCallsItem(() => host.Engine?.HangupAll())], Garvora.Phone.Ui.PhoneWindow.AppTitle, window.Exit);
 
         // Повторный запуск и переход по ссылке — в уже открытое окно.
         shell.Launched += req =>

@@ -1,10 +1,16 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Garvora.Core.Support;
+using Garvora.Phone;
 using Garvora.Phone.Compat;
+using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
+using Garvora.Platform.Linux.Desktop;
+using Garvora.Tests.Phone.Start;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Intercom;
@@ -65,7 +71,12 @@ public class StandTests
             Pin(stand, "2468");
             Assert.Equal(WindowState.FullScreen, stand.WindowState);
 
-            phone.Window.Exit();
+            // Exit in the tray, which PhoneApp joins to the window's exit (the tray sits on a window of its own, which
+            // it keeps from closing: the phone's closes when the test ends).
+            using var desk = LinuxDesktopShell.Start(Program.Identity, [], NullCoreLog.Instance, out _, claim: false)!;
+            DesktopPhone.AttachTray(desk, new Window(), phone.Window.Exit, []);
+            ((INativeMenuItemExporterEventsImplBridge)TrayIcon.GetIcons(Application.Current!)!.Single().Menu!.Items
+                .OfType<NativeMenuItem>().Single(i => i.Header == PhoneStrings.WinTrayExit)).RaiseClicked();
             await Ui.Until(() => Ui.Find<PasswordBox>(stand, "icom-point-pin-field") is not null);
             Pin(stand, "1111");
             Assert.Equal("Wrong PIN. 4 tries left.", Ui.Find<TextBlock>(stand, "icom-point-pin-error")?.Text);

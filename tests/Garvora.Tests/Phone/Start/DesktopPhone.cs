@@ -34,14 +34,18 @@ internal sealed class DesktopPhone : IDisposable, ICoreLog
         Shell = LinuxDesktopShell.Start(Program.Identity, [], this, out _, claim: false)!;
         Host = new PhoneHost(layout, this) { Desktop = Shell, SipTrace = sipTrace };
         Window = new PhoneWindow(Host, this);
-        Shell.Attach(Application.Current!, new ClassicDesktopStyleApplicationLifetime(), Window,
+        AttachTray(Shell, Window, Window.Exit, [new TrayItem("tray-end", PhoneStrings.End, () => Host.Engine?.HangupAll()) { Visible = false }]);
+        Window.ShowFront([]);
+    }
+
+    /// <summary>The shell's tray on the window, as PhoneApp attaches it; its Exit runs <paramref name="exit"/> (PhoneApp: the window's).</summary>
+    internal static void AttachTray(LinuxDesktopShell shell, Window window, Action exit, IReadOnlyList<TrayItem> items) =>
+        shell.Attach(Application.Current!, new ClassicDesktopStyleApplicationLifetime(), window,
             new Bitmap(AssetLoader.Open(new Uri("avares://garvora-phone/Assets/garvora-phone.png"))), new()
             {
                 Open = PhoneStrings.WinTrayOpen, Exit = PhoneStrings.WinTrayExit, Autostart = PhoneStrings.WinAutostart,
                 ConcealedTitle = PhoneWindow.AppTitle, ConcealedBody = PhoneStrings.WinTrayHint,
-            }, [new TrayItem("tray-end", PhoneStrings.End, () => Host.Engine?.HangupAll()) { Visible = false }], PhoneWindow.AppTitle);
-        Window.ShowFront([]);
-    }
+            }, items, PhoneWindow.AppTitle, exit);
 
     public void Write(CoreLogLevel level, string category, string message, Exception? error = null) =>
         Lines.Enqueue($"{category}: {message}");
