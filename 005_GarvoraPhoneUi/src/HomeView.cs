@@ -33,8 +33,8 @@ public sealed class HomeView : UserControl, IScreenHeader
         // Subscriptions live only while the view is loaded, so a detached view is never
         // re-rendered. _mwiEngine keeps the engine that was subscribed, so Unloaded detaches from
         // that same instance even if Host.Engine has changed.
-        Loaded += (_, _) => { shell.Data.Changed += Render; _mwiEngine = shell.Host.Engine; if (_mwiEngine is not null) _mwiEngine.MwiChanged += OnMwi; Render(); };
-        Unloaded += (_, _) => { shell.Data.Changed -= Render; if (_mwiEngine is not null) _mwiEngine.MwiChanged -= OnMwi; _mwiEngine = null; };
+        Loaded += (_, _) => { shell.Data.Changed += OnData; _mwiEngine = shell.Host.Engine; if (_mwiEngine is not null) _mwiEngine.MwiChanged += OnMwi; Render(); };
+        Unloaded += (_, _) => { shell.Data.Changed -= OnData; if (_mwiEngine is not null) _mwiEngine.MwiChanged -= OnMwi; _mwiEngine = null; };
     }
 
     public PhoneScreen Screen => PhoneScreen.Home;
@@ -42,8 +42,29 @@ public sealed class HomeView : UserControl, IScreenHeader
     public Action? HeaderAction(PhoneScreenAction a) =>
         a.Action == "settings" ? _shell.OpenSettings : null;
 
+    /// <summary>The shell's data Home is drawn from, as one value compared field by field.</summary>
+    object Drawn()
+    {
+        var d = _shell.Data;
+        return (d.Extension, d.ExtensionNote, d.PresenceRowInput(), d.Directory, d.AaAbsentShown, d.LastError,
+            string.Join(",", d.Pending.Select(p => p.Id + p.State)));
+    }
+
+    object? _drawn;
+
+    /// <summary>
+    /// The shell's data changes on every read, the call log's follow-up reads after a call (every
+    /// few seconds) included; Home is drawn again only when what it is drawn from changed, so its
+    /// scroll stays where the user left it.
+    /// </summary>
+    void OnData()
+    {
+        if (!Equals(Drawn(), _drawn)) Render();
+    }
+
     void Render()
     {
+        _drawn = Drawn();
         // Every render rebuilds the whole column from the screen's block list.
         _body.Children.Clear();
         var blocks = PhoneScreens.Blocks(Screen).ToList();

@@ -20,6 +20,12 @@ public class HomeTests
         Assert.NotEmpty(phone.Find<TextBlock>("presence-line")!.Text!);
         foreach (var id in new[] { "bottom-nav", "presence-buttons", "home-favorites", "choose_colleagues", "hours-card", "plan-entry", "readiness-action" })
             Assert.NotNull(phone.Find<Control>(id));
+        // A read of the call log (as after every call) leaves Home as drawn.
+        var data = PlacesTests.Shell(phone.Window).Data;
+        await Ui.Until(() => data is { Extension: not null, Directory: not null, Log: not null } && phone.Find<Control>("home_pbx") is not null);
+        var pbx = phone.Find<Control>("home_pbx");
+        await data.RefreshLogAsync();
+        Assert.Same(pbx, phone.Find<Control>("home_pbx"));
     }
 
     [AvaloniaFact]
