@@ -38,7 +38,7 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         // under way.
         var usable = !now.Stale && !busy;
 
-        var body = new StackPanel { Width = 480, Margin = new Thickness(0, 0, 16, 0) };
+        var body = new StackPanel { MaxWidth = 480, Margin = new Thickness(0, 0, 16, 0) };
 
         // Header: what it is, its name, badges.
         var head = new DockPanel();

@@ -50,6 +50,10 @@ public class HomeTests
         var texts = Ui.All<TextBlock>(Ui.Find<Control>(PlacesTests.Dialogs(phone.Window).OfType<DeviceDetailsDialog>().Single(), "device_connection")!).Select(t => t.Text).ToList();
         Assert.DoesNotContain(PhoneStrings.DevicesNoLastSeen, texts);
         Assert.DoesNotContain(PhoneStrings.DevicesUnknownState, texts);
+        // The whole body shows in the phone's narrow window.
+        var body = Ui.All<ScrollViewer>(PlacesTests.Dialogs(phone.Window).OfType<DeviceDetailsDialog>().Single()).First();
+        await Ui.Until(() => body.Viewport.Width > 0);
+        Assert.True(body.Extent.Width <= body.Viewport.Width, $"{body.Extent.Width} > {body.Viewport.Width}");
     }
 
     [AvaloniaFact]
