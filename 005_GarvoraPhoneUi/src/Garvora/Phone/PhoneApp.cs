@@ -53,7 +53,7 @@ public sealed class PhoneApp : Avalonia.Application
             Autostart = Garvora.Phone.Strings.PhoneStrings.WinAutostart,
             ConcealedTitle = Garvora.Phone.Ui.PhoneWindow.AppTitle,
             ConcealedBody = Garvora.Phone.Strings.PhoneStrings.WinTrayHint,
-        }, [Garvora.Phone.Ui.PhoneTray.EndCallsItem(() => host.Engine?.HangupAll())], Garvora.Phone.Ui.PhoneWindow.AppTitle);
+        }, [Garvora.Phone.Ui.PhoneTray.EndCallsItem(() => host.Engine?.HangupAll())], Garvora.Phone.Ui.PhoneWindow.AppTitle, window.Exit);
 
         // Повторный запуск и переход по ссылке — в уже открытое окно.
         shell.Launched += req =>
@@ -76,6 +76,10 @@ public sealed class PhoneApp : Avalonia.Application
             window.ShowFront(args);
         else
         {
+            // The desktop lifetime shows its MainWindow as it starts, once this method returns: a
+            // launch at login makes the window the main one only when the loop runs, still hidden.
+            desktop.MainWindow = null;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => desktop.MainWindow = window);
             window.StartHidden();
             Program.Log.Info("start",
                 "автозапуск — окно в трее, регистрация держится");

@@ -63,6 +63,13 @@ public class ActiveCallTests
         var a = phone.Host.Connector.Account!;
         var mine = CallTranslateLanguages.ByCode((await phone.Host.Api.MyTranslateLangAsync(a.OwnerId, a.LocationId)).Effective)!;
         await phone.MoreAsync("call.translate");
+        // The language picker opens a second time.
+        for (var i = 0; i < 2; i++)
+        {
+            await Ui.Until(() => phone.Seen<Button>("translate-my-lang")?.IsEnabled == true);
+            Ui.Click(phone.Seen<Button>("translate-my-lang")!);
+            Ui.Click(phone.Seen<Button>("translate-picker-back")!);
+        }
         await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
         // "My language" starts as my translation language (F20).
         await Ui.Until(() => Ui.Texts(phone.Seen<Control>("translate-my-lang")) is var t && (t.Contains(mine.NameEn) || t.Contains(mine.SelfName)));
@@ -139,6 +146,11 @@ public class ActiveCallTests
             phone.Tap("coach_up");
             await Ui.Until(() => Coach().Contains(PhoneStrings.ThanksFeedback));
             Assert.DoesNotContain("Before this call", Coach());
+            // "Find a tip": the answer comes back off the UI thread.
+            phone.Tap("coach_find_tip");
+            phone.Find<TextBox>("coach_query")!.Text = "deposit";
+            phone.Tap("coach_search");
+            await Ui.Until(() => Coach().Contains("Tables for more than eight"));
             string Work() => Ui.Texts(phone.Find<Control>("call_work"));
             phone.Tap("call_take_on");
             await Ui.Until(() => phone.Find<Button>("call_take_on") is null);
