@@ -64,6 +64,12 @@ static class Calls
         return st;
     }
 
+    /// <summary>
+    /// The plain-http address the recordings are served from, where the stand-in also listens on one: the
+    /// player (GStreamer, through GnuTLS) trusts only the system's certificates, not the development one.
+    /// </summary>
+    public static string? MediaRoot;
+
     private static JsonObject Recording(X x, JsonObject row)
     {
         if (!row.Bo("recorded")) throw new ApiError(404, "not_recorded", "the call was not recorded");
@@ -71,7 +77,7 @@ static class Calls
         return new JsonObject
         {
             ["state"] = "done", ["durationSec"] = Math.Min(row.L("talkSec") ?? 0, 30),
-            ["audioUrl"] = $"{req.Scheme}://{req.Host}/v1/phone/media/{Uri.EscapeDataString(row.S("callId")!)}.wav",
+            ["audioUrl"] = $"{MediaRoot ?? $"{req.Scheme}://{req.Host}"}/v1/phone/media/{Uri.EscapeDataString(row.S("callId")!)}.wav",
             ["ownTranscript"] = false, ["where"] = null, ["access"] = null,
             ["transcript"] = TextState(row, "transcript").C(), ["summary"] = TextState(row, "summary").C(),
         };

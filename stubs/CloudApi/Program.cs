@@ -44,6 +44,7 @@ app.MapGet("/v1/phone/ping", () => Results.Json(new { ok = true }));
 app.MapFallback(http => Api.WriteError(http, new ApiError(404, "not_found", http.Request.Method + " " + http.Request.Path)));
 
 await app.StartAsync();
+Calls.MediaRoot = app.Urls.FirstOrDefault(u => u.StartsWith("http://", StringComparison.Ordinal));
 Console.WriteLine("garvora-cloud listening on " + string.Join(" ", app.Urls));
 await app.WaitForShutdownAsync();
 

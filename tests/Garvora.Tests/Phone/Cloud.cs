@@ -30,7 +30,7 @@ public sealed class Cloud : IAsyncLifetime
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
         var dll = Path.Combine(repo, "stubs/CloudApi/bin", config, "net10.0/Garvora.Stubs.CloudApi.dll");
         CallHostPort = FreePort();
-        var start = new ProcessStartInfo("dotnet", [dll, "--urls", "https://127.0.0.1:0"])
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", "https://127.0.0.1:0;http://127.0.0.1:0"])
         {
             RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
@@ -41,7 +41,7 @@ public sealed class Cloud : IAsyncLifetime
         while (await _process.StandardOutput.ReadLineAsync() is { } line)
             if (line.StartsWith("garvora-cloud listening on ", StringComparison.Ordinal))
             {
-                Root = line["garvora-cloud listening on ".Length..].Split(' ')[0];
+                Root = line["garvora-cloud listening on ".Length..].Split(' ').First(u => u.StartsWith("https://", StringComparison.Ordinal));
                 break;
             }
         if (Root.Length == 0) throw new InvalidOperationException("the cloud stand-in did not start");
