@@ -63,7 +63,7 @@ public class SessionTests
     public async Task A_session_the_cloud_ended_ends_at_the_first_refused_request()
     {
         using var own = new OwnPhone();
-        await PlacesTests.HomeAsync(own.Window, "boris@garvora.test", "garvora-boris");
+        await PlacesTests.HomeAsync(own.Window, "anna@garvora.test", "garvora-anna");
         await Cloud.StubAsync("revoke-session", new { sid = Jwt.Claim(own.Host.Auth.Sessions.LastKnownIdToken, "sid") });
         await own.Host.Connector.VerifyAsync();
         await Ui.Until(() => Ui.Find<TextBox>(own.Window, "sign-in-email") is not null);
