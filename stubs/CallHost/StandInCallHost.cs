@@ -14,8 +14,9 @@ namespace Garvora.Stubs.CallHost;
 /// answer on any path); a dialled number ending in 0 is busy (486), in 9 rings unanswered, any
 /// other is answered after <see cref="RingFor"/>; "*43" answers at once. Incoming calls arrive
 /// through <see cref="Ring"/>, the far end hangs up through <see cref="HangUpFarEnd"/>. What the phone
-/// does with a call the PBX rang (answer, decline, hang up, transfer) goes to the PBX, the cloud
-/// stand-in at <c>GARVORA_API_ROOT</c>, as it would over SIP (<see cref="Tell"/>).
+/// does with a call the PBX rang (answer, decline, hang up, transfer) and a line registering or
+/// unregistering go to the PBX, the cloud stand-in at <c>GARVORA_API_ROOT</c>, as it would over SIP
+/// (<see cref="Tell"/>, <see cref="Report"/>).
 /// </summary>
 public sealed class StandInCallHost : ISipMediaHost
 {
@@ -49,6 +50,7 @@ public sealed class StandInCallHost : ISipMediaHost
         else
         {
             _lines[lineKey] = account;
+            Report("registration", new { user = account.Username, registered = true });
             Raise(new SipUaEvent.Registration(lineKey, SipUaRegistrationState.Registered, 200, "OK", path));
         }
     });
@@ -57,7 +59,7 @@ public sealed class StandInCallHost : ISipMediaHost
     {
         foreach (var (call, line) in _lineOfCall)
             if (line == lineKey) { Tell(call, "ended"); Forget(call); }
-        _lines.TryRemove(lineKey, out _);
+        Drop(lineKey);
     }
 
     public void Invite(string lineKey, string callId, string target, IReadOnlyDictionary<string, string>? headers)
@@ -206,6 +208,7 @@ public sealed class StandInCallHost : ISipMediaHost
     public void Dispose()
     {
         foreach (var call in _lineOfCall.Keys) Tell(call, "ended");
+        foreach (var line in _lines.Keys) Drop(line);
         lock (Hosts)
         {
             if (!Hosts.Remove(this) || Hosts.Count > 0) return;
@@ -276,21 +279,38 @@ public sealed class StandInCallHost : ISipMediaHost
 
     /// <summary>
     /// The PBX sees what the phone does with a call it rang (<paramref name="what"/>: answered, declined,
-    /// ended, transferred): POST <c>{GARVORA_API_ROOT}/_stub/call-event</c> {"callId","hostCallId","event","user"},
-    /// one after another in the order they happen. Calls the PBX did not ring are not told.
+    /// ended, transferred): <c>call-event</c> {"callId","hostCallId","event","user"}. Calls the PBX did not ring are not told.
     /// </summary>
     private void Tell(string callId, string what)
     {
-        if (!_pbxOf.TryGetValue(callId, out var pbx) || Environment.GetEnvironmentVariable(Brands.ApiRootVariable) is not { Length: > 0 } root) return;
-        var body = JsonSerializer.Serialize(new
+        if (!_pbxOf.TryGetValue(callId, out var pbx)) return;
+        Report("call-event", new
         {
             callId = pbx, hostCallId = callId, @event = what,
             user = _lineOfCall.TryGetValue(callId, out var line) && _lines.TryGetValue(line, out var a) ? a.Username : null,
         });
+    }
+
+    /// <summary>The line unregisters; the PBX hears it (<c>registration</c>) once no phone of this process is registered as its user.</summary>
+    private void Drop(string lineKey)
+    {
+        if (!_lines.TryRemove(lineKey, out var a)) return;
+        lock (Hosts)
+            if (!Hosts.Any(h => h._lines.Values.Any(l => l.Username == a.Username))) Report("registration", new { user = a.Username, registered = false });
+    }
+
+    /// <summary>
+    /// Tells the PBX what it sees over SIP: POST <c>{GARVORA_API_ROOT}/_stub/{control}</c>, one after another in
+    /// the order they happen.
+    /// </summary>
+    private static void Report(string control, object value)
+    {
+        if (Environment.GetEnvironmentVariable(Brands.ApiRootVariable) is not { Length: > 0 } root) return;
+        var body = JsonSerializer.Serialize(value);
         lock (Hosts)
             s_told = s_told.ContinueWith(async _ =>
             {
-                try { (await Pbx.PostAsync(root.TrimEnd('/') + "/_stub/call-event", new StringContent(body, System.Text.Encoding.UTF8, "application/json"))).Dispose(); }
+                try { (await Pbx.PostAsync(root.TrimEnd('/') + "/_stub/" + control, new StringContent(body, System.Text.Encoding.UTF8, "application/json"))).Dispose(); }
                 catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
             }, TaskScheduler.Default).Unwrap();
     }

@@ -22,7 +22,17 @@ static class Coach
         var log = p.Place.Arr("coachLog");
         log.Add(frame.C());
         while (log.Count > 500) log.RemoveAt(0);
-        Hub.Publish("coach:" + p.Topic, frame);
+        foreach (var s in Hub.All.Where(s => s.Topic == "coach:" + p.Topic)) s.Send(For(frame, s.Sub));
+    }
+
+    /// <summary>A frame as the person <paramref name="sub"/> gets it: a claim's work frame says whether the claim is theirs (<c>mine</c>).</summary>
+    public static JsonObject For(JsonObject frame, string? sub)
+    {
+        if (!frame.ContainsKey("_claimer")) return frame;
+        var f = frame.DeepClone().AsObject();
+        f["mine"] = sub is not null && f.S("_claimer") == sub;
+        f.Remove("_claimer");
+        return f;
     }
 
     private static JsonObject Consent(JsonObject me)
@@ -132,7 +142,7 @@ static class Coach
                 throw new ApiError(409, "taken", "a colleague took the work", new JsonObject { ["takenBy"] = held.S("name") });
             else claims[callId] = new JsonObject { ["sub"] = x.Sub, ["name"] = x.B("name") ?? x.Me.S("name") };
             var takenBy = claims[callId]?.S("name");
-            Coach.Publish(p, new JsonObject { ["type"] = "work", ["callId"] = callId, ["takenBy"] = takenBy, ["mine"] = false });
+            Coach.Publish(p, new JsonObject { ["type"] = "work", ["callId"] = callId, ["takenBy"] = takenBy, ["_claimer"] = claims[callId]?.S("sub") });
             return new JsonObject { ["takenBy"] = takenBy };
         });
         app.Post(P + "/wish", x =>

@@ -73,7 +73,7 @@ static class Pa
                 case "coach.frames":
                     var since = a.L("since") ?? 0;
                     var frames = p.Place.Arr("coachLog").Objs().Where(f => f.L("seq") > since).ToList();
-                    return new JsonObject { ["frames"] = frames.Select(f => f.C()).ToArr(), ["seq"] = frames.Select(f => f.L("seq") ?? 0).DefaultIfEmpty(since).Max() };
+                    return new JsonObject { ["frames"] = frames.Select(f => Coach.For(f, x.Sub).C()).ToArr(), ["seq"] = frames.Select(f => f.L("seq") ?? 0).DefaultIfEmpty(since).Max() };
                 case "journal.recording":
                     var row = p.Place.Arr("calls").Objs().FirstOrDefault(r => (r.S("paRef") ?? r.S("callId")) == a.S("ref"));
                     // A row with "_paFile": false was recorded in the cloud only: the PBX keeps no file of it.
@@ -116,7 +116,6 @@ static class Pa
             var p = Places.Of(x);
             var op = Places.MyOp(x, p);
             var device = Places.Devices(p, op).FirstOrDefault(d => d.S("deviceId") == deviceId) ?? throw new ApiError(404, "not_found", "no such device");
-            device.Arr("history").Add(new JsonObject { ["at"] = Store.Iso(Store.Now), ["kind"] = "check", ["detail"] = "line check call" });
             answer = new JsonObject { ["commandId"] = Store.NewId("cmd"), ["ringPlan"] = Places.RingPlan(op, device.S("connectionId")!) };
         }
         var (status, _) = await Calls.ToCallHost("ring", new JsonObject

@@ -365,7 +365,7 @@ static class Pbx
                     ["runs"] = reports.Where(r => r["body"]?["check"] is JsonObject).Select(r => (JsonNode?)new JsonObject
                     {
                         ["at"] = r.S("at"), ["ok"] = Reports.Problems(r).Count == 0, ["kind"] = r["body"]!["check"].S("mode") ?? "check",
-                        ["detail"] = string.Join(", ", Reports.Problems(r).Select(pr => pr.S("code"))),
+                        ["detail"] = Reports.Problems(r).Count == 0 ? null : string.Join(", ", Reports.Problems(r).Select(pr => pr.S("code"))),
                     }).ToArr(),
                 },
                 ["stability"] = new JsonObject
@@ -632,7 +632,6 @@ static class Pbx
             case "device.diag":
             {
                 var d = Device(p, b.S("connectionId"));
-                d.Arr("history").Add(new JsonObject { ["at"] = Store.Iso(Store.Now), ["kind"] = "check", ["detail"] = "check requested" });
                 d["checkRequestedAt"] = Store.Iso(Store.Now);
                 // A phone still connected here (the lookup found it) and not turned off answers with a run of what the PBX knows of it;
                 // a turned-off one never answers, and the check times out.

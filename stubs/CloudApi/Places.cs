@@ -595,6 +595,24 @@ static class Places
             }
             return new JsonObject { ["reason"] = reason, ["devices"] = devices.Count };
         }, anon: true);
+
+        // The call host tells that a SIP line registered or unregistered ({user, registered}), as the PBX sees it over SIP:
+        // the device that logs in as that user is online or not (since when, its registration history: the last 20), and the board follows.
+        app.Post("/_stub/registration", x =>
+        {
+            var reg = x.Body.Bo("registered");
+            foreach (var (owner, place) in Store.AllPlaces())
+                foreach (var d in place.Arr("devices").Objs().Where(d => d.S("sipUser") == x.B("user") && d.Bo("registered") != reg))
+                {
+                    d["registered"] = reg;
+                    if (reg) d["registeredAt"] = Store.Iso(Store.Now);
+                    var history = d.Arr("history");
+                    history.Add(new JsonObject { ["at"] = Store.Iso(Store.Now), ["kind"] = reg ? "registered" : "unregistered" });
+                    while (history.Count > 20) history.RemoveAt(0);
+                    Board.Changed(new PlaceRef(owner, place));
+                }
+            return new JsonObject { ["user"] = x.B("user"), ["registered"] = reg };
+        }, anon: true);
     }
 
     /// <summary>Takes a device and its connection off the place; a loss reason is what its status answers afterwards.</summary>

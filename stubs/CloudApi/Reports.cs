@@ -54,7 +54,6 @@ static class Reports
             var reports = p.Place.Arr("deviceReports");
             reports.Add(report);
             Store.Recorded("reports").Add(new JsonObject { ["kind"] = "device", ["owner"] = p.OwnerId, ["location"] = p.LocationId, ["report"] = report.C() });
-            device.Arr("history").Add(new JsonObject { ["at"] = report.S("at"), ["kind"] = "report", ["detail"] = x.B("reason") });
             return new JsonObject
             {
                 ["supportCode"] = SupportCode(device),

@@ -111,11 +111,6 @@ static class Hub
 {
     public static readonly List<Sock> All = [];
 
-    public static void Publish(string topic, JsonNode frame)
-    {
-        foreach (var s in All.Where(s => s.Topic == topic)) s.Send(frame.C());
-    }
-
     public static void Refresh(string topic)
     {
         foreach (var s in All.Where(s => s.Topic == topic)) s.Send(s.View?.Invoke());

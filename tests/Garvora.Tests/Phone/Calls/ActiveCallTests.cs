@@ -142,6 +142,9 @@ public class ActiveCallTests
             string Work() => Ui.Texts(phone.Find<Control>("call_work"));
             phone.Tap("call_take_on");
             await Ui.Until(() => phone.Find<Button>("call_take_on") is null);
+            // The claim's own work frame, heard after it, leaves the work this phone's (not "Dana Demo is already handling it").
+            await PushUntilAsync(() => Coach().Contains("Note the allergy"), new { type = "tip", callId = call, id = "tip-f15-work", answer = "Note the allergy" });
+            Assert.Contains(PhoneStrings.TakenOn, Work());
             phone.Tap("call_end");
             var next = await phone.RingAsync("+4915112345679");
             await Ui.Until(() => phone.Find<Button>("call_answer") is not null);

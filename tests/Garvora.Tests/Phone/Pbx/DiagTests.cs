@@ -69,7 +69,10 @@ public class DiagTests
     private static async Task<Pm> DeviceAsync()
     {
         var pm = await DiagAsync();
-        await pm.Click(await pm.RowWith("pm_diag_phone_", "101 · Dana Demo"));
+        // This phone, registered, is no problem phone: it is reached through all staff and its person, 101.
+        await pm.Click("pm_diag_phones_all");
+        await pm.Click("pm_staff_row_101");
+        await pm.Click("pm_staff_card_device_" + pm.Phone.Host.Connector.Account!.ConnectionId);
         await pm.Wait<Control>("pm_device_verdict");
         return pm;
     }
@@ -90,6 +93,10 @@ public class DiagTests
         await Ui.Until(() => pm.Find<Button>("pm-device-diag") is { IsEffectivelyEnabled: true }, 40000);
         Assert.Null(pm.Find<Control>("pm_device_diag_timeout"));
         Assert.Null(pm.Find<Control>("pm_device_runs_empty"));
+        // A run without problems reads "<time> · Works", with no detail dot after it.
+        Assert.DoesNotMatch(@" · (\||$)", Ui.Texts(pm.Find<Control>("pm_device_runs")));
+        // The check is no registration event of the PBX's: its connection history shows no failed connection.
+        Assert.DoesNotContain(PhoneStrings.PmDevRegFailed, Ui.Texts(pm.Find<Control>("pm_device_stability")));
     }
 
     [AvaloniaFact]

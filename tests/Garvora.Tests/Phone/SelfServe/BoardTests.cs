@@ -51,6 +51,9 @@ public class BoardTests
         await Ui.Until(() => Ui.Find<Control>(w, "console.queue.600") is not null);
         Assert.Contains("Anna Berg", Ui.Texts(Ui.Find<Control>(w, "board-console-operators")!));
         Assert.Contains("Reservations", Ui.Texts(Ui.Find<Control>(w, "console.queue.600")!));
+        // This phone's registered line (the PBX hears it register) keeps its person, 101, from showing offline.
+        await Ui.Until(() => phone.Host.Engine?.Line.Registered == true
+            && Ui.Find<Control>(w, "console.operator.101") is { } me && !Ui.Texts(me).Contains(PhoneStrings.PresenceOffline));
         Assert.DoesNotContain(Ui.All<Button>(w), b => b.TestIdOf()?.StartsWith("console.act.") == true && b.Content as string == "Summary");
         // "Help with the queue" under the summary names no queue: all of them.
         Ui.Click(Ui.Find<Button>(w, PhoneUiElements.Id(PhoneUiElement.BoardConsoleReserve))!);
