@@ -13,11 +13,14 @@ internal static class IcomUi
     /// <summary>Home's intercom row opens the intercom hub page.</summary>
     public static async Task<PhoneShell> HubAsync(Phone phone)
     {
-        var shell = await ShellAsync(phone);
+        await ShellAsync(phone);
         await Ui.Until(() => phone.Find<Button>("control-cic-home-row") is not null);
         Ui.Click(phone.Find<Button>("control-cic-home-row")!);
         // With a conversation of this person's still open, the row opens it on top of the hub: back to the hub.
-        await Ui.Until(() => shell.Pages.Pages.Any(p => p is IntercomHubPage));
+        // The window's shell of now: a session kept from an earlier run gets a new one when the cloud gives its line anew.
+        PhoneShell Shell() => Ui.All<PhoneShell>(phone.Window).First();
+        await Ui.Until(() => Shell().Pages.Pages.Any(p => p is IntercomHubPage));
+        var shell = Shell();
         while (shell.Pages.Top is not IntercomHubPage) shell.Pages.Pop(shell.Pages.Top!);
         await Ui.Until(() => phone.Find<Control>("icom-hub") is not null);
         return shell;

@@ -129,7 +129,12 @@ public class StandTests
         }
         finally
         {
-            stand.Close();
+            // Leaves the stand from its service menu: the cloud forgets it, as a paired stand shows no code to the next test.
+            stand.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-service-leave") is not null);
+            Ui.Click(Ui.Find<Button>(stand, "icom-point-service-leave")!);
+            await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-leave-yes") is not null);
+            Ui.Click(Ui.Find<Button>(stand, "icom-point-leave-yes")!);
             await Ui.Until(() => Stand() is null);
         }
     }
