@@ -97,7 +97,7 @@ static class Pbx
             ["rev"] = pbx.L("rev") ?? 0, ["phoneCode"] = pbx.Bo("phoneCode"), ["timezone"] = p.Place.S("timezone"),
             ["routingNow"] = new JsonObject
             {
-                ["closed"] = Closed(p), ["reason"] = pbx["closed"] is JsonValue ? "manual" : Closed(p) ? "hours" : null, ["timezone"] = p.Place.S("timezone"),
+                ["closed"] = Closed(p), ["reason"] = pbx["closed"] is JsonValue ? "manual" : Closed(p) ? "schedule" : null, ["timezone"] = p.Place.S("timezone"),
             },
             ["trunks"] = pbx.Arr("trunks").Objs().Select(t => (JsonNode?)TrunkView(t)).ToArr(),
             ["lines"] = pbx["lines"].C() ?? new JsonArray(),
@@ -119,12 +119,13 @@ static class Pbx
         };
     }
 
-    /// <summary>Where a line's calls go now, in words.</summary>
-    private static string Goes(PlaceRef p, JsonObject line)
+    /// <summary>Where a line's calls go now: a name or a number, "all" or "voicemail"; null where they reach nobody.</summary>
+    private static string? Goes(PlaceRef p, JsonObject line)
     {
         var rule = p.Pbx.Arr("rules").Objs().FirstOrDefault(r => r.S("lineId") == line.S("id") && r.Bo("enabled", true));
-        if (rule is null) return "nobody";
-        if (Closed(p) && rule["simple"]?["afterHours"].S("kind") is { } after and not "same") return after;
+        if (rule is null) return null;
+        if (Closed(p) && rule["simple"]?["afterHours"] is { } after && after.S("kind") is { } kind and not "same")
+            return kind switch { "forward" => after.S("number"), "hangup" => null, _ => kind };
         var who = rule["simple"]?["who"];
         return who.S("kind") switch
         {
@@ -153,7 +154,7 @@ static class Pbx
             ["objectId"] = d.S("connectionId"), ["operatorId"] = d.S("operatorId"),
         }));
         var goes = new JsonObject();
-        foreach (var l in lines) goes[l.S("id")!] = Goes(p, l);
+        foreach (var l in lines) if (Goes(p, l) is { } to) goes[l.S("id")!] = to;
         var server = p.Pbx.Obj("server");
         var rights = new JsonObject();
         if (!Places.IsOwner(x.Me, p.OwnerId)) rights["rules.translateRu"] = "pmWhyOwnerOnly";
@@ -445,7 +446,7 @@ static class Pbx
             };
             return new JsonObject
             {
-                ["closed"] = closed ? p.Pbx["closed"] is JsonValue ? "manual" : "hours" : null,
+                ["closed"] = closed ? p.Pbx["closed"] is JsonValue ? "manual" : "schedule" : null,
                 ["skipped"] = rules.Where(r => !r.Bo("enabled", true)).Select(r => (JsonNode?)new JsonObject { ["ruleId"] = r.S("id"), ["reason"] = "pmSrOff" }).ToArr(),
                 ["matched"] = matched?.S("id"), ["result"] = who,
                 ["nobody"] = who.S("kind") is "staff" or "group" or "all" && targets.All(o => Places.Presence(p, o).Presence is "offline" or "dnd"),

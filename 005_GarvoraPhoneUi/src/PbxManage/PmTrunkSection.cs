@@ -405,6 +405,7 @@ internal sealed class PmTrunkSection
         try
         {
             await Api.SendAsync("trunk.update", scope, body, v.Trunk.Id, _canon?.Rev, null, null, invalidate: true);
+            StartCheck();
             _host.Toast(SsText.T("pmSaved"));
             if (_editPage is not null) _host.Back();
             await LoadAsync();

@@ -127,7 +127,7 @@ public static class IntercomGuest
     {
         "intercom_off" => (owner ? "CtrIcWhyOff" : "CtrIsOffAskOwner", null),
         "suspicious" => ("CtrIcGuestSilent", null),
-        "guest_off" => ("CtrIcGuestPolicy", owner ? "CtrIsOffAskOwner" : null),
+        "guest_off" => ("CtrIcGuestOff", null),
         "offline" => ("CtrIcNoServer", null),
         _ => ("CtrUnavailable", owner ? "CtrIcGuestPolicy" : null),
     };

@@ -150,15 +150,16 @@ public sealed class CallbackTaskService(PhoneApi api, TaskOutbox outbox, Func<Ph
             ? Outbox.Submit(PhoneApi.NewRequestId(), s, a.OwnerId, null, @case)
             : Task.FromResult<CallbackCaseResult>(new CallbackCaseResult.Rejected("no_place"));
 
-    /// <summary>Changes a task's name and comment, at the revision the user saw.</summary>
-    public Task<CallbackCaseResult> EditContentAsync(PhoneCallback c, CallbackTaskEdit edit)
+    /// <summary>Changes a task's name and comment, at the revision the user saw; the list is read again after it.</summary>
+    public async Task<CallbackCaseResult> EditContentAsync(PhoneCallback c, CallbackTaskEdit edit)
     {
-        if (account() is not { } a || sub() is not { } s)
-            return Task.FromResult<CallbackCaseResult>(new CallbackCaseResult.Rejected("no_place"));
+        if (account() is not { } a || sub() is not { } s) return new CallbackCaseResult.Rejected("no_place");
         var @case = new JsonObject { ["rev"] = c.Rev };
         if (edit.Name is not null) @case["name"] = edit.Name;
         if (edit.Comment is not null) @case["comment"] = edit.Comment;
-        return Outbox.Submit(PhoneApi.NewRequestId(), s, a.OwnerId, c.Id, @case);
+        var result = await Outbox.Submit(PhoneApi.NewRequestId(), s, a.OwnerId, c.Id, @case).ConfigureAwait(false);
+        if (result is CallbackCaseResult.Ok) await RefreshAsync().ConfigureAwait(false);
+        return result;
     }
 
     /// <summary>A task action: <c>claim</c>, <c>snooze</c>, <c>release</c> or <c>cancel</c> (<c>POST …/callbacks/{id}/{action}</c>); the list is read again after it.</summary>

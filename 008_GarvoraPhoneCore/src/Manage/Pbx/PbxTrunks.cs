@@ -147,11 +147,12 @@ public static class PbxTrunkModel
     public static bool LangOk(string lang) => lang.Trim() is var l && (l.Length == 0
         || System.Text.RegularExpressions.Regex.IsMatch(l, "^[a-zA-Z]{2,3}(-[a-zA-Z]{2,4})?$"));
 
-    /// <summary>Where each line's calls go now (line id → destination), from the overview.</summary>
+    /// <summary>Where each line's calls go now (line id → a name or number, or the kind "all" or "voicemail"), from the overview.</summary>
     public static IReadOnlyDictionary<string, string> GoesTo(PbxOverview? o) => o?.Goes ?? new Dictionary<string, string>();
 
     public static string LineState(PbxLine l, IReadOnlyDictionary<string, string> goes, PbxText t) =>
-        !l.Enabled ? t("pmNumOff") : goes.TryGetValue(l.Id, out var to) ? t("pmNumGoesTo", ("to", to)) : t("pmNumNowhere");
+        !l.Enabled ? t("pmNumOff") : !goes.TryGetValue(l.Id, out var to) ? t("pmNumNowhere")
+        : to is "all" or "voicemail" ? t(to == "all" ? "pmNumGoesAll" : "pmNumGoesVoicemail") : t("pmNumGoesTo", ("to", to));
 
     public static string OutboundText(PbxTrunkUse use, PbxText t) =>
         !use.OutboundOn ? t("pmSrOff") : use.OutboundDefault ? t("pmTrkOutDefault") : t("pmTrkOutNone");

@@ -209,6 +209,9 @@ public class ActiveCallTests
             Ui.Click(phone.Seen<Button>("ai-consent-allow")!);
             var consent = ContactsHub.Of(shell).Consent;
             await Ui.Until(() => consent.State == Garvora.Phone.Coach.AiConsentState.Granted);
+            // The state file that "Allow" wrote reads back in the next shell (B1).
+            Assert.Null(Record.Exception(() => new Garvora.Phone.Coach.AiConsentStore(() => null, () => false,
+                Path.Combine(phone.Host.Layout.Root, "ai-consent.json"))));
             Ui.Click(phone.Find<Button>("header_settings")!);
             await Ui.Until(() => phone.Find<ToggleButton>("ai-consent-setting") is { IsChecked: true });
             phone.Find<ToggleButton>("ai-consent-setting")!.IsChecked = false;

@@ -125,7 +125,7 @@ public class IntercomTests
             Ui.Click(phone.Find<Button>("icom-hub-solo")!);
             await Ui.Until(() => shell.Pages.Top is IntercomSoloPage);
             shell.Pages.Pop(shell.Pages.Top!);
-            await Ui.Until(() => phone.Find<Button>("icom-hub-guest") is { Opacity: < 1 } b && AutomationProperties.GetHelpText(b) == PhoneStrings.CtrIcGuestPolicy);
+            await Ui.Until(() => phone.Find<Button>("icom-hub-guest") is { Opacity: < 1 } b && AutomationProperties.GetHelpText(b) == PhoneStrings.CtrIcGuestOff);
             Ui.Click(phone.Find<Button>("icom-hub-guest")!);
             await Ui.Until(() => IcomUi.Seen<Button>(phone, "icom-issue-fix") is not null);
             var before = Opened().Length;

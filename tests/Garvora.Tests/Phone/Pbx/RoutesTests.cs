@@ -128,6 +128,27 @@ public class RoutesTests
         }
     }
 
+    /// <summary>P2, P29: closed by its opening hours alone (no day/night switch), the routing page says so.</summary>
+    [AvaloniaFact]
+    public async Task P2_a_place_closed_by_its_opening_hours_reads_closed_on_schedule()
+    {
+        using var pm = await Pm.OpenAsync();
+        var api = pm.Phone.Host.PbxManage;
+        var scope = PbxHubModel.Scope(pm.Phone.Host.Connector.Account!.OwnerId, "loc-main", pm.Phone.Host.Sub);
+        var hours = System.Text.Json.Nodes.JsonNode.Parse((await api.GetAsync("status", scope)).GetProperty("hours").GetRawText());
+        var elsewhen = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject
+        {
+            ["days"] = new System.Text.Json.Nodes.JsonArray((int)DateTime.UtcNow.AddDays(3).DayOfWeek), ["from"] = "09:00", ["to"] = "10:00",
+        });
+        await api.SendAsync("setup.hours", scope, new() { ["windows"] = elsewhen }, invalidate: true);
+        try
+        {
+            await pm.Click("pm_hub_section_routes");
+            await Ui.Until(() => pm.Texts.Contains(Garvora.Phone.Strings.PhoneStrings.PmInboundClosedSchedule));
+        }
+        finally { await api.SendAsync("setup.hours", scope, new() { ["windows"] = hours }, invalidate: true); }
+    }
+
     [AvaloniaFact]
     public async Task P35_a_blocked_number_is_listed_and_removed()
     {

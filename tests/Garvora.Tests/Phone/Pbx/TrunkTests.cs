@@ -52,12 +52,27 @@ public class TrunkTests
     }
 
     [AvaloniaFact]
-    public async Task P19_the_list_shows_the_demo_trunk_registered()
+    public async Task P19_the_list_shows_the_demo_trunk_registered_and_where_its_numbers_go()
     {
+        // Open, with its second number routed to everyone: the card says so in words.
+        static async Task RouteAsync(Pm pm, string who)
+        {
+            var scope = Garvora.Phone.Manage.Pbx.PbxHubModel.Scope(pm.Phone.Host.Connector.Account!.OwnerId, "loc-main", pm.Phone.Host.Sub);
+            await pm.Phone.Host.PbxManage.SendAsync("daynight.set", scope, new() { ["closed"] = false }, invalidate: true);
+            await pm.Phone.Host.PbxManage.SendAsync("route.simple", scope, new() { ["lineId"] = "l-2", ["route"] = System.Text.Json.Nodes.JsonNode.Parse(
+                "{\"who\":" + who + ",\"waitSec\":20,\"then\":\"voicemail\",\"afterHours\":{\"kind\":\"voicemail\"}}") }, invalidate: true);
+        }
+        using (var first = await Pm.OpenAsync()) await RouteAsync(first, "{\"kind\":\"all\"}");
         using var pm = await Pm.OpenAsync();
-        await pm.Click("pm_hub_section_trunks");
-        await pm.Wait<Button>("pm_trunk_row_t-1");
-        Assert.Contains("Registered · sipconnect.sipgate.de", pm.Texts);
+        try
+        {
+            await pm.Click("pm_hub_section_trunks");
+            await pm.Wait<Button>("pm_trunk_row_t-1");
+            Assert.Contains("Registered · sipconnect.sipgate.de", pm.Texts);
+            await pm.Click("pm_trunk_row_t-1");
+            await Ui.Until(() => pm.Label("pm_trunk_numbers").Contains("+4930123457 · " + Garvora.Phone.Strings.PhoneStrings.PmNumGoesAll));
+        }
+        finally { await RouteAsync(pm, "{\"kind\":\"group\",\"ext\":\"600\"}"); }
     }
 
     [AvaloniaTheory]
@@ -169,6 +184,7 @@ public class TrunkTests
         (await pm.Wait<TextBox>("pm_trunk_f_name")).Text = name + "x";
         await pm.Click("pm_trunk_edit_save");
         await pm.RowWith("pm_trunk_row_", name + "x");
+        await Ui.Until(() => pm.Label("pm_trunk_state").Contains("Registered"));
         await ReopenAsync(pm, name + "x");
         await DeleteAsync(pm, name + "x");
     }

@@ -71,6 +71,13 @@ public class TaskTests
             await Ui.Until(() => V<Control>(phone.Window, "task_edit") is null);
             await Ui.Until(() => V<Control>(phone.Window, "callback_item_" + id) is { } r && Texts(r).Contains(comment + " edited"));
             Assert.DoesNotContain("Mr Brandt", Texts(V<Control>(phone.Window, "callback_item_" + id)!));
+            // A second edit right after it saves too: the first one raised the task's revision.
+            Ui.Click(V<Button>(V<Control>(phone.Window, "callback_item_" + id)!, "task_edit_" + id)!);
+            await Ui.Until(() => V<TextBox>(phone.Window, "task_edit_comment") is not null);
+            V<TextBox>(phone.Window, "task_edit_comment")!.Text = comment + " again";
+            Ui.Click(V<Button>(phone.Window, "task_edit_save")!);
+            await Ui.Until(() => V<Control>(phone.Window, "task_edit") is null || V<TextBlock>(phone.Window, "task_edit_error") is not null);
+            Assert.Null(V<Control>(phone.Window, "task_edit"));
         }
         finally { await CancelAsync(phone.Window, comment); }
     }

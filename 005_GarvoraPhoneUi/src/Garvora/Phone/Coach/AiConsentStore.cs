@@ -131,7 +131,7 @@ public sealed class AiConsentStore
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(_stateFile));
             var e = doc.RootElement;
-            if (e.TryGetProperty("snoozedUntil", out var s) && s.TryGetDateTimeOffset(out var until)) _snoozedUntil = until;
+            if (e.TryGetProperty("snoozedUntil", out var s) && s.ValueKind == JsonValueKind.String && s.TryGetDateTimeOffset(out var until)) _snoozedUntil = until;
             if (e.TryGetProperty("pending", out var p) && p.ValueKind == JsonValueKind.String
                 && AiConsent.StateOf(p.GetString()) is var st && st != AiConsentState.Unknown) _pending = st;
         }

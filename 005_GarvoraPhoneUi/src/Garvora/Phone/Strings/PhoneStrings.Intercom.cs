@@ -32,6 +32,7 @@ public static partial class PhoneStrings
     public static string CtrIcFullscreenExit => T("Exit full screen", "Выйти из полноэкранного режима");
     public static string CtrIcGuestClose => T("Close", "Закрыть");
     public static string CtrIcGuestEnd => T("End", "Завершить");
+    public static string CtrIcGuestOff => T("Guests can't connect from their phones here.", "Здесь гости не могут подключаться со своих телефонов.");
     public static string CtrIcGuestPolicy => T("Guests can connect from their phones", "Гости могут подключаться со своих телефонов");
     public static string CtrIcGuestQr => T("Guest QR code", "QR-код для гостя");
     public static string CtrIcGuestQrHint => T("The guest scans it and talks from their own phone.", "Гость сканирует код и говорит со своего телефона.");

@@ -249,6 +249,8 @@ public static partial class PhoneStrings
     public static string PmNumEmpty => T("No numbers yet", "Номеров пока нет");
     public static string PmNumEnabled => T("Take calls on this number", "Принимать звонки на этот номер");
     public static string PmNumFound => T("New number found", "Найден новый номер");
+    public static string PmNumGoesAll => T("Rings everyone", "Звонит всем");
+    public static string PmNumGoesVoicemail => T("Goes to voicemail", "Ведёт на голосовую почту");
     public static string PmNumGoesTo(string to) => T($"Goes to {to}", $"Ведёт на {to}");
     public static string PmNumIgnore => T("Ignore", "Пропустить");
     public static string PmNumLabel => T("Label", "Подпись");
