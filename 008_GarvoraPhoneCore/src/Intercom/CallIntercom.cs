@@ -162,11 +162,11 @@ public sealed class CallIntercomHub(PhoneApi api, Func<Task<IntercomPlace?>> pla
                 if (start.Session is not { } session) { Fail(callId, start.ErrorKey ?? "unavailable"); return; }
                 _talk = session;
                 host.ShowTalk(session);
-                if (!session.View.Waiting) { Joined(callId, "talk"); break; }
+                if (Colleague(session.View)) { Joined(callId, "talk"); break; }
                 Set(Ui! with { Phase = CallIntercomPhase.Waiting, Mode = "talk" });
                 session.Changed += v =>
                 {
-                    if (!v.Waiting && Ui is { CallId: var id, Phase: CallIntercomPhase.Waiting } && id == callId) Joined(callId, "talk");
+                    if (Colleague(v) && Ui is { CallId: var id, Phase: CallIntercomPhase.Waiting } && id == callId) Joined(callId, "talk");
                 };
                 break;
             default:
@@ -174,6 +174,9 @@ public sealed class CallIntercomHub(PhoneApi api, Func<Task<IntercomPlace?>> pla
                 break;
         }
     }
+
+    /// <summary>The cloud's view of the talk has a colleague in it (the view before the cloud's first one has nobody).</summary>
+    private static bool Colleague(TalkView v) => v.Members.Any(m => !m.Me && m.State == TalkPresence.Online);
 
     private void Joined(string callId, string mode)
     {

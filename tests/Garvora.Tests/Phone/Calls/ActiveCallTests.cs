@@ -42,17 +42,21 @@ public class ActiveCallTests
     {
         using var phone = await CallSteps.AnsweredAsync();
         await phone.MoreAsync(PhoneUiElement.IntercomMenu.Id());
-        await Ui.Until(() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text is { Length: > 0 } t && t != PhoneStrings.Table.Get("CtrIcConnecting"));
-        var text = phone.Seen<TextBlock>("call-intercom-dialog-text")!.Text;
-        Assert.Contains(text, new[] { PhoneStrings.CtrIcCallTalkWaiting, PhoneStrings.Table.Get("CtrIcCallTalk") });
-        // A talk (no stand of this computer's at the place yet) invites the place's colleagues: Anna joins it.
+        // The UI thread runs at once, as the program's does, while the talk's line opens: the cloud's first view may come after it.
+        var open = Environment.TickCount64 + 30000;
+        while (phone.Host.Talk!.Session is not { View.Connecting: false } && Environment.TickCount64 < open) Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        string? Text() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text;
+        await Ui.Until(() => Text() is { Length: > 0 } t && t != PhoneStrings.Table.Get("CtrIcConnecting"));
+        // A talk (no stand of this computer's at the place yet) invites the place's colleagues: while nobody joined, the call stays up.
+        var end = Environment.TickCount64 + 4000;
+        await Ui.Until(() => Text() != PhoneStrings.CtrIcCallTalkWaiting || phone.Host.Engine!.Calls.Count == 0 || Environment.TickCount64 > end);
+        Assert.Equal(PhoneStrings.CtrIcCallTalkWaiting, Text());
+        Assert.Single(phone.Host.Engine!.Calls);
+        // Anna joins it.
         using var anna = new ClientWebSocket();
-        if (text == PhoneStrings.CtrIcCallTalkWaiting)
-        {
-            using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
-            anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
-            await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={phone.Host.Talk!.Session!.Room}"), default);
-        }
+        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
+        anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+        await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={phone.Host.Talk!.Session!.Room}"), default);
         await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
     }
 
