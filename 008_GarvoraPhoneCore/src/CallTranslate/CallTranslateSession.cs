@@ -253,6 +253,7 @@ public sealed class CallTranslateSession(string callId, ITranslateBackend backen
     {
         if (_snap.Offer is not { } o) return;
         _answering = true;
+        if (yes) _guest = null;
         Changed?.Invoke();
         try { await Act(r => backend.AnswerOfferAsync(r, o.Id, yes, default)); }
         finally { _answering = false; Changed?.Invoke(); }

@@ -80,7 +80,17 @@ public class ActiveCallTests
         await Ui.Until(() => phone.Seen<TextBlock>().Any(t => t.Text == "$0.05 per minute"));
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => Shown(phone, "translate-line"));
-        await Ui.Until(() => phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        // The guest's language picked by hand, then the service's offer to switch it accepted: the switched one counts.
+        await Ui.Until(() => phone.Seen<Button>("translate-guest-lang")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("translate-guest-lang")!);
+        Ui.Click(phone.Seen<Button>("translate-lang-fr")!);
+        await Ui.Until(() => phone.Seen<Button>("translate-guest-lang")?.IsEnabled == true);
+        var offer = new { id = "of-f13", kind = "switch", lang = "es", from = "fr" };
+        await Cloud.StubAsync("coach", new { location = "loc-main", frame = new { type = "translate", callRef = phone.Host.Engine!.Calls.Single().PbxCallId, state = new { state = "on", mine = mine.Code, guest = "fr", offer } } });
+        await Ui.Until(() => phone.Seen<Button>("translate-offer-yes")?.IsEnabled == true);
+        Ui.Click(phone.Seen<Button>("translate-offer-yes")!);
+        await Ui.Until(() => phone.Seen<Button>("translate-offer-yes") is null && phone.Seen<Button>("translate-button")?.IsEnabled == true);
+        Assert.Contains(CallTranslateLanguages.ByCode("es")!.NameEn, Ui.Texts(phone.Seen<Control>("translate-guest-lang")));
         Ui.Click(phone.Seen<Button>("translate-button")!);
         await Ui.Until(() => !Shown(phone, "translate-line"));
     }
