@@ -63,7 +63,7 @@ static class Intercom
         var members = room.Arr("members").Objs().ToList();
         var me = members.FirstOrDefault(m => m.S("sub") == sub);
         var floor = room.S("floor");
-        var langs = members.Where(m => m.S("state") == "online").Select(m => m.S("lang") ?? "en").Distinct().Count();
+        var langs = members.Where(m => m.Bo("live")).Select(m => m.S("lang") ?? "en").Distinct().Count();
         return new JsonObject
         {
             ["group"] = room.S("group") is not null, ["groupName"] = room.S("groupName"), ["creator"] = room.S("creator") == sub,
