@@ -76,7 +76,9 @@ public sealed class Phone : IDisposable
 
     public void Dispose()
     {
-        Window.Close();
+        // The program ends as the tray's Exit ends it (a close only hides the window, which keeps its logind
+        // watch on the system bus to the end of the run).
+        Window.Exit();
         // The connect screen's place hubs are the process's (PbxHub.ForPlace keeps one per place until a sign-out
         // or a connect closes them), holding this phone's host and window: the next test phone would open its
         // PBX windows from them. They are closed with the phone, by the step sign-out takes.

@@ -51,7 +51,7 @@ public class BrandTests
     {
         var first = new Phone();
         await first.ShellAsync();
-        first.Window.Close();
+        first.Window.Exit();
         first.Host.Dispose();
         using var phone = new Phone(first.Data);
         // No session of the brand is kept from another test.

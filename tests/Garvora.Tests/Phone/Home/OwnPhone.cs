@@ -27,7 +27,7 @@ public sealed class OwnPhone : IDisposable
 
     public void Dispose()
     {
-        Window.Close();
+        Window.Exit();
         Host.Dispose();
         try { Directory.Delete(Data, true); } catch (IOException) { }
     }

@@ -55,7 +55,7 @@ public class PlacesTests
     public async Task The_next_start_restores_the_session_and_the_place()
     {
         var first = await AtHomeAsync(new Phone());
-        first.Window.Close();
+        first.Window.Exit();
         first.Host.Dispose();
         using var second = new Phone(first.Data);
         await Ui.Until(() => second.Find<Control>("location_switcher") is not null);

@@ -49,7 +49,7 @@ public class SessionTests
             var window = new PhoneWindow(next, NullCoreLog.Instance);
             window.ShowFront([]);
             await Ui.Until(() => Ui.Find<TextBox>(window, "sign-in-email") is not null);
-            window.Close();
+            window.Exit();
         }
         else await next.Auth.Sessions.RestoreAsync();
         Assert.Equal(!revoked, await next.Auth.Sessions.IsSignedInAsync());

@@ -167,7 +167,7 @@ public sealed class CommandLineTests : IDisposable
     public async Task An_autostart_launch_starts_hidden_in_the_tray()
     {
         using var first = await PlacesTests.AtHomeAsync(new Garvora.Tests.Phone.Phone(Path.Combine(_home, "data")));
-        first.Window.Close();
+        first.Window.Exit();
         first.Host.Dispose();
         Start(true, new StringBuilder(), "--autostart");
         await Until(() => Logged("автозапуск — окно в трее"));
