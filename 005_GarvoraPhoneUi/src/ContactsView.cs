@@ -340,7 +340,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
             // Example: numbers "101" and "0201" with description "desk" give "101 · 0201 · desk".
             var sub = string.Join(" · ", c.Numbers) + (c.Description.Length > 0 ? " · " + c.Description : "");
             var menu = MineMenu(c);
-            var row = ContactRow(Kit.Avatar(c.Name, c.Number, 40), c.Name, sub, "my_contact_row", c.Name,
+            var row = ContactRow(Kit.Avatar(c.Name, c.Number, 40), c.Name, sub, "my_contact_row_" + c.Id, c.Name,
                 PhoneChips.RoundCall(PhoneStrings.Call, "my_contact_call", () => _shell.Dial(c.Number, c.Name), 48), menu);
             // swipe start = Call, swipe end = Edit; deletion stays in the context menu,
             // where the undo toast makes it recoverable

@@ -1,12 +1,14 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Garvora.Phone.Contacts;
 using Garvora.Phone.Ui;
 using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Log;
 
-/// <summary>H1, H7, H8: the contacts tab, conference rooms and my own contacts.</summary>
+/// <summary>H1, H6, H7, H8: the contacts tab, conference rooms and my own contacts.</summary>
 public class ContactsTests
 {
     /// <summary>H1: the search narrows the colleagues; a search that finds nobody leaves none.</summary>
@@ -48,13 +50,35 @@ public class ContactsTests
         LogUi.Find<TextBox>(phone, "my_contact_name")!.Text = "Grete Koch";
         LogUi.Find<TextBox>(phone, "my_contact_number")!.Text = "+4930444555";
         await LogUi.ClickText(phone, "Save");
-        await LogUi.Until(phone, () => LogUi.Find<Control>(phone, "my_contact_row") is not null && LogUi.Shows(phone, "Grete Koch"));
-        var row = Ui.All<Control>(phone.Window).First(c => c.TestIdOf() == "my_contact_row" && c.ContextMenu is not null);
+        await LogUi.Until(phone, () => LogUi.Shows(phone, "Grete Koch"));
+        var row = Ui.All<Control>(phone.Window).First(c => c.TestIdOf()?.StartsWith("my_contact_row_") == true && c.ContextMenu is not null);
         var delete = row.ContextMenu!.Items.OfType<MenuItem>().Last();
         delete.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         await LogUi.Until(phone, () => !LogUi.Shows(phone, "Grete Koch"));
         await LogUi.ClickText(phone, "Undo");
         await LogUi.Until(phone, () => LogUi.Shows(phone, "Grete Koch"));
+    }
+
+    /// <summary>H6: a personal contact's menu kept open while the list is drawn again stays that contact's; its Delete deletes that contact.</summary>
+    [AvaloniaFact]
+    public async Task A_personal_contact_menu_stays_its_own_across_a_redraw()
+    {
+        using var phone = new Phone();
+        var shell = await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+        var hub = ContactsHub.Of(shell);
+        hub.SaveMine(new MyContact("", "Lars Lund", "+4930111222"));
+        hub.SaveMine(new MyContact("", "Mia Moll", "+4930333444"));
+        await LogUi.Until(phone, () => LogUi.Find<RadioButton>(phone, "contacts_tab_1") is not null);
+        LogUi.Find<RadioButton>(phone, "contacts_tab_1")!.IsChecked = true;
+        Button? Mia() => Ui.All<Button>(phone.Window).FirstOrDefault(b => b.ContextMenu is not null && AutomationProperties.GetName(b) == "Mia Moll");
+        await LogUi.Until(phone, () => Mia() is { IsLoaded: true });
+        var row = Mia()!;
+        Ui.Click(row);
+        await shell.Data.RefreshDirectoryAsync();
+        ContextMenu? Open() => Ui.All<Button>(phone.Window).Select(b => b.ContextMenu).FirstOrDefault(m => m is { IsOpen: true } && m != row.ContextMenu);
+        await LogUi.Until(phone, () => Open() is not null);
+        Open()!.Items.OfType<MenuItem>().Last().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(["Lars Lund"], hub.Mine.Select(c => c.Name));
     }
 
     /// <summary>H9: the system phone book is read only after "Allow"; its cards are then searchable.</summary>
