@@ -293,9 +293,9 @@ public sealed class CallsView : UserControl, IScreenHeader
                 return;
             }
             _list.Children.Add(Kit.Text(PhoneStrings.LsrInLog, "Garvora.Text.Section", 0).TestId("calllog_search_results"));
-            // Nothing found needs a loaded page that is empty and has no older page. An empty page
-            // with more behind it falls through, so the Older button still shows.
-            if (page != null && items.Count == 0 && page.NextBefore == null)
+            // Nothing found needs a loaded page without an older page and no rows, this phone's own calls
+            // included. An empty page with more behind it falls through, so the Older button still shows.
+            if (page != null && rows.Count == 0 && page.NextBefore == null)
             {
                 _list.Children.Add(new EmptyState { Title = PhoneStrings.LsrNothing }.TestId("calllog_search_nothing"));
                 HistoryOffline();

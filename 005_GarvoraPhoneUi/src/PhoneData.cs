@@ -177,6 +177,7 @@ public sealed class PhoneData
             LogScope = scope;
             _main = null;
             Raise();
+            if (_feedDigits is not null) _ = SearchAsync(SearchText);
         }
         if (_host.Connector.Account is not { } a) return;
         var asked = LogScope;

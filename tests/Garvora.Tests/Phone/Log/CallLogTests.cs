@@ -29,6 +29,26 @@ public class CallLogTests
         Assert.Null(LogUi.Find<Button>(phone, "local_" + phone.Host.Engine!.Recent[0].Id));
     }
 
+    /// <summary>G1: a number search that only this phone's own call matches shows that call; the whole place is then asked again.</summary>
+    [AvaloniaFact]
+    public async Task A_number_search_shows_this_phones_call_and_follows_the_scope()
+    {
+        using var phone = new Phone();
+        var shell = await Calls.CallSteps.ReadyAsync(phone);
+        var from = "+49151" + Random.Shared.Next(10_000_000, 99_999_999);
+        var call = await Calls.CallSteps.RingAsync(phone, from, to: "103");
+        await Cloud.StubAsync("cancel", new { callId = call });
+        await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
+        shell.OpenTab(PhoneTab.Calls);
+        Ui.Find<Control>(phone.Window, "calllog_search_field")!.SetValue(SearchBox.TextProperty, from);
+        await LogUi.Until(phone, () => shell.Data.Feed is not null && LogUi.Find<Control>(phone, "calllog_search_results") is not null
+            && LogUi.Find<RadioButton>(phone, "calllog_location") is not null);
+        Assert.NotNull(LogUi.Find<Button>(phone, "local_" + phone.Host.Engine!.Recent.First(c => c.Number == from).Id));
+        Assert.Null(LogUi.Find<Control>(phone, "calllog_search_nothing"));
+        LogUi.Find<RadioButton>(phone, "calllog_location")!.IsChecked = true;
+        await LogUi.Until(phone, () => LogUi.Find<Button>(phone, "pbx_" + call) is not null);
+    }
+
     /// <summary>G5 + G6: a recorded call's card shows its summary and transcript.</summary>
     [AvaloniaFact]
     public async Task A_row_opens_the_call_card_with_summary_and_transcript()
