@@ -16,6 +16,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Tests.Phone.Intercom;
 
 /// <summary>J6, J7: this computer as a translation stand, its service menu, PIN lock and exit guard.</summary>
+[Collection("calls-ring")] // while this computer is a stand, a call's intercom leg goes to the stand (F12)
 public class StandTests
 {
     private static Window? Stand() =>
