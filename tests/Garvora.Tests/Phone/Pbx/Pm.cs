@@ -17,6 +17,9 @@ internal sealed class Pm : IDisposable
     {
         var pm = new Pm();
         await pm.Phone.ShellAsync(email, password);
+        // Once the line is registered: a session kept from an earlier phone of the run gets its line anew, and the
+        // shell rebuilt for it closes the management windows of the one before.
+        await Ui.Until(() => pm.Phone.Host.Engine?.Line.Registered == true, 60000);
         await Ui.Until(() => pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
         Ui.Click(pm.Phone.Find<Button>("home-card-manage")!);
         await Ui.Until(() => pm.Phone.Window.OwnedWindows.Count > 0);
