@@ -19,7 +19,7 @@ public class HubTests
     public async Task P2_closing_for_the_day_offers_to_open_again()
     {
         using var pm = await Pm.OpenAsync();
-        // Read once the overview is in: until then the button is off and reads "Close for the day" whatever the state.
+        // Read once the overview is in: until then the button is off and reads "Close for today" whatever the state.
         await Ui.Until(() => pm.Find<Button>("pm-light-toggle") is { IsEffectivelyEnabled: true });
         var close = pm.Label("pm-light-toggle");
         await pm.Click("pm-light-toggle");

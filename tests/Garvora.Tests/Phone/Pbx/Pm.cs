@@ -17,9 +17,6 @@ internal sealed class Pm : IDisposable
     {
         var pm = new Pm();
         await pm.Phone.ShellAsync(email, password);
-        // Once the line is registered: a session kept from an earlier phone of the run gets its line anew, and the
-        // shell rebuilt for it closes the management windows of the one before.
-        await Ui.Until(() => pm.Phone.Host.Engine?.Line.Registered == true, 60000);
         await Ui.Until(() => pm.Phone.Find<Button>("home-card-manage") is not null, 60000);
         Ui.Click(pm.Phone.Find<Button>("home-card-manage")!);
         await Ui.Until(() => pm.Phone.Window.OwnedWindows.Count > 0);
@@ -90,8 +87,9 @@ internal sealed class Pm : IDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The text a control shows (a button's label).</summary>
-    public string Label(string id) => string.Join(" ", Ui.All<TextBlock>(Find<Control>(id)!).Select(t => t.Text));
+    /// <summary>The text a control shows (a button's label: its text content even before a layout made the text block).</summary>
+    public string Label(string id) => Find<Control>(id) is ContentControl { Content: string text } ? text
+        : string.Join(" ", Ui.All<TextBlock>(Find<Control>(id)!).Select(t => t.Text));
 
     /// <summary>Every text the window shows now.</summary>
     public string Texts => string.Join("\n", Ui.All<TextBlock>(Window).Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
