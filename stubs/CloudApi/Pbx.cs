@@ -32,6 +32,10 @@ static class Pbx
         p.Pbx["closed"] is JsonValue v && v.TryGetValue<bool>(out var c) ? c
         : !p.Pbx.Bo("alwaysOpen") && p.Pbx.Arr("hours").Count > 0 && !Places.OpenNow(p.Pbx["hours"], p.Zone);
 
+    /// <summary>What decides whether inbound calls are taken as closed (the program's words): "manual", the day/night switch, once it
+    /// was used; else "schedule" while the opening hours close the place; null while they keep it open.</summary>
+    private static string? ClosedReason(PlaceRef p) => p.Pbx["closed"] is JsonValue ? "manual" : Closed(p) ? "schedule" : null;
+
     public static void Audit(PlaceRef p, X x, string group, string note, IEnumerable<string> objects, JsonArray? changes = null)
     {
         p.Pbx.Arr("audit").Add(new JsonObject
@@ -97,7 +101,7 @@ static class Pbx
             ["rev"] = pbx.L("rev") ?? 0, ["phoneCode"] = pbx.Bo("phoneCode"), ["timezone"] = p.Place.S("timezone"),
             ["routingNow"] = new JsonObject
             {
-                ["closed"] = Closed(p), ["reason"] = pbx["closed"] is JsonValue ? "manual" : Closed(p) ? "schedule" : null, ["timezone"] = p.Place.S("timezone"),
+                ["closed"] = Closed(p), ["reason"] = ClosedReason(p), ["timezone"] = p.Place.S("timezone"),
             },
             ["trunks"] = pbx.Arr("trunks").Objs().Select(t => (JsonNode?)TrunkView(t)).ToArr(),
             ["lines"] = pbx["lines"].C() ?? new JsonArray(),
@@ -446,7 +450,7 @@ static class Pbx
             };
             return new JsonObject
             {
-                ["closed"] = closed ? p.Pbx["closed"] is JsonValue ? "manual" : "schedule" : null,
+                ["closed"] = closed ? ClosedReason(p) : null,
                 ["skipped"] = rules.Where(r => !r.Bo("enabled", true)).Select(r => (JsonNode?)new JsonObject { ["ruleId"] = r.S("id"), ["reason"] = "pmSrOff" }).ToArr(),
                 ["matched"] = matched?.S("id"), ["result"] = who,
                 ["nobody"] = who.S("kind") is "staff" or "group" or "all" && targets.All(o => Places.Presence(p, o).Presence is "offline" or "dnd"),
