@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
@@ -53,10 +50,7 @@ public class ActiveCallTests
         Assert.Equal(PhoneStrings.CtrIcCallTalkWaiting, Text());
         Assert.Single(phone.Host.Engine!.Calls);
         // Anna joins it.
-        using var anna = new ClientWebSocket();
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
-        anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
-        await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={phone.Host.Talk!.Session!.Room}"), default);
+        using var anna = await Intercom.IcomUi.AnnaJoinsAsync(phone.Host.Talk!.Session!.Room);
         await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
     }
 

@@ -1,3 +1,6 @@
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Garvora.UI.Controls;
@@ -9,6 +12,16 @@ namespace Garvora.Tests.Phone.Intercom;
 internal static class IcomUi
 {
     public static Task<PhoneShell> ShellAsync(Phone phone) => phone.ShellAsync();
+
+    /// <summary>Anna joins the talk <paramref name="room"/> on the intercom's live socket, as her phone does.</summary>
+    public static async Task<ClientWebSocket> AnnaJoinsAsync(string room)
+    {
+        var anna = new ClientWebSocket();
+        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
+        anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+        await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={room}"), default);
+        return anna;
+    }
 
     /// <summary>Home's intercom row opens the intercom hub page.</summary>
     public static async Task<PhoneShell> HubAsync(Phone phone)

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -32,10 +31,7 @@ public class TalkTests
 
         var room = phone.Host.Talk!.Session!.Room;
         // J14: Anna (German) joins the talk of Dana (English): they do not speak the same language.
-        using var anna = new ClientWebSocket();
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
-        anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
-        await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={room}"), default);
+        using var anna = await IcomUi.AnnaJoinsAsync(room);
         await Ui.Until(() => Ui.Texts(phone.Find<Control>("talk-member-u-anna")).Contains(PhoneStrings.CtrTkOnLine));
         Assert.Null(phone.Find<Control>("talk-same-lang"));
         await Cloud.StubAsync("intercom/say", new { location = "loc-main", room, email = "anna@garvora.test", text = "Hallo", translated = "Hello from Anna" });
