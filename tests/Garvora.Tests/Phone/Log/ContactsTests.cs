@@ -81,26 +81,37 @@ public class ContactsTests
         Assert.Equal(["Lars Lund"], hub.Mine.Select(c => c.Name));
     }
 
-    /// <summary>H9: the system phone book is read only after "Allow"; its cards are then searchable.</summary>
+    /// <summary>H9: the system phone book is read only after "Allow"; its cards are then searchable.
+    /// H6: a card's menu held open while the list is drawn again never opens as another card's (all its rows share one id).</summary>
     [AvaloniaFact]
     public async Task The_system_phone_book_is_read_after_allow()
     {
-        var name = "Zora " + Guid.NewGuid().ToString("N")[..6];
+        var tag = Guid.NewGuid().ToString("N")[..6];
         var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } x ? x
             : Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".local/share");
-        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(home, "contacts")).FullName, name + ".vcf");
-        File.WriteAllText(file, $"BEGIN:VCARD\nVERSION:3.0\nFN:{name}\nTEL;TYPE=cell:+4930123999\nEND:VCARD\n");
+        var dir = Directory.CreateDirectory(Path.Combine(home, "contacts")).FullName;
+        var cards = new[] { ("Olga " + tag, "+4930444555"), ("Zora " + tag, "+4930123999") };
+        foreach (var (name, number) in cards)
+            File.WriteAllText(Path.Combine(dir, name + ".vcf"), $"BEGIN:VCARD\nVERSION:3.0\nFN:{name}\nTEL;TYPE=cell:{number}\nEND:VCARD\n");
         try
         {
             using var phone = new Phone();
-            await LogUi.ShellAsync(phone, PhoneTab.Contacts);
+            var shell = await LogUi.ShellAsync(phone, PhoneTab.Contacts);
             await LogUi.Until(phone, () => LogUi.Find<RadioButton>(phone, "contacts_tab_2") is not null);
             LogUi.Find<RadioButton>(phone, "contacts_tab_2")!.IsChecked = true;
             await LogUi.ClickWhenShown(phone, "phonebook_allow");
-            await LogUi.Until(phone, () => LogUi.Shows(phone, name));
+            await LogUi.Until(phone, () => LogUi.Shows(phone, cards[1].Item1));
+            var row = Ui.All<Button>(phone.Window).Last(b => b.ContextMenu is not null && AutomationProperties.GetName(b) is { } n && n.EndsWith(tag));
+            var number = cards.Single(c => c.Item1 == AutomationProperties.GetName(row)).Item2;
+            Ui.Click(row);
+            await shell.Data.RefreshDirectoryAsync();
+            await LogUi.Until(phone, () => TopLevel.GetTopLevel(row) is null);
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
+            Assert.All(Ui.All<Button>(phone.Window).Select(b => b.ContextMenu).Where(m => m is { IsOpen: true }),
+                m => Assert.Contains(number, string.Join(" ", m!.Items.OfType<MenuItem>().Select(i => i.Header))));
             LogUi.Find<Control>(phone, "contacts_search")!.SetValue(SearchBox.TextProperty, "Zzyzx");
-            await LogUi.Until(phone, () => !LogUi.Shows(phone, name));
+            await LogUi.Until(phone, () => !LogUi.Shows(phone, cards[1].Item1));
         }
-        finally { File.Delete(file); }
+        finally { foreach (var (name, _) in cards) File.Delete(Path.Combine(dir, name + ".vcf")); }
     }
 }

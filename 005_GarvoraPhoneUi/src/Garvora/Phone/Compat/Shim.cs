@@ -124,10 +124,11 @@ public class WpfContextMenu : ContextMenu
         };
     }
 
-    /// <summary>The control under <paramref name="root"/> with the test id of <paramref name="like"/>; null when it has none.</summary>
+    /// <summary>The one control under <paramref name="root"/> with the test id of <paramref name="like"/>; null when none or several
+    /// (rows of a list that share one id), so a menu never opens on another entry's row.</summary>
     private static Control? Find(AVisual root, Control like) =>
         Avalonia.Automation.AutomationProperties.GetAutomationId(like) is { } id
-            ? root.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c) == id)
+            ? root.GetVisualDescendants().OfType<Control>().Where(c => Avalonia.Automation.AutomationProperties.GetAutomationId(c) == id).Take(2).ToList() is [var one] ? one : null
             : null;
 
     /// <summary>
