@@ -34,7 +34,7 @@ public sealed class ContactsHub
         var root = host.Layout.Root;
         _mineFile = Path.Combine(root, "my-contacts.json");
         Book = new WindowsContactBook(Path.Combine(root, "contacts-consent"));
-        Consent = new AiConsentStore(() => host.Api, () => host.Engine?.HasActiveCalls == true, Path.Combine(root, "ai-consent.json"), host.Log);
+        Consent = new AiConsentStore(() => host.Api, () => host.Engine?.HasActiveCalls == true, host.AiConsentFile, host.Log);
         Assist = new CallAssistService(shell, Consent);
         Reminders = new ReminderBook(() => host.Connector.Account is { } a ? a.OwnerId + ":" + a.LocationId : null,
             (extension, name) => shell.Dial(extension, name));

@@ -23,7 +23,8 @@ public abstract record PersonChange
 /// from reaching the next person: remembers whose they are, and wipes them when someone else
 /// signs in or the session is revoked.
 /// </summary>
-public sealed class PersonGuard(string file, ActionQueue actions, PhoneCache cache, PhonePrefs prefs, ICoreLog log)
+/// <param name="personal">files that hold only one person's state (the AI consent's snooze and unsent answer)</param>
+public sealed class PersonGuard(string file, ActionQueue actions, PhoneCache cache, PhonePrefs prefs, ICoreLog log, params string[] personal)
 {
     /// <summary>Someone signs in (<paramref name="restoring"/>: from a kept session). Another person's traces go first.</summary>
     public Task<PersonChange> EnterAsync(string sub, bool restoring)
@@ -64,12 +65,13 @@ public sealed class PersonGuard(string file, ActionQueue actions, PhoneCache cac
         return Task.CompletedTask;
     }
 
-    private bool Traces() => actions.Queue.Items.Count > 0 || cache.Any;
+    private bool Traces() => actions.Queue.Items.Count > 0 || cache.Any || personal.Any(File.Exists);
 
     private void Wipe(string? sub)
     {
         actions.Queue.Wipe(null);
         cache.Clear();
+        foreach (var f in personal.Where(File.Exists)) File.Delete(f);
         if (sub is not null) prefs.ForgetPerson(sub);
     }
 

@@ -63,7 +63,8 @@ public sealed partial class PhoneHost : IDisposable
         Cache = new PhoneCache(Path.Combine(root, "phone-cache.json"), log);
         _outbox = new PendingQueue(Path.Combine(root, "outbox.json"), Api, () => Sub, log);
         Actions = new ActionQueue(_outbox, () => Connector.Account, () => Sub);
-        Person = new PersonGuard(Path.Combine(root, "person.json"), Actions, Cache, Prefs, log);
+        AiConsentFile = Path.Combine(root, "ai-consent.json");
+        Person = new PersonGuard(Path.Combine(root, "person.json"), Actions, Cache, Prefs, log, AiConsentFile);
         Local = new LocalSipHub(Path.Combine(root, "local-sip"), Auth.Secrets, UserAgent, log);
         Rings = new RingAssets(() => Api, Scope, Path.Combine(layout.Cache, "ring"), () => Prefs.PbxRingSignals, log);
         PaChannel = new PaLink(this);
@@ -112,6 +113,9 @@ public sealed partial class PhoneHost : IDisposable
     public PhoneCache Cache { get; }
     public ActionQueue Actions { get; }
     public PersonGuard Person { get; }
+
+    /// <summary>The AI consent's snooze and unsent answer: one person's, wiped with their traces.</summary>
+    public string AiConsentFile { get; }
 
     /// <summary>The signed-in person (the token's subject); null when signed out.</summary>
     public string? Sub => Jwt.Claim(Auth.Sessions.LastKnownIdToken, "sub");
