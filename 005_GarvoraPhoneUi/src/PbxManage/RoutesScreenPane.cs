@@ -52,7 +52,7 @@ internal sealed class RoutesScreenPane
                 return;
         }
         if (s.Canon is not { } c) return;
-        var closed = s.Closed ?? PbxHubModel.ClosedNow(s.Overview);
+        var closed = s.Closed ?? s.RoutingNow?.Closed ?? PbxHubModel.ClosedNow(s.Overview);
         // Day/night is phone-only.
         var day = s.S("hub.daynight", "daynight");
         if (day.IsEnabled)

@@ -128,7 +128,8 @@ public class RoutesTests
         }
     }
 
-    /// <summary>P2, P29: closed by its opening hours alone (no day/night switch), the routing page says so.</summary>
+    /// <summary>P2, P29: closed by its opening hours alone (no day/night switch), the routing page says so, and offers to open
+    /// (the hub, opened beforehand, still reads open).</summary>
     [AvaloniaFact]
     public async Task P2_a_place_closed_by_its_opening_hours_reads_closed_on_schedule()
     {
@@ -136,6 +137,9 @@ public class RoutesTests
         var api = pm.Phone.Host.PbxManage;
         var scope = PbxHubModel.Scope(pm.Phone.Host.Connector.Account!.OwnerId, "loc-main", pm.Phone.Host.Sub);
         var hours = System.Text.Json.Nodes.JsonNode.Parse((await api.GetAsync("status", scope)).GetProperty("hours").GetRawText());
+        await Ui.Until(() => pm.Find<Button>("pm-light-toggle") is { IsEffectivelyEnabled: true });
+        if (pm.Label("pm-light-toggle") == Garvora.Phone.Strings.PhoneStrings.PmOpenNow) await pm.Click("pm-light-toggle");
+        await Ui.Until(() => pm.Label("pm-light-toggle") == Garvora.Phone.Strings.PhoneStrings.PmCloseDay);
         var elsewhen = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject
         {
             ["days"] = new System.Text.Json.Nodes.JsonArray((int)DateTime.UtcNow.AddDays(3).DayOfWeek), ["from"] = "09:00", ["to"] = "10:00",
@@ -145,6 +149,7 @@ public class RoutesTests
         {
             await pm.Click("pm_hub_section_routes");
             await Ui.Until(() => pm.Texts.Contains(Garvora.Phone.Strings.PhoneStrings.PmInboundClosedSchedule));
+            Assert.Equal(Garvora.Phone.Strings.PhoneStrings.PmOpenNow, pm.Label("pbx-day-toggle"));
         }
         finally { await api.SendAsync("setup.hours", scope, new() { ["windows"] = hours }, invalidate: true); }
     }
