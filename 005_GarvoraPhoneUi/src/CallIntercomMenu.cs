@@ -111,7 +111,7 @@ internal sealed class CallIntercomMenu : ICallIntercomHost
         var title = new TextBlock { Text = PhoneStrings.CtrIcCallMenu };
         header.Children.Add(title);
         // Состояние — строкой под заголовком; для диктора оно же входит в имя пункта.
-        var state = CallIntercomLogic.Subtitle(hub, PhoneStrings.Table.Get, PhoneStrings.CtrIcCallTalk);
+        var state = CallIntercomLogic.Subtitle(hub, Host.Intercom?.Entry.Owner == true, PhoneStrings.Table.Get, PhoneStrings.CtrIcCallTalk);
         if (state is not null)
         {
             var sub = Kit.Caption(state, 0);
@@ -137,7 +137,7 @@ internal sealed class CallIntercomMenu : ICallIntercomHost
     {
         var u = _hub?.Ui;
         // A null line closes the dialog, whether the hub wants no dialog or has no text for it.
-        var line = u is { Dialog: true } ? CallIntercomLogic.DialogText(u, PhoneStrings.Table.Get, PhoneStrings.CtrIcCallTalkWaiting) : null;
+        var line = u is { Dialog: true } ? CallIntercomLogic.DialogText(u, Host.Intercom?.Entry.Owner == true, PhoneStrings.Table.Get, PhoneStrings.CtrIcCallTalkWaiting) : null;
         if (u is null || line is null)
         {
             CloseDialog();

@@ -40,26 +40,27 @@ public static class CallIntercomLogic
     {
         "intercom_off" or "off" => str(owner ? "CtrIcWhyOff" : "CtrIsOffAskOwner"),
         "suspicious" => str("CtrIcGuestSilent"),
+        "declined" => str("CtrTkDeclined"),
         _ => str(IntercomKeys.ExplainKey(reason) ?? "CtrUnavailable"),
     };
 
     /// <summary>The menu item's state line; null when there is nothing to say.</summary>
-    public static string? Subtitle(CallIntercomUi u, Func<string, string> str, string talk) => u.Phase switch
+    public static string? Subtitle(CallIntercomUi u, bool owner, Func<string, string> str, string talk) => u.Phase switch
     {
         CallIntercomPhase.Idle => u.Enabled ? null : str("CtrIcWhyOff"),
         CallIntercomPhase.Starting => str("CtrIcConnecting"),
         CallIntercomPhase.Waiting => str("CtrIcCallTalkWaiting"),
         CallIntercomPhase.Connected => talk,
-        _ => ReasonText(u.Reason ?? "", false, str),
+        _ => ReasonText(u.Reason ?? "", owner, str),
     };
 
     /// <summary>The dialog's line; null closes the dialog.</summary>
-    public static string? DialogText(CallIntercomUi u, Func<string, string> str, string waiting) => u.Phase switch
+    public static string? DialogText(CallIntercomUi u, bool owner, Func<string, string> str, string waiting) => u.Phase switch
     {
         CallIntercomPhase.Starting => str("CtrIcConnecting"),
         CallIntercomPhase.Waiting => waiting,
         CallIntercomPhase.Connected => str("CtrIcCallTalk"),
-        CallIntercomPhase.Failed => ReasonText(u.Reason ?? "", false, str),
+        CallIntercomPhase.Failed => ReasonText(u.Reason ?? "", owner, str),
         _ => null,
     };
 }
@@ -164,9 +165,12 @@ public sealed class CallIntercomHub(PhoneApi api, Func<Task<IntercomPlace?>> pla
                 host.ShowTalk(session);
                 if (Colleague(session.View)) { Joined(callId, "talk"); break; }
                 Set(Ui! with { Phase = CallIntercomPhase.Waiting, Mode = "talk" });
+                // The talk may end before anyone joined (everyone invited declined): the wait ends with why.
                 session.Changed += v =>
                 {
-                    if (Colleague(v) && Ui is { CallId: var id, Phase: CallIntercomPhase.Waiting } && id == callId) Joined(callId, "talk");
+                    if (Ui is not { CallId: var id, Phase: CallIntercomPhase.Waiting } || id != callId) return;
+                    if (Colleague(v)) Joined(callId, "talk");
+                    else if (v.Ended is { } end) Fail(callId, end);
                 };
                 break;
             default:

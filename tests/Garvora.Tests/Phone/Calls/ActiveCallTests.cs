@@ -54,6 +54,18 @@ public class ActiveCallTests
         await Ui.Until(() => phone.Host.Engine!.Calls.Count == 0);
     }
 
+    [AvaloniaFact] // F12
+    public async Task Intercom_from_the_call_ends_the_wait_and_says_why_when_everyone_invited_declines()
+    {
+        using var phone = await CallSteps.AnsweredAsync();
+        await phone.MoreAsync(PhoneUiElement.IntercomMenu.Id());
+        string? Text() => phone.Seen<TextBlock>("call-intercom-dialog-text")?.Text;
+        await Ui.Until(() => Text() == PhoneStrings.CtrIcCallTalkWaiting);
+        await Intercom.IcomUi.EveryoneDeclinesAsync(phone.Host.Talk!.Session!.Room);
+        await Ui.Until(() => phone.Seen<Button>("call-intercom-done") is not null);
+        Assert.Equal(PhoneStrings.CtrTkDeclined, Text());
+    }
+
     [AvaloniaFact] // F13
     public async Task Translation_is_turned_on_from_the_sheet_and_off_again()
     {

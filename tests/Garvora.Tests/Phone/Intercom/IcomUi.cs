@@ -23,6 +23,18 @@ internal static class IcomUi
         return anna;
     }
 
+    /// <summary>Anna and Boris, everyone the talk <paramref name="room"/> of the main place invites, decline it as their phones do.</summary>
+    public static async Task EveryoneDeclinesAsync(string room)
+    {
+        foreach (var (email, password) in new[] { ("anna@garvora.test", "garvora-anna"), ("boris@garvora.test", "garvora-boris") })
+        {
+            using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email, password });
+            using var decline = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + $"/v1/phone/places/o-demo/loc-main/intercom/talk/{room}/decline");
+            decline.Headers.Authorization = new("Bearer", (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+            (await Cloud.Http.SendAsync(decline)).EnsureSuccessStatusCode();
+        }
+    }
+
     /// <summary>Home's intercom row opens the intercom hub page.</summary>
     public static async Task<PhoneShell> HubAsync(Phone phone)
     {

@@ -6,7 +6,9 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
 using Garvora.Tests.Hosts;
+using Garvora.Tests.Phone.Calls;
 using Garvora.UI.Controls;
 
 namespace Garvora.Tests.Phone.Intercom;
@@ -109,6 +111,21 @@ public class IntercomTests
             await Ui.Until(() => phone.Find<Control>("icom-hub") is not null);
             Assert.Equal("on", phone.Host.Intercom!.Entry.State);
             Assert.True(phone.Host.Intercom.Overview!.Policy.Guest.Available);
+        }
+        finally { await SetIntercomAsync(true); }
+    }
+
+    [AvaloniaFact] // F12
+    public async Task The_owner_is_told_the_intercom_is_off_when_taking_a_call_to_it()
+    {
+        await SetIntercomAsync(false);
+        try
+        {
+            using var phone = await CallSteps.AnsweredAsync();
+            await Ui.Until(() => phone.Host.Intercom?.Entry.Owner == true);
+            await phone.MoreAsync(PhoneUiElement.IntercomMenu.Id());
+            await Ui.Until(() => phone.Seen<TextBlock>("call-intercom-dialog-text") is not null);
+            Assert.Equal(PhoneStrings.CtrIcWhyOff, phone.Seen<TextBlock>("call-intercom-dialog-text")!.Text);
         }
         finally { await SetIntercomAsync(true); }
     }
