@@ -63,7 +63,7 @@ static class Intercom
         var members = room.Arr("members").Objs().ToList();
         var me = members.FirstOrDefault(m => m.S("sub") == sub);
         var floor = room.S("floor");
-        var langs = members.Where(m => m.Bo("live")).Select(m => m.S("lang") ?? "en").Distinct().Count();
+        var langs = members.Where(m => m.Bo("live")).Select(m => m.S("lang") ?? "en").ToList();
         return new JsonObject
         {
             ["group"] = room.S("group") is not null, ["groupName"] = room.S("groupName"), ["creator"] = room.S("creator") == sub,
@@ -74,7 +74,7 @@ static class Intercom
                 ["state"] = m.S("state") == "declined" ? "declined" : m.Bo("live") ? "online" : "offline", ["lang"] = m.S("lang"),
             }).ToArr(),
             ["waiting"] = !members.Any(m => m.S("sub") != sub && m.Bo("live")), ["connecting"] = false, ["errorKey"] = null, ["noRight"] = false,
-            ["sameLang"] = langs <= 1, ["handsfree"] = me.Bo("handsfree"), ["floorId"] = floor, ["floorName"] = floor is null ? null : Name(floor),
+            ["sameLang"] = langs.Count > 1 && langs.Distinct().Count() == 1, ["handsfree"] = me.Bo("handsfree"), ["floorId"] = floor, ["floorName"] = floor is null ? null : Name(floor),
             ["mic"] = floor is null ? "idle" : floor == sub ? "broadcasting" : "listening",
             ["feed"] = room.Arr("feed").Objs().Select(f => (JsonNode?)new JsonObject
             {

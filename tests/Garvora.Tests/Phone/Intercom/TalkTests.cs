@@ -30,7 +30,10 @@ public class TalkTests
         await Ui.Until(() => phone.Find<Control>("talk-screen") is not null && phone.Find<Control>("talk-ptt") is not null);
 
         var room = phone.Host.Talk!.Session!.Room;
-        // J14: Anna (German) joins the talk of Dana (English): they do not speak the same language.
+        // J14: alone in the talk, Dana is not told that everyone speaks one language.
+        await Ui.Until(() => phone.Find<Control>("talk-waiting") is not null);
+        Assert.Null(phone.Find<Control>("talk-same-lang"));
+        // Anna (German) joins the talk of Dana (English): they do not speak the same language.
         using var anna = await IcomUi.AnnaJoinsAsync(room);
         await Ui.Until(() => Ui.Texts(phone.Find<Control>("talk-member-u-anna")).Contains(PhoneStrings.CtrTkOnLine));
         Assert.Null(phone.Find<Control>("talk-same-lang"));
