@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Garvora.Phone.Calls;
@@ -19,7 +20,10 @@ internal static class CallMoreMenu
     public static void Open(PhoneShell shell, CallView view, PhoneCallView c, Avalonia.Controls.Button anchor)
     {
         // The menu is rebuilt on every open, so items reflect the call's current state.
-        var menu = new WpfContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Bottom }.TestId("call_more_menu");
+        // The call screen draws its buttons anew on every change, and a menu hung on the More button closed
+        // as that button left the window: the menu hangs on the screen itself, at the button's place.
+        var at = anchor.TranslatePoint(default, view) is { } p ? new Rect(p, anchor.Bounds.Size) : (Rect?)null;
+        var menu = new WpfContextMenu { PlacementTarget = view, PlacementRect = at, Placement = PlacementMode.Bottom }.TestId("call_more_menu");
         // Во время проверочного звонка действия разговора прячутся — остаются только технические подробности.
         var check = CheckHub.For(shell.Host).Sound.IsCheckCall(c.Id);
         // During a check call only the tech details item is added.

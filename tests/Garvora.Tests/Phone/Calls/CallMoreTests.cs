@@ -29,4 +29,19 @@ public class CallMoreTests
         Assert.Contains("codec: opus", text);
         Assert.Contains("RTT: 40 ms", text);
     }
+
+    /// <summary>F7-F13: the call screen is drawn anew while More's menu is open (here by the reading of the
+    /// user's number the shell does every minute); the menu stays open.</summary>
+    [AvaloniaFact]
+    public async Task More_menu_stays_open_when_the_call_screen_is_drawn_again()
+    {
+        using var phone = await CallSteps.AnsweredAsync();
+        var more = phone.Find<Button>("call_more");
+        phone.Tap("call_more");
+        await Ui.Until(() => phone.Menus().Any());
+        await phone.Shell()!.Data.RefreshExtensionAsync();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.NotSame(more, phone.Find<Button>("call_more"));
+        Assert.Single(phone.Menus());
+    }
 }
