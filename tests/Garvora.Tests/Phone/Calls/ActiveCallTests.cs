@@ -242,25 +242,6 @@ public class ActiveCallTests
         finally { await ForgetConsentAsync(); }
     }
 
-    [AvaloniaFact] // B1/F14: one person's "Not now" stays theirs; the next person who signs in here is asked
-    public async Task Not_now_does_not_reach_the_next_person_who_signs_in()
-    {
-        await ForgetConsentAsync();
-        await Cloud.StubAsync("ai-consent", new { email = "anna@garvora.test" });
-        using var phone = new Phone();
-        await phone.ShellAsync();
-        await Ui.Until(() => phone.Seen<Button>("ai-consent-notnow") is not null);
-        Ui.Click(phone.Seen<Button>("ai-consent-notnow")!);
-        Ui.Click(phone.Find<Button>("header_settings")!);
-        await Ui.Until(() => phone.Find<Button>("sign_out") is not null);
-        Ui.Click(phone.Find<Button>("sign_out")!);
-        await Ui.Until(() => phone.Seen<Button>("sign_out_confirm_yes") is not null);
-        Ui.Click(phone.Seen<Button>("sign_out_confirm_yes")!);
-        await Ui.Until(() => phone.Find<Control>("sign-in") is not null);
-        await phone.ShellAsync("anna@garvora.test", "garvora-anna");
-        await Ui.Until(() => phone.Seen<Button>("ai-consent-allow") is not null);
-    }
-
     [AvaloniaFact] // F18
     public async Task Home_and_my_number_show_the_cloud_line_state()
     {

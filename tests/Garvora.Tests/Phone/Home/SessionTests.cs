@@ -58,6 +58,22 @@ public class SessionTests
         try { Directory.Delete(data, true); } catch (IOException) { }
     }
 
+    /// <summary>B1/F14: one person's AI consent "Not now" (kept on this computer) is wiped when another person signs in here.</summary>
+    [AvaloniaFact]
+    public async Task One_persons_ai_consent_snooze_is_wiped_when_another_signs_in()
+    {
+        var data = Directory.CreateTempSubdirectory("garvora-session-").FullName;
+        var env = new Dictionary<string, string?> { [LinuxAppPaths.DataRootVariable] = data, ["XDG_RUNTIME_DIR"] = Path.Combine(data, "run") };
+        using (var host = new PhoneHost(LinuxAppPaths.Resolve(Program.App + "-" + Guid.NewGuid().ToString("n")[..12], n => env.GetValueOrDefault(n) ?? Environment.GetEnvironmentVariable(n)).Ensure(), NullCoreLog.Instance))
+        {
+            await host.Person.EnterAsync("u-anna", false);
+            new AiConsentStore(() => null, () => false, host.AiConsentFile).Snooze();
+            await host.Person.EnterAsync("u-boris", false);
+            Assert.False(File.Exists(host.AiConsentFile));
+        }
+        try { Directory.Delete(data, true); } catch (IOException) { }
+    }
+
     /// <summary>B9: the cloud ends the session while the window is at home: the first refused request ends it as sign-out does, and says why.</summary>
     [AvaloniaFact]
     public async Task A_session_the_cloud_ended_ends_at_the_first_refused_request()
