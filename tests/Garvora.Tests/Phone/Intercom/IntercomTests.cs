@@ -14,6 +14,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Tests.Phone.Intercom;
 
 /// <summary>J1-J5, J8, J9, J10: the intercom row, turning it on, an issue explained, its hub, the guest code, a visitor's knock, Solo.</summary>
+[Collection("calls-ring")] // one test rings a call (F12), and turning the intercom off reaches the calls' intercom legs
 public class IntercomTests
 {
     [AvaloniaFact]
