@@ -65,6 +65,13 @@ public sealed class Cloud : IAsyncLifetime
         return text.Length == 0 ? null : JsonNode.Parse(text);
     }
 
+    /// <summary>This person's id token from the stand-in's sign-in, for calling its API as their phone does.</summary>
+    public static async Task<string> TokenAsync(string email, string password)
+    {
+        using var signIn = await Http.PostAsJsonAsync(Root + "/v1/auth/sign-in", new { email, password });
+        return (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+    }
+
     private static int FreePort()
     {
         using var l = new TcpListener(IPAddress.Loopback, 0);

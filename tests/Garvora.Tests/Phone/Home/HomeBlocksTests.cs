@@ -112,8 +112,7 @@ public class HomeBlocksTests
     /// <summary>A call of Dana's at the demo place, through the cloud's own API.</summary>
     static async Task<JsonObject?> DemoAsync(HttpMethod method, string path, JsonNode? body = null)
     {
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
-        var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+        var token = await Cloud.TokenAsync("demo@garvora.test", "garvora-demo");
         using var request = new HttpRequestMessage(method, Cloud.Root + "/v1/phone/places/o-demo/loc-main" + path)
         { Content = body is null ? null : JsonContent.Create(body) };
         request.Headers.Authorization = new("Bearer", token);

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -117,9 +116,8 @@ public class PlacesTests
         {
             // The run's one cloud keeps boris as staff for the tests after this one (his extension 103 is op-3),
             // once this phone is gone (its connect screen would connect him again).
-            using var owner = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
             using var back = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/staff.update?location=loc-main") { Content = JsonContent.Create(new { id = "op-3", staffSub = "u-boris" }) };
-            back.Headers.Authorization = new("Bearer", (await owner.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+            back.Headers.Authorization = new("Bearer", await Cloud.TokenAsync("demo@garvora.test", "garvora-demo"));
             (await Cloud.Http.SendAsync(back)).EnsureSuccessStatusCode();
         }
     }

@@ -1,6 +1,4 @@
-using System.Net.Http.Json;
 using System.Net.WebSockets;
-using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Garvora.UI.Controls;
@@ -17,8 +15,7 @@ internal static class IcomUi
     public static async Task<ClientWebSocket> AnnaJoinsAsync(string room)
     {
         var anna = new ClientWebSocket();
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
-        anna.Options.SetRequestHeader("Authorization", "Bearer " + (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+        anna.Options.SetRequestHeader("Authorization", "Bearer " + await Cloud.TokenAsync("anna@garvora.test", "garvora-anna"));
         await anna.ConnectAsync(new Uri($"ws{Cloud.Root[4..]}/v1/phone/intercom/live?loc=loc-main&role=talk&room={room}"), default);
         return anna;
     }
@@ -28,9 +25,8 @@ internal static class IcomUi
     {
         foreach (var (email, password) in new[] { ("anna@garvora.test", "garvora-anna"), ("boris@garvora.test", "garvora-boris") })
         {
-            using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email, password });
             using var decline = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + $"/v1/phone/places/o-demo/loc-main/intercom/talk/{room}/decline");
-            decline.Headers.Authorization = new("Bearer", (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>());
+            decline.Headers.Authorization = new("Bearer", await Cloud.TokenAsync(email, password));
             (await Cloud.Http.SendAsync(decline)).EnsureSuccessStatusCode();
         }
     }

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -90,8 +89,7 @@ public class IntercomTests
     /// <summary>The owner turns the main place's intercom and its guest phones on or off, as the PBX rules page does.</summary>
     static async Task SetIntercomAsync(bool on, bool guests = true)
     {
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "demo@garvora.test", password = "garvora-demo" });
-        var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+        var token = await Cloud.TokenAsync("demo@garvora.test", "garvora-demo");
         using var rules = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/pbx/ops/rules.intercom?location=loc-main") { Content = JsonContent.Create(new { enabled = on, guestEnabled = guests }) };
         rules.Headers.Authorization = new("Bearer", token);
         (await Cloud.Http.SendAsync(rules)).EnsureSuccessStatusCode();

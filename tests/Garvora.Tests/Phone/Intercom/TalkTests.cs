@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Garvora.Phone.Strings;
@@ -50,8 +49,7 @@ public class TalkTests
         using var phone = new Phone();
         await IcomUi.ShellAsync(phone);
         await Ui.Until(() => phone.Find<Button>("control-cic-home-row") is not null && phone.Host.Talk!.Roster.Available);
-        using var signIn = await Cloud.Http.PostAsJsonAsync(Cloud.Root + "/v1/auth/sign-in", new { email = "anna@garvora.test", password = "garvora-anna" });
-        var token = (await signIn.Content.ReadFromJsonAsync<JsonObject>())!["idToken"]!.GetValue<string>();
+        var token = await Cloud.TokenAsync("anna@garvora.test", "garvora-anna");
         using var talk = new HttpRequestMessage(HttpMethod.Post, Cloud.Root + "/v1/phone/places/o-demo/loc-main/intercom/talk") { Content = JsonContent.Create(new { to = "101" }) };
         talk.Headers.Authorization = new("Bearer", token);
         (await Cloud.Http.SendAsync(talk)).EnsureSuccessStatusCode();
