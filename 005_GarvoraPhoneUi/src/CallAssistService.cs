@@ -43,14 +43,26 @@ internal sealed class CallAssistService
         PhoneEngine? engine = _shell.Host.Engine;
         if (engine is null) return;
         engine.Changed += OnEngine;
-        // A consent change is forwarded to the current session, if there is one, and may prompt
-        // the user.
-        _consent.Changed += () =>
-        {
-            Session?.OnConsentChanged();
-            AiConsentUi.PromptIfNeeded(_shell);
-        };
+        _consent.Changed += OnConsent;
         OnEngine();
+    }
+
+    /// <summary>The shell left the window (another sign-in or place replaced it): its coach no
+    /// longer follows calls, its consent starts nothing and is sent for nobody.</summary>
+    public void Leave()
+    {
+        if (_shell.Host.Engine is { } engine) engine.Changed -= OnEngine;
+        _consent.Changed -= OnConsent;
+        Stop();
+        _callId = null;
+    }
+
+    // A consent change is forwarded to the current session, if there is one, and may prompt
+    // the user.
+    private void OnConsent()
+    {
+        Session?.OnConsentChanged();
+        AiConsentUi.PromptIfNeeded(_shell);
     }
 
     private void OnEngine()

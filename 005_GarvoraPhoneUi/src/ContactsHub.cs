@@ -80,6 +80,13 @@ public sealed class ContactsHub
         _ = Consent.RefreshAsync();
     }
 
+    /// <summary>The shell left the window: the coach stops following calls until the next Start.</summary>
+    public void Stop()
+    {
+        _started = false;
+        Assist.Leave();
+    }
+
     /// <summary>Adds or replaces a contact (a new one, without id, gets one); null when nobody is signed in.</summary>
     public MyContact? SaveMine(MyContact contact)
     {

@@ -183,6 +183,7 @@ public sealed class PhoneShell : UserControl
             GarvoraLanguage.Changed -= OnLanguageChanged;
             Data.Changed -= Render;
             Data.Stop();
+            ContactsHub.Of(this).Stop();
             _tick.Stop();
             Garvora.Phone.Ui.SelfServe.PbxHub.For(this).Monitor.Changed -=
                 OnMonitorChanged;

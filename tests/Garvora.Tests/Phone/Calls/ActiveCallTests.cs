@@ -242,6 +242,34 @@ public class ActiveCallTests
         finally { await ForgetConsentAsync(); }
     }
 
+    [AvaloniaFact] // F14/F17: the consent of a person signed out here starts no coach on the next person's call and is sent for nobody
+    public async Task An_earlier_persons_consent_coaches_no_call_of_the_next_person_and_is_not_sent_for_them()
+    {
+        await Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test", state = "granted" });
+        try
+        {
+            using var phone = new Phone();
+            var earlier = ContactsHub.Of(await phone.ShellAsync("anna@garvora.test", "garvora-anna"));
+            phone.Shell()!.OpenSettings();
+            await Ui.Until(() => phone.Find<Button>("sign_out") is not null);
+            phone.Tap("sign_out");
+            await Ui.Until(() => phone.Seen<Button>("sign_out_confirm_yes") is not null);
+            Ui.Click(phone.Seen<Button>("sign_out_confirm_yes")!);
+            await Ui.Until(() => phone.Find<Control>("sign-in") is not null);
+            // Anna's "Don't allow" that her shell could not send (she has signed out) waits in its store.
+            earlier.Consent.Set(false);
+            var consent = ContactsHub.Of(await phone.ReadyAsync()).Consent;
+            await phone.RingAsync();
+            await Ui.Until(() => phone.Find<Button>("call_answer") is not null);
+            phone.Tap("call_answer");
+            // Demo's own coach follows his call; then the cloud still has his own answer.
+            await Ui.Until(() => Shown(phone, PhoneLiveAssistToggles.Anchor(PhoneLiveAssistToggle.Transcript)));
+            await consent.RefreshAsync();
+            Assert.Equal(Garvora.Phone.Coach.AiConsentState.Granted, consent.State);
+        }
+        finally { await ForgetConsentAsync(); }
+    }
+
     [AvaloniaFact] // F18
     public async Task Home_and_my_number_show_the_cloud_line_state()
     {
