@@ -101,6 +101,16 @@ public sealed class CallsHub {
         _ = LoadContextAsync();
     }
 
+    /// <summary>The shell left the window: it stops following calls and data, and its notices go with it.</summary>
+    public void Stop() {
+        if (!_started || _shell.Host.Engine is not { } engine) return;
+        _started = false;
+        engine.Changed -= OnEngine;
+        _shell.Data.Changed -= OnData;
+        _follow.Stop();
+        _notice.RemoveAll();
+    }
+
     // 进通话记录列表就清我的未接来电横幅
     public void OnCallsShown() => _notice.RemoveAll();
 
@@ -210,8 +220,8 @@ public sealed class CallsHub {
 
     private void Notify(string number, string? name, RingOutcome? outcome, string? line = null) {
         if (!MissedCallRules.Confirmed(outcome)) return;
-        // No banner while the calls list is on screen.
-        if (_shell.IsCallsVisible) return;
+        // No banner while the calls list is on screen, nor from a shell that has left the window.
+        if (_shell.IsCallsVisible || !_started) return;
         var contactName = name ?? _shell.Data.NameOf(number);
         _notice.Show(number, contactName, _shell.Host.Connector.Account?.LocationId is not null, line);
     }

@@ -184,6 +184,9 @@ public sealed class PhoneShell : UserControl
             Data.Changed -= Render;
             Data.Stop();
             ContactsHub.Of(this).Stop();
+            CallsHub.Of(this).Stop();
+            Ring.RingHub.Of(this).Leave();
+            Garvora.Phone.Ui.Tasks.TaskHub.Of(this).Leave();
             _tick.Stop();
             Garvora.Phone.Ui.SelfServe.PbxHub.For(this).Monitor.Changed -=
                 OnMonitorChanged;

@@ -411,8 +411,9 @@ public sealed class PhoneWindow : Window
             _signIn = null;
             var pass = typed;
             // The copy is cleared at once, and a credential is made only for a password sign-in
-            // that had one typed.
+            // that had one typed. A window signed in here counts as started, as a restored one does.
             typed = "";
+            _started = true;
             var cred = e.Via == SignInVia.Password && pass.Length > 0
                 ? new DiscoveryCredential.Password(flow.Email.Trim(), pass.AsSpan())
                 : null;

@@ -513,7 +513,8 @@ static class Calls
                     .FirstOrDefault(pl => Places.OpByExt(pl, to) is not null || pl.Pbx.Arr("groups").By("ext", to) is not null
                         || pl.Place.Arr("devices").Objs().Any(d => d.S("deviceId") == to || d.S("connectionId") == to))
                     ?? throw new ApiError(404, "not_found", "nobody with that extension or device");
-                var device = p.Place.Arr("devices").Objs().FirstOrDefault(d => d.S("deviceId") == to || d.S("connectionId") == to);
+                var device = p.Place.Arr("devices").Objs().FirstOrDefault(d => d.S("deviceId") == to || d.S("connectionId") == to)
+                    ?? p.Place.Arr("devices").Objs().LastOrDefault(d => d.Bo("registered") && p.Ops.By("id", d.S("operatorId"))?.S("extension") == to);
                 var ext = device is null ? to : p.Ops.By("id", device.S("operatorId"))?.S("extension") ?? to;
                 var group = p.Pbx.Arr("groups").By("ext", ext);
                 var line = p.Pbx.Arr("lines").Objs().FirstOrDefault(l => l.S("id") == x.B("lineId")) ?? p.Pbx.Arr("lines").Objs().FirstOrDefault();

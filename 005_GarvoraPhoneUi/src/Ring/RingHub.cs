@@ -31,6 +31,7 @@ public sealed class RingHub
     private Action? _changed;
     private int _holds;
     private bool _loading;
+    private bool _left;
     private PhoneDirectory? _lines;
 
     private RingHub(PhoneShell shell)
@@ -86,6 +87,14 @@ public sealed class RingHub
         Plan();
     }
 
+    /// <summary>The shell left the window: the board no longer follows the calls and is not read again.</summary>
+    public void Leave()
+    {
+        _left = true;
+        if (Shell.Host.Engine is { } engine) engine.Changed -= Plan;
+        Plan();
+    }
+
     /// <summary>Reads the board every second until the returned hold is disposed (an ended call waits for its outcome).</summary>
     public IDisposable AwaitAnswer()
     {
@@ -109,9 +118,9 @@ public sealed class RingHub
 
     private bool Listens(Control strip) => _changed?.GetInvocationList().Any(d => d.Target == strip) == true;
 
-    private bool Wanted => _holds > 0
+    private bool Wanted => !_left && (_holds > 0
         || Shell.Host.Engine?.Calls.Any(c => c.IsActive) == true
-        || _changed?.GetInvocationList().Any(d => d.Target is not Control c || !_hidden.Contains(c)) == true;
+        || _changed?.GetInvocationList().Any(d => d.Target is not Control c || !_hidden.Contains(c)) == true);
 
     /// <summary>Starts, paces or stops the reading as interest comes and goes; a new interest reads at once.</summary>
     private void Plan()

@@ -76,6 +76,15 @@ public sealed class TaskHub
     public IReadOnlyList<PhoneCallback> PreparingMine =>
         [.. Service.List.Items.Where(c => c.Status == "new" && Mine(c) && (CallbackTaskRules.Preparing(c) || CallbackTaskRules.NeedsManual(c)))];
 
+    /// <summary>The shell left the window: calls no longer pop its offers up, and its offers and their toasts go.</summary>
+    public void Leave()
+    {
+        if (Shell.Host.Engine is { } engine) engine.Changed -= OnEngine;
+        if (Current == this) Current = null;
+        _offers.Clear();
+        _toast.Clear();
+    }
+
     /// <summary>Reads the list, unless it was read in the last 30 s and <paramref name="force"/> is false.</summary>
     public async Task RefreshAsync(bool force)
     {

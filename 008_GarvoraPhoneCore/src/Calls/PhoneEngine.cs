@@ -84,6 +84,8 @@ public sealed class PhoneEngine : IDisposable
     public IReadOnlyList<PhoneCallView> Calls => [.. _calls];
     /// <summary>Ended calls, newest first.</summary>
     public IReadOnlyList<PhoneCallView> Recent => [.. _recent];
+    /// <summary>Forgets the ended calls: after a sign-out, the next person is not shown them.</summary>
+    public void ClearRecent() => _recent.Clear();
     public bool HasActiveCalls => _calls.Any(c => c.IsActive);
 
     /// <summary>The connected places' lines (not local or cloud ones).</summary>

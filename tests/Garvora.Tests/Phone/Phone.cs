@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Garvora.Core.Support;
 using Garvora.Phone;
 using Garvora.Phone.Compat;
@@ -47,32 +48,15 @@ public sealed class Phone : IDisposable
         Ui.Find<T>(Window, testId);
 
     /// <summary>Signs in through the sign-in screen and waits for the next screen.</summary>
-    public async Task SignInAsync(string email = "demo@garvora.test", string password = "garvora-demo")
-    {
-        await Ui.Until(() => Find<TextBox>("sign-in-email") is not null);
-        Ui.SubmitSignIn(Window, email, password);
-        await Ui.Until(() => Find<Control>("sign-in") is null || Find<TextBlock>("sign-in-message")?.Text is { Length: > 0 });
-    }
+    public Task SignInAsync(string email = "demo@garvora.test", string password = "garvora-demo") =>
+        Ui.SignInAsync(Window, email, password);
 
     /// <summary>
     /// Signs in unless a session came back from the keyring (the run's phones share it), takes the
     /// place the cloud may offer this device instead of connecting it, and waits for the shell.
     /// </summary>
-    public async Task<PhoneShell> ShellAsync(string email = "demo@garvora.test", string password = "garvora-demo")
-    {
-        PhoneShell? Shell() => Ui.All<PhoneShell>(Window).FirstOrDefault();
-        await Ui.Until(() => Find<TextBox>("sign-in-email") is not null || Shell() is not null);
-        if (Shell() is null) await SignInAsync(email, password);
-        await Ui.Until(() => Shell() is not null || Find<Button>("connect-places-go") is not null);
-        if (Shell() is null && Find<CheckBox>("connect-place-loc-main") is { } place)
-        {
-            if (place.IsChecked != true) place.IsChecked = true;
-            await Ui.Until(() => Find<Button>("connect-places-go")?.IsEnabled == true);
-            Ui.Click(Find<Button>("connect-places-go")!);
-        }
-        await Ui.Until(() => Shell() is not null);
-        return Shell()!;
-    }
+    public Task<PhoneShell> ShellAsync(string email = "demo@garvora.test", string password = "garvora-demo") =>
+        Ui.ShellAsync(Window, email, password);
 
     public void Dispose()
     {
@@ -100,6 +84,43 @@ public static class Ui
         (root is T self ? [self] : Enumerable.Empty<T>()).Concat(root.GetLogicalDescendants().OfType<T>())
             .Concat(root is Visual v && TopLevel.GetTopLevel(v) is { } top && !ReferenceEquals(top, root)
                 ? [] : Enumerable.Empty<T>());
+
+    /// <summary>What <see cref="Phone.SignInAsync"/> does, in any phone's window.</summary>
+    public static async Task SignInAsync(Window w, string email, string password)
+    {
+        await Until(() => Find<TextBox>(w, "sign-in-email") is not null);
+        SubmitSignIn(w, email, password);
+        await Until(() => Find<Control>(w, "sign-in") is null || Find<TextBlock>(w, "sign-in-message")?.Text is { Length: > 0 });
+    }
+
+    /// <summary>What <see cref="Phone.ShellAsync"/> does, in any phone's window.</summary>
+    public static async Task<PhoneShell> ShellAsync(Window w, string email, string password)
+    {
+        PhoneShell? Shell() => All<PhoneShell>(w).FirstOrDefault();
+        await Until(() => Find<TextBox>(w, "sign-in-email") is not null || Shell() is not null);
+        if (Shell() is null) await SignInAsync(w, email, password);
+        await Until(() => Shell() is not null || Find<Button>(w, "connect-places-go") is not null);
+        if (Shell() is null && Find<CheckBox>(w, "connect-place-loc-main") is { } place)
+        {
+            if (place.IsChecked != true) place.IsChecked = true;
+            await Until(() => Find<Button>(w, "connect-places-go")?.IsEnabled == true);
+            Click(Find<Button>(w, "connect-places-go")!);
+        }
+        await Until(() => Shell() is not null);
+        return Shell()!;
+    }
+
+    /// <summary>Signs out in the settings as the user does (asked first), and waits for the sign-in screen.</summary>
+    public static async Task SignOutAsync(Window w)
+    {
+        All<PhoneShell>(w).First().OpenSettings();
+        await Until(() => Find<Button>(w, "sign_out") is not null);
+        Click(Find<Button>(w, "sign_out")!);
+        Button? Yes() => w.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.TestIdOf() == "sign_out_confirm_yes");
+        await Until(() => Yes() is not null);
+        Click(Yes()!);
+        await Until(() => Find<Control>(w, "sign-in") is not null);
+    }
 
     /// <summary>Types the e-mail and password into the sign-in screen shown in the window and presses Sign in.</summary>
     public static void SubmitSignIn(Window w, string email, string password)

@@ -206,6 +206,7 @@ public sealed partial class PhoneHost : IDisposable
         await SignOutBrandsAsync();
         Connector.Clear();
         Engine?.Register();
+        Engine?.ClearRecent();
         if (sub is not null) UiPersonalizationAdapter.ForgetPerson(this, sub);
     }
 

@@ -250,12 +250,7 @@ public class ActiveCallTests
         {
             using var phone = new Phone();
             var earlier = ContactsHub.Of(await phone.ShellAsync("anna@garvora.test", "garvora-anna"));
-            phone.Shell()!.OpenSettings();
-            await Ui.Until(() => phone.Find<Button>("sign_out") is not null);
-            phone.Tap("sign_out");
-            await Ui.Until(() => phone.Seen<Button>("sign_out_confirm_yes") is not null);
-            Ui.Click(phone.Seen<Button>("sign_out_confirm_yes")!);
-            await Ui.Until(() => phone.Find<Control>("sign-in") is not null);
+            await Ui.SignOutAsync(phone.Window);
             // Anna's "Don't allow" that her shell could not send (she has signed out) waits in its store.
             earlier.Consent.Set(false);
             var consent = ContactsHub.Of(await phone.ReadyAsync()).Consent;

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Garvora.Phone.Ui;
+using Garvora.Phone.UiModel;
 using Garvora.UI.Controls;
 using Garvora.Voip;
 
@@ -71,6 +72,21 @@ public class DialTests
         phone.Tap("dial_other_ways");
         await Ui.Until(() => phone.Seen<Button>("way_connect") is not null);
         Assert.Contains(Ui.All<TextBlock>(phone.Seen<Control>("call_ways_sheet")!), t => t.Text == "+4930555191");
+    }
+
+    [AvaloniaFact] // D1: the calls made here before a sign-out are not suggested to the next person
+    public async Task The_calls_before_a_sign_out_are_not_suggested_to_the_next_person()
+    {
+        using var phone = new Phone();
+        var number = "+4930555" + Random.Shared.Next(200, 999);
+        await phone.ShellAsync("anna@garvora.test", "garvora-anna");
+        await Log.LogUi.LocalCallAsync(phone, number);
+        await Ui.SignOutAsync(phone.Window);
+        var shell = await phone.ShellAsync();
+        shell.OpenTab(PhoneTab.Dial);
+        // The suggestions show once the place's call log is read; this phone's own calls come first.
+        await Ui.Until(() => Ui.All<Button>(phone.Window).Any(b => b.TestIdOf()?.StartsWith("dial_recent_") == true));
+        Assert.Null(phone.Find<Button>("dial_recent_" + number));
     }
 
     [AvaloniaFact] // D3: with a number at two places, the dial screen offers the other one and switches the view to it

@@ -74,6 +74,18 @@ public class SessionTests
         try { Directory.Delete(data, true); } catch (IOException) { }
     }
 
+    /// <summary>B2/B3: a window signed in on the sign-in screen after a sign-out counts as started: bringing it to the front (a notice, a call, a link) keeps its shell.</summary>
+    [AvaloniaFact]
+    public async Task A_window_signed_in_after_a_sign_out_keeps_its_shell_when_brought_to_the_front()
+    {
+        using var phone = new Phone();
+        await phone.ShellAsync("anna@garvora.test", "garvora-anna");
+        await Ui.SignOutAsync(phone.Window);
+        var shell = await phone.ShellAsync();
+        phone.Window.BringToFront();
+        Assert.Same(shell, Ui.All<PhoneShell>(phone.Window).SingleOrDefault());
+    }
+
     /// <summary>B9: the cloud ends the session while the window is at home: the first refused request ends it as sign-out does, and says why.</summary>
     [AvaloniaFact]
     public async Task A_session_the_cloud_ended_ends_at_the_first_refused_request()

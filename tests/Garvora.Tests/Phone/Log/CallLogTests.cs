@@ -133,6 +133,32 @@ public class CallLogActionTests
         finally { WindowsToastPresenter.Shared = null; }
     }
 
+    /// <summary>G4: after a sign-out, one missed call of the next person gives one notice (the shell signed out no longer follows the calls).</summary>
+    [AvaloniaFact]
+    public async Task After_a_sign_out_one_missed_call_of_the_next_person_gives_one_notice()
+    {
+        using var phone = new Garvora.Tests.Phone.Start.DesktopPhone();
+        WindowsToastPresenter.Shared = phone.Shell.Presenter;
+        try
+        {
+            await Ui.ShellAsync(phone.Window, "anna@garvora.test", "garvora-anna");
+            await Ui.SignOutAsync(phone.Window);
+            await Ui.ShellAsync(phone.Window, "demo@garvora.test", "garvora-demo");
+            await Ui.Until(() => phone.Host.Engine!.Line.Registered);
+            var from = "+4917" + Random.Shared.Next(10_000_000, 99_999_999);
+            var ring = await Cloud.StubAsync("ring", new { to = phone.Host.Connector.Account!.ConnectionId, from });
+            await Ui.Until(() => phone.Host.Engine!.Calls.Any(c => !c.Outgoing));
+            await Cloud.StubAsync("cancel", new { callId = ring!["callId"]!.GetValue<string>() });
+            int Notices() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath, "GetMethodCalls", "Notify")
+                .Split($"<'{Garvora.Phone.Strings.PhoneStrings.WakeMissedTitle}'>, <'{from}").Length - 1;
+            Assert.True(await Host.Until(() => Notices() > 0));
+            // A shell's notice waits at most 2.5 s for the call's outcome.
+            await Task.Delay(3000, TestContext.Current.CancellationToken);
+            Assert.Equal(1, Notices());
+        }
+        finally { WindowsToastPresenter.Shared = null; }
+    }
+
     /// <summary>G3: "all calls with this number" from a row's menu narrows the log to that number (this phone's own calls too).</summary>
     [AvaloniaFact]
     public async Task The_row_menu_shows_all_calls_with_the_number()
