@@ -105,10 +105,7 @@ public class SettingsPagesTests
     public async Task Sign_out_asks_first_and_returns_to_the_sign_in_screen()
     {
         using var phone = await SettingsAsync();
-        await OpenAsync(phone, "sign_out");
-        await Ui.Until(() => SipModeTests.Visual(phone, b => b.TestIdOf() == "sign_out_confirm_yes") is not null);
-        Ui.Click(SipModeTests.Visual(phone, b => b.TestIdOf() == "sign_out_confirm_yes")!);
-        await Ui.Until(() => phone.Find<Control>("sign-in") is not null);
+        await Ui.SignOutAsync(phone.Window);
         Assert.False(await phone.Host.Auth.Sessions.IsSignedInAsync());
     }
 
