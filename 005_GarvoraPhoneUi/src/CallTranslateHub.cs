@@ -137,6 +137,7 @@ internal sealed class CallTranslateHub
         session.AutoExpected = c.TranslateAuto is not null;
         session.Changed += OnSession;
         session.Kick += Wake;
+        _socketLoc = socketLocation;
         Session = session;
         var cts = new CancellationTokenSource();
         _loop = cts;
@@ -151,7 +152,7 @@ internal sealed class CallTranslateHub
     private void SyncSocket(string? locationId = null)
     {
         if (locationId is not null) _socketLoc = locationId;
-        // the location is remembered from the last call that supplied one and is kept across Stop.
+        // the location is set when a session starts and refreshed by its loop; cloud sessions have none.
         var want = Session is { } s && (PhoneTranslateStates.IsActive(s.Ui.State) || s.Ui.Busy)
                    && _socketLoc is not null;
         if (want && _socket is null) StartSocket(_socketLoc!);
