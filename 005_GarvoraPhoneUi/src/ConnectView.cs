@@ -69,9 +69,9 @@ public sealed class ConnectView : UserControl
     /// </summary>
     private readonly HashSet<string> _picked = new(StringComparer.Ordinal);
     /// <summary>
-    /// Last connect error per place key. Only LoadAsync clears it, and the device-limit path
-    /// removes one place before retrying. So the "all succeeded" check in ConnectAsync also sees
-    /// failures from earlier attempts.
+    /// Last connect error per place key. LoadAsync clears it, a place's entry is removed when that
+    /// place connects, and the device-limit path removes one place before retrying. So the "all
+    /// succeeded" check in ConnectAsync also sees unresolved failures from earlier attempts.
     /// </summary>
     private readonly Dictionary<string, string> _errors = new(StringComparer.Ordinal);
 
@@ -584,6 +584,7 @@ public sealed class ConnectView : UserControl
             _picked.Remove(p.Key);
             if (outcome is ConnectOutcome.Connected)
             {
+                _errors.Remove(p.Key);
                 fresh.Add(p.Location);
                 continue;
             }
