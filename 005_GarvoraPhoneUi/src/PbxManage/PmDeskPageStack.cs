@@ -109,6 +109,7 @@ internal sealed class PmTwoPane : UserControl
     private void Show()
     {
         var p = _stack[^1];
+        bool newList = !ReferenceEquals(_listScroll.Content, p.List);
         _listScroll.Content = p.List;
         _cardScroll.Content = p.Card;
         // 좁은 폭에서 상세 칸이 없으면 목록 칸이 전체를 차지한다.
@@ -121,7 +122,7 @@ internal sealed class PmTwoPane : UserControl
             // index must stay inside the _stacked check.
             _grid.RowDefinitions[2].Height = empty ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
         }
-        _listScroll.ScrollToTop();
+        if (newList) _listScroll.ScrollToTop();
         _cardScroll.ScrollToTop();
         _grid.A11yName(p.Title);
         // This fires on every Show, including card swaps and layout switches, even when the title
