@@ -65,7 +65,7 @@ internal sealed class RuleConnectionScreenPane
             Root.Children.Add(box);
             return;
         }
-        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConSelf"), null, d.SelfDevices, edit, "pm_rule_con_self", on => Set(d with { SelfDevices = on })));
+        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConSelf"), null, d.SelfDevices, edit, "pm_rule_con_self", on => Set(_draft! with { SelfDevices = on })));
         var countRow = new StackPanel { Margin = new(24, 4, 0, 4) };
         countRow.Children.Add(PmKit.FieldLabel(SsText.T("pmConMaxDevices")));
         var max = new ComboBox
@@ -88,9 +88,9 @@ internal sealed class RuleConnectionScreenPane
         PmKit.Grey(max, edit);
         countRow.Children.Add(max);
         box.Children.Add(countRow);
-        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConPickLine"), null, d.PickLine, edit, "pm_rule_con_line", on => Set(d with { PickLine = on })));
-        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConOwnSchedule"), null, d.OwnSchedule, edit, "pm_rule_con_schedule", on => Set(d with { OwnSchedule = on })));
-        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConPress1"), null, d.Press1, edit, "pm_rule_con_press1", on => Set(d with { Press1 = on })));
+        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConPickLine"), null, d.PickLine, edit, "pm_rule_con_line", on => Set(_draft! with { PickLine = on })));
+        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConOwnSchedule"), null, d.OwnSchedule, edit, "pm_rule_con_schedule", on => Set(_draft! with { OwnSchedule = on })));
+        box.Children.Add(PmRuleKit.Switch(SsText.T("pmConPress1"), null, d.Press1, edit, "pm_rule_con_press1", on => Set(_draft! with { Press1 = on })));
         Root.Children.Add(box);
         Root.Children.Add(PmRuleKit.SaveBar(edit, v.Busy, v.Error, "pm_rule_connection", Save, _actions.Why));
     }

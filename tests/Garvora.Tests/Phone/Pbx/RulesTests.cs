@@ -47,7 +47,8 @@ public class RulesTests
         }
     }
 
-    /// <summary>P41: the device limit changed and saved shows on the card, then is put back.</summary>
+    /// <summary>P41: the device limit changed and saved shows on the card, then is put back. A switch turned
+    /// and turned back before the save keeps the changed limit.</summary>
     [AvaloniaFact]
     public async Task P41_a_changed_device_limit_is_saved()
     {
@@ -55,6 +56,9 @@ public class RulesTests
         foreach (var limit in new[] { 4, 3 })
         {
             (await pm.Wait<ComboBox>("pm_rule_con_max")).SelectedIndex = limit - 1;
+            var line = (await pm.Wait<CheckBox>("pm_rule_con_line")).IsChecked;
+            (await pm.Wait<CheckBox>("pm_rule_con_line")).IsChecked = !line;
+            (await pm.Wait<CheckBox>("pm_rule_con_line")).IsChecked = line;
             await pm.Click("pm_rule_connection_save");
             await Ui.Until(() => pm.Label("pm_rules_connection").Contains("Devices per person: " + limit));
         }
