@@ -89,7 +89,7 @@ internal sealed class RuleIntercomScreenPane
             // Writes only a real change and does not rebuild, so the open combo stays in place.
             if (code != _draft?.DefaultGuestLang)
             {
-                _draft = _draft! with { DefaultGuestLang = code };
+                _draft = d = _draft! with { DefaultGuestLang = code };
             }
         };
         PmKit.Grey(combo, e);
