@@ -60,13 +60,13 @@ internal sealed class RulePresenceScreenPane
         if (draft != null)
         {
             Button(box, "pmPrHere", "onsite", draft.OnSite, edit,
-                b => Set(draft with { OnSite = b }),
+                b => Set(_draft with { OnSite = _draft.OnSite with { Access = b.Access } }),
                 ids => _draft = _draft with { OnSite = _draft.OnSite with { OperatorIds = ids } });
             Button(box, "pmPrDnd", "dnd", draft.Dnd, edit,
-                b => Set(draft with { Dnd = b }),
+                b => Set(_draft with { Dnd = _draft.Dnd with { Access = b.Access } }),
                 ids => _draft = _draft with { Dnd = _draft.Dnd with { OperatorIds = ids } });
             Button(box, "pmPrAutoAnswer", "autoanswer", draft.AutoAnswer, edit,
-                b => Set(draft with { AutoAnswer = b }),
+                b => Set(_draft with { AutoAnswer = _draft.AutoAnswer with { Access = b.Access } }),
                 ids => _draft = _draft with { AutoAnswer = _draft.AutoAnswer with { OperatorIds = ids } });
         }
         else
