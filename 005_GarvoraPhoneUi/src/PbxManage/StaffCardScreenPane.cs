@@ -22,7 +22,7 @@ internal sealed class StaffCardScreenPane
     /// <summary>
     /// Switching mode redraws right away, but only once a view has been rendered.
     /// </summary>
-    public bool Editing { get => _editing; set { _editing = value; if (_view is { } cur) Render(cur); } }
+    public bool Editing { get => _editing; set { if (!value) { _name = null!; _ext = null!; _person = null!; } _editing = value; if (_view is { } cur) Render(cur); } }
     private Garvora.Phone.Compat.WpfTextBox _name = null!, _ext = null!;
     private Avalonia.Controls.ComboBox _person = null!;
     private PmStaffCardView _view = null!;
