@@ -95,6 +95,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         _message = null;
         Render();
         PhoneApiException? fail = null;
+        bool ioFailed = false;
         try
         {
             await _host.Rings.SetMineAsync(next);
@@ -105,6 +106,11 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         {
             fail = e;
             CoreLog.Warn(_host.Log, "ring", $"свой набор сигналов: {e.Status} {e.Code}");
+        }
+        catch (IOException e)
+        {
+            ioFailed = true;
+            CoreLog.Warn(_host.Log, "ring", "свой набор сигналов: " + e.Message);
         }
         _saving = false;
         // A 403 is checked before the code, so the permission text wins over any code.
@@ -117,6 +123,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
                 "ring_signal_unknown" => PhoneStrings.RsErrUnknown,
                 _ => PhoneStrings.RsSaveFailed,
             };
+        if (ioFailed) _message = PhoneStrings.RsSaveFailed;
         Render();
         // These failures mean the local state no longer matches the PBX, so the set is reloaded.
         // Other failures keep the current state.
