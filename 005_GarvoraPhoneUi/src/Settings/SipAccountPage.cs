@@ -120,6 +120,7 @@ public sealed class SipAccountPage : PhonePage
         // Render rebuilds Body from scratch, while the input controls are long-lived fields, so
         // text typed before a re-render is kept.
         Body.Children.Clear();
+        _preset.SelectionChanged -= OnPreset;
         _preset.Items.Clear();
         foreach (var p in ProviderPresets.All)
         {
@@ -134,9 +135,9 @@ public sealed class SipAccountPage : PhonePage
         _preset.SelectedIndex = Math.Max(0, ProviderPresets.All.ToList()
             .FindIndex(p => p.Id == (_line.PresetId.Length > 0 ? _line.PresetId : "custom")));
         // Render runs again on every transport change and preset switch, so the handler is
-        // detached before it is attached; otherwise each render would add one more subscription
-        // and OnPreset would fire several times.
-        _preset.SelectionChanged -= OnPreset;
+        // detached before the items are refilled and attached after the selection is set;
+        // otherwise each render would add one more subscription and OnPreset would fire several
+        // times, or re-apply a preset for an unknown stored id.
         _preset.SelectionChanged += OnPreset;
         Body.Children.Add(Kit.Label(PhoneStrings.SaPreset, 0));
         Body.Children.Add(_preset.TestId("sa_preset"));
