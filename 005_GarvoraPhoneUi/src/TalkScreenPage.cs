@@ -66,15 +66,16 @@ namespace Garvora.Phone.Ui
             // holding and release on key-up or focus loss).
             AddHandler(InputElement.KeyDownEvent, (_, e) =>
             {
-                // Space does nothing in hands-free mode or after the session has ended.
-                if (e.Key != Key.Space || _s.View.Handsfree || _s.View.Ended != null) return;
+                // Space does nothing in hands-free mode, after the session has ended or while the PTT
+                // button is hidden (the language picker), so it still reaches the focused button.
+                if (e.Key != Key.Space || _s.View.Handsfree || _s.View.Ended != null || !_pttBox.IsVisible) return;
                 // Holding Space auto-repeats KeyDown, so only the first one starts a hold.
                 if (!_keyHeld) Hold(true);
                 _keyHeld = true; e.Handled = true;
             }, RoutingStrategies.Tunnel);
             AddHandler(InputElement.KeyUpEvent, (_, e) =>
             {
-                if (e.Key != Key.Space) return;
+                if (e.Key != Key.Space || !_keyHeld) return;
                 _keyHeld = false; Hold(false); e.Handled = true;
             }, RoutingStrategies.Tunnel);
             Loaded += (_, _) => { _win = TopLevel.GetTopLevel(this) as Window; if (_win != null) _win.Deactivated += OnDeactivated; };
