@@ -155,10 +155,10 @@ internal sealed class RuleRecordingScreenPane
             // Same rule as the recording switch: the law gate only guards turning the button on.
             var buttonState = button.Enabled || (_btnOriginal?.Enabled ?? false) || !edit.IsEnabled ? edit : lawGate;
             rules.Children.Add(PmRuleKit.Switch(SsText.T("pmRecButton"), null, button.Enabled, buttonState, "pm_rule_rec_button",
-                on => SetButton(button with { Enabled = on })));
+                on => SetButton(_btnDraft with { Enabled = on })));
             rules.Children.Add(PmRuleKit.Choice(SsText.T("pmRecButtonWho"), ["all", "list"], button.Access,
                 x => x == "list" ? "pmPrSelectedPeople" : "pmTrWhoAll",
-                edit, "pm_rule_rec_who", x => SetButton(button with { Access = x }), null, null));
+                edit, "pm_rule_rec_who", x => SetButton(_btnDraft with { Access = x }), null, null));
             if (button.Access == "list")
             {
                 rules.Children.Add(PmRuleKit.Operators(view.Data.Operators ?? Array.Empty<PbxRuleOperator>(), button.OperatorIds, edit, "pm_rule_rec_who",
