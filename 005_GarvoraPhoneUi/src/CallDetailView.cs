@@ -948,7 +948,7 @@ public sealed partial class CallDetailView : PhonePage
             // "0.##" prints at most two decimals in the current culture, e.g. 99 → "99", 1250.5 →
             // "1250.5".
             var total = order.Total is { } sum ? $" · {sum:0.##}" : "";
-            inner.Children.Add(Kit.Caption(at + total + (order.Number is { } nmb ? " · №" + nmb : "")));
+            inner.Children.Add(Kit.Caption(at + total + (order.Number is { } orderNumber ? " · №" + orderNumber : "")));
         }
         if (card.OpenCallbacks is > 0)
             inner.Children.Add(Kit.Caption(PhoneStrings.NeedCallBack + ": " + card.OpenCallbacks));

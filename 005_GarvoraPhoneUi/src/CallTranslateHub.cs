@@ -327,8 +327,8 @@ internal sealed class CallTranslateHub
     private void RenderFlow()
     {
         // по id звонка экрана: плашка закреплена на одном звонке
-        var call0 = _lineFor;
-        CallTranslateSession? s = call0 is null ? null : For(call0);
+        var callId = _lineFor;
+        CallTranslateSession? s = callId is null ? null : For(callId);
         var view = s is null ? null : CallTranslateFlow.Block(s, LangName, inSheet: false, _openLine);
         _flow.Content = view;
         _flow.Visibility = view is null ? Visibility.Collapsed : Visibility.Visible;
@@ -338,8 +338,8 @@ internal sealed class CallTranslateHub
     /// длинная фраза обрезается с многоточием.</summary>
     private void RenderLine()
     {
-        var call2 = _lineFor;
-        TranslateUi? u = call2 is null ? null : For(call2)?.Ui;
+        var callId = _lineFor;
+        TranslateUi? u = callId is null ? null : For(callId)?.Ui;
         if (u is null || (!PhoneTranslateStates.IsActive(u.State) && u.State != PhoneTranslateState.Broken))
         {
             _line.Visibility = Visibility.Collapsed;

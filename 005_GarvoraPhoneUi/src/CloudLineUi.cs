@@ -39,12 +39,12 @@ internal static class CloudLineUi
         wrap.Children.Add(Kit.Text(PhoneStrings.ClLineTitle +
             (string.IsNullOrEmpty(extension) ? "" : " · " + PhoneStrings.InternalNumber(extension)),
             "Garvora.Text.Body", 0));
-        TextBlock state0 = Kit.Caption(PhoneStrings.Table.Get(CloudLineStates.LabelKey(state)), 0)
+        TextBlock stateText = Kit.Caption(PhoneStrings.Table.Get(CloudLineStates.LabelKey(state)), 0)
             .TestId("cloud-line-state");
         // Only the Failed state changes colour. Every other state keeps the default caption brush.
         if (state == CloudLineState.Failed)
-            state0.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
-        wrap.Children.Add(state0);
+            stateText.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
+        wrap.Children.Add(stateText);
         wrap.Children.Add(Kit.Caption(PhoneStrings.ClLineNoPbx, 0));
         // Screen readers get the same title-plus-state text as the home row. The extension and the
         // no-PBX note are not read.

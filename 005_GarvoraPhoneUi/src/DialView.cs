@@ -123,8 +123,8 @@ public sealed class DialView : UserControl, IScreenHeader
         Place(column, _secondaryScroll, 1);    // matches, recents and favourites, above the field
         _prefillNote.Visibility = Visibility.Collapsed; _prefillNote.TextWrapping = TextWrapping.Wrap; _prefillNote.Margin = new Thickness(4, 0, 4, 4);
         // The link note rides with the prefilled field it belongs to.
-        var field1 = new StackPanel { Children = { fieldBorder, _prefillNote.TestId("dial-prefill-note") } }.TestId("dial.prefillFromLink");
-        Place(column, field1, 2);               // the number/name box
+        var numberField = new StackPanel { Children = { fieldBorder, _prefillNote.TestId("dial-prefill-note") } }.TestId("dial.prefillFromLink");
+        Place(column, numberField, 2);               // the number/name box
         Place(column, keypad, 3);                            // the keypad, between the field and Call
         Place(column, _ways.ConnectVia, 4);
         _call = PhoneChips.CallPill(PhoneStrings.Call, "dial_call", CallTyped);
@@ -140,7 +140,7 @@ public sealed class DialView : UserControl, IScreenHeader
         EventHandler<SizeChangedEventArgs> refit = (_, _) => FitKeypad();
         // These are the rows FitKeypad counts as fixed. A size change in any of them alters what
         // is left for the scroll area.
-        foreach (var rowControl in new Control[] { _ways.Readiness, field1, _ways.ConnectVia, callZone, _ways.Others })
+        foreach (var rowControl in new Control[] { _ways.Readiness, numberField, _ways.ConnectVia, callZone, _ways.Others })
             rowControl.SizeChanged += refit;
 
         void FitKeypad()

@@ -114,16 +114,16 @@ namespace Garvora.Phone.Ui
             if (waiting > 0)
             {
                 // The 8-pixel gap appears only when conflict rows sit above.
-                var wrow = new DockPanel { Margin = new Thickness(0, conflicts.Count > 0 ? 8 : 0, 0, 0) };
-                var now2 = Kit.TextButton(PhoneStrings.AttnSendNow, "pending_send_now",
+                var waitingRow = new DockPanel { Margin = new Thickness(0, conflicts.Count > 0 ? 8 : 0, 0, 0) };
+                var sendNowButton = Kit.TextButton(PhoneStrings.AttnSendNow, "pending_send_now",
                     () => _ = shell.Data.FlushWaitingAsync(force: true));
-                DockPanel.SetDock(now2, Dock.Right); wrow.Children.Add(now2);
-                var wtext = Kit.Text("🕓 " + PhoneStrings.WorkWaitingForNetwork(waiting),
+                DockPanel.SetDock(sendNowButton, Dock.Right); waitingRow.Children.Add(sendNowButton);
+                var waitingText = Kit.Text("🕓 " + PhoneStrings.WorkWaitingForNetwork(waiting),
                     "Garvora.Text.Body");
-                wtext.TextWrapping = TextWrapping.Wrap;
-                wtext.VerticalAlignment = VerticalAlignment.Center;
-                wrow.Children.Add(wtext);
-                rows.Children.Add(wrow);
+                waitingText.TextWrapping = TextWrapping.Wrap;
+                waitingText.VerticalAlignment = VerticalAlignment.Center;
+                waitingRow.Children.Add(waitingText);
+                rows.Children.Add(waitingRow);
             }
             var open = Kit.TextButton(PhoneStrings.ObxOpen, "pending_open_outbox",
                 () => shell.Pages.Push(new OutboxPage(shell)));

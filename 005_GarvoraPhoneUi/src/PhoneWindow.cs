@@ -447,7 +447,7 @@ public sealed class PhoneWindow : Window
         sip.HorizontalAlignment = HorizontalAlignment.Center;
         sip.VerticalAlignment = VerticalAlignment.Bottom;
         sip.Margin = new Thickness(0, 0, 0, 12);
-        var onb = new StackPanel
+        var onboardingPanel = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Bottom,
@@ -459,11 +459,11 @@ public sealed class PhoneWindow : Window
                 ShowSipMode();
                 _sipShell?.OpenAddDevice();
             }));
-        onb.Children.Add(Onboarding());
+        onboardingPanel.Children.Add(Onboarding());
         sip.VerticalAlignment = VerticalAlignment.Top;
         sip.Margin = new Thickness(0, 8, 0, 12);
-        onb.Children.Add(sip);
-        grid.Children.Add(onb);
+        onboardingPanel.Children.Add(sip);
+        grid.Children.Add(onboardingPanel);
         // A language picked here redraws the texts this screen set itself; the sign-in view follows the flow.
         lang.Click += (_, _) => stack.Push(new LanguagePage(_host, () =>
         {
@@ -472,7 +472,7 @@ public sealed class PhoneWindow : Window
             sip.Content = PhoneStrings.SaOnbOwnSip;
             Avalonia.Automation.AutomationProperties.SetName(sip, PhoneStrings.SaOnbOwnSip);
             WpfCompat.set_ToolTip(sip, PhoneStrings.SaOnbOwnSipHint);
-            onb.Children[0] = Onboarding();
+            onboardingPanel.Children[0] = Onboarding();
         }));
         stack.Root = grid;
         return stack;

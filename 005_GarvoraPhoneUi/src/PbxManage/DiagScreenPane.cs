@@ -87,19 +87,19 @@ internal sealed class DiagScreenPane
                 links.Children.Add(Selected(Kit.NavRow(chainTitle, chainV, "pm_diag_chain", () => _a.Show(PmDiagCard.Chain)), s.Card == PmDiagCard.Chain));
 
                 var serverGate = s.S("diag.server");
-                var srvDot = Selected(Kit.NavRow(SsText.T("pmDiagServerTitle"), null, "pm_diag_server",
+                var serverRow = Selected(Kit.NavRow(SsText.T("pmDiagServerTitle"), null, "pm_diag_server",
                     () => _a.Show(PmDiagCard.Server)), s.Card == PmDiagCard.Server);
-                PmKit.Grey(srvDot, serverGate);
-                links.Children.Add(srvDot);
+                PmKit.Grey(serverRow, serverGate);
+                links.Children.Add(serverRow);
                 // Only the server and audit checks show a reason line under a greyed row. Route
                 // check and this phone are greyed without one.
                 if (serverGate.Why is { } swhy) links.Children.Add(PmKit.WhyLine(swhy, _a.Why, "pm_diag_server_why"));
 
                 var auditGate = s.S("diag.audit");
-                var audD = Selected(Kit.NavRow(SsText.T("pmDiagAuditTitle"), null, "pm_diag_audit",
+                var auditRow = Selected(Kit.NavRow(SsText.T("pmDiagAuditTitle"), null, "pm_diag_audit",
                     () => _a.Show(PmDiagCard.Audit)), s.Card == PmDiagCard.Audit);
-                PmKit.Grey(audD, auditGate);
-                links.Children.Add(audD);
+                PmKit.Grey(auditRow, auditGate);
+                links.Children.Add(auditRow);
                 if (auditGate.Why is { } awhy) links.Children.Add(PmKit.WhyLine(awhy, _a.Why, "pm_diag_audit_why"));
 
                 var trunks = new IdStack().TestId("pm_diag_trunks");

@@ -20,11 +20,11 @@ internal sealed class DiagServerScreenPane
 {
     public const string HeaderBack = "\uF15C";
 
-    private readonly PmDiagActions cdk;
+    private readonly PmDiagActions _actions;
 
     public DiagServerScreenPane(PmDiagActions a)
     {
-        cdk = a;
+        _actions = a;
         Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId("pm_diag_server_pane");
     }
 
@@ -46,7 +46,7 @@ internal sealed class DiagServerScreenPane
             if (server.Why is { } sw)
             {
                 content.Children.Add(Kit.Text(PhoneSs.SsText.T(sw), "Garvora.Text.Body", 0).TestId("pm_diag_server_off"));
-                content.Children.Add(PmKit.WhyLine(sw, cdk.Why, "pm_diag_server_off_why"));
+                content.Children.Add(PmKit.WhyLine(sw, _actions.Why, "pm_diag_server_off_why"));
             }
             return;
         }
@@ -144,9 +144,9 @@ internal sealed class DiagServerScreenPane
         content.Children.Add(logList);
 
         var row = new WrapPanel {Margin = new Thickness(0, 8, 0, 0)};
-        row.Children.Add(Kit.TextButton(PhoneSs.SsText.T("pmRetry"), "pm_diag_server_reload", cdk.ReloadServer));
+        row.Children.Add(Kit.TextButton(PhoneSs.SsText.T("pmRetry"), "pm_diag_server_reload", _actions.ReloadServer));
         row.Children.Add(Kit.TextButton(
-            PhoneSs.SsText.T("pmSrvWebLogs"), "pm_diag_server_web_logs", cdk.WebLogs));
+            PhoneSs.SsText.T("pmSrvWebLogs"), "pm_diag_server_web_logs", _actions.WebLogs));
         content.Children.Add(row);
     }
 }

@@ -126,7 +126,7 @@ internal sealed class PmVoicemailForm
             stack.Children.Add(len);
 
             stack.Children.Add(Kit.Label(SsText.T("pmVmGreeting")));
-            WrapPanel gseg = Kit.Segmented(
+            WrapPanel greetingChoice = Kit.Segmented(
                 view != null ? PbxWizard.GreetingChoices(view) : [PbxWizGreeting.Default],
                 _draft.Greeting,
                 x => SsText.T(PbxWizard.GreetingKey(x)),
@@ -142,8 +142,8 @@ internal sealed class PmVoicemailForm
                 },
                 "pm_wiz_vm_greeting",
                 x => "pm_wiz_vm_greeting_" + PbxWizard.Wire(x)).TestId("pm_wiz_vm_greeting");
-            GreyAll(gseg, state);
-            stack.Children.Add(gseg);
+            GreyAll(greetingChoice, state);
+            stack.Children.Add(greetingChoice);
             if (_draft.Greeting == PbxWizGreeting.Default)
             {
                 stack.Children.Add(Kit.Colored(Kit.Caption(SsText.T("pmVmGreetSample"), 2),

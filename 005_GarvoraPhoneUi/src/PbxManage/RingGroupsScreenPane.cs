@@ -16,14 +16,14 @@ namespace Garvora.Phone.Ui.PbxManage;
 /// <summary>Ring group section over <c>ringGroups</c>.</summary>
 internal sealed class RingGroupsScreenPane
 {
-    private PmRouteActions con;
+    private PmRouteActions _actions;
     public const string HeaderBack = "\uF15C";
     private PmRoutesState? _s;
     private WpfTextBox? _name;
 
     public RingGroupsScreenPane(PmRouteActions a)
     {
-        con = a;
+        _actions = a;
         Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId("pm_ring_groups");
     }
 
@@ -40,7 +40,7 @@ internal sealed class RingGroupsScreenPane
         var e = s.S("ringGroups.edit", "group");
         var head = new DockPanel();
         var back = PmKit.Action(SsText.T("pmGrpNew"), s.S("ringGroups.edit"), "pm_groups_add", false,
-            () => con.SelectGroup(null), con.Why);
+            () => _actions.SelectGroup(null), _actions.Why);
         DockPanel.SetDock(back, Dock.Right);
         head.Children.Add(back);
         head.Children.Add(PmKit.Title(SsText.T("pmRingGroupsTitle")));
@@ -62,12 +62,12 @@ internal sealed class RingGroupsScreenPane
             if (!g.Enabled) sub += " · " + SsText.T("pmWhyOff");
             var gid = g.Id;
             var row = Kit.NavRow(g.Ext + " · " + g.Name, sub, "pm_group_row_" + g.Id,
-                () => con.SelectGroup(gid));
+                () => _actions.SelectGroup(gid));
             row.BorderThickness = new Thickness(s.GroupId == g.Id ? 2 : 0);
             WpfCompat.SetResourceReference(row, TemplatedControl.BorderBrushProperty, "Garvora.Brand.Brand.Brush");
             list.Children.Add(row);
         }
-        if (e.Why is { } why) list.Children.Add(PmKit.WhyLine(why, con.Why, "pm_groups_why"));
+        if (e.Why is { } why) list.Children.Add(PmKit.WhyLine(why, _actions.Why, "pm_groups_why"));
         if (s.GroupDraft is { } d)
             list.Children.Add(Kit.Card(Form(s, c, d, focusName), 12));
         Root.Children.Add(list);
@@ -75,7 +75,7 @@ internal sealed class RingGroupsScreenPane
 
     private void Set(PbxRingGroupDraft d)
     {
-        con.GroupDraft(d);
+        _actions.GroupDraft(d);
         var st = _s;
         if (st is not null) Render(st with { GroupDraft = d });
     }
@@ -92,7 +92,7 @@ internal sealed class RingGroupsScreenPane
         {
             p.Children.Add(PmKit.Error(SsText.T(err), "pm_group_error"));
             if (s.ErrorWeb)
-                p.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_group_error_web", con.EditWeb));
+                p.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_group_error_web", _actions.EditWeb));
         }
 
         p.Children.Add(PmKit.FieldLabel(SsText.T("pmFName")));
@@ -146,9 +146,9 @@ internal sealed class RingGroupsScreenPane
         p.Children.Add(timeout);
         if (e.Why is { } wg)
         {
-            p.Children.Add(PmKit.WhyLine(wg, con.Why, "pm_group_why"));
+            p.Children.Add(PmKit.WhyLine(wg, _actions.Why, "pm_group_why"));
             if (wg == "pmWhyWebOnly")
-                p.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_group_web", con.EditWeb));
+                p.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_group_web", _actions.EditWeb));
         }
 
         p.Children.Add(Kit.Label(SsText.T("pmGrpMembers"), 12));
@@ -192,9 +192,9 @@ internal sealed class RingGroupsScreenPane
         var buttons = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         var save = e.IsEnabled && !d.Valid ? PbxElementState.Off("pmErrInvalidField") : e;
         buttons.Children.Add(PmKit.Action(SsText.T("pmSave"), save, "pm_group_save", true,
-            con.SaveGroup, con.Why));
+            _actions.SaveGroup, _actions.Why));
         buttons.Children.Add(Kit.TextButton(SsText.T("pmCancel"), "pm_group_cancel", () =>
-            con.SelectGroup(d.Id)));
+            _actions.SelectGroup(d.Id)));
         p.Children.Add(buttons);
 
         if (focusName) PmKit.FocusWhenShown(name);
@@ -217,10 +217,10 @@ internal sealed class RingGroupsScreenPane
             box.Children.Add(Kit.Colored(Kit.Caption(SsText.F("pmDelRulesOff", ("n", uses)), 2),
                     "Garvora.Brand.Warning.Brush")
                 .TestId("pm_group_delete_rules"));
-        var del = new PmHoldButton(SsText.T("pmDeleteForever"), "pm_group_delete", con.DeleteGroup);
+        var del = new PmHoldButton(SsText.T("pmDeleteForever"), "pm_group_delete", _actions.DeleteGroup);
         PmKit.Grey(del.Button, e);
         box.Children.Add(del);
-        if (e.Why is { } why) box.Children.Add(PmKit.WhyLine(why, con.Why, "pm_group_delete_why"));
+        if (e.Why is { } why) box.Children.Add(PmKit.WhyLine(why, _actions.Why, "pm_group_delete_why"));
         return box;
     }
 }

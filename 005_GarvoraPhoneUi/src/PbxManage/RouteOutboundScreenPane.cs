@@ -20,7 +20,7 @@ namespace Garvora.Phone.Ui.PbxManage;
 /// filter (all / list), and the pattern rules shown read-only (web-only).</summary>
 internal sealed class RouteOutboundScreenPane
 {
-    private readonly PmRouteActions cot;
+    private readonly PmRouteActions _actions;
     /// Session-stable, language-resolved name list.
     private IReadOnlyList<(string Code, string Name)>? _all;
     private WpfTextBox? _search;
@@ -28,7 +28,7 @@ internal sealed class RouteOutboundScreenPane
 
     public RouteOutboundScreenPane(PmRouteActions a)
     {
-        cot = a;
+        _actions = a;
         Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }
             .TestId("pm_route_outbound");
     }
@@ -49,14 +49,14 @@ internal sealed class RouteOutboundScreenPane
             Root.Children.Add(PmKit.Error(T(err), "pm_route_out_error"));
             if (s.ErrorWeb)
                 Root.Children.Add(Kit.TextButton(T("pmEditWeb"), "pm_route_out_error_web",
-                    cot.EditWeb));
+                    _actions.EditWeb));
         }
         var v = PbxOutbound.View(canon);
         var ae = s.S("outbound.basic", "outbound");
         var box = new IdStack { Margin = new Thickness(0, 8, 0, 0) }
             .TestId(PhoneUiElements.Id(PhoneUiElement.PbxOutboundControls));
         var enable = Kit.Switch(T("pmRtOutEnabled"), null, v.Enabled, "pm_route_out_enabled",
-            cot.OutboundEnabled);
+            _actions.OutboundEnabled);
         PmKit.Grey(enable, ae);
         box.Children.Add(enable);
         box.Children.Add(PmKit.FieldLabel(T("pmRtOutDefaultTrunk")));
@@ -84,46 +84,46 @@ internal sealed class RouteOutboundScreenPane
         trunk.SelectionChanged += (_, _) =>
         {
             if ((trunk.SelectedItem as ComboBoxItem)?.Tag is PbxOutboundVia p && p != v.Fallback)
-                cot.OutboundFallback(p);
+                _actions.OutboundFallback(p);
         };
         PmKit.Grey(trunk, choices.Count == 0 && ae.IsEnabled
             ? PbxElementState.Off("pmTrkEmpty") : ae);
         box.Children.Add(trunk);
         if (ae.Why is { } aeWhy)
-            box.Children.Add(PmKit.WhyLine(aeWhy, cot.Why, "pm_route_out_why"));
+            box.Children.Add(PmKit.WhyLine(aeWhy, _actions.Why, "pm_route_out_why"));
         // the real country filter — gateway only (Mode is a web rule: shown inert)
         Countries(box, canon, v, ae, typed, focus);
         Root.Children.Add(box);
         var pt = s.S("outbound.patterns");
-        var pboxp = new IdStack { Margin = new Thickness(0, 12, 0, 0) }
+        var patternsBox = new IdStack { Margin = new Thickness(0, 12, 0, 0) }
             .TestId(PhoneUiElements.Id(PhoneUiElement.PbxOutboundPatterns));
-        pboxp.Children.Add(Kit.Label(T("pmRtOutPatternRules"), 0));
+        patternsBox.Children.Add(Kit.Label(T("pmRtOutPatternRules"), 0));
         foreach (var p in v.PatternRules)
-            pboxp.Children.Add(Kit.Caption(p.Enabled ? p.Name
+            patternsBox.Children.Add(Kit.Caption(p.Enabled ? p.Name
                 : p.Name + " · " + T("pmSrOff"), 2));
-        pboxp.Children.Add(Kit.Caption(T("pmRtOutLimits"), 6));
+        patternsBox.Children.Add(Kit.Caption(T("pmRtOutLimits"), 6));
         if (pt.Why is { } ptWhy)
-            pboxp.Children.Add(PmKit.WhyLine(ptWhy, cot.Why, "pm_route_out_patterns_why"));
-        pboxp.Children.Add(Kit.TextButton(T("pmEditWeb"), "pm_route_out_web", cot.EditWeb));
-        Root.Children.Add(pboxp);
+            patternsBox.Children.Add(PmKit.WhyLine(ptWhy, _actions.Why, "pm_route_out_patterns_why"));
+        patternsBox.Children.Add(Kit.TextButton(T("pmEditWeb"), "pm_route_out_web", _actions.EditWeb));
+        Root.Children.Add(patternsBox);
     }
 
     private void Countries(StackPanel box, PbxRouteCanon c, PbxOutboundView v, PbxElementState st,
         string? typed, bool focus)
     {
         box.Children.Add(Kit.Label(T("pmRtOutCountries"), 12));
-        var cst = st.IsEnabled && c.Outbound is null
+        var countriesState = st.IsEnabled && c.Outbound is null
             ? PbxElementState.Off("pmWhyWebOnly") : st;
         var mode = Kit.Segmented(["all", "list"], v.CountriesMode,
             m => T(m == "all" ? "pmRtOutCountriesAll" : "pmRtOutCountriesList"),
             m =>
             {
                 if (m != v.CountriesMode)
-                    cot.OutboundCountries(m, v.Countries);
+                    _actions.OutboundCountries(m, v.Countries);
             }, "pm_route_out_countries_mode", m => "pm_route_out_countries_" + m)
             .TestId("pm_route_out_countries_mode");
         foreach (var b in mode.Children.OfType<Control>())
-            PmKit.Grey(b, cst);
+            PmKit.Grey(b, countriesState);
         box.Children.Add(mode);
         if (v.CountriesMode != "list")
             return;
@@ -133,9 +133,9 @@ internal sealed class RouteOutboundScreenPane
         {
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 0) };
             var rm = Kit.TextButton(T("pmGrpRemoveMember"), "pm_route_out_country_remove_" + code,
-                () => cot.OutboundCountries("list",
+                () => _actions.OutboundCountries("list",
                     [.. v.Countries.Where(x => x != code)]));
-            PmKit.Grey(rm, cst);
+            PmKit.Grey(rm, countriesState);
             DockPanel.SetDock(rm, Dock.Right);
             row.Children.Add(rm);
             row.Children.Add(Kit.Text(NameOf(code), "Garvora.Text.Body", 0));
@@ -144,7 +144,7 @@ internal sealed class RouteOutboundScreenPane
         box.Children.Add(PmKit.FieldLabel(T("pmRtOutCountrySearch")));
         _search = PmKit.Field(typed, "pm_route_out_country_search", 40);
         AutomationProperties.SetName(_search, T("pmRtOutCountrySearch"));
-        PmKit.Grey(_search, cst);
+        PmKit.Grey(_search, countriesState);
         var results = new IdStack().TestId("pm_route_out_country_results");
         var search = _search;
         search.TextChanged += (_, _) => PopulateResults();
@@ -164,11 +164,11 @@ internal sealed class RouteOutboundScreenPane
                     "pm_route_out_country_add_" + code, () =>
                     {
                         search.Text = "";
-                        cot.OutboundCountries("list", [.. v.Countries, code]);
+                        _actions.OutboundCountries("list", [.. v.Countries, code]);
                     });
                 pick.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left;
-                PmKit.Grey(pick, v.Countries.Count >= 260 && cst.IsEnabled
-                    ? PbxElementState.Off("pmErrInvalidField") : cst);
+                PmKit.Grey(pick, v.Countries.Count >= 260 && countriesState.IsEnabled
+                    ? PbxElementState.Off("pmErrInvalidField") : countriesState);
                 results.Children.Add(pick);
             }
         }

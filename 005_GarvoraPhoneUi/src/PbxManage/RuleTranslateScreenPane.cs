@@ -16,7 +16,7 @@ namespace Garvora.Phone.Ui.PbxManage;
 /// links, and offers the RU cloud switch, which needs consent before it is first turned on.</summary>
 internal sealed class RuleTranslateScreenPane
 {
-    private readonly PmRuleActions cpl;
+    private readonly PmRuleActions _actions;
     /// <summary>Left Back strip F15C.</summary>
     public const string HeaderBack = "\uF15C";
     private PbxTranslatePolicy? _original, _draft;
@@ -25,7 +25,7 @@ internal sealed class RuleTranslateScreenPane
     private WpfTextBox? _cap;
 
     /// <param name="a">Bundle of the pane's callbacks.</param>
-    public RuleTranslateScreenPane(PmRuleActions a) { cpl = a; }
+    public RuleTranslateScreenPane(PmRuleActions a) { _actions = a; }
 
     /// <summary>The rendered section.</summary>
     public StackPanel Root { get; } = new() { Margin = new Thickness(16, 8, 16, 16) };
@@ -47,23 +47,23 @@ internal sealed class RuleTranslateScreenPane
     {
         var v = _view!; Root.Children.Clear();
         var edit = PbxRulesModel.Edit(PbxRuleCard.Translate, v.Ctx, v.Overview, v.Data, v.Busy);
-        PmRuleKit.Head(Root, "pmRuleTranslateTitle", edit, cpl.Why, "pm_rule_translate");
+        PmRuleKit.Head(Root, "pmRuleTranslateTitle", edit, _actions.Why, "pm_rule_translate");
         var t = v.Data.Translate; if (t == null || _draft == null)
         { Root.Children.Add(Kit.Text(SsText.T(v.Data.TranslateFailed ? "pmWhyUnknown" : "pmLoading"), "Garvora.Text.Body", 8).TestId("pm_rule_translate_loading")); return; }
         var p = _draft;
         var stack = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmRuleTranslate)).A11yName(SsText.T("pmRuleTranslateTitle"));
         var why = PbxRulesModel.TranslateWhy(t);
-        if (why != null) stack.Children.Add(PmKit.WhyLine(why, cpl.Why, "pm_rule_tr_unavailable"));
+        if (why != null) stack.Children.Add(PmKit.WhyLine(why, _actions.Why, "pm_rule_tr_unavailable"));
         stack.Children.Add(PmRuleKit.Switch(SsText.T("pmTrAllow"), null, p.Enabled, edit, "pm_rule_tr_enabled", on => Set(p with { Enabled = on })));
         stack.Children.Add(PmRuleKit.Choice(SsText.T("pmTrWhoCan"), ["all", "roles", "people"], p.Who, w => w switch { "roles" => "pmTrWhoRoles", "people" => "pmTrWhoMarked", _ => "pmTrWhoAll" }, edit,
             "pm_rule_tr_who", w => Set(p with { Who = w }),
             w => w == "roles" && _original?.Who != "roles" && edit.IsEnabled ? PbxElementState.Off("pmWhyWebOnly") : null));
         // Roles can only be chosen here if the saved policy already uses them.
-        if (_original?.Who != "roles" && edit.IsEnabled) stack.Children.Add(PmKit.WhyLine("pmWhyWebOnly", cpl.Why, "pm_rule_tr_roles_web"));
+        if (_original?.Who != "roles" && edit.IsEnabled) stack.Children.Add(PmKit.WhyLine("pmWhyWebOnly", _actions.Why, "pm_rule_tr_roles_web"));
         if (p.Who == "roles")
         {
             stack.Children.Add(Kit.Caption(string.Join(", ", p.Roles), 2).TestId("pm_rule_tr_roles"));
-            stack.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_rule_tr_roles_edit", cpl.OpenWeb));
+            stack.Children.Add(Kit.TextButton(SsText.T("pmEditWeb"), "pm_rule_tr_roles_edit", _actions.OpenWeb));
         }
         stack.Children.Add(PmRuleKit.Choice(SsText.T("pmTrPeerVoice"), ["duck", "mute", "keep"], p.OriginalAudio,
             x => x switch { "mute" => "pmTrVoiceMute", "keep" => "pmTrVoiceKeep", _ => "pmTrVoiceDuck" }, edit, "pm_rule_tr_voice", x => Set(p with { OriginalAudio = x })));
@@ -88,12 +88,12 @@ internal sealed class RuleTranslateScreenPane
             foreach (var person in marked)
             {
                 var row = Kit.TextButton(person.Name + " · " + SsText.T(person.CallTranslate == "allow" ? "pmTrModeAllow" : "pmTrModeDeny"),
-                    "pm_rule_tr_person_" + person.Sub, () => cpl.OpenPerson(person.Sub));
+                    "pm_rule_tr_person_" + person.Sub, () => _actions.OpenPerson(person.Sub));
                 row.HorizontalContentAlignment = HorizontalAlignment.Left;
                 people.Children.Add(row);
             }
         }
-        else people.Children.Add(PmKit.WhyLine(edit.Why == "pmWhyReadOnly" ? "pmWhyReadOnly" : "pmWhyUnknown", cpl.Why, "pm_rule_tr_people_why"));
+        else people.Children.Add(PmKit.WhyLine(edit.Why == "pmWhyReadOnly" ? "pmWhyReadOnly" : "pmWhyUnknown", _actions.Why, "pm_rule_tr_people_why"));
         Root.Children.Add(people);
 
         if (t.RuCloud)
@@ -112,14 +112,14 @@ internal sealed class RuleTranslateScreenPane
                 ruStack.Children.Add(consent);
             }
             // Busy is left out because the switch already greys out for it.
-            if (!ru.IsEnabled && ru.Why is { } ruWhy && ruWhy != "pmWhyBusy") ruStack.Children.Add(PmKit.WhyLine(ruWhy, cpl.Why, "pm_rule_tr_allow_ru_why"));
+            if (!ru.IsEnabled && ru.Why is { } ruWhy && ruWhy != "pmWhyBusy") ruStack.Children.Add(PmKit.WhyLine(ruWhy, _actions.Why, "pm_rule_tr_allow_ru_why"));
             Root.Children.Add(ruStack);
         }
 
         // Save stays usable when the policy is locked but the RU switch is still editable. Busy is
         // passed as false there, so being busy alone never shows the lock reason.
         var bar = !edit.IsEnabled && !PbxRulesModel.AllowRu(v.Ctx, v.Overview, false).IsEnabled ? edit : v.Busy ? PbxElementState.Off("pmWhyBusy") : PbxElementState.Enabled;
-        Root.Children.Add(PmRuleKit.SaveBar(bar, v.Busy, v.Error, "pm_rule_translate", Save, cpl.Why));
+        Root.Children.Add(PmRuleKit.SaveBar(bar, v.Busy, v.Error, "pm_rule_translate", Save, _actions.Why));
     }
 
     /// <summary>
@@ -132,11 +132,11 @@ internal sealed class RuleTranslateScreenPane
     {
         if (_original is not { } from || _draft is not { } p) return;
         // The cap is parsed only here. Invalid text stops the save and leaves the draft as it is.
-        if (!PbxRulesModel.TryCap(_cap?.Text, out var cap)) { cpl.LocalError("pmErrInvalidField"); return; }
+        if (!PbxRulesModel.TryCap(_cap?.Text, out var cap)) { _actions.LocalError("pmErrInvalidField"); return; }
         p = p with { MonthlyCapUsd = cap };
         // This runs after the cap check, so a bad cap is reported first.
-        if (p.AllowRu && !from.AllowRu && !_consent) { cpl.LocalError("pmErrRuConsent"); return; }
-        cpl.Save(PbxRuleCard.Translate,
+        if (p.AllowRu && !from.AllowRu && !_consent) { _actions.LocalError("pmErrRuConsent"); return; }
+        _actions.Save(PbxRuleCard.Translate,
             PbxRulesModel.TranslateBody(from, p, _consent) is { } b ? [(PbxRulesApi.Endpoint(PbxRuleCard.Translate, false, false), b)] : []);
     }
 }

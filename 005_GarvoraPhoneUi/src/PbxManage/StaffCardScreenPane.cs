@@ -165,8 +165,8 @@ internal sealed class StaffCardScreenPane
         Root.Children.Add(Kit.Card(rings, 12).TestId("pm_staff_card_ring"));
 
         // Translate.
-        string tr_err = SsText.T(v.Translate.Key) + (v.Translate.WhyKey is { } tw ? " — " + SsText.T(tw) : "");
-        Root.Children.Add(Kit.NavRow(SsText.T("pmCardTranslate"), tr_err, "pm_staff_card_translate", _a.Translate));
+        string translateText = SsText.T(v.Translate.Key) + (v.Translate.WhyKey is { } tw ? " — " + SsText.T(tw) : "");
+        Root.Children.Add(Kit.NavRow(SsText.T("pmCardTranslate"), translateText, "pm_staff_card_translate", _a.Translate));
 
         // Access.
         var acc = new Avalonia.Controls.StackPanel();

@@ -157,11 +157,11 @@ internal sealed class TrunkCardScreenPane(PmTrunkCardActions actions)
         // Danger zone.
         var danger = new StackPanel();
         danger.Children.Add(Kit.Colored(Kit.Label(SsText.T("pmDangerZone")), "Garvora.Brand.Danger.Brush"));
-        var tog = Busy(v, "toggle") ?? State("trunk.disable", v.Ctx, v.Overview);
+        var toggleState = Busy(v, "toggle") ?? State("trunk.disable", v.Ctx, v.Overview);
         danger.Children.Add(
             PmKit.Action(
                 SsText.T(t.Enabled ? "pmTrkSwitchOffRev" : "pmTrkSwitchOn"),
-                tog,
+                toggleState,
                 PhoneUiElements.Id(PhoneUiElement.TrunkToggle),
                 false,
                 () => actions.SetEnabled(!t.Enabled),

@@ -163,10 +163,10 @@ internal sealed class TrunkEditScreenPane
 
         _bottom.Children.Clear();
         var until = v.Busy ? "pmWhyBusy" : null;
-        var save2 = v.Busy ? PbxElementState.Off(until!) : save;
+        var saveState = v.Busy ? PbxElementState.Off(until!) : save;
         _bottom.Children.Add(PmKit.Action(
             SsText.T(v.Busy ? "pmSaving" : "pmSave"),
-            save2, "pm_trunk_edit_save", true, () => Save(), _actions.Why));
+            saveState, "pm_trunk_edit_save", true, () => Save(), _actions.Why));
     }
 
     /// <summary>

@@ -258,7 +258,7 @@ namespace Garvora.Phone.Ui.Ring
             var grid = board.IncomingGridOf(_call.Id, _call.RingKey, _call.Ring?.Kind, _call.Ring?.Group is not null, _hub.RingingSince(_call.Id));
             var mine = grid?.Mine;
 
-            var gridSrt = mine is null ? null : RingGrid.Compact(mine, CompactLimit(mine));
+            var compactGrid = mine is null ? null : RingGrid.Compact(mine, CompactLimit(mine));
             
             // Every ringing call with its board key. With no engine the list is empty.
             var rsResponders = _hub.Shell.Host.Engine?.Calls
@@ -287,8 +287,8 @@ namespace Garvora.Phone.Ui.Ring
                 toLine,
                 position,
                 grid?.Pending,
-                gridSrt is null ? null : string.Join(";", gridSrt.Rows.Select(r => r.Extension + RingText.Status(r) + string.Join("", r.CellList.Select(c => (int)c)))),
-                gridSrt?.More,
+                compactGrid is null ? null : string.Join(";", compactGrid.Rows.Select(r => r.Extension + RingText.Status(r) + string.Join("", r.CellList.Select(c => (int)c)))),
+                compactGrid?.More,
                 (int?)(grid?.Mine?.CursorSec * 2) ?? -1);
 
             if (sig == _sig) return;
@@ -307,8 +307,8 @@ namespace Garvora.Phone.Ui.Ring
 
             var mini = grid?.Pending == true
                 ? RingGridVisuals.Pending()
-                : mine is not null && gridSrt is not null
-                    ? RingGridVisuals.Compact(mine, gridSrt)
+                : mine is not null && compactGrid is not null
+                    ? RingGridVisuals.Compact(mine, compactGrid)
                     : null;
 
             _grid.Content = mini;
@@ -318,10 +318,10 @@ namespace Garvora.Phone.Ui.Ring
 
             if (mini != null)
             {
-                // gridSrt is non-null here, since mini exists and the grid is not pending.
+                // compactGrid is non-null here, since mini exists and the grid is not pending.
                 AutomationProperties.SetName(_grid, grid?.Pending == true
                     ? PhoneStrings.GridSheetTitle + "…"
-                    : string.Join(". ", gridSrt!.Rows.Select(RingText.A11y)));
+                    : string.Join(". ", compactGrid!.Rows.Select(RingText.A11y)));
             }
 
             // Показывать нечего — панель не занимает места.

@@ -144,14 +144,14 @@ public sealed class ViewPage : PhonePage
 
         // 6. Что показывать, по группам
         Body.Children.Add(Kit.Text(PhoneStrings.WhatToShow, "Garvora.Text.Headline", 20));
-        foreach (var group6 in Enum.GetValues<PhoneUiGroup>())
+        foreach (var group in Enum.GetValues<PhoneUiGroup>())
         {
             // A group with no supported elements is skipped along with its heading.
-            var elements = PhoneUiElements.Adjustable(group6).Where(Supported).ToList();
+            var elements = PhoneUiElements.Adjustable(group).Where(Supported).ToList();
             if (elements.Count == 0) continue;
-            if (PhoneUiGroups.LabelKey(group6) is { } title)
+            if (PhoneUiGroups.LabelKey(group) is { } title)
                 Body.Children.Add(Kit.GroupLabel(PhoneStrings.Table.Get(title)));
-            if (group6 == PhoneUiGroup.ListsAndCall)
+            if (group == PhoneUiGroup.ListsAndCall)
                 Body.Children.Add(Kit.Caption(PhoneStrings.CallChangesNextCall));
             Body.Children.Add(Kit.Group(null,
                 elements.Select(e => Control(e, p, $"toggle_{PhoneUiElements.Id(e)}")), 4));
