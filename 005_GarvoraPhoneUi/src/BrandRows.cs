@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 
 namespace Garvora.Phone.Ui;
 
-/// <summary>Per-place connection state (#232). groupware brands get their
+/// <summary>Per-place connection state. Groupware brands get their
 /// own testids anchored on the row-name caption; telephone rows keep the
 /// pre-existing account-sip-* ids.</summary>
 [ExcludeFromCodeCoverage]
@@ -90,7 +90,7 @@ internal static class BrandRows
             if (o?.Status == BrandStatus.Error && !searching) Kit.Colored(row, "Garvora.Brand.Danger.Brush");
             stack.Children.Add(row);
         }
-        // #234: name + status as ONE control for narration (account_list);
+        // Name + status as ONE control for narration (account_list);
         // not keyboard-focusable: sighted users already see both lines.
         AutomationProperties.SetName((StyledElement)name, status is null ? brand : brand + " · " + status);
         // The sign-in and reconnect forms are never built during a sweep, so neither can be used
@@ -102,7 +102,7 @@ internal static class BrandRows
         return stack;
     }
 
-    /// <summary>#232: per-brand "Відновити" for a disconnected row, like the
+    /// <summary>Per-brand "Відновити" for a disconnected row, like the
     /// telephone list - one verified account attaches every place, then the
     /// normal discovery sweep repopulates the row. testId differs per screen
     /// (same contract as sign-out).</summary>
@@ -121,7 +121,7 @@ internal static class BrandRows
         return go;
     }
 
-    /// <summary>#232: collapsed per-row disclosure (iPhone mb-signin shape),
+    /// <summary>Collapsed per-row disclosure (iPhone mb-signin shape),
     /// password box + Submit; busy guard + failure recovery like the first
     /// sign-in page. The caller owns the outcome mapping: Connected collapses
     /// the form + posts "searching…"; anything else shows the hint instead.</summary>
@@ -187,8 +187,8 @@ internal static class BrandRows
     public static Control Limit(int on, int total) =>
         Kit.Caption(PhoneStrings.MbPlacesLimit(on, total), 8).TestId(Anchor(PhoneUiElement.PlacesLimit));
 
-    /// <summary>#231.5: one RU brand's 152-ФЗ consent question (single or
-    /// combined) + Так / Ні; Ні also keeps the session signed-in (#231.7).</summary>
+    /// <summary>One RU brand's 152-ФЗ consent question (single or
+    /// combined) + Так / Ні; Ні also keeps the session signed-in.</summary>
     public static Control Consent(IReadOnlyList<string> brands, Action yes, Action no)
     {
         var card = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };

@@ -14,7 +14,7 @@ using KeyEventArgs = Avalonia.Input.KeyEventArgs;
 namespace Garvora.Phone.Ui;
 
 /// <summary>
-/// Active-call bar as an interactive control (#203): focusable, activated
+/// Active-call bar as an interactive control: focusable, activated
 /// by a left click, Enter or Space, and exposed to assistive technology as
 /// an invokable button.
 /// </summary>

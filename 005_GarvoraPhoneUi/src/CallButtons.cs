@@ -24,10 +24,10 @@ internal static class CallButtons
     public const double ActionSize = 60;
     public const double BigSize = 68;
 
-    /// <summary>#231: a round glyph button with its name below, exposed as a
+    /// <summary>A round glyph button with its name below, exposed as a
     /// normal button named like every other call action.
     /// <paramref name="sub"/> is the picked alternative's name (phone, a
-    /// mailbox owner, a meeting theme) - #235: picked-brand acting must be
+    /// mailbox owner, a meeting theme) - picked-brand acting must be
     /// visible under the action name.</summary>
     public static Button Action(string concept, string label, bool on, bool enabled, string testId,
         Action click, string? state = null, string? sub = null, string? actionLabel = null)
@@ -82,7 +82,7 @@ internal static class CallButtons
     }
 
     /// <summary>Accept / hang up: 68 px circle + caption, the usual call
-    /// screen answer/end idiom (#190).</summary>
+    /// screen answer/end idiom.</summary>
     public static Button Big(string concept, Brush color, string label, string testId, Action click)
     {
         var circle = new Border
@@ -105,7 +105,7 @@ internal static class CallButtons
     }
 
     /// <summary>Transparent, borderless button around the content; keeps
-    /// the control's own Enter/Space activation and AT name (#231).</summary>
+    /// the control's own Enter/Space activation and AT name.</summary>
     private static Button Bare(Control content, string testId, string name, Action click)
     {
         var button = new Button

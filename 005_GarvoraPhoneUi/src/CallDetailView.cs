@@ -144,10 +144,10 @@ public sealed partial class CallDetailView : PhonePage
     {
         if (_title == title) return;
         _title = title;
-        RefreshTitle(); // Body всегда внутри PageHost — Shell.RequestTitle молча игнорируется, RequestPage не на том хосте (TDW-49)
+        RefreshTitle(); // Body всегда внутри PageHost — Shell.RequestTitle молча игнорируется, RequestPage не на том хосте
     }
 
-    /// <summary>Меню «⋯» (§7.8): открывает подтверждённое действие на
+    /// <summary>Меню «⋯»: открывает подтверждённое действие на
     /// устройстве — то же контекстное меню, что на строке журнала. Имя в
     /// элементе — оно у Платформы; копировать не ограничиваем — оператор
     /// передаёт номер коллеге.</summary>
@@ -202,7 +202,7 @@ public sealed partial class CallDetailView : PhonePage
     private bool _focusRecording;
     private bool _traceOpen;
 
-    /// <summary>Плеер записи с телефона (§5.7). Звук на многострочном устройстве
+    /// <summary>Плеер записи с телефона. Звук на многострочном устройстве
     /// воспроизводит только оно; карточка живёт по собственной просьбе оператора,
     /// фоновые обращения его не выключают.</summary>
     private MediaPlayer? _player;
@@ -637,7 +637,7 @@ public sealed partial class CallDetailView : PhonePage
         return TaskGroup.Of(block, "detail_brief", title);
     }
 
-    /// <summary>Текст реплик с поиском (§5.6). Точные фразы здесь бывают
+    /// <summary>Текст реплик с поиском. Точные фразы здесь бывают
     /// важнее записи: по ним диспетчер ищет имя и время, которые выговорил
     /// клиент.</summary>
     Control? TranscriptBlock(CallDetailState st)
@@ -754,7 +754,7 @@ public sealed partial class CallDetailView : PhonePage
     }
 
     /// <summary>Реплики с подсветкой совпадений. В полной записи каждая строка —
-    /// маршрутная кнопка (§5.7): время и прокрутка.</summary>
+    /// маршрутная кнопка: время и прокрутка.</summary>
     void Segments(StackPanel lines, PhoneCallText t, string? query = "")
     {
         lines.Children.Clear();
@@ -806,8 +806,7 @@ public sealed partial class CallDetailView : PhonePage
         if (linear) UpdateActive();
     }
 
-    /// <summary>Строка реплики — маршрутная кнопка: тап перемещает к времени
-    /// (§5.7).</summary>
+    /// <summary>Строка реплики — маршрутная кнопка: тап перемещает к времени.</summary>
     Button SegmentRow(TextBlock tb, PhoneTextSegment seg, int i)
     {
         var row = Kit.Button("", false, "transcript_segment", () => PlayFrom(TranscriptTimeline.SeekMs(seg)));
@@ -857,7 +856,7 @@ public sealed partial class CallDetailView : PhonePage
         _player.Position = TimeSpan.FromMilliseconds(ms);
         // Position is set now and also held until MediaOpened, which applies it again once the
         // file is open.
-        _pendingSeek = _opened ? null : ms; // чужой файл до MediaOpened Position сбрасывает — SR-2.3.2
+        _pendingSeek = _opened ? null : ms; // чужой файл до MediaOpened Position сбрасывает
         if (!_playing)
         {
             _playError = false;
@@ -872,7 +871,7 @@ public sealed partial class CallDetailView : PhonePage
     /// блок записи виден.</summary>
     (Border Root, Button Play, TextBlock Position) PinnedPlayer()
     {
-        Button play = Kit.Button("", false, "pinned_play", TogglePlay); // подпись — через UpdatePlayer (FB-17)
+        Button play = Kit.Button("", false, "pinned_play", TogglePlay); // подпись — через UpdatePlayer
         DockPanel.SetDock(play, Avalonia.Controls.Dock.Left);
         TextBlock position = Kit.Text("", "Garvora.Text.Section");
         position.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
@@ -986,7 +985,7 @@ public sealed partial class CallDetailView : PhonePage
         return block;
     }
 
-    /// <summary>Запись разговора (§5.7): по <see cref="RecState"/> — плеер,
+    /// <summary>Запись разговора: по <see cref="RecState"/> — плеер,
     /// причина или повтор.</summary>
     Control? RecordingBlock(CallDetailState st)
     {
@@ -1052,7 +1051,7 @@ public sealed partial class CallDetailView : PhonePage
         return block;
     }
 
-    /// <summary>Запуск и пауза записи с АТС (§5.7): плеер создаётся при
+    /// <summary>Запуск и пауза записи с АТС: плеер создаётся при
     /// первом нажатии, звук выводит Платформа.</summary>
     void TogglePbx(string file)
     {
@@ -1092,7 +1091,7 @@ public sealed partial class CallDetailView : PhonePage
         if (!_playError) EnsurePlayer();
 
         DockPanel row = new() { Margin = new(0, 6, 0, 0) };
-        _playButton = Kit.Button("", false, "play", TogglePlay); // подпись и доступность — UpdatePlayer (FB-17 #5)
+        _playButton = Kit.Button("", false, "play", TogglePlay); // подпись и доступность — UpdatePlayer
         DockPanel.SetDock(_playButton, Avalonia.Controls.Dock.Left);
         row.Children.Add(_playButton);
         _posText = Kit.Text("", "Garvora.Text.Section");
@@ -1327,7 +1326,7 @@ public sealed partial class CallDetailView : PhonePage
     }
 
     /// <summary>Блок «не запоминать номер»: одно подтверждённое действие,
-    /// результат — текстом на месте (§10.17).</summary>
+    /// результат — текстом на месте.</summary>
     Control ForgetBlock(CallDetailState st)
     {
         StackPanel inner = new() { Margin = new(0, 4, 0, 0) };

@@ -11,7 +11,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui;
 
 /// <summary>
-/// «Интерком» в «ещё» звонка (ctr-ic.128): одна нога сквозной связи и диалог с её состоянием.
+/// «Интерком» в «ещё» звонка: одна нога сквозной связи и диалог с её состоянием.
 /// Живёт над <see cref="CallIntercomHub"/> на весь шелл.
 /// </summary>
 internal sealed class CallIntercomMenu : ICallIntercomHost
@@ -52,7 +52,7 @@ internal sealed class CallIntercomMenu : ICallIntercomHost
 
     /// <summary>
     /// Хаб от текущего интеркома. Собирать его в конструкторе нельзя: домен хоста собирается лениво
-    /// (<see cref="PhoneHost.Intercom"/>), а к аккаунту привязывается при входе (cmd-wk.3) — и старый
+    /// (<see cref="PhoneHost.Intercom"/>), а к аккаунту привязывается при входе — и старый
     /// хаб, держащий прежнюю ссылку, на выходе и при входе на другой аккаунт заморозился бы на ней.
     /// </summary>
     private CallIntercomHub? Hub

@@ -11,7 +11,7 @@ using Garvora.Phone.Strings;
 
 /// <summary>
 /// The line we dialled from, above “incoming call”. Say nothing rather than say
-/// the extension on its own (CTI-CL-03).
+/// the extension on its own.
 /// </summary>
 internal static class CallLineRow
 {

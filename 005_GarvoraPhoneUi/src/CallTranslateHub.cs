@@ -130,7 +130,7 @@ internal sealed class CallTranslateHub
     private void StartSession(PhoneCallView c, ITranslateBackend backend, string? socketLocation)
     {
         var prefsTl = new PrefsTranslateMemory(Host.Prefs, () => Host.Sub);
-        // "My language" starts as the user's translation language (F20), read now if it never was.
+        // "My language" starts as the user's translation language, read now if it never was.
         var xfer = XferHub.Of(_shell);
         if (xfer.Lang is null) _ = xfer.RefreshLangAsync();
         var session = new CallTranslateSession(c.Id, backend, prefsTl, () => UiTag, () => xfer.Lang?.Effective);

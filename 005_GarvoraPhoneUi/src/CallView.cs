@@ -29,11 +29,11 @@ using Garvora.Voip;
 
 namespace Garvora.Phone.Ui;
 
-/// <summary>The call screen: the line, the controls, the sheets (§P12). One render rebuilds
+/// <summary>The call screen: the line, the controls, the sheets. One render rebuilds
 /// the layout from the engine's state on every change, so the layout code exists once.</summary>
 public sealed class CallView : UserControl
 {
-    /// <summary>At what width the sheet goes beside the main frame instead of above it (§O10).</summary>
+    /// <summary>At what width the sheet goes beside the main frame instead of above it.</summary>
     private const double SideSheetFrom = 860;
 
     private readonly PhoneShell _shell;
@@ -42,17 +42,17 @@ public sealed class CallView : UserControl
     private readonly DockPanel _topBar;
     private readonly StackPanel _top;
     /// <summary>The slot between the top block and the action row where the live consult panel
-    /// lives — it has to be on screen while the call on hold is talked over (§O6).</summary>
+    /// lives — it has to be on screen while the call on hold is talked over.</summary>
     private readonly StackPanel _consultSlot;
     private readonly ContentControl _actionsSlot;
     private readonly ContentControl _bottomSlot;
     private readonly Border _sheetHost;
     private readonly TextBlock _status;
     private readonly ContentControl _card;
-    /// <summary>The endpoint quality badge (§P12).</summary>
+    /// <summary>The endpoint quality badge.</summary>
     private readonly CallQualityRow _quality;
     /// <summary>Sound check, while it runs: what the measurement is doing, and its
-    /// countdown (§O3) — empty the whole time for any other call (§O9).</summary>
+    /// countdown — empty the whole time for any other call.</summary>
     private readonly TextBlock _checkLine;
     private readonly TextBlock _checkLeft;
     private string _callId, _consultId;
@@ -66,7 +66,7 @@ public sealed class CallView : UserControl
     private IncomingRingPanel _ring;
     private string _ringFor;
     /// <summary>Set when the server does not know the note route (older server): the sheet stops
-    /// offering the note, quietly (§P16-7, ADR-0064) — never a fake success.</summary>
+    /// offering the note, quietly — never a fake success.</summary>
     private static bool _noteUnsupported;
 
     public CallView(PhoneShell shell)
@@ -74,7 +74,7 @@ public sealed class CallView : UserControl
         _shell = shell;
         _quality = new CallQualityRow(() => {
             // The quality badge cannot be tapped from under the sheet that holds its info,
-            // so the report opens a sheet of its own — live, not a snapshot of when it was opened (§J12).
+            // so the report opens a sheet of its own — live, not a snapshot of when it was opened.
             var quality = new CallQualitySheet(() => { CloseSheet(); Render(); });
             OpenSheet(quality);
             if (_callId != null) quality.Update(Engine.QualityOf(_callId)?.Figures);
@@ -112,7 +112,7 @@ public sealed class CallView : UserControl
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = _top,
         };
-        // The ring panel pages inside the card once it is too tall (§K1, §E1, §P12-3).
+        // The ring panel pages inside the card once it is too tall.
         _scroll.SizeChanged += (_, _) => _ring?.Relayout();
 
         foreach (var (child, row) in new Control[] { _topBar, _scroll, _consultSlot, _actionsSlot, _bottomSlot }.Select((c, i) => (c, i)))
@@ -141,7 +141,7 @@ public sealed class CallView : UserControl
         if (_ring == null || _ringFor != c.Id)
         {
             var panel = new IncomingRingPanel(c, RingHub.Of(_shell)) { Margin = new(0, 8, 0, 0) };
-            // §K1, §E1: the page is the card's share of what is left — from the top of the card
+            // The page is the card's share of what is left — from the top of the card
             // down to the bottom padding below the row.
             panel.AvailableHeight = () => panel.IsLoaded && _scroll.IsLoaded && _scroll.ViewportHeight > 0
                 ? _scroll.ViewportHeight - (panel.GridHost.TranslatePoint(default, _scroll)?.Y ?? 0) - 8
@@ -178,7 +178,7 @@ public sealed class CallView : UserControl
         _consultSlot.Children.Clear();
         _actionsSlot.Content = null;
         _bottomSlot.Content = null;
-        if (call == null) { CloseSheet(); return; } // remote end: no buttons, no confirmation (§P12)
+        if (call == null) { CloseSheet(); return; } // remote end: no buttons, no confirmation
 
         if (_callId != call.Id) { _keypad = false; _dialed = ""; }
         _callId = call.Id;
@@ -198,7 +198,7 @@ public sealed class CallView : UserControl
             DockPanel.SetDock(place, Dock.Right);
             _topBar.Children.Add(place);
         }
-        // §D8: the one way back to the queue while a call is on — the call is shrunk, not hung up.
+        // The one way back to the queue while a call is on — the call is shrunk, not hung up.
         // Nothing while the phone rings, where the Reject below is the one way out.
         if (!call.IsRinging)
         {
@@ -231,35 +231,35 @@ public sealed class CallView : UserControl
         if (name != null && view.Visible(PhoneUiElement.CallerNumber, true, true))
             _top.Children.Add(Centered(Kit.Caption(call.Number))
                 .TestId(PhoneUiElements.Id(PhoneUiElement.CallerNumber)));
-        // §P14: the organization the tenant marked the number with — never under sound check.
+        // The organization the tenant marked the number with — never under sound check.
         if (!check)
         {
             if (_shell.Host.CallBrandLine(call) is { } brandLine)
                 _top.Children.Add(BrandRows.Line(brandLine, call.State == VoipCallState.Ringing
                     ? PhoneUiElement.BrandConnected : PhoneUiElement.BrandOutbound));
         }
-        // §O8/§D10: what they said they were calling about.
+        // What they said they were calling about.
         if (!check && CallLineRow.For(call) is { } reason)
             _top.Children.Add(reason.TestId(PhoneUiElements.Id(PhoneUiElement.TransferReason)));
-        // The greeting line (§AN4.6, ADR-0063).
+        // The greeting line.
         if (!check && GreetingHintRow.For(IncomingCallerHub.Of(_shell).GreetingHint(call)) is { } greeting)
         {
             greeting.HorizontalAlignment = HorizontalAlignment.Center;
             _top.Children.Add(greeting.TestId(PhoneUiElements.Id(PhoneUiElement.GreetingHintRow)));
         }
-        // §N8: the origin rows — never under sound check.
+        // The origin rows — never under sound check.
         if (!check && CloudLineUi.OriginRows(call) is { } origin)
             _top.Children.Add(origin);
-        // §AL17.7.5 (ADR-0061): Translate auto-on chip.
+        // Translate auto-on chip.
         if (!check && TranslateAutoRow.For(call, CallTranslateHub.UiTagOf(_shell.Host)) is { } translateAuto)
             _top.Children.Add(translateAuto);
-        // §AM8.4: the note that the system picked up on its own, and why.
+        // The note that the system picked up on its own, and why.
         if (call.AutoAnswered is { } auto)
             _top.Children.Add(Centered(Kit.Caption(auto switch
             {
                 "intercom" => PhoneStrings.AaCallIntercom, "page" => PhoneStrings.AaCallPage, _ => PhoneStrings.AaCallAuto,
             })).TestId("call-auto-answered"));
-        // §Y4: where the call is placed.
+        // Where the call is placed.
         if (!check && !string.IsNullOrWhiteSpace(call.Place))
             _top.Children.Add(Centered(Kit.Caption(PhoneStrings.WorkCallAt(call.Place)))
                 .TestId("call_place"));
@@ -281,14 +281,14 @@ public sealed class CallView : UserControl
             _top.Children.Add(RingPanelFor(call));
         else _ring = null;
 
-        // §AO-9.5 (ADR-0066): the recording line — one chip.
+        // The recording line — one chip.
         var recChip = RecordingChip.For(_shell, call);
         recChip.HorizontalAlignment = HorizontalAlignment.Center;
         _top.Children.Add(recChip);
 
         if (check)
         {
-            // The smoothness verdict — measured locally on the test call itself (§O2).
+            // The smoothness verdict — measured locally on the test call itself.
             var block = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new(0, 8, 0, 8) };
             foreach (var line in new[] { _checkLine, _checkLeft })
             {
@@ -307,10 +307,10 @@ public sealed class CallView : UserControl
             (badge.Parent as Panel)?.Children.Remove(badge);
             _top.Children.Add(badge.TestId(PhoneUiElements.Id(PhoneUiElement.CallQualityBadge)));
         }
-        // Trust signal: which path the audio takes — direct, …via TURN, …via the relay (§J3, §J8).
+        // Trust signal: which path the audio takes — direct, …via TURN, …via the relay.
         if (CloudLineUi.PathBadge(call, () => OpenSheet(new CallQualitySheet(() => { CloseSheet(); Render(); }))) is { } pathBadge)
             _top.Children.Add(pathBadge);
-        // Partner-call trust signals (§H5.6), and a warning banner for a stranger peer.
+        // Partner-call trust signals, and a warning banner for a stranger peer.
         var peer = PhoneEngine.IsPeer(call.Id);
         if (P2pUi.PathChip(call) is { } peerPathChip) _top.Children.Add(peerPathChip);
         if (P2pUi.StrangerBanner(_shell.Host, call, () =>
@@ -322,10 +322,10 @@ public sealed class CallView : UserControl
             _top.Children.Add(stranger);
 
         var live = LiveAssistPanel.Of(_shell);
-        // The secretary's intercom subscription (§M5).
+        // The secretary's intercom subscription.
         if (!check) CallIntercomMenu.Of(_shell).Follow(call, this);
         if (!call.IsRinging && !check && !peer) _top.Children.Add(live.Toggles(call).TestId("call.quickToggles"));
-        // Secretary's one-line AI summary (§U15.3).
+        // Secretary's one-line AI summary.
         if (!call.IsRinging && !check && !peer && SecretarySummary(call) is { } secretary)
             _top.Children.Add(secretary.TestId(PhoneUiElements.Id(PhoneUiElement.RingSecretarySummary)));
 
@@ -341,7 +341,7 @@ public sealed class CallView : UserControl
             _top.Children.Add(live.Checklist(call).TestId("call.coachChecklist"));
         }
 
-        // §AM4.3: the caller card — not on a sound check (§O9) nor on a peer call.
+        // The caller card — not on a sound check nor on a peer call.
         if (!check && !peer)
             RenderCallerCard(call, view);
         if (!call.IsRinging && !peer) _top.Children.Add(CoachPanel.For(_shell, call));
@@ -359,9 +359,9 @@ public sealed class CallView : UserControl
                 () => _shell.AnswerCall(call.Id),
                 !check && Engine.CanDeflect(call.Id) ? () => OpenDeflect(call) : null,
                 decline);
-            // Decline-all (§D13), never on a sound check.
+            // Decline-all, never on a sound check.
             var declineAll = check ? null : DeclineAllRow.For(call, () => Engine.DeclineAll(call.Id));
-            // §AM5.8: claim the room's desk-phone ring as this app's call.
+            // Claim the room's desk-phone ring as this app's call.
             var claim = ClaimDeskPhoneRow.For(_shell.Host, call);
             if (declineAll == null && claim == null)
             {
@@ -375,14 +375,14 @@ public sealed class CallView : UserControl
             return;
         }
 
-        // Consult (§P13): the held call gets a panel with the consult buttons.
+        // Consult: the held call gets a panel with the consult buttons.
         if (consult != null && !features.OwnsConsult(call, consult, _consultSlot, () => _consultId = null))
             _consultSlot.Children.Add(ConsultPanel(call, consult));
 
         var connected = call.IsTalking;
         var chosen = call.State is VoipCallState.Outbound or VoipCallState.Calling or VoipCallState.Early;
         var roomHeld = features.IsRoomHost(call); // its Connected state is the room's concern
-        // The keypad in place of the action row while it is open (§P12).
+        // The keypad in place of the action row while it is open.
         if (_keypad)
         {
             _actionsSlot.Content = CallButtons.DtmfKeypad(_dialed,
@@ -397,7 +397,7 @@ public sealed class CallView : UserControl
             call.Muted ? PhoneStrings.MicOff : PhoneStrings.MicOn, null,
             actionLabel: call.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
         actions.Children.Add(CallButtons.Action("audio", PhoneStrings.Audio, false, true, "call_audio", () => AudioMenuAsync()));
-        // Keypad only while connected: sending digits to a ringing dial has no peer yet (§P12).
+        // Keypad only while connected: sending digits to a ringing dial has no peer yet.
         actions.Children.Add(CallButtons.Action("dialpad", PhoneStrings.Keypad, false, !peer && (connected || call.State == VoipCallState.Outbound), "call_keypad",
             () => { _keypad = true; Render(); }, null, null, PhoneStrings.KeypadInCall));
         actions.Children.Add(CallButtons.Action(call.HeldLocal ? "resume" : "hold",
@@ -426,7 +426,7 @@ public sealed class CallView : UserControl
         => new() { Kind = kind, Text = text, Margin = new(0, 8, 0, 0) };
 
     /// <summary>The panel under the call that is on hold while another one is in progress — the
-    /// only time the call screen carries two calls at once (§O6).</summary>
+    /// only time the call screen carries two calls at once.</summary>
     private Control ConsultPanel(PhoneCallView held, PhoneCallView consult)
     {
         var p = new StackPanel();
@@ -434,11 +434,11 @@ public sealed class CallView : UserControl
             .TestId("call_waiting_party"));
         p.Children.Add(Kit.Text(consult.IsTalking ? PhoneStrings.ConsultTalking(consult.Name ?? consult.Number)
             : PhoneStrings.ConsultCalling(consult.Name ?? consult.Number), "Garvora.Text.Section", 4));
-        // Conference (§AQ1): the offer first, transfer beneath it — absent where the line cannot merge.
+        // Conference: the offer first, transfer beneath it — absent where the line cannot merge.
         if (PhoneShellFeatures.Features(_shell).MergeButton(held, consult) is { } merge)
             p.Children.Add(merge);
-        // The two outcomes of §C10: end the business call and take the consult, or give it back.
-        // §J19: two buttons flow in two columns when the panel is too narrow for them side by side.
+        // The two outcomes: end the business call and take the consult, or give it back.
+        // Two buttons flow in two columns when the panel is too narrow for them side by side.
         var buttons = new UniformGrid2(2);
         var join = Kit.Button(PhoneStrings.ConnectWith(consult.Name ?? consult.Number), false, "consult_join",
             () =>
@@ -484,7 +484,7 @@ public sealed class CallView : UserControl
         };
         PhoneShellFeatures.Features(_shell).Tick(this, call);
         SoundCheckTick();
-        // Endpoint quality (§J3) — while there is audio to assess; the sheet's figures update in place.
+        // Endpoint quality — while there is audio to assess; the sheet's figures update in place.
         var quality = call.IsTalking ? Engine.QualityOf(call.Id) : null;
         if (call.IsTalking && _shell.View.Visible(PhoneUiElement.CallQualityBadge, true, true))
             _quality.Update(quality, _shell.View.Setting(PhoneUiElement.CallQualityBadge).Mode);
@@ -493,7 +493,7 @@ public sealed class CallView : UserControl
     }
 
     /// <summary>The lines while the sound check runs: the phase, and the
-    /// countdown once the voice is over (§O3) — empty for any other call.</summary>
+    /// countdown once the voice is over — empty for any other call.</summary>
     private void SoundCheckTick()
     {
         if (_callId == null || CheckHub.For(_shell.Host).Sound.Run is not { } run
@@ -514,7 +514,7 @@ public sealed class CallView : UserControl
     }
 
     /// <summary>The media-path badge's Via word: Direct · Via TURN ·
-    /// Via relay (§J3, §J8). Unknown = no path picture (never guessed).</summary>
+    /// Via relay. Unknown = no path picture (never guessed).</summary>
     internal static string MediaPathWord(MediaPath? path) => path switch
     {
         MediaPath.Host => PhoneStrings.MediaPathDirect,
@@ -525,7 +525,7 @@ public sealed class CallView : UserControl
     };
 
     /// <summary>The Secretary's one-line AI summary when this call comes from a Secretary board,
-    /// matched by the ring key (§U15.3); else null.</summary>
+    /// matched by the ring key; else null.</summary>
     private Control SecretarySummary(PhoneCallView c)
     {
         var summary = RingHub.Current?.Board is { } board
@@ -547,7 +547,7 @@ public sealed class CallView : UserControl
         return panel;
     }
 
-    /// <summary>The §AM4.3 card below the call (ADR-0047) — a `CallerDossierView`. Suppressed for
+    /// <summary>The card below the call — a `CallerDossierView`. Suppressed for
     /// short numbers (internal extensions), star codes, and where the card is hidden.</summary>
     private void RenderCallerCard(PhoneCallView c, PhoneUiPrefs view)
     {
@@ -581,8 +581,7 @@ public sealed class CallView : UserControl
         SaveEntryAsync(hub, number, entries);
     }
 
-    /// <summary>The card's own Save entry (§AM3.4), when the number can be saved as a contact
-    /// (ADR-0047).</summary>
+    /// <summary>The card's own Save entry, when the number can be saved as a contact.</summary>
     private async Task SaveEntryAsync(IncomingCallerHub hub, string number, WrapPanel entries)
     {
         var card = await hub.CardFor(number);
@@ -597,7 +596,7 @@ public sealed class CallView : UserControl
         await GarvoraDialogs.ShowAsync(this, AudioDevicesUi.Picker(_shell.Host, devices));
     }
 
-    /// <summary>The corporate transfer sheet (§Y8): the lamp list of colleagues. No line, no
+    /// <summary>The corporate transfer sheet: the lamp list of colleagues. No line, no
     /// list — the rep transfers to a number (the cloud sheet below).</summary>
     private void OpenTransfer(PhoneCallView c)
     {
@@ -619,7 +618,7 @@ public sealed class CallView : UserControl
     private void OpenCloudTransfer(PhoneCallView c)
     {
         OpenSheet(new CallTransferSheet(_shell, c.Name ?? c.Number,
-            (number, name) => // consult transfer (§P13.4)
+            (number, name) => // consult transfer
             {
                 CloseSheet();
                 if (Engine.Calls.Any(x => x.Id != c.Id && x.IsActive)) { GarvoraToasts.Show(this, PhoneStrings.OtherCallFirst); return; }
@@ -629,7 +628,7 @@ public sealed class CallView : UserControl
                 _callId = c.Id;
                 Render();
             },
-            (number, _) => // blind transfer — the call is handed over and hung up here (§C11)
+            (number, _) => // blind transfer — the call is handed over and hung up here
             {
                 CloseSheet();
                 if (Engine.TransferBlind(c.Id, number))
@@ -640,7 +639,7 @@ public sealed class CallView : UserControl
             sendNote: NoteSender(c)));
     }
 
-    /// <summary>The note channel, alive only where it can work (§P16-7, ADR-0064): a cloud
+    /// <summary>The note channel, alive only where it can work: a cloud
     /// session reporting its own live call. No note service (local extension, server without
     /// the route) → null and the sheet shows no note controls at all — never a fake success.</summary>
     private Func<TransferNoteDraft, Task> NoteSender(PhoneCallView c)
@@ -659,8 +658,8 @@ public sealed class CallView : UserControl
         };
     }
 
-    /// <summary>Transfer an incoming call without answering it (§C12). No transfer note on this
-    /// sheet (ADR-0064): a note needs a session the caller is on, and a ringing call is none yet.</summary>
+    /// <summary>Transfer an incoming call without answering it. No transfer note on this
+    /// sheet: a note needs a session the caller is on, and a ringing call is none yet.</summary>
     internal void OpenDeflect(PhoneCallView c)
     {
         _callId = c.Id;
@@ -675,7 +674,7 @@ public sealed class CallView : UserControl
             CloseSheet, deflect: true, deflectAny: Engine.CanDeflectAny(c.Id)));
     }
 
-    /// <summary>Add someone into this call (§AL8.6): the picked number is started as a second line
+    /// <summary>Add someone into this call: the picked number is started as a second line
     /// beside this call; without one, the user is told to finish the other call first.</summary>
     internal void OpenAddParticipant(PhoneCallView c)
     {
@@ -693,7 +692,7 @@ public sealed class CallView : UserControl
             deflect: false, deflectAny: false));
     }
 
-    /// <summary>Shows a consult call the dialer just started as the panel's second line (§O6).</summary>
+    /// <summary>Shows a consult call the dialer just started as the panel's second line.</summary>
     internal void ShowConsult(PhoneCallView held, string consultId)
     {
         _consultId = consultId;
@@ -701,7 +700,7 @@ public sealed class CallView : UserControl
         Render();
     }
 
-    /// <summary>§AL16.8 (ADR-0060): the Translate sheet, opened from the line's secondary action
+    /// <summary>The Translate sheet, opened from the line's secondary action
     /// while the call lives.</summary>
     internal void OpenTranslate(PhoneCallView c)
         => OpenSheet(new CallTranslateSheet(CallTranslateHub.Of(_shell), c.Id, () => { CloseSheet(); Render(); }));
@@ -724,7 +723,7 @@ public sealed class CallView : UserControl
         LayoutSheet();
     }
 
-    /// <summary>§O10: the sheet goes beside the main frame once the window is wide — the call
+    /// <summary>The sheet goes beside the main frame once the window is wide — the call
     /// stays visible behind it (≥860px, 400px column); narrower it covers the frame.</summary>
     private void LayoutSheet()
     {

@@ -10,7 +10,7 @@ using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
 
 /// <summary>
-/// The caller's greeting under the number (CTI-CL-02).
+/// The caller's greeting under the number.
 /// Muted, italic, one line clipped at the card width with its full text on a
 /// tooltip.
 /// </summary>

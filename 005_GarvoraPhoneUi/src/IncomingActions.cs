@@ -14,14 +14,14 @@ using Garvora.UI.Controls;
 
 /// <summary>
 /// The ringing actions. Decline has a chevron: on hold, a carrier can still pull
-/// the held leg back (O-CTI-03). No context menu on Answer, which would bury the
+/// the held leg back. No context menu on Answer, which would bury the
 /// accept action.
 /// </summary>
 internal static class IncomingActions
 {
     /// <summary>
     /// Decline plus its chevron menu: hold plus decline is where a carrier's
-    /// "return the held leg" (O-CTI-03) lives. Answer has no menu — it would
+    /// "return the held leg" lives. Answer has no menu — it would
     /// bury the accept action.
     /// </summary>
     public static Control Decline(Action decline, Action<Control>? declineMenu)

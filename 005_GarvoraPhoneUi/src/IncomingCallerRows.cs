@@ -128,7 +128,7 @@ internal sealed class IncomingCallerRows
             return;
         }
         CallerLines lines = _hub.Lines(_call, _signaling);
-        // One word everywhere (CALLER-CARD-SPEC-RU CC-3): header == card title.
+        // One word everywhere: header == card title.
         _title.Text = lines.Name.Title;
         Set(NameSource, NameSource, lines.NameSource);
         Set(Kind, Kind, lines.Kind);
@@ -274,7 +274,7 @@ internal sealed class IncomingCallerRows
         return b;
     }
 
-    /// <summary>A service chip, outlined like #443's filter keys: the number is a pick.</summary>
+    /// <summary>A service chip, outlined like the filter keys: the number is a pick.</summary>
     private static Control Chip(string label)
     {
         TextBlock text = Kit.Caption(label);

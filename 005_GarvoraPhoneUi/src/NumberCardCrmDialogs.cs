@@ -14,7 +14,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui;
 
 /// <summary>
-/// The number card's CRM dialogs (fn.md §13): link an existing CRM entity, and create a client card there.
+/// The number card's CRM dialogs: link an existing CRM entity, and create a client card there.
 /// </summary>
 internal static class NumberCardCrmDialogs
 {
@@ -29,7 +29,7 @@ internal static class NumberCardCrmDialogs
 
     /// Linking suggests the match — it does not apply it. The user searches, picks the entity their customer
     /// actually is (a client at a company or a company named the same), and confirms; the link is what the
-    /// decision stored (fn.md §13.5). A dismissed search does not link.
+    /// decision stored. A dismissed search does not link.
     public static async Task LinkAsync(Control anchor, NumberCardModel model)
     {
         model.OpenLink();
@@ -73,7 +73,7 @@ internal static class NumberCardCrmDialogs
             var dialog = new CreateDialog(model.Number, existing, model.State.Card?.Crm?.Kinds == true,
                 model.State.CrmNote is { } note && note.IsFailure() ? NoteText(model.State) : null);
             if (!await GarvoraDialogs.ShowAsync(anchor, dialog)) { model.CloseCrm(); return; }
-            // The same request id — a retry carries the prefilled note, not a second card (fn.md §13.4).
+            // The same request id — a retry carries the prefilled note, not a second card.
             var edited = dialog.Draft;
             // The comparison ignores RequestId. An untouched form leaves the draft as it was, and
             // the retry saves it unchanged.
@@ -86,7 +86,7 @@ internal static class NumberCardCrmDialogs
         }
     }
 
-    /// Search the client's CRM (fn.md §13.8): query and role are searchable, paged results carry the
+    /// Search the client's CRM: query and role are searchable, paged results carry the
     /// "already has this number" mark, and choosing one closes the search with the pick.
     private sealed class LinkSearchDialog : NumberCardDialog
     {
@@ -186,7 +186,7 @@ internal static class NumberCardCrmDialogs
         }
     }
 
-    /// Name, kind and role where the CRM offers kinds, and an optional note — one panel (fn.md §13.6).
+    /// Name, kind and role where the CRM offers kinds, and an optional note — one panel.
     private sealed class CreateDialog : NumberCardDialog
     {
         private readonly WpfTextBox _name, _note;

@@ -5,7 +5,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui;
 
 /// <summary>
-/// A dialog the number card raises itself (fn.md §9.10), shown through the same
+/// A dialog the number card raises itself, shown through the same
 /// <see cref="GarvoraDialogs"/> call as any other dialog, with a plain control automation peer.
 /// </summary>
 internal class NumberCardDialog : GarvoraDialog

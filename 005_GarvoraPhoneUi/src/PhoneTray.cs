@@ -11,7 +11,7 @@ using Garvora.Platform.Notifications;
 
 namespace Garvora.Phone.Ui;
 
-/// <summary>Пункт трея «Завершить звонки»: подменю и контекст появляется только во время звонка (SPEC_33 D-31).</summary>
+/// <summary>Пункт трея «Завершить звонки»: подменю и контекст появляется только во время звонка.</summary>
 internal sealed class PhoneTray : IDisposable
 {
     public const string EndItem = "tray-end";
@@ -29,7 +29,7 @@ internal sealed class PhoneTray : IDisposable
     public static TrayItem EndCallsItem(Action endCalls) =>
         new(EndItem, PhoneStrings.End, endCalls) { Visible = false };
 
-    /// <summary>Обычный телефонный лоток (SPEC_33 D-31/D-32): обе линии ведут себя одинаково.</summary>
+    /// <summary>Обычный телефонный лоток: обе линии ведут себя одинаково.</summary>
     public void SetState(PhoneLineState line, int calls, bool autoAnswer = false)
     {
         LinuxTray? tray = _shell?.Tray;
@@ -49,7 +49,7 @@ internal sealed class PhoneTray : IDisposable
                 : line.Reconnecting
                     ? PhoneStrings.Reconnecting
                     : PhoneStrings.PhoneNotConnected;
-        // «Завершить звонки» видно только во время звонка (SPEC_33 D-31).
+        // «Завершить звонки» видно только во время звонка.
         tray.SetItem(EndItem, visible: calls > 0);
         // The badge is appended only when auto-answer is on, giving "title — presence · badge".
         tray.SetToolTip($"{PhoneWindow.AppTitle} — {presence}{(autoAnswer ? $" · {PhoneStrings.AaOnBadge}" : "")}");
@@ -79,7 +79,7 @@ internal sealed class PhoneTray : IDisposable
         }, CancellationToken.None);
     }
 
-    /// <summary>Один раз за запуск, при сворачивании/закрытии (SPEC_33 D-33).</summary>
+    /// <summary>Один раз за запуск, при сворачивании/закрытии.</summary>
     public void Hint()
     {
         if (_hinted)

@@ -15,11 +15,11 @@ using Avalonia.Threading;
 
 namespace Garvora.Phone.Ui;
 
-/// <summary>Входящие звонки, когда окна нет: гонка фоновые доставки (SPEC_33 D-18/D-19).
-/// push только будит (SPEC_32 §2, D-06). Зовёт <see cref="PhoneWakeFlow"/> и исполняет на диспетчере то, что он вернул.</summary>
+/// <summary>Входящие звонки, когда окна нет: гонка фоновые доставки.
+/// push только будит. Зовёт <see cref="PhoneWakeFlow"/> и исполняет на диспетчере то, что он вернул.</summary>
 internal sealed class PhoneWake : IDisposable
 {
-    /// <summary>Имя установки по умолчанию, если у пакета нет PackageFamilyName (SPEC_33 §5).</summary>
+    /// <summary>Имя установки по умолчанию, если у пакета нет PackageFamilyName.</summary>
     public const string IdentityName = "SamplePublisher.GarvoraPhone";
 
     private readonly PhoneHost _host;
@@ -78,16 +78,16 @@ internal sealed class PhoneWake : IDisposable
         int cut = family?.LastIndexOf('_') ?? -1;
         string identityName = cut > 0 ? family![..cut] : IdentityName;
 
-        // Один регистратор на процесс: пара {бренд, канал} набирает аккаунты со всех АТС разом (SPEC_33 §6).
+        // Один регистратор на процесс: пара {бренд, канал} набирает аккаунты со всех АТС разом.
         _registrar = new PhonePushRegistrar(host.Api, new JsonFilePhonePushStore(Path.Combine(host.Layout.Root, "phone-push.json")), () => _push is null ? null : new WnsChannel(_push), identityName, Program.Version, trace: m => log.Info("wake", m), health: ct => PcHealth.ReadAsync(host, ct), apiFor: host.ApiForBrand);
     }
 
     public PhoneWakeFlow Flow { get; }
 
-    /// <summary>Канал ещё зарегистрирован: фоновая синхронизация гонится с заявками, один выигрывает (SPEC_33 §4).</summary>
+    /// <summary>Канал ещё зарегистрирован: фоновая синхронизация гонится с заявками, один выигрывает.</summary>
     public bool HasChannel => _registrar.Current is not null;
 
-    /// <summary>Канал входящих: держать зарегистрированным, лечить брошенную регистрацию 410 (SPEC_32 §2/§6, SPEC_33 §5).</summary>
+    /// <summary>Канал входящих: держать зарегистрированным, лечить брошенную регистрацию 410.</summary>
     public async Task SyncAsync(bool force = false)
     {
         try
@@ -116,7 +116,7 @@ internal sealed class PhoneWake : IDisposable
         }
     }
 
-    /// <summary>Ушла единственная учётка: снять канал с покинутого входа (SPEC_33 D-28 п.2).</summary>
+    /// <summary>Ушла единственная учётка: снять канал с покинутого входа.</summary>
     public async Task DropAsync()
     {
         try
@@ -130,7 +130,7 @@ internal sealed class PhoneWake : IDisposable
         }
     }
 
-    /// <summary>Нажатие кнопок toast (SPEC_32 §7/§8): ответить сейчас или открыть как входящий (cold — свежий запуск процесса).</summary>
+    /// <summary>Нажатие кнопок toast: ответить сейчас или открыть как входящий (cold — свежий запуск процесса).</summary>
     public void OnActivation(PhoneWakeActivation a, bool cold = false)
     {
         _log.Info("wake", "toast входящего: " + (a.Answer ? "ответить" : "открыть") + (cold ? " (холодный старт)" : ""));
@@ -138,7 +138,7 @@ internal sealed class PhoneWake : IDisposable
         Apply(a.Push, Flow.OnPush(a.Push, a.Answer, _host.Engine?.Calls ?? Array.Empty<PhoneCallView>(), cold));
     }
 
-    /// <summary>Вызов пришёл по SIP (SPEC_32 §4): отдать его = ответить/отклонить по нажатию человека, иначе звонок идёт как есть.</summary>
+    /// <summary>Вызов пришёл по SIP: отдать его = ответить/отклонить по нажатию человека, иначе звонок идёт как есть.</summary>
     public WakeInviteAction OnInvite(PhoneCallView call)
     {
         WakeInviteAction action = Flow.OnInvite(call);
@@ -161,7 +161,7 @@ internal sealed class PhoneWake : IDisposable
 
     private void OnRaw(string json)
     {
-        // Задача на звонке обратного вызова (SPEC_34 D-04): передать её сигнал хабу задач.
+        // Задача на звонке обратного вызова: передать её сигнал хабу задач.
         IReadOnlyDictionary<string, string>? task = Garvora.Phone.Tasks.CallbackTaskSignal.WnsData(json);
         // Order matters: task signals, then PBX events, then call pushes. A payload recognised
         // earlier never reaches a later parser.
@@ -171,7 +171,7 @@ internal sealed class PhoneWake : IDisposable
             return;
         }
 
-        // События АТС из провода (SPEC_33 D-33): свежие отдаются обработчику, повторы отбрасываются.
+        // События АТС из провода: свежие отдаются обработчику, повторы отбрасываются.
         PbxEventPush? ev = PbxEventPush.FromRaw(json);
         if (ev is not null)
         {
@@ -207,7 +207,7 @@ internal sealed class PhoneWake : IDisposable
             return;
         }
 
-        // SPEC_33 §6: push бренда, которого я не веду, или моей старой пары — чужому не место здесь.
+        // Push бренда, которого я не веду, или моей старой пары — чужому не место здесь.
         if (_host.ForeignPush(push.Brand, push.ConnectionId))
         {
             _log.Info("wake", $"push {push.CallId}: бренд {push.Brand} без пары на этом ПК — не показываю");
@@ -253,7 +253,7 @@ internal sealed class PhoneWake : IDisposable
             {
                 // One-shot: the timer is removed on its first tick.
                 StopWait(push.CallId);
-                // Успевший INVITE снимает проигранную попытку (SPEC_35 §8): исход — на месте отказа таймера.
+                // Успевший INVITE снимает проигранную попытку: исход — на месте отказа таймера.
                 var outcomeNow = Flow.TimeoutOutcome(push.CallId);
                 // False means the call no longer counts as missed: the toast stays and no missed
                 // report is made.
@@ -271,7 +271,7 @@ internal sealed class PhoneWake : IDisposable
         }
     }
 
-    /// <summary>Проигранную попытку — в разбор (SPEC_35 §8), без провода (user-side) и без уведомления.</summary>
+    /// <summary>Проигранную попытку — в разбор, без провода (user-side) и без уведомления.</summary>
     private void Attempt(string callId, string outcome)
     {
         WakeTrace? attempt = Flow.EndAttempt(callId, outcome);
@@ -305,7 +305,7 @@ internal sealed class PhoneWake : IDisposable
         _push?.Detach();
     }
 
-    /// <summary>Канал push в общем виде (SPEC_33 §5/§7): токен берётся у канала этого устройства.</summary>
+    /// <summary>Канал push в общем виде: токен берётся у канала этого устройства.</summary>
     private sealed class WnsChannel(EntraPushChannel wns) : IPhonePushChannel
     {
         public string Provider => wns.Provider;

@@ -3,7 +3,7 @@ using Garvora.Phone.Compat;
 
 namespace Garvora.Phone.Ui;
 
-/// <summary>Фоны Solo‑side по роли: владелец / гость (PP7).</summary>
+/// <summary>Фоны Solo‑side по роли: владелец / гость.</summary>
 internal static class SoloSideStyle
 {
     /// <summary>

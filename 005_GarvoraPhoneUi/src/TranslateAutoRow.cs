@@ -12,7 +12,7 @@ using Garvora.Phone.Strings;
 using Garvora.UI.Controls;
 
 /// <summary>
-/// The note telling the agent a ringing call will be auto-translated (PHA-RC-10).
+/// The note telling the agent a ringing call will be auto-translated.
 /// </summary>
 internal static class TranslateAutoRow
 {

@@ -19,7 +19,7 @@ namespace Garvora.Phone.Ui.P2p;
 
 /// <summary>
 /// Экран «Добавить устройство» Профиля KeyPeer: поиск в пределах 1 hop, QR,
-/// ссылка, адрес и подтверждение минорного кода (§8). Повторяет
+/// ссылка, адрес и подтверждение минорного кода. Повторяет
 /// <c>PeerAddDevicePage</c> десктопа на тонком слое <c>PeerHub</c>.
 /// </summary>
 public sealed class P2pAddDevicePage : PhonePage

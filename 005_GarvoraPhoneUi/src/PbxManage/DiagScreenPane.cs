@@ -59,7 +59,7 @@ internal sealed class DiagScreenPane
             }
         }
         else col.Children.Add(Kit.Caption(SsText.T("pmWhyUnknown"), 4).TestId("pm_diag_lights_unknown"));
-        // §18.6.1 — before the staff question: DNS/TLS/clock/internet fail there
+        // Before the staff question: DNS/TLS/clock/internet fail there
         // first, dressed as "phone problems", so the lights come ahead of "Call
         // failed?" and the help it brings.
         Root.Children.Add(Kit.Card(col, 12).TestId("pm_diag_lights").A11yName(SsText.T("pmTrkState")));

@@ -12,9 +12,9 @@ using PhoneSs = Garvora.Phone.Ui.SelfServe;
 namespace Garvora.Phone.Ui.PbxManage;
 
 /// <summary>
-/// D2 #200 volet C — l'état du PBX intégré (optionnel, pas tous les plans) via /server/* (#236-b)
+/// L'état du PBX intégré (optionnel, pas tous les plans) via /server/*
 /// + marqueurs de hangs du heartbeat. Absent ⇒ neutre dans le hub, jamais rouge spurieux
-/// (désignalement §9.1/#184 — la désactivation gatée d'abord, comme le pass PM).
+/// (désignalement — la désactivation gatée d'abord, comme le pass PM).
 /// </summary>
 internal sealed class DiagServerScreenPane
 {
@@ -36,7 +36,7 @@ internal sealed class DiagServerScreenPane
         Root.Children.Clear();
         Root.Children.Add(PmKit.Title(PhoneSs.SsText.T("pmDiagServerTitle")));
 
-        //#305 — content wrapper: hang/disabled sections are rendered into it below.
+        // Content wrapper: hang/disabled sections are rendered into it below.
         var content = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.DiagServerContent));
         Root.Children.Add(content);
 
@@ -61,7 +61,7 @@ internal sealed class DiagServerScreenPane
 
         var v = PbxDiag.Server(s.ServerStatus, s.ServerStats, s.Overview);
 
-        // L'état — couleur du pass PM (vert/orange/rouge, daltonisme-sûr §2.8 #47).
+        // L'état — couleur du pass PM (vert/orange/rouge, daltonisme-sûr).
         content.Children.Add(Kit.Label(PhoneSs.SsText.T("pmSrvState"), 0));
         var pbx = s.Overview is null ? null
             : PbxHubModel.Lights(s.Overview, PmKit.T, s.Now).FirstOrDefault(l => l.Id == "pbx");
@@ -93,7 +93,7 @@ internal sealed class DiagServerScreenPane
             content.Children.Add(PmKit.Error(
                 PhoneSs.SsText.F("pmSrvLastError", ("error", le)), "pm_diag_server_last_error"));
 
-        // Santé ground-truth (#280) — vert « En ligne » / orange unknown / rouge figé.
+        // Santé ground-truth — vert « En ligne » / orange unknown / rouge figé.
         if (PbxDiag.HealthKey(v.HealthVerdict) is { } hk)
             content.Children.Add(PmKit.DotLine(
                 PbxDiag.HealthLevel(v.HealthVerdict), PhoneSs.SsText.T(hk))
@@ -103,7 +103,7 @@ internal sealed class DiagServerScreenPane
                     PhoneSs.SsText.T("pmCountersStale"))
                 .TestId("pm_diag_server_stale"));
 
-        // Charge / mémoire / disque (#149).
+        // Charge / mémoire / disque.
         if (v.LoadPct is { } lp)
             content.Children.Add(Kit.Text(
                 PhoneSs.SsText.F("pmSrvLoad", ("pct", lp)), "Garvora.Text.Body", 2));

@@ -11,7 +11,7 @@ using Garvora.UI.Controls;
 namespace Garvora.Phone.Ui.PbxManage;
 
 /// <summary>
-/// What every rule editor is rendered from (design §3, behaviour #26): its context, the provider
+/// What every rule editor is rendered from: its context, the provider
 /// state, the model it reads, and the transient flags of the write in flight.
 /// </summary>
 /// <param name="KeepDraft">Keep the unsaved draft through a reload (after a failed save).</param>
@@ -25,7 +25,7 @@ internal sealed record PmRuleView(
 
 /// <summary>
 /// The callbacks a rule editor owns, bundled like a context: adding an external label must not
-/// re-thread nine lambdas through every section constructor (design §8).
+/// re-thread nine lambdas through every section constructor.
 /// </summary>
 internal sealed record PmRuleActions(
     Action<string> Why,
@@ -35,7 +35,7 @@ internal sealed record PmRuleActions(
     Action<string> LocalError);
 
 /// <summary>
-/// The PBX module's editor vocabulary (design §9, #2, #22). Everything the four editors share
+/// The PBX module's editor vocabulary. Everything the four editors share
 /// lives here once: the segmented controls, the real checkboxes, the text cards, and one save bar.
 /// </summary>
 internal static class PmRuleKit
@@ -50,7 +50,7 @@ internal static class PmRuleKit
             root.Children.Add(PmKit.WhyLine(w, why, testPrefix + "_why"));
     }
 
-    /// <summary>A real switch in its real shape (§9, #2): a labelled control whose state is
+    /// <summary>A real switch in its real shape: a labelled control whose state is
     /// spoken with it. Named by the owning call (the label convention).</summary>
     public static WpfCheckBox Switch(string title, string? hint, bool value,
         PbxElementState state, string testId, Action<bool> onChange)
@@ -61,7 +61,7 @@ internal static class PmRuleKit
     }
 
     /// <summary>
-    /// A short fixed choice as a segmented control (§9, #2). <paramref name="itemState"/> overrides
+    /// A short fixed choice as a segmented control. <paramref name="itemState"/> overrides
     /// the state per option; <paramref name="label"/> overrides the text per option (policy rows
     /// reuse their own label only).
     /// </summary>
@@ -87,8 +87,8 @@ internal static class PmRuleKit
         return panel;
     }
 
-    /// <summary>Operators as a real checklist (§9, #2): every operator is listed.
-    /// Disabled rows stay visible and checked (§17 step 8).</summary>
+    /// <summary>Operators as a real checklist: every operator is listed.
+    /// Disabled rows stay visible and checked.</summary>
     public static StackPanel Operators(IReadOnlyList<PbxRuleOperator> ops, IReadOnlyList<string> selected,
         PbxElementState state, string testPrefix, Action<IReadOnlyList<string>> onChange)
     {

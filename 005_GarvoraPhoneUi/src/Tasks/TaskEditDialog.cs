@@ -11,7 +11,7 @@ using Garvora.UI.Controls;
 
 namespace Garvora.Phone.Ui.Tasks;
 
-/// <summary>Редактирование контентных полей открытого кейса (#807): имя и комментарий.</summary>
+/// <summary>Редактирование контентных полей открытого кейса: имя и комментарий.</summary>
 internal sealed class TaskEditDialog : GarvoraDialog
 {
     private readonly TaskHub _hub;

@@ -20,9 +20,8 @@ using System.Linq;
 namespace Garvora.Phone.Ui.Tasks;
 
 /// <summary>
-/// Домашний экран (~/design-system/screens/phone/home.md §Tasks). ЧИСТЫЙ сигнал:
-/// карточка появляется только пока есть дело — иначе её нет (DESIGN_RULES §1,
-/// MU_TASKS ~50).
+/// Домашний экран. ЧИСТЫЙ сигнал:
+/// карточка появляется только пока есть дело — иначе её нет.
 /// </summary>
 internal sealed class TaskStack : ContentControl
 {
@@ -76,14 +75,14 @@ internal sealed class TaskStack : ContentControl
         Content = panel.Children.Count > 0 ? panel : null;
     }
 
-    // ——— собственная заготовка: контрольный экран, не чат (ui.md §3) ————
+    // ——— собственная заготовка: контрольный экран, не чат ————
 
     /// <summary>
-    /// Начать задание вручную (MU_TASKS §1).
+    /// Начать задание вручную.
     /// </summary>
     public static Button NewTaskButton(PhoneShell shell)
     {
-        // «＋ Добавить задачу» без плюса: иконка это слово (design-system/system.md §Icons).
+        // «＋ Добавить задачу» без плюса: иконка это слово.
         var plain = PhoneStrings.FormAdd.TrimStart('＋', '+', ' ');
         // The label has leading full-width or ASCII pluses and spaces stripped, e.g. "＋ Add task"
         // becomes "Add task"; the icon stands in for the plus.
@@ -132,7 +131,7 @@ internal sealed class TaskStack : ContentControl
             var details = tx.Details(c);
             if (details != null) block.Children.Add(Kit.Caption(details));
 
-            // Бейдж, когда он рутина («не раз отказались») — иначе просто копим (Q5).
+            // Бейдж, когда он рутина («не раз отказались») — иначе просто копим.
             var badge = CallbackTaskRules.Badge(c, hub.Me, now);
             if (badge != null) block.Children.Add(Kit.Caption(tx.Badge(badge)));
 
@@ -157,7 +156,7 @@ internal sealed class TaskStack : ContentControl
         foreach (var c in hub.PreparingMine.Take(3))
         {
             var card = new StackPanel();
-            // Обработанная заготовка открывается САМА (MU_TASKS §3): объявить, иначе
+            // Обработанная заготовка открывается САМА: объявить, иначе
             // оператор слышит «зависло».
             var status = Kit.Text(hub.Texts.PreparingTitle(c), "Garvora.Text.Section");
             status.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Brand.Brush");
@@ -167,7 +166,7 @@ internal sealed class TaskStack : ContentControl
             var actions = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
             actions.Children.Add(Kit.TextButton(PhoneStrings.TaskAiFix, "task_preparing_edit", () => TaskEditDialog.Open(hub, c.Id)));
             actions.Children.Add(Kit.TextButton(hub.Texts.ReleaseLabel(c), "task_preparing_release", () => hub.ReleaseAsync(c)));
-            // Отменить можно только заготовку, что требует ручной правки (MU_TASKS §14).
+            // Отменить можно только заготовку, что требует ручной правки.
             if (CallbackTaskRules.NeedsManual(c))
                 actions.Children.Add(Kit.TextButton(PhoneStrings.TaskCancelTask, "task_preparing_cancel", () => hub.CancelAsync(c)));
             card.Children.Add(actions);
@@ -182,7 +181,7 @@ internal sealed class TaskStack : ContentControl
 
 /// <summary>
 /// Карточка-группа заданий: контрол со своей ролью ГРУППЫ, чтобы верификатор и
-/// озвучка говорили чисто — «Задания: …» (MU_TASKS наблюдение 5), а не «Border:».
+/// озвучка говорили чисто — «Задания: …», а не «Border:».
 /// </summary>
 internal sealed class TaskGroup : Border
 {

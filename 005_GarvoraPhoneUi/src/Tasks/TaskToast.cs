@@ -12,7 +12,7 @@ using System.Linq;
 namespace Garvora.Phone.Ui.Tasks;
 
 /// <summary>
-/// Тосты ЗАДАНИЙ (MU_TASKS §17) с тегами <see cref="NotificationTag"/>:
+/// Тосты ЗАДАНИЙ с тегами <see cref="NotificationTag"/>:
 ///  • свежее задание — с кнопками ответа;
 ///  • заметка о заготовке — тихо, с кнопкой «Исправить».
 /// </summary>
@@ -38,7 +38,7 @@ public sealed class TaskToast
         try { _presenter = new WindowsToastPresenter("Garvora.Phone", PhoneWindow.AppTitle, package: WindowsAppPaths.Package(), log: log); }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            // тостов нет, заготовки живут дальше — деградация, не крах (§28)
+            // тостов нет, заготовки живут дальше — деградация, не крах
             log.Warn("tasks", "toast недоступен", error);
         }
     }

@@ -47,7 +47,7 @@ public static class PhoneAutostart
     /// <remarks>Ошибки ФС поглощаются; возвращается фактическое состояние.</remarks>
     public static Task<AutostartState> SetAsync(bool enabled)
     {
-        // SN-01: запись в ~/.config/autostart под IOException/UnauthorizedAccessException (диск, нет
+        // Запись в ~/.config/autostart под IOException/UnauthorizedAccessException (диск, нет
         // прав, ФС только для чтения) не должна ронять приложение — поглощаем и возвращаем ту же
         // ТЕКУЩУЮ фактическую модель, которая вернулась бы после неудачи (НЕ предполагается перевёрнутой
         // в ту сторону, куда пытались). Тогда чекбокс спрашивает реальность заново.
@@ -60,7 +60,7 @@ public static class PhoneAutostart
     }
 
     /// <summary>
-    /// Один раз (D-07): если маркера <c>dataRoot/autostart-decided</c> ещё нет, включает автозапуск
+    /// Один раз: если маркера <c>dataRoot/autostart-decided</c> ещё нет, включает автозапуск
     /// и пишет маркер. После этого выбор пользователя больше не трогается.
     /// </summary>
     public static void EnsureDefault(string dataRoot, ICoreLog log)
