@@ -23,7 +23,7 @@ public class TextKeysTests
                 .Where(f => !f.Contains("/Strings/") && !f.Contains("/bin/") && !f.Contains("/obj/"))
                 .SelectMany(f => (rules.Length > 0 ? rules : f.Contains("PbxManage") || f.Contains("Manage/Pbx") ? [read, scoped, pane] : [read, scoped])
                     .SelectMany(r => r.Matches(Regex.Replace(File.ReadAllText(f), @"(?m)^\s*//.*$", "")).Select(m => m.Groups[1].Value)));
-        var keys = Keys("005_GarvoraPhoneUi/src", "*.cs").Concat(Keys("008_GarvoraPhoneCore/src", "*.cs"))
+        var keys = Keys("Garvora.Phone/src", "*.cs").Concat(Keys("Garvora.Phone.Core/src", "*.cs"))
             .Concat(Keys("stubs/CloudApi", "*.cs", scoped)).Concat(Keys("stubs/CloudApi", "*.json", scoped)).ToHashSet();
         Assert.True(keys.Count > 500);
         var missing = keys.Where(k => (k.Length == 0 ? k : char.ToUpperInvariant(k[0]) + k[1..]) is var p

@@ -78,7 +78,7 @@ public sealed class CommandLineTests : IDisposable
         var repo = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repo, "Garvora.sln"))) repo = Path.GetDirectoryName(repo)!;
         var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        return Path.Combine(repo, "005_GarvoraPhoneUi/bin", config, "net10.0/garvora-phone");
+        return Path.Combine(repo, "Garvora.Phone/bin", config, "net10.0/garvora-phone");
     }
 
     private bool Logged(string text) => Directory.Exists(Path.Combine(Data, "logs")) && Log.Contains(text);
