@@ -53,6 +53,10 @@ public class StandTests
         await phone.Host.Intercom!.LoadStandsAsync();
         await Ui.Until(() => Free() == 0);
         Assert.Contains(Ui.All<TextBlock>(phone.Window), t => t.TestIdOf() == "icom-stand-state" && t.Text!.StartsWith("No connection"));
+        // The cloud keeps a closed stand, and a call's intercom leg would go to it: opened again, it is left.
+        Ui.Click(phone.Find<Button>("icom-place-stand")!);
+        await Ui.Until(() => Stand() is not null);
+        await LeaveAsync(Stand()!);
     }
 
     [AvaloniaFact]
@@ -130,13 +134,19 @@ public class StandTests
         }
         finally
         {
-            // Leaves the stand from its service menu: the cloud forgets it, as a paired stand shows no code to the next test.
-            stand.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-            await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-service-leave") is not null);
-            Ui.Click(Ui.Find<Button>(stand, "icom-point-service-leave")!);
-            await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-leave-yes") is not null);
-            Ui.Click(Ui.Find<Button>(stand, "icom-point-leave-yes")!);
-            await Ui.Until(() => Stand() is null);
+            // A paired stand shows no code to the next test.
+            await LeaveAsync(stand);
         }
+    }
+
+    /// <summary>Leaves the stand from its service menu: the cloud forgets it.</summary>
+    private static async Task LeaveAsync(Window stand)
+    {
+        stand.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-service-leave") is not null);
+        Ui.Click(Ui.Find<Button>(stand, "icom-point-service-leave")!);
+        await Ui.Until(() => Ui.Find<Button>(stand, "icom-point-leave-yes") is not null);
+        Ui.Click(Ui.Find<Button>(stand, "icom-point-leave-yes")!);
+        await Ui.Until(() => Stand() is null);
     }
 }
