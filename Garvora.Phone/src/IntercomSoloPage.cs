@@ -91,8 +91,9 @@ public sealed class IntercomSoloPage : StackPage
 
     private void Render()
     {
-        // Every render replaces the controls. Focus is captured before the clearing and restored
-        // at the end so keyboard users keep their place.
+        // Every render replaces the controls, the bottom bar only while the talk button is not
+        // held. Focus is captured before the clearing and restored at the end so keyboard users
+        // keep their place.
         var focusTag = IntercomFocus.Capture(this);
         var u = _hub.Ui;
         var v = _hub.View;
@@ -143,6 +144,9 @@ public sealed class IntercomSoloPage : StackPage
         _top.Children.Add(Kit.SwitchRow(PhoneStrings.CtrSoGuestFacing, PhoneStrings.CtrSoGuestFacingHint, v?.GuestFacing ?? u.GuestFacing, "icom-solo-guest-facing", on2 => _hub.SetGuestFacing(on2)));
         RenderSides(u, v);
 
+        // While the talk button is held, the bottom bar stays: a new button would take the
+        // pointer's capture and end the hold. The release draws it again.
+        if (_down) { IntercomFocus.Restore(this, focusTag); return; }
         _bottom.Children.Clear();
         if (SoloRules.ShowTalk(v)) _bottom.Children.Add(Talk(v!.Plan));
         // Only one reason is shown. An unavailable intercom wins over a session failure.

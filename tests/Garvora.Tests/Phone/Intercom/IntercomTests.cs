@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Garvora.Phone.Strings;
 using Garvora.Phone.Ui;
@@ -74,16 +76,33 @@ public class IntercomTests
     [AvaloniaFact]
     public async Task Solo_opens_from_the_hub_and_shows_what_the_guest_says()
     {
-        using var phone = new Phone();
-        await IcomUi.HubAsync(phone);
-        Ui.Click(phone.Find<Button>("icom-hub-solo")!);
-        await Ui.Until(() => phone.Find<Button>("icom-solo-start") is not null);
-        Ui.Click(phone.Find<Button>("icom-solo-start")!);
-        // The guest speaks once Solo's line is up at the stand-in.
-        for (var i = 0; ; i++)
-            try { await Cloud.StubAsync("intercom/say", new { location = "loc-main", email = "demo@garvora.test", side = "guest", text = "Bonjour", lang = "fr", translated = "Hello there" }); break; }
-            catch (HttpRequestException) when (i < 40) { await Ui.Until(() => true); await Task.Delay(250); }
-        await Ui.Until(() => IcomUi.Shows(phone, "Hello there"));
+        // Decided beforehand, so home's AI question covers no button that the test presses with the pointer.
+        await Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test", state = "declined" });
+        try
+        {
+            using var phone = new Phone();
+            await IcomUi.HubAsync(phone);
+            Ui.Click(phone.Find<Button>("icom-hub-solo")!);
+            await Ui.Until(() => phone.Find<Button>("icom-solo-start") is not null);
+            Ui.Click(phone.Find<Button>("icom-solo-start")!);
+            // The guest speaks once Solo's line is up at the stand-in.
+            for (var i = 0; ; i++)
+                try { await Cloud.StubAsync("intercom/say", new { location = "loc-main", email = "demo@garvora.test", side = "guest", text = "Bonjour", lang = "fr", translated = "Hello there" }); break; }
+                catch (HttpRequestException) when (i < 40) { await Ui.Until(() => true); await Task.Delay(250); }
+            await Ui.Until(() => IcomUi.Shows(phone, "Hello there"));
+
+            // Holding the talk button is push-to-talk: the view the press brings back keeps the hold, and letting go ends it.
+            var hub = phone.Host.Solo!;
+            var talk = phone.Find<Button>("icom-solo-talk")!;
+            var at = talk.TranslatePoint(new Point(talk.Bounds.Width / 2, talk.Bounds.Height / 2), phone.Window)!.Value;
+            phone.Window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+            await Ui.Until(() => hub.View?.Mic == "me");
+            var end = Environment.TickCount64 + 500;
+            await Ui.Until(() => Environment.TickCount64 > end);
+            phone.Window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+            await Ui.Until(() => hub.View?.Mic == "off", 5000);
+        }
+        finally { await Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test" }); }
     }
 
     /// <summary>The owner turns the main place's intercom and its guest phones on or off, as the PBX rules page does.</summary>
