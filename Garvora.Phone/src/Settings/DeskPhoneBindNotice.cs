@@ -87,7 +87,7 @@ public sealed class DeskPhoneBindNotice
     {
         if (_presenter is null || _presenter.Disabled) return;
         // These keys are launch arguments that come back when the notification is clicked.
-        var data = new Dictionary<string, string> { ["type"] = "work-chat", ["alert"] = "pbx.phone" };
+        var data = new Dictionary<string, string> { ["type"] = DeskPhoneBindPush.Type, ["alert"] = "pbx.phone" };
         if (p.OwnerId is not null) data["ownerId"] = p.OwnerId;
         if (p.LocationId is not null) data["loc"] = p.LocationId;
         if (p.PhoneId is not null) data["phoneId"] = p.PhoneId;

@@ -24,22 +24,23 @@ public class ToastTests
         .Where(n => Regex.IsMatch(n, @"^\d+, \[<'[^']*'>, <uint32 0>")).ToList();
 
     /// <summary>Where the notices stand before the one a test waits for: how many were asked for, and the daemon's next number.</summary>
-    static (int Before, int Next) Mark()
+    internal static (int Before, int Next) Mark()
     {
         Mock("AddMethod", FreedesktopNotifications.Interface, "NextId", "", "u", "ret = self.next_id");
         return (Notices().Count, int.Parse(Regex.Match(Host.Run("gdbus", "call", "--address", Host.Session, "--dest", FreedesktopNotifications.BusName,
             "--object-path", FreedesktopNotifications.ObjectPath, "--method", FreedesktopNotifications.Interface + ".NextId"), @"uint32 (\d+)").Groups[1].Value));
     }
 
-    /// <summary>Waits for the first new notice (the daemon numbers them in turn) that matches, and presses its first button.</summary>
-    static async Task PressFirstButtonAsync((int Before, int Next) mark, Func<string, bool> match)
+    /// <summary>Waits for the first new notice (the daemon numbers them in turn) that matches, and presses its first button
+    /// (or the action <paramref name="key"/>: "default" is a click on the notice itself).</summary>
+    internal static async Task PressFirstButtonAsync((int Before, int Next) mark, Func<string, bool> match, string key = "a0")
     {
         var at = -1;
         Assert.True(await Host.Until(() => (at = Notices().FindIndex(mark.Before, n => match(n))) >= 0));
-        Mock("EmitSignal", FreedesktopNotifications.Interface, "ActionInvoked", "us", $"[<uint32 {mark.Next + at - mark.Before}>, <'a0'>]");
+        Mock("EmitSignal", FreedesktopNotifications.Interface, "ActionInvoked", "us", $"[<uint32 {mark.Next + at - mark.Before}>, <'{key}'>]");
     }
 
-    static DesktopPhone Start()
+    internal static DesktopPhone Start()
     {
         var phone = new DesktopPhone();
         WindowsToastPresenter.Shared = phone.Shell.Presenter;

@@ -88,17 +88,17 @@ public class DesktopTests
         await Ui.Until(() => shell.Pages.Top is Garvora.Phone.Ui.Settings.MyDeskPhonesPage);
     }
 
-    [AvaloniaFact] // Q6: "Unbind" on a phone bound to someone else changes nothing and the outcome notice says so
+    [AvaloniaFact] // Q6: "Unbind" on a phone bound to someone else changes nothing and the outcome notice says so; its click opens the desk phones
     public async Task Unbind_from_the_notice_of_a_colleagues_phone_says_it_is_not_yours()
     {
-        using var phone = new DesktopPhone();
-        WindowsToastPresenter.Shared = phone.Shell.Presenter; // as Program.Main joins them
+        using var phone = Garvora.Tests.Phone.SelfServe.ToastTests.Start(); // the presenter and its clicks as Program.Main and PhoneApp join them
         try
         {
             await phone.SignedInAsync();
+            var mark = Garvora.Tests.Phone.SelfServe.ToastTests.Mark();
             phone.Window.Activate(["garvora-phone://action/detach?type=deskphone.bind&ownerId=o-demo&loc=loc-main&phoneId=dp-2"]);
-            Assert.True(await Host.Until(() => Host.Mock(Host.Session, FreedesktopNotifications.BusName, FreedesktopNotifications.ObjectPath,
-                "GetMethodCalls", "Notify").Contains($"<'{PhoneStrings.DphNotMine}'>")));
+            await Garvora.Tests.Phone.SelfServe.ToastTests.PressFirstButtonAsync(mark, n => n.Contains($"<'{PhoneStrings.DphNotMine}'>"), "default");
+            await Ui.Until(() => Ui.All<PhoneShell>(phone.Window).First().Pages.Top is Garvora.Phone.Ui.Settings.MyDeskPhonesPage);
         }
         finally { WindowsToastPresenter.Shared = null; }
     }
