@@ -53,9 +53,10 @@ public class StandTests
         await phone.Host.Intercom!.LoadStandsAsync();
         await Ui.Until(() => Free() == 0);
         Assert.Contains(Ui.All<TextBlock>(phone.Window), t => t.TestIdOf() == "icom-stand-state" && t.Text!.StartsWith("No connection"));
-        // The cloud keeps a closed stand, and a call's intercom leg would go to it: opened again, it is left.
+        // The cloud keeps a closed stand, and a call's intercom leg would go to it: opened again, it is left once its line
+        // is up (it shows a code), as a leave sent before that reaches nobody.
         Ui.Click(phone.Find<Button>("icom-place-stand")!);
-        await Ui.Until(() => Stand() is not null);
+        await Ui.Until(() => Stand() is { } again && Ui.Find<TextBlock>(again, "icom-point-code")?.Text?.Any(char.IsDigit) == true);
         await LeaveAsync(Stand()!);
     }
 
