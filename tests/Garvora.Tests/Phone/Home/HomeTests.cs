@@ -89,6 +89,8 @@ public class HomeTests
             Ui.Find<ToggleButton>(own.Window, "home.onSite")!.IsChecked = !away;
             await Ui.Until(() => shell.Data.Extension?.SelfPause?.Paused == away);
         }
+        // The new device is taken off again: the cloud lets boris have three.
+        await own.Host.Connector.DisconnectAsync(own.Host.Connector.Account!);
     }
 
     /// <summary>C9 and C14: the plan entry of the hours card opens my ring plan; Settings opens the outbox.</summary>

@@ -97,6 +97,8 @@ public class PlacesTests
         await Ui.Until(() => Told() is not null);
         Assert.Equal(PhoneStrings.BrdPlaceLostDeviceRevoked, Ui.Find<TextBlock>(Told()!, "place_lost_reason")?.Text);
         Assert.True(own.Host.Connector.Lines.Single().Revoked);
+        // The cloud counts a revoked device in boris's three: it is taken off, so the next boris device connects.
+        await own.Host.Connector.DisconnectAsync(own.Host.Connector.Lines.Single());
     }
 
     /// <summary>B8: the cloud took boris off the place's staff (his device status answers 403): the connect screen says why.</summary>
