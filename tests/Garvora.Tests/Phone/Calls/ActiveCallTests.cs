@@ -125,7 +125,7 @@ public class ActiveCallTests
         return (phone, call);
     }
 
-    private static Task ForgetConsentAsync() => Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test" });
+    internal static Task ForgetConsentAsync() => Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test" });
 
     /// <summary>Presses a toggle as the keyboard does (a raised click event would not toggle it).</summary>
     private static void Press(Control c) => c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });

@@ -102,7 +102,7 @@ public class IntercomTests
             phone.Window.MouseUp(at, Avalonia.Input.MouseButton.Left);
             await Ui.Until(() => hub.View?.Mic == "off", 5000);
         }
-        finally { await Cloud.StubAsync("ai-consent", new { email = "demo@garvora.test" }); }
+        finally { await ActiveCallTests.ForgetConsentAsync(); }
     }
 
     /// <summary>The owner turns the main place's intercom and its guest phones on or off, as the PBX rules page does.</summary>
